@@ -1,0 +1,31 @@
+namespace Selmelin.WPF.Common.Models.Content.Syntax;
+
+public class SyntaxReviewSentence
+{
+    public int SentenceId { get; set; }
+    public int UnitId { get; set; }
+    public string TagCode { get; set; } = "";
+    public string EngText { get; set; } = "";
+    public string EngChunk { get; set; } = "";         // "we / have left"
+    public string KorText { get; set; } = "";
+    public string KorChunk { get; set; } = "";         // "우리가 / 떠났습니다"
+    public string SyntaxChunk { get; set; } = "";
+    public string[] GetEngChunks() => SplitChunks(EngChunk);
+    public string[] GetKorChunks() => SplitChunks(KorChunk);
+    public string[] GetSyntaxChunks() => SplitChunks(SyntaxChunk);
+    /// <summary>
+    /// Splits on '/', trims each piece and drops empty ones; for example " a // b " gives ["a",
+    /// "b"].
+    /// </summary>
+    private static string[] SplitChunks(string text)
+        => string.IsNullOrWhiteSpace(text)
+            ? Array.Empty<string>()
+            : text.Split('/', StringSplitOptions.RemoveEmptyEntries)
+                  .Select(c => c.Trim())
+                  .Where(c => c.Length > 0)
+                  .ToArray();
+
+    public int? Difficulty { get; set; }
+    public int IsActive { get; set; } = 1;
+    public string CreatedDt { get; set; } = "";
+}

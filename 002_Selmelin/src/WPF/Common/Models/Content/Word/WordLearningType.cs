@@ -1,0 +1,12 @@
+namespace Selmelin.WPF.Common.Models.Content.Word;
+
+/// <summary>
+/// No explicit values, so reordering members changes their numbers, starting at zero.
+/// </summary>
+public enum WordLearningType
+{
+    Text,
+    Image,
+    Video,
+    Etymology
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Selmelin.Learning.Library.Views.Phases;
+
+
+/// <summary>
+/// 문장낭독 보드(녹음·듣기).
+/// </summary>
+public partial class LibraryReadAlongView : UserControl
+{
+    /// <summary>
+    /// This view's own layout is an empty grid.
+    /// </summary>
+    public LibraryReadAlongView() => InitializeComponent();
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Selmelin.Learning.Library.Views.Phases
+{
+    public partial class LibraryTranslateResultList : UserControl
+    {
+        /// <summary>
+        /// Builds the view from its XAML; there is no code-behind logic.
+        /// </summary>
+        public LibraryTranslateResultList() => InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Selmelin.Learning.Phonics.Views
+{
+    public partial class PhonicsIntroView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML layout; it has no logic of its own.
+        /// </summary>
+        public PhonicsIntroView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Selmelin.Learning.Word.Views.Phases;
+
+/// <summary>
+/// Scene-only code-behind; this view is just the host's VM binding point.
+/// </summary>
+public partial class WordResultView : UserControl
+{
+    public WordResultView()
+    {
+        // No logic here; bindings come from the host's view model.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Selmelin.WPF.Academy.Views.Academy.Grammar.Phases;
+
+public partial class GrammarExamView : UserControl
+{
+    /// <summary>
+    /// The view has no code-behind logic; its layout and bindings come from the XAML.
+    /// </summary>
+    public GrammarExamView()
+    {
+        InitializeComponent();
+    }
+}

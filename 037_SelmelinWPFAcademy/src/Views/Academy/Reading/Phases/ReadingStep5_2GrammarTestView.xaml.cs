@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Selmelin.WPF.Academy.Views.Academy.Reading.Phases;
+
+public partial class ReadingStep5_2GrammarTestView : UserControl
+{
+    /// <summary>
+    /// The view has no code-behind logic; its layout and bindings come from the XAML.
+    /// </summary>
+    public ReadingStep5_2GrammarTestView()
+    {
+        InitializeComponent();
+    }
+}

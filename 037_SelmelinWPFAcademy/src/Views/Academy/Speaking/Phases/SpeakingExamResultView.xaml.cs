@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+
+namespace Selmelin.WPF.Academy.Views.Academy.Speaking.Phases;
+
+/// <summary>Speaking 결과 Phase 화면.</summary>
+public partial class SpeakingExamResultView : UserControl
+{
+    /// <summary>Initialize component.</summary>
+    public SpeakingExamResultView() => InitializeComponent();
+}

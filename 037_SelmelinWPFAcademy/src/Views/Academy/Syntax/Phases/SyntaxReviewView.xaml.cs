@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+
+namespace Selmelin.WPF.Academy.Views.Academy.Syntax.Phases;
+
+/// <summary>SyntaxReviewView 사용자 컨트롤.</summary>
+public partial class SyntaxReviewView : UserControl
+{
+    /// <summary>Initialize component.</summary>
+    public SyntaxReviewView() => InitializeComponent();
+}
