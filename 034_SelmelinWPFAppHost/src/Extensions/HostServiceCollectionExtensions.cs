@@ -6,6 +6,7 @@ using Selmelin.WPF.AppHost.Services.System;
 using Selmelin.WPF.Common.Extensions;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Network;
+using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.CentralClient.Extensions;
 using Selmelin.WPF.CentralClient.Services.Network;
 

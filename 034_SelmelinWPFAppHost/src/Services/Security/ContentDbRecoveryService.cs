@@ -6,7 +6,7 @@ using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.CentralClient.Services.Network;
 using Selmelin.WPF.CentralClient.Services.Security;
 
-namespace Selmelin.WPF.AppHost.Services.Security;
+namespace Selmelin.WPF.Common.Services.Security;
 
 /// <summary>
 /// PC가 받아 둔 교재 DB를 열 때 쓰는 열쇠를 저장·불러오는

@@ -1,4 +1,4 @@
-namespace Selmelin.WPF.AppHost.Services.System;
+namespace Selmelin.WPF.Common.Services.System;
 
 /// <summary>
 /// Result of a version check.

@@ -3,7 +3,7 @@ using System.IO;
 using Selmelin.Shared.Academy;
 using Selmelin.Shared.Logging;
 using Selmelin.Shared.Security;
-using Selmelin.WPF.AppHost.Services.Security;
+using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Constants;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.System;
@@ -28,7 +28,7 @@ public sealed class ContentReadiness
     /// 미니서버가 교재를 준비할 때까지 기다린다 — 제한 시간 안에 열리지 않으면 false 로 돌아간다.
     /// status: 기다리기 시작할 때 상태 줄에 한 번 띄울 글을 받는다.
     /// </summary>
-    public async System.Threading.Tasks.Task<bool> WaitAsync(Action<string>? status)
+    public async Task<bool> WaitAsync(Action<string>? status)
     {
         // A deadline in UTC so local clock changes can't stretch or cut the wait.
         var until = DateTime.UtcNow + ContentPolicy.WaitForServerReady;
@@ -45,7 +45,7 @@ public sealed class ContentReadiness
                 _log.Info("[Content] 미니서버 교재가 아직 준비되지 않음 — 그대로 진행(학습 화면에서 다시 묻는다)");
                 return false;
             }
-            await System.Threading.Tasks.Task.Delay(ContentPolicy.WaitPollInterval);
+            await Task.Delay(ContentPolicy.WaitPollInterval);
         }
     }
 

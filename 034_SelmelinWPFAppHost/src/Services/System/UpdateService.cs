@@ -12,7 +12,7 @@ using Selmelin.WPF.AppHost.Services.Network.ApiClients;
 using Selmelin.WPF.Common.Constants;
 using Selmelin.WPF.Common.Services.System;
 
-namespace Selmelin.WPF.AppHost.Services.System;
+namespace Selmelin.WPF.Common.Services.System;
 
 public sealed record AppUpdateCheck(
     AppUpdateStatus Status,

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Selmelin.Shared.Academy;
-using Selmelin.WPF.AppHost.Services.Security;
+using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.AppHost.Services.System;
 using Selmelin.WPF.CentralClient.Services.Security;
 using Selmelin.WPF.Common.Constants;

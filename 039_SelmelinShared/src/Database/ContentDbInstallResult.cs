@@ -1,0 +1,3 @@
+namespace Selmelin.Shared.Database;
+
+public sealed record ContentDbInstallResult(bool Success, string Message);
