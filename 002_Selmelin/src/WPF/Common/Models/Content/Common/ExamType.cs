@@ -6,6 +6,10 @@ namespace Selmelin.WPF.Common.Models.Content.Common
     public enum ExamType
     {
         영어쓰기 = 0,
-        어원빈칸 = 1
+        어원빈칸 = 1,
+        Choice = 2,
+        EnglishWrite = 영어쓰기,
+        EtymologyWrite = 어원빈칸,
+        Etymology = 어원빈칸
     }
 }
