@@ -98,7 +98,7 @@ public class PortfolioApiClient
                 new PortfolioDeleteRequest { StudentId = studentId, ResultId = resultId });
             // A 404 counts as success so that a second delete of an already removed item still
             // reports true; any other non-success status is logged and returns false.
-            if (response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.NotFound)
+            if (response.IsSuccessStatusCode || response.StatusCode == global::System.Net.HttpStatusCode.NotFound)
                 return true;
             _logger?.LogWarning("[포트폴리오] POST {Endpoint} — HTTP {Status}", DeleteEndpoint, (int)response.StatusCode);
         }
