@@ -1,0 +1,47 @@
+// Local stand-in for the academy's CDN: builds the content database at start from
+// Data/content-schema.sql and Data/content-data.sql, and gives its version and SHA-256.
+using System.Security.Cryptography;
+using Microsoft.Data.Sqlite;
+
+namespace Selmelin.StandIn;
+
+public sealed class ContentDb
+{
+    public const string FileName = "selmelin_content.db";
+
+    public string Path { get; }
+    public string Version { get; }
+    public string Sha256 { get; }
+
+    ContentDb(string path, string version, string sha256)
+    {
+        Path = path;
+        Version = version;
+        Sha256 = sha256;
+    }
+
+    public static ContentDb Build(string dataDir, string outDir)
+    {
+        Directory.CreateDirectory(outDir);
+        var path = System.IO.Path.Combine(outDir, FileName);
+        if (File.Exists(path)) File.Delete(path);
+
+        string version;
+        using (var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
+        {
+            conn.Open();
+            foreach (var file in new[] { "content-schema.sql", "content-data.sql" })
+            {
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = File.ReadAllText(System.IO.Path.Combine(dataDir, file));
+                cmd.ExecuteNonQuery();
+            }
+            using var read = conn.CreateCommand();
+            read.CommandText = "SELECT content_version FROM CONTENT_STAMP";
+            version = (string)read.ExecuteScalar()!;
+        }
+
+        var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
+        return new ContentDb(path, version, sha);
+    }
+}
