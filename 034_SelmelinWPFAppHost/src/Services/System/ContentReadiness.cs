@@ -3,6 +3,7 @@ using System.IO;
 using Selmelin.Shared.Academy;
 using Selmelin.Shared.Logging;
 using Selmelin.Shared.Security;
+using ContentKeyStore = Selmelin.Shared.Security.ContentKeyStore;
 using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Constants;
 using Selmelin.WPF.Common.Services.Database;
