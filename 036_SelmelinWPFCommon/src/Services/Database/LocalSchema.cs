@@ -13,9 +13,9 @@ static class LocalSchema
         var folder = Path.GetDirectoryName(Path.GetFullPath(dbPath));
         if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
         var asm = typeof(LocalSchema).Assembly;
-        var prefix = $"{typeof(LocalSchema).Namespace}.Schema.{schema}.";
+        var part = $".Schema.{schema}.";
         await using var conn = await OpenAsync(dbPath);
-        foreach (var name in asm.GetManifestResourceNames().Where(n => n.StartsWith(prefix, StringComparison.Ordinal)).Order(StringComparer.Ordinal))
+        foreach (var name in asm.GetManifestResourceNames().Where(n => n.Contains(part, StringComparison.Ordinal)).Order(StringComparer.Ordinal))
         {
             await using var stream = asm.GetManifestResourceStream(name)!;
             using var reader = new StreamReader(stream);
