@@ -1,0 +1,18 @@
+namespace Selmelin.Learning.Kit.Audio.Playback;
+
+public enum SoundEffect
+{
+    Correct,
+    Wrong,
+    Complete,
+    RecordingStart,   // 녹음 시작 신호음 (siri.mp3)
+    RecordingStop,    // 녹음 종료 신호음 (recstop.mp3)
+}
+
+public interface ISoundEffectPlayer
+{
+    /// <summary>
+    /// Returns immediately; whether and when the sound plays is up to the implementation.
+    /// </summary>
+    void Play(SoundEffect effect);
+}

@@ -1,0 +1,477 @@
+using System.Collections.Generic;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
+using Selmelin.WPF.Common.Services.Interfaces;
+using Selmelin.WPF.Common.Services.Network;
+using Selmelin.WPF.Common.Services.Security;
+
+namespace Selmelin.Learning.Kit.Network
+{
+    /// <summary>
+    /// Each grading call returns a status-bearing result instead of throwing for server, HTTP or
+    /// timeout failures; only caller-requested cancellation escapes as OperationCanceledException.
+    /// </summary>
+    public interface IGptClient
+    {
+        /// <summary>
+        /// On Success, Scores holds exactly one entry per chunk, in the same order as chunks; any
+        /// other count is reported as Error.
+        /// </summary>
+        Task<GptGradeResult> GradeKoreanAsync(
+            int? senno,
+            IReadOnlyList<GptChunkInput> chunks,
+            CancellationToken ct = default);
+
+        // 영작 채점 — EngText/EngText2/KorText는 meaning_groups 정답, StudentAnswer는 학생 입력
+        Task<GptWritingGradeResult> GradeWritingAsync(
+            int? sentenceId,
+            GptWritingInput input,
+            CancellationToken ct = default);
+
+        // 문법 채점
+        Task<GptGrammarGradeResult> GradeGrammarAsync(
+            int? itemId,
+            GptGrammarInput input,
+            CancellationToken ct = default);
+
+        // 단어뜻 채점
+        Task<GptWordMeaningGradeResult> GradeWordMeaningAsync(
+            int? wordId,
+            GptWordMeaningInput input,
+            CancellationToken ct = default);
+    }
+
+    /// <summary>
+    /// One translation chunk; Eng and Kor are sent as the eng and kor fields of one element in the
+    /// chunks array.
+    /// </summary>
+    public class GptChunkInput
+    {
+        public string Eng { get; set; } = "";
+        public string Kor { get; set; } = "";
+    }
+
+    // 영작 채점 입력
+    public class GptWritingInput
+    {
+        public string EngText { get; set; } = "";       // mg1 (주관식 정답)
+        public string? EngText2 { get; set; }            // mg2 (선택형 정답, nullable)
+        public string KorText { get; set; } = "";        // kor
+        public string StudentAnswer { get; set; } = "";  // 입력 또는 선택된 텍스트
+    }
+
+    // 영작 채점 결과
+    public class GptWritingGradeResult
+    {
+        /// <summary>
+        /// When Status is Success, Score is always 100, 50 or 0, because any other server value is
+        /// folded to 0.
+        /// </summary>
+        public GptResultStatus Status { get; set; }
+        public int Score { get; set; }       // 100/50/0
+        public string ErrorMessage { get; set; } = "";
+    }
+
+    public class GptGradeResult
+    {
+        public GptResultStatus Status { get; set; }
+        /// <summary>
+        /// Empty unless Status is Success; callers should check Status before indexing.
+        /// </summary>
+        public int[] Scores { get; set; } = System.Array.Empty<int>();
+        public string ErrorMessage { get; set; } = "";
+    }
+
+    // 문법 채점 입력
+    public class GptGrammarInput
+    {
+        public string Direction { get; set; } = "";        // Korean→English / English→Korean
+        public string Example { get; set; } = "";          // 출제된 문장 (Direction 기준 제시어)
+        public string MainAnswer { get; set; } = "";       // 주 정답 (Direction 기준의 대응 문장)
+        public List<string> ExtraAnswers { get; set; } = new();  // 허용 동의어 문장들
+        public string StudentAnswer { get; set; } = "";    // 학생 입력
+    }
+
+    // 문법 채점 결과
+    public class GptGrammarGradeResult
+    {
+        public GptResultStatus Status { get; set; }
+        /// <summary>
+        /// When Status is Success, this is 100 or 0; any server score other than exactly 100
+        /// becomes 0.
+        /// </summary>
+        public int Score { get; set; }               // 100/0
+        public string ErrorMessage { get; set; } = "";
+    }
+
+    // 단어뜻 채점 입력
+    public class GptWordMeaningInput
+    {
+        public string Word { get; set; } = "";              // 출제 영단어
+        public string AnswerMeaning { get; set; } = "";     // 정답 뜻 (콤마 구분 전체)
+        public string StudentAnswer { get; set; } = "";     // 학생 입력
+    }
+
+    // 단어뜻 채점 결과
+    public class GptWordMeaningGradeResult
+    {
+        public GptResultStatus Status { get; set; }
+        /// <summary>
+        /// When Status is Success, this is 100 or 0; for example, a server score of 80 is reported
+        /// as 0.
+        /// </summary>
+        public int Score { get; set; }               // 100/0
+        public string ErrorMessage { get; set; } = "";
+    }
+
+    // MiniServer 경유 GPT 호출 클라이언트
+    public class MiniServerGptClient : IGptClient
+    {
+        // TCP 레벨 hang 방지용 클라이언트 타임아웃
+        private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(3);
+
+        private readonly HttpClient _http;
+        private readonly IApiService _apiService;
+        private readonly IConfiguration _config;
+
+        public MiniServerGptClient(HttpClient http, IConfiguration config, IApiService apiService)
+        {
+            _http = http;
+            _config = config;
+            _apiService = apiService;
+        }
+
+        // MiniServerAddressStore를 매 호출마다 조회
+        private Uri BuildRequestUri(string path)
+        {
+            // The stored address takes priority over appsettings and is read again on every
+            // request, so a changed server address applies without restarting. If neither source
+            // has a value, this throws inside the caller's try block, and the exception message
+            // ends up in ErrorMessage with Error status.
+            var baseUrl = MiniServerAddressStore.Load()
+                       ?? _config["MiniServerBaseUrl"]
+                       ?? throw new InvalidOperationException("appsettings.json 에 'MiniServerBaseUrl' 키가 없습니다.");
+            return new Uri(baseUrl.TrimEnd('/') + path);
+        }
+
+        public async Task<GptGradeResult> GradeKoreanAsync(
+            int? senno,
+            IReadOnlyList<GptChunkInput> chunks,
+            CancellationToken ct = default)
+        {
+            var payload = new
+            {
+                senno,
+                chunks = chunks.Select(c => new { eng = c.Eng, kor = c.Kor }).ToArray()
+            };
+            using var content = new StringContent(
+                JsonSerializer.Serialize(payload),
+                Encoding.UTF8,
+                "application/json");
+
+            // The 3-second limit covers sending, waiting and reading the body, because the linked
+            // token is passed to both SendAsync and ReadAsStringAsync.
+            using var timeoutCts = new CancellationTokenSource(RequestTimeout);
+            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, BuildRequestUri("/api/scoring/grade-korean"));
+                request.Content = content;
+                AttachAuthHeader(request);
+                using var response = await _http.SendAsync(request, linkedCts.Token);
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    return new GptGradeResult
+                    {
+                        Status = GptResultStatus.Error,
+                        ErrorMessage = $"HTTP {(int)response.StatusCode}"
+                    };
+                }
+
+                var body = await response.Content.ReadAsStringAsync(linkedCts.Token);
+                // Both case-insensitive matching and camelCase naming apply, so "success",
+                // "Success" and "scores" all bind to these properties.
+                var parsed = JsonSerializer.Deserialize<ApiResponse>(body, JsonOpts);
+
+                if (parsed is null)
+                    return new GptGradeResult { Status = GptResultStatus.Error, ErrorMessage = "Null response" };
+
+                // success 플래그 먼저 확인 — wnt-server가 HTTP 200 + 에러로 응답하기도 함
+                if (!parsed.Success)
+                {
+                    // Only a server error string of "TIMEOUT", compared case-insensitively, maps
+                    // to Timeout, so callers can treat a server-side timeout the same way as a
+                    // client timeout.
+                    var errorCode = string.Equals(parsed.Error, "TIMEOUT", StringComparison.OrdinalIgnoreCase)
+                        ? GptResultStatus.Timeout
+                        : GptResultStatus.Error;
+                    return new GptGradeResult { Status = errorCode, ErrorMessage = parsed.Error ?? "" };
+                }
+
+                var scores = parsed.Scores ?? Array.Empty<int>();
+
+                // Callers index Scores by chunk position, so a response of the wrong length is
+                // rejected rather than returned only partly matching.
+                if (scores.Length != chunks.Count)
+                    return new GptGradeResult
+                    {
+                        Status = GptResultStatus.Error,
+                        ErrorMessage = $"Length mismatch: expected {chunks.Count}, got {scores.Length}"
+                    };
+
+                return new GptGradeResult { Status = GptResultStatus.Success, Scores = scores };
+            }
+            catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
+            {
+                // The filter tells the two cancellation sources apart: if the timeout source
+                // fired, this is reported as Timeout; otherwise the caller's token cancelled and
+                // the exception is rethrown below.
+                return new GptGradeResult { Status = GptResultStatus.Timeout, ErrorMessage = "Client timeout" };
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                // Network, URI and JSON failures all become Error with the exception message. The
+                // earlier OperationCanceledException clauses keep cancellation from reaching this
+                // one.
+                return new GptGradeResult { Status = GptResultStatus.Error, ErrorMessage = ex.Message };
+            }
+        }
+
+        // ─── 영작 채점 ───────────────────────────────────────────────────
+
+        public async Task<GptWritingGradeResult> GradeWritingAsync(
+            int? sentenceId, GptWritingInput input, CancellationToken ct = default)
+        {
+            // C# PascalCase → 서버 WntGradingRequest 기대 필드명(snake_case)로 매핑
+            var payload = new
+            {
+                sentenceId,
+                eng_text = input.EngText,
+                eng_text2 = input.EngText2,
+                kor_text = input.KorText,
+                student_answer = input.StudentAnswer
+            };
+            using var content = new StringContent(
+                JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
+
+            using var timeoutCts = new CancellationTokenSource(RequestTimeout);
+            using var linkedCts  = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, BuildRequestUri("/api/scoring/grade-writing"));
+                request.Content = content;
+                AttachAuthHeader(request);
+                using var response = await _http.SendAsync(request, linkedCts.Token);
+
+                if (!response.IsSuccessStatusCode)
+                    return new GptWritingGradeResult { Status = GptResultStatus.Error, ErrorMessage = $"HTTP {(int)response.StatusCode}" };
+
+                var body   = await response.Content.ReadAsStringAsync(linkedCts.Token);
+                var parsed = JsonSerializer.Deserialize<WritingApiResponse>(body, JsonOpts);
+
+                if (parsed is null)
+                    return new GptWritingGradeResult { Status = GptResultStatus.Error, ErrorMessage = "Null response" };
+
+                if (!parsed.Success)
+                {
+                    var errorCode = string.Equals(parsed.Error, "TIMEOUT", StringComparison.OrdinalIgnoreCase)
+                        ? GptResultStatus.Timeout : GptResultStatus.Error;
+                    return new GptWritingGradeResult { Status = errorCode, ErrorMessage = parsed.Error ?? "" };
+                }
+
+                var score = parsed.Score;
+                // The result is normalised to 100, 50 or 0; a missing score deserialises as 0.
+                if (score != 100 && score != 50) score = 0;
+
+                return new GptWritingGradeResult { Status = GptResultStatus.Success, Score = score };
+            }
+            catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
+            {
+                return new GptWritingGradeResult { Status = GptResultStatus.Timeout, ErrorMessage = "Client timeout" };
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex)
+            {
+                return new GptWritingGradeResult { Status = GptResultStatus.Error, ErrorMessage = ex.Message };
+            }
+        }
+
+        // ─── 문법 채점 ───────────────────────────────────────────────────
+
+        public async Task<GptGrammarGradeResult> GradeGrammarAsync(
+            int? itemId, GptGrammarInput input, CancellationToken ct = default)
+        {
+            var payload = new
+            {
+                item_id = itemId,
+                direction = input.Direction,
+                example = input.Example,
+                main_answer = input.MainAnswer,
+                extra_answers = input.ExtraAnswers ?? new List<string>(),
+                student_answer = input.StudentAnswer
+            };
+            using var content = new StringContent(
+                JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
+
+            using var timeoutCts = new CancellationTokenSource(RequestTimeout);
+            using var linkedCts  = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, BuildRequestUri("/api/scoring/grade-grammar"));
+                request.Content = content;
+                AttachAuthHeader(request);
+                using var response = await _http.SendAsync(request, linkedCts.Token);
+
+                if (!response.IsSuccessStatusCode)
+                    return new GptGrammarGradeResult { Status = GptResultStatus.Error, ErrorMessage = $"HTTP {(int)response.StatusCode}" };
+
+                var body   = await response.Content.ReadAsStringAsync(linkedCts.Token);
+                var parsed = JsonSerializer.Deserialize<GrammarApiResponse>(body, JsonOpts);
+
+                if (parsed is null)
+                    return new GptGrammarGradeResult { Status = GptResultStatus.Error, ErrorMessage = "Null response" };
+
+                if (!parsed.Success)
+                {
+                    var errorCode = string.Equals(parsed.Error, "TIMEOUT", StringComparison.OrdinalIgnoreCase)
+                        ? GptResultStatus.Timeout : GptResultStatus.Error;
+                    return new GptGrammarGradeResult { Status = errorCode, ErrorMessage = parsed.Error ?? "" };
+                }
+
+                var score = parsed.Score == 100 ? 100 : 0;
+                return new GptGrammarGradeResult { Status = GptResultStatus.Success, Score = score };
+            }
+            catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
+            {
+                return new GptGrammarGradeResult { Status = GptResultStatus.Timeout, ErrorMessage = "Client timeout" };
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex)
+            {
+                return new GptGrammarGradeResult { Status = GptResultStatus.Error, ErrorMessage = ex.Message };
+            }
+        }
+
+        // ─── 단어뜻 채점 ─────────────────────────────────────────────────
+
+        public async Task<GptWordMeaningGradeResult> GradeWordMeaningAsync(
+            int? wordId, GptWordMeaningInput input, CancellationToken ct = default)
+        {
+            var payload = new
+            {
+                word_id = wordId,
+                word = input.Word,
+                answer_meaning = input.AnswerMeaning,
+                student_answer = input.StudentAnswer
+            };
+            using var content = new StringContent(
+                JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
+
+            using var timeoutCts = new CancellationTokenSource(RequestTimeout);
+            using var linkedCts  = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, BuildRequestUri("/api/scoring/grade-word-meaning"));
+                request.Content = content;
+                AttachAuthHeader(request);
+                using var response = await _http.SendAsync(request, linkedCts.Token);
+
+                if (!response.IsSuccessStatusCode)
+                    return new GptWordMeaningGradeResult { Status = GptResultStatus.Error, ErrorMessage = $"HTTP {(int)response.StatusCode}" };
+
+                var body   = await response.Content.ReadAsStringAsync(linkedCts.Token);
+                var parsed = JsonSerializer.Deserialize<WordMeaningApiResponse>(body, JsonOpts);
+
+                if (parsed is null)
+                    return new GptWordMeaningGradeResult { Status = GptResultStatus.Error, ErrorMessage = "Null response" };
+
+                if (!parsed.Success)
+                {
+                    var errorCode = string.Equals(parsed.Error, "TIMEOUT", StringComparison.OrdinalIgnoreCase)
+                        ? GptResultStatus.Timeout : GptResultStatus.Error;
+                    return new GptWordMeaningGradeResult { Status = errorCode, ErrorMessage = parsed.Error ?? "" };
+                }
+
+                var score = parsed.Score == 100 ? 100 : 0;
+                return new GptWordMeaningGradeResult { Status = GptResultStatus.Success, Score = score };
+            }
+            catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
+            {
+                return new GptWordMeaningGradeResult { Status = GptResultStatus.Timeout, ErrorMessage = "Client timeout" };
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex)
+            {
+                return new GptWordMeaningGradeResult { Status = GptResultStatus.Error, ErrorMessage = ex.Message };
+            }
+        }
+
+        // JWT 인증 헤더 + 코드 헤더 + 핑거프린트 헤더 부착
+        private void AttachAuthHeader(HttpRequestMessage request)
+        {
+            // The bearer header is added only when a token exists; the app-type and fingerprint
+            // headers are always sent, and the code header is added only when a saved academy code
+            // is present.
+            var token = _apiService.GetAuthToken();
+            if (!string.IsNullOrWhiteSpace(token))
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            request.Headers.Add("X-Selmelin-AppType", "academy");
+            request.Headers.Add("X-Selmelin-Fp", DeviceFingerprint.Get());
+            var savedCode = ActivationStore.Load("academy")?.Code;
+            if (!string.IsNullOrWhiteSpace(savedCode))
+                request.Headers.Add("X-Selmelin-Code", savedCode);
+        }
+
+        private static readonly JsonSerializerOptions JsonOpts = new()
+        {
+            PropertyNameCaseInsensitive = true,
+            PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+        };
+
+        /// <summary>
+        /// Scores is nullable so that a missing field can be told apart from an empty array; a
+        /// missing field is treated as empty and then fails the length check unless there were no
+        /// chunks.
+        /// </summary>
+        private class ApiResponse
+        {
+            public bool Success { get; set; }
+            public int[]? Scores { get; set; }
+            public string? Error { get; set; }
+        }
+
+        private class WritingApiResponse
+        {
+            public bool Success { get; set; }
+            public int Score { get; set; }
+            public string? Error { get; set; }
+        }
+
+        private class GrammarApiResponse
+        {
+            public bool Success { get; set; }
+            public int Score { get; set; }
+            public string? Error { get; set; }
+        }
+
+        private class WordMeaningApiResponse
+        {
+            public bool Success { get; set; }
+            public int Score { get; set; }
+            public string? Error { get; set; }
+        }
+    }
+}
