@@ -11,4 +11,6 @@ public enum GptResultStatus
     Success,
     Timeout,
     Error,
+
+    Ok = Success,
 }

@@ -43,6 +43,13 @@ namespace Selmelin.Learning.Kit.Network
             int? wordId,
             GptWordMeaningInput input,
             CancellationToken ct = default);
+
+        // 영단어 철자 채점 — answer 는 정답 단어, studentAnswer 는 학생 입력
+        Task<GptEnglishWordGradeResult> GradeEnglishWordAsync(
+            long? wordId,
+            string answer,
+            string studentAnswer,
+            CancellationToken ct = default);
     }
 
     /// <summary>
@@ -125,6 +132,18 @@ namespace Selmelin.Learning.Kit.Network
         /// as 0.
         /// </summary>
         public int Score { get; set; }               // 100/0
+        public string ErrorMessage { get; set; } = "";
+    }
+
+    // 영단어 철자 채점 결과
+    public class GptEnglishWordGradeResult
+    {
+        public GptResultStatus Status { get; set; }
+        /// <summary>
+        /// When Status is Success, this is 0 to 100; only 100 counts as correct.
+        /// </summary>
+        public int Score { get; set; }
+        public bool IsCorrect => Status == GptResultStatus.Success && Score == 100;
         public string ErrorMessage { get; set; } = "";
     }
 
@@ -416,6 +435,59 @@ namespace Selmelin.Learning.Kit.Network
             catch (Exception ex)
             {
                 return new GptWordMeaningGradeResult { Status = GptResultStatus.Error, ErrorMessage = ex.Message };
+            }
+        }
+
+        // ─── 영단어 철자 채점 ───────────────────────────────────────────
+
+        public async Task<GptEnglishWordGradeResult> GradeEnglishWordAsync(
+            long? wordId, string answer, string studentAnswer, CancellationToken ct = default)
+        {
+            var payload = new
+            {
+                word_id = wordId,
+                answer,
+                student_answer = studentAnswer
+            };
+            using var content = new StringContent(
+                JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
+
+            using var timeoutCts = new CancellationTokenSource(RequestTimeout);
+            using var linkedCts  = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, BuildRequestUri("/api/scoring/grade-english-word"));
+                request.Content = content;
+                AttachAuthHeader(request);
+                using var response = await _http.SendAsync(request, linkedCts.Token);
+
+                if (!response.IsSuccessStatusCode)
+                    return new GptEnglishWordGradeResult { Status = GptResultStatus.Error, ErrorMessage = $"HTTP {(int)response.StatusCode}" };
+
+                var body   = await response.Content.ReadAsStringAsync(linkedCts.Token);
+                var parsed = JsonSerializer.Deserialize<WordMeaningApiResponse>(body, JsonOpts);
+
+                if (parsed is null)
+                    return new GptEnglishWordGradeResult { Status = GptResultStatus.Error, ErrorMessage = "Null response" };
+
+                if (!parsed.Success)
+                {
+                    var errorCode = string.Equals(parsed.Error, "TIMEOUT", StringComparison.OrdinalIgnoreCase)
+                        ? GptResultStatus.Timeout : GptResultStatus.Error;
+                    return new GptEnglishWordGradeResult { Status = errorCode, ErrorMessage = parsed.Error ?? "" };
+                }
+
+                return new GptEnglishWordGradeResult { Status = GptResultStatus.Success, Score = Math.Clamp(parsed.Score, 0, 100) };
+            }
+            catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
+            {
+                return new GptEnglishWordGradeResult { Status = GptResultStatus.Timeout, ErrorMessage = "Client timeout" };
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex)
+            {
+                return new GptEnglishWordGradeResult { Status = GptResultStatus.Error, ErrorMessage = ex.Message };
             }
         }
 

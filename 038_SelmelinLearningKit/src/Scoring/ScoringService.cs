@@ -1,4 +1,3 @@
-using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.Learning.Kit.Network;
 using Selmelin.WPF.Common.Models.Content.Common;
 using Selmelin.WPF.Common.Models.Content.Syntax;
@@ -21,7 +20,7 @@ namespace Selmelin.Learning.Kit.Scoring;
 //   3. ScoreGrammarAnswerAsync — 문법(텍스트 입력) 채점
 // =========================================================================
 
-public class ScoringService
+public class ScoringService : ISyntaxKorGrader, IWritingAnswerGrader, IGrammarAnswerGrader
 {
     private readonly ContentDatabaseService _contentDb;
     private readonly LearnedDatabaseService _learnedDb;
@@ -63,7 +62,7 @@ public class ScoringService
     // GPT 실패(타임아웃/예외)는 GPT_TIMEOUT / GPT_ERROR 로 기록되며 0점 처리된다.
     // =================================================================
 
-    public async Task<List<SyntaxSessionService.SyntaxKorChunkResult>> JudgeSentenceAsync(
+    public async Task<List<SyntaxKorChunkResult>> JudgeSentenceAsync(
         int courseId,
         int unitId,
         int sentenceId,
@@ -72,8 +71,8 @@ public class ScoringService
         string[] englishChunks,                          // 같은 문장의 영어 청크 (GPT 채점 기준)
         IReadOnlyList<SyntaxKorAnswer> contentAnswers,   // 관리자 입력
         string[] studentParts,                           // 학생 입력
-        int? studentId,
-        int? academyId)
+        int? studentId = null,
+        int? academyId = null)
     {
         // 캐시 로드
         await EnsureMorphLoadedAsync();
@@ -89,7 +88,7 @@ public class ScoringService
         var learnedByChunk = learnedEntries.GroupBy(e => e.ChunkIdx)
             .ToDictionary(g => g.Key, g => g.ToList());
 
-        var results = new List<SyntaxSessionService.SyntaxKorChunkResult>(expectedChunkCount);
+        var results = new List<SyntaxKorChunkResult>(expectedChunkCount);
         var pendingGpt = new List<(int chunkIdx, string raw)>();  // GPT 대상 누적
 
         // ── 1차 (로컬) 판정 ──
@@ -132,7 +131,7 @@ public class ScoringService
     }
 
     /// <summary>1차 로컬 판정. 판정이 나오면 그대로 확정, 실패하면 PENDING.</summary>
-    private SyntaxSessionService.SyntaxKorChunkResult JudgeOneChunkLocal(
+    private SyntaxKorChunkResult JudgeOneChunkLocal(
         int chunkIdx,
         string raw,
         string normalized,
@@ -172,7 +171,7 @@ public class ScoringService
     private async Task ApplyGptResultAsync(
         GptGradeResult gptResult,
         List<(int chunkIdx, string raw)> pendingGpt,
-        List<SyntaxSessionService.SyntaxKorChunkResult> results,
+        List<SyntaxKorChunkResult> results,
         int courseId, int unitId, int sentenceId, string listType,
         int? studentId, int? academyId)
     {
@@ -336,10 +335,10 @@ public class ScoringService
     // BuildResult — SyntaxKorChunkResult 생성
     // =================================================================
 
-    private static SyntaxSessionService.SyntaxKorChunkResult BuildResult(
+    private static SyntaxKorChunkResult BuildResult(
         int chunkIdx, string raw, string gradeStep, int score)
     {
-        return new SyntaxSessionService.SyntaxKorChunkResult
+        return new SyntaxKorChunkResult
         {
             ChunkIdx = chunkIdx - 1, // DB 1-based → VM 0-based
             StudentInput = raw,
@@ -475,8 +474,8 @@ public class ScoringService
         IReadOnlyList<string> engTextCandidates,
         string korText,
         string studentAnswer,
-        int? studentId,
-        int? academyId)
+        int? studentId = null,
+        int? academyId = null)
     {
         // ① 로컬 사전검증 — 빈 값은 GPT 호출 불필요
         if (string.IsNullOrWhiteSpace(studentAnswer))
@@ -820,8 +819,8 @@ public class ScoringService
         string mainAnswer,
         IReadOnlyList<string> extraAnswers,
         string studentAnswer,
-        int? studentId,
-        int? academyId)
+        int? studentId = null,
+        int? academyId = null)
     {
         if (string.IsNullOrWhiteSpace(studentAnswer))
         {

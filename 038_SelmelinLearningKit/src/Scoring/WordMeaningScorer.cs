@@ -1,4 +1,5 @@
 using Selmelin.Learning.Kit.Network;
+using Selmelin.Shared.Scoring;
 using Selmelin.WPF.Common.Services.Database;
 
 namespace Selmelin.Learning.Kit.Scoring;

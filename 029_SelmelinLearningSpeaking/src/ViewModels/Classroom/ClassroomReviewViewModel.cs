@@ -229,11 +229,11 @@ public class ClassroomReviewViewModel : BaseViewModel
         _recordCts = new CancellationTokenSource();
         _recordTask = _recorder.RecordAsync(
             maxSeconds: 8,          // 최대 8초
-            silenceEndMs: 24 * 60 * 60 * 1000, // 무음으로는 끝내지 않는다 — 멈출 때까지 녹음
+            silenceMs:    24 * 60 * 60 * 1000, // 무음으로는 끝내지 않는다 — 멈출 때까지 녹음
             _recordCts.Token,
             onLevelChanged: rms => MicLevel = Math.Clamp(rms * 8.0, 0.0, 1.0), // 0~0.125 → 0~1
-            lookbackMs: 1000,       // 앞 1초를 함께 담는다
-            micWarmupMs: 0);       // 마이크 예열 없음
+            startGraceMs: 1000,     // 앞 1초는 무음 판정을 하지 않는다
+            leadingSkipMs: 0);     // 마이크 예열 없음
     }
 
     /// <summary>

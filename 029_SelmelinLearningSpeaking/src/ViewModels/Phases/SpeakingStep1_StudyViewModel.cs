@@ -653,9 +653,9 @@ namespace Selmelin.Learning.Speaking.ViewModels.Phases
                 _awaitingSpeak = false;
                 IsListening = true;
                 var result = await _recorder.RecordAsync(
-                    maxRecordSeconds: MaxRecordSeconds,
+                    maxSeconds: MaxRecordSeconds,
                     silenceMs: SilenceMs,
-                    cancellationToken: _cts.Token,
+                    ct: _cts.Token,
                     onLevelChanged: lvl => { MicLevel = lvl; if (lvl >= VoiceOnLevel) HasVoiceStarted = true; },
                     startGraceMs: StartGraceMs);
                 IsListening = false;

@@ -43,7 +43,7 @@ namespace Selmelin.Learning.Writing.ViewModels.Phases
                 // A missing unit or a UnitNo of zero or less gives an empty tag; an empty title
                 // falls back to fallbackTitle, then to "".
                 items.Add(new IntroUnitItem(
-                    Tag: unit is not null && unit.UnitNo > 0 ? $"Unit {unit.UnitNo}" : "",
+                    Label: unit is not null && unit.UnitNo > 0 ? $"Unit {unit.UnitNo}" : "",
                     Title: unit?.UnitTitle is { Length: > 0 } title ? title : (fallbackTitle ?? ""),
                     State: u.State,
                     Command: new RelayCommand(() => { onStart(unitId); return Task.CompletedTask; }),

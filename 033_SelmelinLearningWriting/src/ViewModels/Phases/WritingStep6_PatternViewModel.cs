@@ -230,7 +230,7 @@ public class WritingStep6_PatternViewModel : BaseViewModel
                         silenceMs:       SilenceMsDisabled,
                         ct:              default,
                         onLevelChanged:  null,
-                        minRecordingMs:  1000,
+                        startGraceMs:    1000,
                         leadingSkipMs:   0);
                 }
                 finally

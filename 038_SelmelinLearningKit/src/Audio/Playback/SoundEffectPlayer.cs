@@ -19,6 +19,14 @@ public sealed class SoundEffectPlayer : ISoundEffectPlayer, IDisposable
         { SoundEffect.Complete,       "Resources/Sounds/complete.mp3" },
         { SoundEffect.RecordingStart, "Resources/Sounds/siri.mp3" },
         { SoundEffect.RecordingStop,  "Resources/Sounds/recstop.mp3" },
+        { SoundEffect.Progress,       "Resources/Sounds/progress.mp3" },
+        { SoundEffect.Result,         "Resources/Sounds/result.mp3" },
+        { SoundEffect.Submit,         "Resources/Sounds/submit.mp3" },
+        { SoundEffect.WrongTap,       "Resources/Sounds/wrongtap.mp3" },
+        { SoundEffect.RecordComplete, "Resources/Sounds/recordcomplete.mp3" },
+        { SoundEffect.MissionSuccess, "Resources/Sounds/missionsuccess.mp3" },
+        { SoundEffect.Beep,           "Resources/Sounds/beep.mp3" },
+        { SoundEffect.BeepStart,      "Resources/Sounds/beepstart.mp3" },
     };
 
     public void Play(SoundEffect effect)

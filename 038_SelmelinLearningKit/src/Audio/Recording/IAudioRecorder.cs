@@ -11,5 +11,10 @@ public interface IAudioRecorder
     Task<RecordingResult> RecordAsync(
         int maxSeconds = 20,
         int silenceMs = 1500,
-        CancellationToken ct = default);
+        CancellationToken ct = default,
+        Action<double>? onLevelChanged = null,
+        int startGraceMs = 1000,
+        int leadingSkipMs = 0);
+
+    bool HasMicrophone();
 }

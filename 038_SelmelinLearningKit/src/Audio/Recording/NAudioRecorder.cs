@@ -21,7 +21,10 @@ namespace Selmelin.Learning.Kit.Audio.Recording
         public async Task<RecordingResult> RecordAsync(
             int maxSeconds = 20,
             int silenceMs = 1500,
-            CancellationToken ct = default)
+            CancellationToken ct = default,
+            Action<double>? onLevelChanged = null,
+            int startGraceMs = START_GRACE_MS,
+            int leadingSkipMs = 0)
         {
             var result = new RecordingResult();
 
@@ -60,16 +63,18 @@ namespace Selmelin.Learning.Kit.Audio.Recording
                     // Buffers that arrive after a stop request are dropped so the WAV ends where
                     // the stop was decided.
                     if (stopRequested) return;
+                    if ((DateTime.UtcNow - startedAt).TotalMilliseconds < leadingSkipMs) return;
 
                     pcmStream.Write(e.Buffer, 0, e.BytesRecorded);
 
                     // RMS 계산
                     float rms = ComputeRms(e.Buffer, e.BytesRecorded);
+                    onLevelChanged?.Invoke(rms);
                     // Elapsed time comes from the wall clock, while silence is counted in buffer
                     // lengths; the two can drift if callbacks are delayed.
                     int elapsed = (int)(DateTime.UtcNow - startedAt).TotalMilliseconds;
 
-                    if (elapsed >= START_GRACE_MS)
+                    if (elapsed >= startGraceMs)
                     {
                         // 무음 판정
                         if (rms < SILENCE_THRESHOLD)
@@ -142,6 +147,8 @@ namespace Selmelin.Learning.Kit.Audio.Recording
 
             return result;
         }
+
+        public bool HasMicrophone() => WaveInEvent.DeviceCount > 0;
 
         /// <summary>
         /// PCM 버퍼에서 RMS(Root Mean Square) 값을 계산합니다.

@@ -1,4 +1,5 @@
-using Selmelin.WPF.Academy.Services.Learning.Scoring;
+using Selmelin.Shared.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;
 using Selmelin.WPF.Common.Models.Content.LevelTest;
 using Selmelin.WPF.Common.Services.Database;

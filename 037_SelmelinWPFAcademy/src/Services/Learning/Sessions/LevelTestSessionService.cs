@@ -1,5 +1,6 @@
+using Selmelin.Shared.Scoring;
 using Microsoft.Extensions.Logging;
-using Selmelin.WPF.Academy.Services.Learning.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;
 using Selmelin.WPF.Common.Models.Content.LevelTest;
 using Selmelin.WPF.Common.Services.Database;

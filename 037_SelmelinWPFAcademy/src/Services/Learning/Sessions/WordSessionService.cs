@@ -1,4 +1,4 @@
-using Selmelin.WPF.Academy.Services.Learning.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Common.Models.Session;
 using Selmelin.WPF.Common.Services.Database;

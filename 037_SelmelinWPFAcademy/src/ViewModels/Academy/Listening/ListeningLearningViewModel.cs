@@ -1,5 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;

@@ -1,8 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Recording;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
-using Selmelin.WPF.Academy.Services.Learning.Scoring;
+using Selmelin.Learning.Kit.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;

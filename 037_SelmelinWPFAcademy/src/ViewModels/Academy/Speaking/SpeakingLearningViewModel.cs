@@ -1,6 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Recording;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Scoring;
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;

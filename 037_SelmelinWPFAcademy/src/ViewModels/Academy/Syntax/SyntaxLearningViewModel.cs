@@ -1,7 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;
 using Selmelin.WPF.Academy.ViewModels.Academy.Syntax.Phases;

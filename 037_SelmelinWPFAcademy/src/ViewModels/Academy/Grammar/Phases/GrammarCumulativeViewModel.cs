@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Common.Models.Content.Grammar;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.ViewModels.Base;

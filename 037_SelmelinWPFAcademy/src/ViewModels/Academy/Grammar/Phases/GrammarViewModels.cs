@@ -7,7 +7,8 @@ using System.Windows.Input;
 using Selmelin.WPF.Common.ViewModels.Base;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Models.Content.Grammar;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Academy.Services.Network;
 
 namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases

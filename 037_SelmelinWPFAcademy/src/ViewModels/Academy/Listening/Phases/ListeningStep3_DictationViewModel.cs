@@ -8,8 +8,8 @@ using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.ViewModels.Base;
 using Selmelin.WPF.Academy.Services.Network;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
-using Selmelin.WPF.Academy.Services.Learning.Scoring;
+using Selmelin.Learning.Kit.Audio.Playback;
+using Selmelin.Learning.Kit.Scoring;
 
 namespace Selmelin.WPF.Academy.ViewModels.Academy.Listening.Phases
 {

@@ -7,9 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Selmelin.WPF.Common.ViewModels.Base;
 using Selmelin.WPF.Common.Models.Content.Reading;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Recording;
-using Selmelin.WPF.Academy.Services.Learning.Scoring;
+using Selmelin.Learning.Kit.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Kit.Scoring;
 
 namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
 {

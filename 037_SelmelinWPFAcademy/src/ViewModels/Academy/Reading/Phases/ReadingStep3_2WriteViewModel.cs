@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Scoring;
 
 namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
 

@@ -4,9 +4,9 @@ using System.Diagnostics;           // ← Process.Start (마이크 설정 열�
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Recording;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Scoring;
 using Selmelin.WPF.Academy.ViewModels.Learning.Base;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;

@@ -1,5 +1,5 @@
 using System.Collections.ObjectModel;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 

@@ -1,4 +1,4 @@
-using Selmelin.WPF.Academy.Services.Learning.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Common.Models.Content.Speaking;
 using Selmelin.WPF.Common.ViewModels.Base;

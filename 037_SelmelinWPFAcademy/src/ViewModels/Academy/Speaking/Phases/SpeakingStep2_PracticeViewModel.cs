@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using System.Windows;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Common.Models.Content.Speaking;
 using Selmelin.WPF.Common.ViewModels.Base;

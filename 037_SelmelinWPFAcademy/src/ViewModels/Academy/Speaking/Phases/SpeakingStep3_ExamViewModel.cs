@@ -5,8 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Recording;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Scoring;
 using Selmelin.WPF.Common.Models.Content.Speaking;
 using Selmelin.WPF.Common.ViewModels.Base;
 

@@ -1,4 +1,5 @@
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Common.Models.Content.Syntax;
 using Selmelin.WPF.Common.ViewModels.Base;

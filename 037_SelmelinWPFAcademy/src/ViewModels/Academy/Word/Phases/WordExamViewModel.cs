@@ -1,5 +1,5 @@
-using Selmelin.WPF.Academy.Services.Learning.Timers;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
+using Selmelin.Learning.Kit.Timers;
+using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Common.Models.Content.Common;
 using Selmelin.WPF.Common.Models.Log;

@@ -1,6 +1,6 @@
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Recording;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Scoring;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Common.Models.Content.Word;
 using Selmelin.WPF.Common.Models.Session;

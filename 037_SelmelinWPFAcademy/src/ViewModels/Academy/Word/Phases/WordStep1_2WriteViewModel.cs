@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Common.Models.Content.Word;
 using Selmelin.WPF.Common.Models.Session;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Common.Helpers.Parsers;
 using Selmelin.WPF.Common.Models.Content.Writing;
 using Selmelin.WPF.Common.Services.Database;

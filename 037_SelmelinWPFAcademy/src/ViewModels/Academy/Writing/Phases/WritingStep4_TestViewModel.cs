@@ -1,4 +1,5 @@
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Audio.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Common.Enums;
 using Selmelin.WPF.Common.Helpers;
 using Selmelin.WPF.Common.Helpers.Parsers;

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Playback;
+using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Common.Models.Content.Writing;
 using Selmelin.WPF.Common.Models.Result;

@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-namespace Selmelin.WPF.Academy.Services.Learning.Scoring;
+namespace Selmelin.Shared.Scoring;
 
 /// <summary>
 /// 정답 문자열 정규화 유틸.
