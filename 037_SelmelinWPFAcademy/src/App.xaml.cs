@@ -8,6 +8,7 @@ using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;
 using Selmelin.Learning.Kit.Network;
+using Selmelin.WPF.Academy.Services.Network.Gpt;
 using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Kit.Audio.Scoring;

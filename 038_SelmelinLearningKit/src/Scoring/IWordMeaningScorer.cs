@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Models.Result;
-using Selmelin.WPF.Common.Services.Network.LocalApi;
-using Selmelin.WPF.Common.Utils;
 using Selmelin.Learning.Kit.Network;
 
 namespace Selmelin.Learning.Kit.Scoring;

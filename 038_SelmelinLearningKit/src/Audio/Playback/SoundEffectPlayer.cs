@@ -57,7 +57,7 @@ public sealed class SoundEffectPlayer : ISoundEffectPlayer, IDisposable
             }
             catch (Exception ex)
             {
-                Diagnostics.Poly.PolyConsole.DevError("[SFX] Play failed", ex);
+                Selmelin.WPF.Common.Services.System.AppLog.Warn("[SFX] Play failed", ex);
             }
             finally
             {

@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
-using Selmelin.WPF.Common.Diagnostics.Poly;
 using Selmelin.WPF.Common.Models.Result;
-using Selmelin.WPF.Common.Utils;
 
 namespace Selmelin.Learning.Kit.Audio.Scoring;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Selmelin.WPF.Common.Models.Result;
-using Selmelin.WPF.Common.Utils;
 
 namespace Selmelin.Learning.Kit.Audio.Scoring;
 

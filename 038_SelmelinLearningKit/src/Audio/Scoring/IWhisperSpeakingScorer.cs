@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Whisper.net;
 using Whisper.net.Ggml;
-using Selmelin.WPF.Common.Utils;
 
 namespace Selmelin.Learning.Kit.Audio.Scoring;
 
