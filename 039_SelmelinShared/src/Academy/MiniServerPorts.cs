@@ -6,8 +6,8 @@ namespace Selmelin.Shared.Academy;
 /// </summary>
 public static class MiniServerPorts
 {
-    public const int Api = 5001;
-    public const int Files = 5002;
+    public const int Api = 5443;
+    public const int Files = 5080;
 
     public static string BaseUrl(string host) => $"https://{host}:{Api}";
 
