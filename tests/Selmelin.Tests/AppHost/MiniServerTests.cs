@@ -1,7 +1,11 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Selmelin.Shared.Academy;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Selmelin.WPF.AppHost.Extensions;
 using Selmelin.WPF.AppHost.Services.Network;
+using Selmelin.WPF.Common.Services.Network;
 using Selmelin.WPF.CentralClient.Services.Security;
 
 namespace Selmelin.Tests.AppHost;
@@ -11,8 +15,15 @@ public class MiniServerTests
     [Fact]
     public void ApiService_TakesTheConfiguredAddress_WhenNothingWasDiscovered()
     {
-        var api = new ApiService(Central.Config("MiniServerBaseUrl", "http://127.0.0.1:5080"), "teacher",
-            Central.Log, Central.Client(Central.StandIn, "teacher"));
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["CentralServerBaseUrl"] = Central.StandIn,
+            ["MiniServerBaseUrl"] = "http://127.0.0.1:5080",
+        }).Build());
+        services.AddHostInfrastructure("teacher");
+
+        var api = services.BuildServiceProvider().GetRequiredService<IApiService>();
 
         Assert.Equal(new Uri(MiniServerPorts.BaseUrl("127.0.0.1")), api.BaseAddress);
     }
