@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Points.ViewModels;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
 
 namespace Selmelin.Learning.Points;
 
@@ -32,6 +34,7 @@ public static class PointsModule
         services.AddScoped<PointsViewModel>();
         // Transient: a fresh instance per vault.
         services.AddTransient<PointVaultViewModel>();
+        services.TryAddSingleton<PointsApiClient>();
         return services;
     }
 }
