@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.History.ViewModels;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
 
 namespace Selmelin.Learning.History;
 
@@ -14,6 +16,8 @@ public static class HistoryModule
     {
         services.AddScoped<LearningHistoryViewModel>();
         services.AddSingleton<IScreenEntry, HistoryEntrance>();
+        services.TryAddSingleton<StudentRecordApiClient>();
+        services.TryAddSingleton<HomeworkAnswerApiClient>();
         return services;
     }
 }

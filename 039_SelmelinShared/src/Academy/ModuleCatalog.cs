@@ -22,4 +22,16 @@ public static class ModuleCatalog
             if (c == code) return label;
         return code;
     }
+
+    /// <summary>카탈로그 순서상의 자리. 모르는 코드는 맨 뒤.</summary>
+    public static int IndexOf(string code)
+    {
+        for (var i = 0; i < Entries.Length; i++)
+            if (Entries[i].Code == code) return i;
+        return Entries.Length;
+    }
+
+    /// <summary>카탈로그 표시 순서로 늘어놓는다. 같은 자리끼리는 들어온 순서 그대로.</summary>
+    public static IEnumerable<T> SortByOrder<T>(IEnumerable<T> items, Func<T, string> code) =>
+        items.OrderBy(x => IndexOf(code(x)));
 }
