@@ -176,7 +176,7 @@ public class GrammarLearningViewModel : BaseViewModel
         var firstUnit = await _contentDb.GetGrammarUnitByIdAsync(_unitIds[0]);
         var courseName = await _contentDb.GetGrammarCourseNameAsync(firstUnit?.CourseId ?? 0);
         _host.SetLearning(false);
-        _host.SetHeaderContext(courseName);
+        _host.SetHeaderContext(courseName, null);
         CurrentPhaseViewModel = startVm;
     }
 
@@ -347,9 +347,9 @@ public class GrammarLearningViewModel : BaseViewModel
         _store.ScoreFirst = firstScore;
         _store.TotalCount = examItems.Count;
         _store.CorrectCount = correctCount;
-        // Completion is requested as fire-and-forget, so resultId may not be a positive id. The
-        // logs below are saved only when it is greater than zero.
-        var resultId = await _host.CompleteAsync(new ResultBody { Score = score, CorrectCount = correctCount, SentenceCount = examItems.Count }, fireAndForget: true);
+        // Sync is deferred until the logs below are saved, and resultId may not be a positive id.
+        // The logs are saved only when it is greater than zero.
+        var resultId = await _host.CompleteAsync(new ResultBody { Score = score, CorrectCount = correctCount, SentenceCount = examItems.Count }, deferSync: true);
 
         // 로그 저장 (step=1:1차, step=2:재시험)
         var logs = new List<GrammarLogEntry>();

@@ -1,5 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
-using Selmelin.WPF.Academy.ViewModels.Academy.Grammar;
+using Selmelin.Learning.Grammar.ViewModels;
 using Selmelin.WPF.Academy.ViewModels.Academy.Listening;
 using Selmelin.WPF.Academy.ViewModels.Academy.Reading;
 using Selmelin.WPF.Academy.ViewModels.Academy.Speaking;
@@ -8,7 +8,7 @@ using Selmelin.WPF.Academy.ViewModels.Academy.Word;
 using Selmelin.WPF.Academy.ViewModels.Academy.Writing;
 using Selmelin.WPF.Academy.ViewModels.Layout;
 using Selmelin.WPF.Academy.Views.Academy;
-using Selmelin.WPF.Academy.Views.Academy.Grammar;
+using Selmelin.Learning.Grammar.Views;
 using Selmelin.WPF.Academy.Views.Academy.Listening;
 using Selmelin.WPF.Academy.Views.Academy.Reading;
 using Selmelin.WPF.Academy.Views.Academy.Speaking;

@@ -1,49 +1,35 @@
 using System.Collections.ObjectModel;
 using System.Windows;
-using Selmelin.WPF.Academy.Services.Learning.Audio.Scoring;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.WPF.Common.Models.Content.Grammar;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases;
+namespace Selmelin.Learning.Grammar.ViewModels.Phases;
 
-// 文法 ETS テスト画面のViewModel
-public class GrammarExamViewModel : BaseViewModel
+// 累計テスト画面のViewModel
+public class GrammarCumulativeViewModel : BaseViewModel
 {
     private readonly ContentDatabaseService _contentDb;
-    private readonly ScoringService _scoring;
+    private readonly IGrammarAnswerGrader _scoring;
     private readonly int _courseId;
     private readonly int _unitId;
     private readonly int? _studentId;
 
-    // 全問題リスト
-    private readonly List<GrammarItem> _items;
+    private readonly List<GrammarReviewItem> _items;
     private int _currentIndex;
+    private int? _selectedChoiceNumber;
+    private string _studentAnswer = "";
 
     public Action? OnNextRequested { get; set; }
-
-    public int CorrectCount => Results.Count(r => r);
-    public int WrongCount => Results.Count - CorrectCount;
-    public List<GrammarItem> GetWrongItems()
-    {
-        var result = new List<GrammarItem>();
-        // Results[i] lines up with _items[i] because answers are appended in question order.
-        // Before the test ends, only answered items are checked.
-        for (int i = 0; i < Results.Count; i++)
-            if (!Results[i]) result.Add(_items[i]);
-        return result;
-    }
-    /// <summary>
-    /// This returns a new list, so callers cannot reorder or change the question list.
-    /// </summary>
-    public List<GrammarItem> GetAllItems() => new(_items);
 
     public int CurrentIndex
     {
         get => _currentIndex;
         private set
         {
-            // An unchanged index skips the reshuffle and the notifications.
+            // Assigning the same index skips the notifications and the reshuffle, so the choices
+            // do not reorder under the learner.
             if (_currentIndex == value) return;
             SetProperty(ref _currentIndex, value);
             OnPropertyChanged(nameof(CurrentNumber));
@@ -57,31 +43,32 @@ public class GrammarExamViewModel : BaseViewModel
     public int TotalCount => _items.Count;
     public int CurrentNumber => CurrentIndex + 1;
 
-    public GrammarItem CurrentItem => _items[CurrentIndex];
+    public GrammarReviewItem CurrentItem => _items[CurrentIndex];
 
     public bool IsMultipleChoice => CurrentItem.IsMultipleChoice;
     public bool IsShortAnswer => CurrentItem.IsShortAnswer;
 
-    private int? _selectedChoiceNumber;
     public int? SelectedChoiceNumber
     {
         get => _selectedChoiceNumber;
         set => SetProperty(ref _selectedChoiceNumber, value);
     }
 
-    private string _studentAnswer = "";
     public string StudentAnswer
     {
         get => _studentAnswer;
         set => SetProperty(ref _studentAnswer, value);
     }
 
+    // 学生の解答履歴（出題順）
     public List<bool> Results { get; } = new();
     public List<int?> SelectedNumberHistory { get; } = new();
     public List<string?> StudentAnswerHistory { get; } = new();
 
     private readonly Random _random = new();
     public List<List<int>> ShuffleOrderHistory { get; } = new();
+    // 文法タグ別判定結果（出題数, 正解数）
+    public Dictionary<string, (int total, int correct)> TagResults { get; } = new();
 
     public RelayCommand SubmitCommand { get; }
     public RelayCommand<ChoiceOption> SelectChoiceCommand { get; }
@@ -90,10 +77,10 @@ public class GrammarExamViewModel : BaseViewModel
 
     private List<int> _currentShuffleOrder = new();
 
-    public GrammarExamViewModel(
-        List<GrammarItem> items,
+    public GrammarCumulativeViewModel(
+        List<GrammarReviewItem> items,
         ContentDatabaseService contentDb,
-        ScoringService scoring,
+        IGrammarAnswerGrader scoring,
         int courseId,
         int unitId,
         int? studentId)
@@ -108,11 +95,21 @@ public class GrammarExamViewModel : BaseViewModel
         SubmitCommand = new RelayCommand(async () => await OnSubmitAsync());
         SelectChoiceCommand = new RelayCommand<ChoiceOption>(OnSelectChoice);
 
-        // This prepares the first question, since the setter never fires for index 0. An empty
-        // item list throws here.
+        // タグコードごとの[出題数, 正解数]を初期化
+        foreach (var item in items)
+        {
+            // Each tag starts at (0, 0) so tags never answered still appear in the per-tag tally.
+            // Repeated tags share one entry.
+            if (!TagResults.ContainsKey(item.TagCode))
+                TagResults[item.TagCode] = (0, 0);
+        }
+
+        // The first question is prepared here because the setter only runs when the index changes.
+        // This needs at least one item, or CurrentItem throws.
         RefreshChoices();
     }
 
+    // 現在の問題の選択肢を表示順シャッフルで準備する
     private void RefreshChoices()
     {
         Choices.Clear();
@@ -133,8 +130,10 @@ public class GrammarExamViewModel : BaseViewModel
             if (!string.IsNullOrWhiteSpace(CurrentItem.Choice5))
                 rows.Add(new ChoiceOption { OriginalNumber = 5, Text = CurrentItem.Choice5 });
 
-            // Whitespace-only choices are omitted and the rest are shuffled. OriginalNumber keeps
-            // the stored slot 1–5 for judging and history.
+            // Choices are shuffled by random sort keys. Choice texts that are empty or whitespace
+            // are dropped, so a question may show fewer than five choices. OriginalNumber keeps
+            // the stored slot (1–5) so that judging and the history do not depend on the display
+            // order.
             var shuffled = rows.OrderBy(_ => _random.Next()).ToList();
             foreach (var row in shuffled)
             {
@@ -143,27 +142,38 @@ public class GrammarExamViewModel : BaseViewModel
             }
         }
 
+        // The selection and the typed answer are cleared for every new question, including
+        // short-answer ones.
         SelectedChoiceNumber = null;
         StudentAnswer = "";
     }
 
     private async Task OnSubmitAsync()
     {
-        // An empty submission is ignored and leaves the index and history unchanged.
+        // Submitting without an answer does nothing: no judging, no history entry and no change of
+        // question.
         if (IsMultipleChoice && SelectedChoiceNumber == null) return;
         if (IsShortAnswer && string.IsNullOrWhiteSpace(StudentAnswer)) return;
 
         bool isCorrect = await JudgeAsync();
 
         Results.Add(isCorrect);
-        // Null fills the unused answer kind, so all history lists stay the same length as Results.
+        // Null marks the answer kind the question did not use, so all four history lists stay the
+        // same length as Results.
         SelectedNumberHistory.Add(IsMultipleChoice ? SelectedChoiceNumber : null);
         StudentAnswerHistory.Add(IsShortAnswer ? StudentAnswer : null);
-        // A copy is stored because _currentShuffleOrder is replaced for the next question. Index i
-        // in every history list matches question i.
+        // This stores a copy because _currentShuffleOrder is replaced with a new list on the next
+        // question. Entry i of each history list belongs to question i in presentation order.
         ShuffleOrderHistory.Add(new List<int>(_currentShuffleOrder));
 
-        // The index stops at the last item. Finishing the last one raises OnNextRequested.
+        // タグ別集計を更新
+        string tag = CurrentItem.TagCode;
+        // The key always exists, because the constructor seeded every TagCode from the item list.
+        var (oldTotal, oldCorrect) = TagResults[tag];
+        TagResults[tag] = (oldTotal + 1, oldCorrect + (isCorrect ? 1 : 0));
+
+        // The index never moves past the last item. After the last submission, control goes to
+        // OnNextRequested instead.
         if (CurrentIndex < _items.Count - 1)
             CurrentIndex++;
         else
@@ -184,18 +194,18 @@ public class GrammarExamViewModel : BaseViewModel
 
         if (item.IsMultipleChoice)
         {
-            // Choice1 is treated as the correct answer. This compares the original number, not the
-            // shuffled position.
+            // The correct answer is always stored as Choice1, so the original number is compared,
+            // not the on-screen position after shuffling.
             return SelectedChoiceNumber == 1;
         }
         else
         {
-            // The trimmed input and the non-blank correct answers from the database go to the
-            // scoring service.
+            // The answer is trimmed, and blank correct answers from the database are dropped,
+            // before both are sent to the scoring service.
             string input = (StudentAnswer ?? "").Trim();
 
             // DBから正解リストを取得
-            var dbAnswers = await _contentDb.GetAnswersByItemIdAsync(item.GrammarId);
+            var dbAnswers = await _contentDb.GetAnswersByReviewItemIdAsync(item.ReviewId);
             var list = dbAnswers
                 .Select(a => (a.AnswerText ?? "").Trim())
                 .Where(t => t.Length > 0)
@@ -204,7 +214,7 @@ public class GrammarExamViewModel : BaseViewModel
             var scoreResult = await _scoring.ScoreGrammarAnswerAsync(
                 _courseId,
                 _unitId,
-                item.GrammarId,
+                item.ReviewId,
                 item.Direction ?? "",
                 item.Example ?? "",
                 item.Answer ?? "",
@@ -214,4 +224,11 @@ public class GrammarExamViewModel : BaseViewModel
             return scoreResult.IsCorrect;
         }
     }
+}
+
+// 選択肢1つ分のビューモデル
+public class ChoiceOption
+{
+    public int OriginalNumber { get; set; }
+    public string Text { get; set; } = "";
 }

@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using Selmelin.WPF.Common.Models.Content.Grammar;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases;
+namespace Selmelin.Learning.Grammar.ViewModels.Phases;
 
 // 結果画面の1行分
 public class ResultRow

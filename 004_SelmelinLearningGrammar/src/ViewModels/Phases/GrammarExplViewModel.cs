@@ -5,7 +5,7 @@ using Selmelin.WPF.Common.Models.Content.Grammar;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases;
+namespace Selmelin.Learning.Grammar.ViewModels.Phases;
 
 // 説明画面
 public class GrammarExplViewModel : BaseViewModel

@@ -1,0 +1,20 @@
+namespace Selmelin.WPF.Common.Models.Result;
+
+/// <summary>미동기화 문법 세션 1건(DATA_GRAMMAR_RESULT).</summary>
+public class GrammarResultPending
+{
+    public long ResultId { get; set; }
+    public int StudentId { get; set; }
+    public int UnitNo { get; set; }
+    public int Inning { get; set; }
+    public int JourneyNo { get; set; }
+    public int ScoreFirst { get; set; }
+    public int ScoreFinal { get; set; }
+    public int TotalCount { get; set; }
+    public int CorrectCount { get; set; }
+    public int DurationSec { get; set; }
+    public int LastStepNo { get; set; }
+    public int IsCompleted { get; set; }
+    public string StartedAt { get; set; } = "";
+    public string CompletedAt { get; set; } = "";
+}
