@@ -179,4 +179,30 @@ public partial class DataDatabaseService
             new { resultId });
         return rows.ToList();
     }
+
+    public async Task<int> GetGrammarCurrentUnitIdAsync(int studentId)
+    {
+        await using var conn = await OpenAsync();
+        return await conn.ExecuteScalarAsync<int?>(
+            "SELECT current_unit FROM DATA_USER_LOC WHERE student_id = @studentId AND module_name = 'GRAMMAR'",
+            new { studentId }) ?? 0;
+    }
+
+    /// <summary>레벨 이동 요청(1=요청됨)과 옮기기 전·후 레벨. 위치가 없으면 (0, 0, 0).</summary>
+    public async Task<(int pendingLevelMove, int fromLevel, int toLevel)> GetGrammarLevelResetStateAsync(int studentId)
+    {
+        await using var conn = await OpenAsync();
+        var rows = await conn.QueryAsync<(int, int, int)>(
+            "SELECT pending_level_move, level_from, level_to FROM DATA_USER_LOC WHERE student_id = @studentId AND module_name = 'GRAMMAR'",
+            new { studentId });
+        return rows.FirstOrDefault();
+    }
+
+    public async Task ApplyGrammarLevelJumpAsync(int studentId, int toLevel)
+    {
+        await using var conn = await OpenAsync();
+        await conn.ExecuteAsync(
+            "UPDATE DATA_USER_LOC SET level = @toLevel, pending_level_move = 0 WHERE student_id = @studentId AND module_name = 'GRAMMAR'",
+            new { studentId, toLevel });
+    }
 }
