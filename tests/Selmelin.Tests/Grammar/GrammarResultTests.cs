@@ -1,0 +1,76 @@
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Selmelin.Learning.Contract;
+using Selmelin.Learning.Grammar.Services;
+using Selmelin.WPF.Common.Models.Log;
+using Selmelin.WPF.Common.Services.Database;
+
+namespace Selmelin.Tests.Grammar;
+
+public sealed class GrammarResultTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selmelin-grammar-").FullName;
+    private readonly DataDatabaseService _db;
+
+    public GrammarResultTests() => _db = new DataDatabaseService(Path.Combine(_dir, "data.db"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task Lesson_row_is_started_stepped_completed_and_sent_as_one_letter()
+    {
+        await _db.InitializeAsync();
+        var store = new GrammarResultStore(_db);
+        var outbox = new GrammarResultOutbox(_db);
+
+        var id = await store.StartRowAsync(101, 12, 1);
+        await store.MarkStepAsync(id, 2);
+        Assert.Equal(new IncompleteRow(id, 1, 2), await store.FindIncompleteAsync(101, 12));
+
+        store.ScoreFirst = 70;
+        store.TotalCount = 10;
+        store.CorrectCount = 9;
+        await store.CompleteAsync(id, 300, new ResultBody { Score = 90 });
+        await _db.InsertGrammarLogsAsync(id, 101, [
+            new GrammarLogEntry { GrammarId = 5, ExamStep = 1, IsCorrect = false, StudentAnswer = "2" },
+            new GrammarLogEntry { GrammarId = 5, ExamStep = 2, IsCorrect = true, StudentAnswer = "1" }]);
+        await _db.InsertGrammarMasteryAsync(101, "SV", 12, 15);
+
+        Assert.Null(await store.FindIncompleteAsync(101, 12));
+        Assert.Equal(1, await store.MaxCompletedInningAsync(101, 12));
+
+        var letter = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+        Assert.Equal(await store.ResultUidAsync(id), letter.Key);
+        Assert.Equal((true, 90, 9, 10), (letter.Head!.IsCompleted, letter.Head.Score, letter.Head.CorrectCount, letter.Head.SentenceCount));
+        var body = JsonSerializer.SerializeToElement(letter.Body);
+        Assert.Equal(70, body.GetProperty("scoreFirst").GetInt32());
+        Assert.Equal([0, 1], body.GetProperty("logs").EnumerateArray().Select(l => l.GetProperty("isCorrect").GetInt32()));
+        Assert.Equal("SV", body.GetProperty("masteries")[0].GetProperty("tagCode").GetString());
+
+        await outbox.AcceptedAsync(letter, default);
+        Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+    }
+
+    [Fact]
+    public async Task Row_that_moved_on_while_sending_stays_pending_and_a_refused_row_is_not_retaken()
+    {
+        await _db.InitializeAsync();
+        var store = new GrammarResultStore(_db);
+        var outbox = new GrammarResultOutbox(_db);
+        var moving = await store.StartRowAsync(101, 12, 1);
+        var refused = await store.StartRowAsync(102, 12, 1);
+
+        var letters = await outbox.TakeAsync(new SyncRound(10, false, 101));
+        await store.MarkStepAsync(moving, 1);
+        await outbox.AcceptedAsync(letters[0], default);
+        await outbox.RejectedAsync(letters[1]);
+
+        var again = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+        Assert.Equal(moving, ((Selmelin.WPF.Common.Models.Result.GrammarResultPending)again.Tag!).ResultId);
+        Assert.Contains("step=1", again.Note);
+    }
+}
