@@ -193,7 +193,7 @@ public partial class DataDatabaseService
     {
         await using var conn = await OpenAsync();
         var rows = await conn.QueryAsync<(int, int, int)>(
-            "SELECT pending_level_move, level_from, level_to FROM DATA_USER_LOC WHERE student_id = @studentId AND module_name = 'GRAMMAR'",
+            "SELECT pending_level_move, level_from, level_to FROM DATA_GRAMMAR_LEVEL_MOVE WHERE student_id = @studentId",
             new { studentId });
         return rows.FirstOrDefault();
     }
@@ -202,7 +202,8 @@ public partial class DataDatabaseService
     {
         await using var conn = await OpenAsync();
         await conn.ExecuteAsync(
-            "UPDATE DATA_USER_LOC SET level = @toLevel, pending_level_move = 0 WHERE student_id = @studentId AND module_name = 'GRAMMAR'",
+            @"UPDATE DATA_GRAMMAR_LEVEL_MOVE SET pending_level_move = 0 WHERE student_id = @studentId;
+              UPDATE DATA_USER_LOC SET current_level = @toLevel WHERE student_id = @studentId AND module_name = 'GRAMMAR';",
             new { studentId, toLevel });
     }
 }

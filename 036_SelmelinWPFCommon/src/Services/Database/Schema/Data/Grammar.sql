@@ -38,3 +38,10 @@ CREATE TABLE IF NOT EXISTS DATA_GRAMMAR_MASTERY (
     last_reviewed_unit INTEGER NOT NULL,
     PRIMARY KEY (student_id, tag_code)
 );
+
+CREATE TABLE IF NOT EXISTS DATA_GRAMMAR_LEVEL_MOVE (
+    student_id         INTEGER PRIMARY KEY,
+    pending_level_move INTEGER NOT NULL DEFAULT 0,
+    level_from         INTEGER NOT NULL DEFAULT 0,
+    level_to           INTEGER NOT NULL DEFAULT 0
+);
