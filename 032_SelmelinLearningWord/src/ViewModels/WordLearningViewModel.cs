@@ -19,10 +19,6 @@ using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Navigation;
-using Selmelin.WPF.Common.Paths;
-using Selmelin.WPF.Common.ViewModels.Modals;
-using Selmelin.WPF.Common.ViewModels.Models;
-using Selmelin.WPF.Common.ViewModels.Modals.Help;
 using Selmelin.Learning.Word.ViewModels.Phases;
 using Selmelin.Learning.Word.Services;
 using Selmelin.Learning.Contract;
@@ -498,7 +494,7 @@ namespace Selmelin.Learning.Word.ViewModels
                 _audioCache,
                 _audioPlayer,
                 _soundEffects,
-                applyDbUpdate: true);
+                showTimer: true);
 
             vm.Completed += () => ShowResultAsync();
 
@@ -628,7 +624,7 @@ namespace Selmelin.Learning.Word.ViewModels
                     Score = Session.ScoreFinal,
                     CorrectCount = Session.FinalNewCorrectCount,
                     SentenceCount = Session.NewWordCount,
-                }, finalExamDone: false);
+                }, deferSync: false);
 
                 // The exam phase is released only after completion succeeds. If CompleteAsync
                 // throws, the result screen stays up.

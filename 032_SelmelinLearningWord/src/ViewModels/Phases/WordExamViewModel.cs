@@ -5,7 +5,6 @@ using Selmelin.Shared.Logging;
 using Selmelin.WPF.Common.Models.Content.Common;
 using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Models.Session;
-using Selmelin.WPF.Common.Services.Repository;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.Common.ViewModels.Base;
 

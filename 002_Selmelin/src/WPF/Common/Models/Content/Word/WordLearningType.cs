@@ -8,5 +8,10 @@ public enum WordLearningType
     Text,
     Image,
     Video,
-    Etymology
+    Etymology,
+    Memorization = Text,
+    NormalLearning = Text,
+    Spelling = Video,
+    Buildup = Etymology,
+    EtymologyAnimation = Etymology
 }

@@ -1,14 +1,14 @@
 using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Kit.Audio.Scoring;
-using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Common.Models.Content.Word;
 using Selmelin.WPF.Common.Models.Session;
+using Selmelin.WPF.Common.Services.Network;
 using Selmelin.WPF.Common.ViewModels.Base;
 using System.Diagnostics;
 using System.Windows;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Word.Phases;
+namespace Selmelin.Learning.Word.ViewModels.Phases;
 
 public class WordStep1_1ReadViewModel : BaseViewModel
 {
@@ -18,7 +18,7 @@ public class WordStep1_1ReadViewModel : BaseViewModel
     private readonly ISoundEffectPlayer _soundEffects;
     private readonly IAudioRecorder _recorder;
     private readonly IReadingListenScorer _scorer;
-    private readonly CdnService _cdnService;
+    private readonly ICdnService _cdnService;
 
     private CancellationTokenSource? _flowCts;
 
@@ -98,7 +98,7 @@ public class WordStep1_1ReadViewModel : BaseViewModel
     public event Action? ReplayEtymologyAnimationRequested;
 
     public WordStep1_1ReadViewModel(List<SessionWordItem> words, IAudioCache audioCache, IAudioPlayer audioPlayer,
-        ISoundEffectPlayer soundEffects, IAudioRecorder recorder, IReadingListenScorer scorer, CdnService cdnService)
+        ISoundEffectPlayer soundEffects, IAudioRecorder recorder, IReadingListenScorer scorer, ICdnService cdnService)
     {
         _words = words ?? throw new ArgumentNullException(nameof(words));
         _audioCache = audioCache;
@@ -240,7 +240,7 @@ public class WordStep1_1ReadViewModel : BaseViewModel
             IsRecording = true;
 
             // Recording stops after 5 seconds or 400 ms of silence.
-            var result = await _recorder.RecordAsync(maxSeconds: 5, silenceGapMs: 400, ct: ct);
+            var result = await _recorder.RecordAsync(maxSeconds: 5, silenceMs: 400, ct: ct);
             IsRecording = false;
 
             if (ct.IsCancellationRequested) return false;
@@ -310,7 +310,7 @@ public class WordStep1_1ReadViewModel : BaseViewModel
     {
         try
         {
-            var score = await _scorer.ScoreAsync(wavData, word);
+            var score = await _scorer.ScoreAsync(wavData, word, Array.Empty<string>());
             bool wordSpoken = IsWordSpoken(score.StudentInput, word);
             Debug.WriteLine($"[WordStep1_1][BG] STT: \"{score.StudentInput}\" | wordSpoken={wordSpoken}");
         }
