@@ -100,9 +100,9 @@ public interface IResultStore
     Task<int> MaxCompletedInningAsync(int studentId, int unitNo);
     Task<long> StartRowAsync(int studentId, int unitNo, int inning);
     /// <summary>
-    /// Returns a named tuple of unit number and inning for the given result row and student.
+    /// Returns a named tuple of inning and journey number for the given result row and student.
     /// </summary>
-    Task<(int unitNo, int inning)> ReadInningAsync(long resultId, int studentId);
+    Task<(int inning, int journeyNo)> ReadInningAsync(long resultId, int studentId);
     Task PrepareResumeAsync(long resultId, int lastStepNo);
     Task MarkStepAsync(long resultId, int stepNo);
     Task CompleteAsync(long resultId, int durationSec, ResultBody body);

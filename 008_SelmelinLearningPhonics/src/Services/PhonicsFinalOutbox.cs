@@ -133,15 +133,15 @@ namespace Selmelin.Learning.Phonics.Services
                 // still carries its RecordFile name.
                 if (!File.Exists(local)) continue;
                 list.Add(new LetterAttachment(
-                    LocalPath: local,
+                    Path: local,
                     Route: RecordingRoute,
-                    ReplyValues: new Dictionary<string, string>
+                    Fields: new Dictionary<string, string>
                     {
                         ["studentId"]  = studentId.ToString(),
                         ["courseId"]   = courseId.ToString(),
                         ["questionNo"] = l.QuestionNo.ToString()
                     },
-                    DisplayName: $"파이널 course={courseId} q{l.QuestionNo}"));
+                    What: $"파이널 course={courseId} q{l.QuestionNo}"));
             }
             return list;
         }

@@ -264,7 +264,7 @@ public static class PhonicsSoundOnsetDetector
         var total = 0;
         while (total < buf.Length)
         {
-            var n = provider.Read(buf, total, buf.Length - total);
+            var n = provider.Read(buf.AsSpan(total, buf.Length - total));
             if (n <= 0)
                 break;
             total += n;

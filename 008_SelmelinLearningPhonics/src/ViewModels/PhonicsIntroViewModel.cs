@@ -296,7 +296,7 @@ namespace Selmelin.Learning.Phonics.ViewModels
 
             // At most two tags: the first unit goes on top, the second at the bottom.
             Tags = plan.Units.Take(2)
-                .Select((u, i) => PhonicsIntroTag.Unit(i == 0 ? PhonicsTagSpot.Top : PhonicsTagSpot.Bottom, u.UnitNo, u.UnitTitle))
+                .Select((u, i) => PhonicsIntroTag.Unit(i == 0 ? PhonicsTagSpot.A : PhonicsTagSpot.B, u.UnitNo, u.UnitTitle))
                 .ToList();
 
             // 바람 연출은 장면 유닛의 상태에 맞춘다

@@ -4,7 +4,6 @@ using Selmelin.Learning.Phonics.Views;
 using Selmelin.WPF.Common.Models.Content.Phonics;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Services.Database;
-using Selmelin.WPF.Common.Services.Learning;
 using Selmelin.WPF.Common.Services.Navigation;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.System;
@@ -229,7 +228,7 @@ public class PhonicsLearningViewModel : BaseViewModel, ILearningScreen
         var stepScores = new Dictionary<long, int>();
         // A result id of 0 or less leaves stepScores empty. A failed score read is only logged, so
         // the end screen always appears.
-        var finishedResultId = await _host.CompleteAsync();
+        var finishedResultId = await _host.CompleteAsync(ResultBody.None);
         if (finishedResultId > 0)
         {
             try { stepScores = await _dataDb.GetPhonicsStepScoresAsync(finishedResultId); }

@@ -1,3 +1,4 @@
+using System.IO;
 using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Phonics.Services;
 using Selmelin.WPF.Common.Models.Content.Phonics;
