@@ -9,4 +9,14 @@ public static partial class InningRule
             if (!done[i]) return true;
         return false;
     }
+
+    /// <summary>유닛별 마친 회차 — 서버 기록과 이 PC 기록 중 큰 값. 서버 기록이 없으면 이 PC 것만.</summary>
+    public static Dictionary<long, int> DoneByUnit(IReadOnlyDictionary<long, int>? server, IReadOnlyDictionary<long, int> local)
+    {
+        var done = new Dictionary<long, int>(local);
+        if (server is null) return done;
+        foreach (var (unit, inning) in server)
+            done[unit] = Math.Max(inning, done.GetValueOrDefault(unit));
+        return done;
+    }
 }
