@@ -36,7 +36,7 @@ namespace Selmelin.Learning.Library.Services
         public Task<long> StartRowAsync(int studentId, int unitNo, int inning)
             => _dataDb.StartMocktestResultAsync(studentId, Level, unitNo, inning, ResumeUid);
 
-        public async Task<(int Inning, int JourneyNo)> ReadInningAsync(long resultId, int studentId)
+        public async Task<(int inning, int journeyNo)> ReadInningAsync(long resultId, int studentId)
         {
             var inning = await _dataDb.GetMocktestInningAsync(resultId);
             var journeyNo = await _dataDb.GetJourneyNoAsync(studentId, Module);

@@ -107,6 +107,6 @@ namespace Selmelin.Learning.Library.Services
         /// pending.
         /// </summary>
         public Task RejectedAsync(ResultLetter letter)
-            => _dataDb.SetSyncStateAsync(Table, "result_id", (long)letter.Tag, ContentSync.Rejected);
+            => _dataDb.SetSyncStateAsync(Table, "result_id", (long)letter.Tag, SyncState.Rejected);
     }
 }

@@ -1,4 +1,4 @@
-using Selmelin.Shared.Dto.Requests.Content.Library;
+using Selmelin.Learning.Library.ViewModels.Phases;
 using Selmelin.WPF.Common.Models.Content.Library;
 using Selmelin.WPF.Common.ViewModels.Base;
 
@@ -18,7 +18,7 @@ public sealed class LibraryWordCard : BaseViewModel
     private bool _seen;
     public bool Seen { get => _seen; set => SetProperty(ref _seen, value); }
 
-    public LibraryWordCard(LibraryWord source, int no, LibrarySentenceLine line, LibraryReadWord spot)
+    public LibraryWordCard(LibraryWord source, int no, LibrarySentenceLine line = null, LibraryReadWord spot = null)
     {
         Source = source;
         No = no;

@@ -9,4 +9,7 @@ public static class InningRule
             if (!done[i]) return true;
         return false;
     }
+
+    /// <summary>마친 회차 수 — 서버와 이 PC 중 더 많이 마친 쪽(서버 기록이 없으면 이 PC).</summary>
+    public static int Done(int? serverInning, int localInning) => Math.Max(serverInning ?? 0, localInning);
 }

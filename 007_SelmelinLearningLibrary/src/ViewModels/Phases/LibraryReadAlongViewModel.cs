@@ -337,7 +337,7 @@ public sealed class LibraryReadAlongViewModel : BaseViewModel
         // The silence length also serves as the lead-in, so the take ends after 1 s of quiet, or
         // at 20 s at most.
         var rec = _recorder.RecordAsync(RecordMaxSeconds, RecordSilenceMs, ct,
-            onLevelChanged: v => _micLevel = v, startGraceMs: RecordSilenceMs, leadingSkipMs: 0);
+            onLevelChanged: v => _micLevel = (float)v, startGraceMs: RecordSilenceMs, leadingSkipMs: 0);
 
         // The loop does not watch the token; the recorder receives ct itself, and cancellation is
         // checked only after the stop sound has played.

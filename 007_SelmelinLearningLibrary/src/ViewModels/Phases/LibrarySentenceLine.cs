@@ -24,6 +24,7 @@ public sealed class LibrarySentenceLine : BaseViewModel
     public int No => Source.SentenceNo;
     public string Eng => Source.EngText;
     public string Kor => Source.KorText;
+    public bool HasAudio => Source.AudioStart.HasValue && Source.AudioEnd.HasValue;
 
     public bool IsCurrent { get => _isCurrent; set => SetProperty(ref _isCurrent, value); }
     public bool IsDone { get => _isDone; set => SetProperty(ref _isDone, value); }

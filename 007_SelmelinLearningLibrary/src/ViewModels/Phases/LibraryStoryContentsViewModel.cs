@@ -9,7 +9,7 @@ using Selmelin.WPF.Common.ViewModels.Base;
 
 namespace Selmelin.Learning.Library.ViewModels.Phases;
 
-public sealed record LibraryBookStepRow(
+public sealed record LibraryStoryChapterRow(
       int No
     , string Name
     , string Hint
@@ -42,7 +42,7 @@ public sealed class LibraryStoryContentsViewModel : BaseViewModel
         var open = OpenOf(done);
         var current = NextOf(open, done);
 
-        var rows = new List<LibraryBookStepRow>();
+        var rows = new List<LibraryStoryChapterRow>();
         for (var i = 0; i < ordered.Count; i++)
         {
             var unit = ordered[i];
@@ -57,7 +57,7 @@ public sealed class LibraryStoryContentsViewModel : BaseViewModel
             int? score = scores is { Count: > 0 } ? ScorePercent.AverageOf(scores) : null;
             var state = BookStepState.Of(isOpen, done[i], score, i == current);
 
-            rows.Add(new LibraryBookStepRow(i + 1, $"Chapter {i + 1}", HintOf(unit), state,
+            rows.Add(new LibraryStoryChapterRow(i + 1, $"Chapter {i + 1}", HintOf(unit), state,
                 new RelayCommand(() => isOpen ? openChapter(unit) : Task.CompletedTask)));
         }
 
@@ -108,7 +108,7 @@ public sealed class LibraryStoryContentsViewModel : BaseViewModel
     public Brush CoverFill => LibraryCoverColors.Cover("FICTION", Book.Level);
     public string KindLabel => LibraryCoverColors.KindLabel("FICTION");
 
-    public IReadOnlyList<LibraryBookStepRow> Chapters { get; }
+    public IReadOnlyList<LibraryStoryChapterRow> Chapters { get; }
     public int TotalCount { get; }
     public int DoneCount { get; }
     public string DoneCountText => $"{DoneCount} / {TotalCount} 완료";

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Selmelin.Learning.Library.Models;
 using Selmelin.WPF.Common.Models.Content.Library;
 using Selmelin.WPF.Common.Models.Content.Mocktest;
 using Selmelin.WPF.Common.Services.Network.ApiClients;

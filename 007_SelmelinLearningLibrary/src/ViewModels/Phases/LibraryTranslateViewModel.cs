@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using Selmelin.Content.Contracts.Responses;
 using Selmelin.Shared.Scoring;
 using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Common.Models.Content.Library;

@@ -452,7 +452,7 @@ public sealed class LibraryWordTestViewModel : BaseViewModel
         IsWordPlaying = false;
         IsTesting = true;
         IsFinished = false;
-        foreach (var q in Questions) q.Item.Reset();
+        foreach (var x in Questions) x.Item.Reset();
         // The right list must have at least upTo entries, or one more when kind is not Ask.
         var upTo = end ? Questions.Count : index;
         for (var i = 0; i < upTo; i++)

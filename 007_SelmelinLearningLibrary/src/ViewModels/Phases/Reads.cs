@@ -1,5 +1,4 @@
 using System.Windows.Input;
-using Selmelin.Learning.Kit.ViewModels.Kits;
 using Selmelin.WPF.Common.Models.Content.Library;
 using Selmelin.WPF.Common.ViewModels.Base;
 

@@ -1,9 +1,7 @@
 using System.Windows.Input;
 using System.Windows.Threading;
 using Selmelin.Learning.Library.Services;
-using Selmelin.WPF.Common.Content;
 using Selmelin.WPF.Common.ViewModels.Base;
-using Selmelin.WPF.Common.Viewers;
 using Selmelin.WPF.Common.Models.Content.Mocktest;
 
 namespace Selmelin.Learning.Library.ViewModels.Phases.Mock;

@@ -1,4 +1,3 @@
-using Selmelin.Content.Contracts.Mocktest;
 using Selmelin.WPF.Common.Models.Content.Mocktest;
 using Selmelin.Shared.Academy;
 using Selmelin.WPF.Common.ViewModels.Base;
