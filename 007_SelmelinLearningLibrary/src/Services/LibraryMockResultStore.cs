@@ -24,7 +24,7 @@ namespace Selmelin.Learning.Library.Services
         public async Task<IncompleteRow?> FindIncompleteAsync(int studentId, int unitNo)
         {
             var r = await _dataDb.GetIncompleteMocktestResultAsync(studentId, Level, unitNo);
-            return r == null ? null : new IncompleteRow(r.Value.ResultId, r.Value.LastStepNo, r.Value.Inning);
+            return r == null ? null : new IncompleteRow(r.Value.ResultId, r.Value.Inning, r.Value.LastStepNo);
         }
 
         public Task<int> MaxCompletedInningAsync(int studentId, int unitNo)

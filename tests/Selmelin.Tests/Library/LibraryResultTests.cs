@@ -1,0 +1,100 @@
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Selmelin.Learning.Contract;
+using Selmelin.Learning.Library.Services;
+using Selmelin.WPF.Common.Models.Content.Library;
+using Selmelin.WPF.Common.Services.Database;
+
+namespace Selmelin.Tests.Library;
+
+public sealed class LibraryResultTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selmelin-library-").FullName;
+    private readonly DataDatabaseService _db;
+
+    public LibraryResultTests() => _db = new DataDatabaseService(Path.Combine(_dir, "data.db"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    private static LibraryLogRecord Log(string answer, int score) => new()
+    {
+        ItemNo = 1, ItemText = "I like apples.", MyAnswer = answer, Score = score,
+        Chunks = [new LibraryLogChunkRecord { ChunkNo = 1, EngText = "I like", MyAnswer = answer, Score = score }],
+    };
+
+    [Fact]
+    public async Task Mock_day_is_started_stepped_completed_and_sent_as_one_letter()
+    {
+        await _db.InitializeAsync();
+        var store = new LibraryMockResultStore(_db) { Level = 3 };
+        var outbox = new LibraryMockResultOutbox(_db);
+
+        var id = await store.StartRowAsync(201, 4, 1);
+        await store.MarkStepAsync(id, 2);
+        Assert.Equal(new IncompleteRow(id, 1, 2), await store.FindIncompleteAsync(201, 4));
+
+        await _db.SaveMocktestTestAsync(id, 201, 80, 5, 4, 300,
+            [new MocktestLogLine { QuestionId = 31, PassageId = 11, MyAnswer = 2, IsCorrect = true, SolveSec = 60 }]);
+        await _db.SaveMocktestStepAsync(id, 201, 11, "TRANSLATE", 70, null, null, [Log("나는 좋아한다", 70)]);
+        await store.CompleteAsync(id, 600, new ResultBody { Score = 75 });
+
+        Assert.Null(await store.FindIncompleteAsync(201, 4));
+        Assert.Equal(1, await store.MaxCompletedInningAsync(201, 4));
+        Assert.True(await _db.HasTodayMocktestResultAsync(201, 3, 4));
+
+        var letter = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 201)));
+        Assert.Equal(await store.ResultUidAsync(id), letter.Key);
+        var body = JsonSerializer.SerializeToElement(letter.Body);
+        Assert.Equal((3, 4, 80, true), (body.GetProperty("level_no").GetInt32(), body.GetProperty("day_no").GetInt32(),
+            body.GetProperty("test_score").GetInt32(), body.GetProperty("is_completed").GetBoolean()));
+        Assert.Equal(31, body.GetProperty("logs")[0].GetProperty("question_id").GetInt64());
+        var stepLog = body.GetProperty("steps")[0].GetProperty("step_logs")[0];
+        Assert.Equal("I like", stepLog.GetProperty("chunks")[0].GetProperty("eng_text").GetString());
+
+        await outbox.AcceptedAsync(letter, default);
+        Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 201)));
+    }
+
+    [Fact]
+    public async Task Book_row_is_opened_scored_completed_and_a_refused_letter_is_not_retaken()
+    {
+        await _db.InitializeAsync();
+        var outbox = new LibraryResultOutbox(_db);
+
+        var id = await _db.OpenLibraryBookAsync(201, 7, 2, 3, null);
+        await _db.SaveLibraryStepAsync(id, 201, 7, "WORD", 90, [Log("사과", 90)]);
+        await _db.CompleteLibraryBookAsync(id, 125);
+
+        var letter = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 201)));
+        var body = JsonSerializer.SerializeToElement(letter.Body);
+        Assert.Equal((7, 2, 125, 1), (body.GetProperty("bookId").GetInt32(), body.GetProperty("bookRev").GetInt32(),
+            body.GetProperty("durationSec").GetInt32(), body.GetProperty("lastStepNo").GetInt32()));
+        Assert.Equal("사과", body.GetProperty("steps")[0].GetProperty("logs")[0].GetProperty("myAnswer").GetString());
+        Assert.Contains("끝", letter.Note);
+
+        await outbox.RejectedAsync(letter);
+        Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 201)));
+    }
+
+    [Fact]
+    public async Task A_lower_retry_keeps_the_best_score_and_its_answers_and_reading_keeps_the_fastest_time()
+    {
+        await _db.InitializeAsync();
+        var id = await _db.OpenMocktestDayAsync(201, 3, 4, null);
+        await _db.SaveMocktestStepAsync(id, 201, 11, "TRANSLATE", 70, null, null, [Log("first", 70)]);
+        await _db.SaveMocktestStepAsync(id, 201, 11, "TRANSLATE", 60, null, null, [Log("second", 60)]);
+        await _db.SaveMocktestStepAsync(id, 201, 11, "READ", null, 50, 120, null);
+        await _db.SaveMocktestStepAsync(id, 201, 11, "READ", null, 40, 100, null);
+
+        var steps = await _db.GetMocktestStepsAsync(id);
+        var translate = steps.Single(s => s.StepCode == "TRANSLATE");
+        var read = steps.Single(s => s.StepCode == "READ");
+        Assert.Equal((70, 2), (translate.BestScore, translate.Tries));
+        Assert.Equal((null, 40, 120), (read.BestScore, read.ReadSec, read.Wpm));
+        Assert.Equal("first", Assert.Single(await _db.GetMocktestStepLogsAsync(id)).MyAnswer);
+    }
+}
