@@ -121,38 +121,19 @@ public partial class DataDatabaseService
     public async Task<List<LibraryLogRecord>> GetLibraryLogsAsync(long resultId)
     {
         await using var conn = await OpenAsync();
-        var rows = await conn.QueryAsync<LibraryLogRow>(
+        var rows = await conn.QueryAsync<LibraryLogRecord, string, LibraryLogRecord>(
             @"SELECT step_code AS StepCode, item_no AS ItemNo, item_text AS ItemText, my_answer AS MyAnswer, answer AS Answer,
                      is_correct AS IsCorrect, score AS Score, answered_at AS AnsweredAt, chunks AS Chunks
                 FROM DATA_LIBRARY_LOG WHERE result_id = @resultId ORDER BY log_id",
-            new { resultId });
-        return rows.Select(r => new LibraryLogRecord
-        {
-            StepCode = r.StepCode, ItemNo = r.ItemNo, ItemText = r.ItemText, MyAnswer = r.MyAnswer, Answer = r.Answer,
-            IsCorrect = r.IsCorrect, Score = r.Score, AnsweredAt = r.AnsweredAt,
-            Chunks = JsonSerializer.Deserialize<List<LibraryLogChunkRecord>>(r.Chunks) ?? new(),
-        }).ToList();
+            (log, chunks) => { log.Chunks = JsonSerializer.Deserialize<List<LibraryLogChunkRecord>>(chunks) ?? new(); return log; },
+            new { resultId }, splitOn: "Chunks");
+        return rows.ToList();
     }
 
     public async Task MarkLibrarySentAsync(long resultId)
     {
         await using var conn = await OpenAsync();
         await conn.ExecuteAsync("UPDATE DATA_LIBRARY_RESULT SET sync_state = 1 WHERE result_id = @resultId", new { resultId });
-    }
-
-    sealed class LibraryLogRow
-    {
-        public long LogId { get; set; }
-        public string StepCode { get; set; } = "";
-        public long PassageId { get; set; }
-        public int ItemNo { get; set; }
-        public string ItemText { get; set; } = "";
-        public string? MyAnswer { get; set; }
-        public string? Answer { get; set; }
-        public bool? IsCorrect { get; set; }
-        public int? Score { get; set; }
-        public string AnsweredAt { get; set; } = "";
-        public string Chunks { get; set; } = "[]";
     }
 
     // ── 모의고사 회차 ──
@@ -343,18 +324,18 @@ public partial class DataDatabaseService
     public async Task<List<MocktestStepLogLine>> GetMocktestStepLogsAsync(long resultId)
     {
         await using var conn = await OpenAsync();
-        var rows = await conn.QueryAsync<LibraryLogRow>(
+        var rows = await conn.QueryAsync<MocktestStepLogLine, string, MocktestStepLogLine>(
             @"SELECT log_id AS LogId, step_code AS StepCode, passage_id AS PassageId, item_no AS ItemNo, item_text AS ItemText,
                      my_answer AS MyAnswer, answer AS Answer, is_correct AS IsCorrect, score AS Score, answered_at AS AnsweredAt, chunks AS Chunks
                 FROM DATA_MOCKTEST_STEP_LOG WHERE result_id = @resultId ORDER BY log_id",
-            new { resultId });
-        return rows.Select(r => new MocktestStepLogLine
-        {
-            LogId = r.LogId, StepCode = r.StepCode, PassageId = r.PassageId, ItemNo = r.ItemNo, ItemText = r.ItemText,
-            MyAnswer = r.MyAnswer, Answer = r.Answer, IsCorrect = r.IsCorrect is { } ok ? (ok ? 1 : 0) : null, Score = r.Score, AnsweredAt = r.AnsweredAt,
-            Chunks = (JsonSerializer.Deserialize<List<MocktestStepLogChunkLine>>(r.Chunks) ?? new())
-                .ConvertAll(c => { c.LogId = r.LogId; return c; }),
-        }).ToList();
+            (log, chunks) =>
+            {
+                log.Chunks = (JsonSerializer.Deserialize<List<MocktestStepLogChunkLine>>(chunks) ?? new())
+                    .ConvertAll(c => { c.LogId = log.LogId; return c; });
+                return log;
+            },
+            new { resultId }, splitOn: "Chunks");
+        return rows.ToList();
     }
 
     public async Task MarkMocktestSentAsync(long resultId)
