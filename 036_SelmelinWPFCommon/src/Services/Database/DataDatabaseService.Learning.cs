@@ -6,48 +6,6 @@ namespace Selmelin.WPF.Common.Services.Database;
 /// <summary>모듈이 함께 쓰는 학습 위치(DATA_USER_LOC)와 결과행 전송 표시.</summary>
 public partial class DataDatabaseService
 {
-    /// <summary>결과행의 전역 키. 처음 물을 때 만들어 행에 남긴다.</summary>
-    public async Task<string> EnsureResultUidAsync(string table, long resultId)
-    {
-        await using var conn = await OpenAsync();
-        var uid = await conn.ExecuteScalarAsync<string?>(
-            $"SELECT result_uid FROM {table} WHERE result_id = @resultId", new { resultId });
-        if (!string.IsNullOrEmpty(uid)) return uid;
-        uid = Guid.NewGuid().ToString("N");
-        await conn.ExecuteAsync(
-            $"UPDATE {table} SET result_uid = @uid WHERE result_id = @resultId", new { uid, resultId });
-        return uid;
-    }
-
-    public async Task SetSyncStateAsync(string table, string keyColumn, long id, int state)
-    {
-        await using var conn = await OpenAsync();
-        await conn.ExecuteAsync($"UPDATE {table} SET sync_state = @state WHERE {keyColumn} = @id", new { id, state });
-    }
-
-    public async Task<bool> IsExtraStudyResultAsync(string resultUid)
-    {
-        await using var conn = await OpenAsync();
-        return await conn.ExecuteScalarAsync<int>(
-            "SELECT COUNT(*) FROM DATA_EXTRA_STUDY WHERE result_uid = @resultUid", new { resultUid }) > 0;
-    }
-
-    public async Task<int> GetJourneyNoAsync(int studentId, string moduleName)
-    {
-        await using var conn = await OpenAsync();
-        return await conn.ExecuteScalarAsync<int?>(
-            "SELECT journey_no FROM DATA_USER_LOC WHERE student_id = @studentId AND module_name = @moduleName",
-            new { studentId, moduleName }) ?? 1;
-    }
-
-    public async Task<int> GetUserLocPaceAsync(int studentId, string moduleName)
-    {
-        await using var conn = await OpenAsync();
-        return await conn.ExecuteScalarAsync<int?>(
-            "SELECT pace FROM DATA_USER_LOC WHERE student_id = @studentId AND module_name = @moduleName",
-            new { studentId, moduleName }) ?? 1;
-    }
-
     public async Task<bool> IsUnitStudiedTodayAsync(int studentId, string moduleName)
     {
         await using var conn = await OpenAsync();
