@@ -1,7 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Library.Services;
 using Selmelin.Learning.Library.ViewModels;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
 
 namespace Selmelin.Learning.Library;
 
@@ -17,6 +19,8 @@ public static class LibraryModule
         services.AddSingleton<IResultOutbox, LibraryResultOutbox>();
         services.AddSingleton<IResultOutbox, LibraryMockResultOutbox>();
         services.AddSingleton<IScreenEntry, LibraryEntrance>();
+        services.TryAddSingleton<LibraryShelfClient>();
+        services.TryAddSingleton<StudentRecordApiClient>();
 
         services.AddScoped<LibraryLearningViewModel>();
 
