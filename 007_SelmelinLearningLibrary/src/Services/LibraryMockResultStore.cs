@@ -24,7 +24,7 @@ namespace Selmelin.Learning.Library.Services
         public async Task<IncompleteRow?> FindIncompleteAsync(int studentId, int unitNo)
         {
             var r = await _dataDb.GetIncompleteMocktestResultAsync(studentId, Level, unitNo);
-            return r == null ? null : new IncompleteRow(r.Value.ResultId, r.Value.LastStepNo, r.Value.Inning);
+            return r == null ? null : new IncompleteRow(r.Value.ResultId, r.Value.Inning, r.Value.LastStepNo);
         }
 
         public Task<int> MaxCompletedInningAsync(int studentId, int unitNo)
@@ -36,7 +36,7 @@ namespace Selmelin.Learning.Library.Services
         public Task<long> StartRowAsync(int studentId, int unitNo, int inning)
             => _dataDb.StartMocktestResultAsync(studentId, Level, unitNo, inning, ResumeUid);
 
-        public async Task<(int Inning, int JourneyNo)> ReadInningAsync(long resultId, int studentId)
+        public async Task<(int inning, int journeyNo)> ReadInningAsync(long resultId, int studentId)
         {
             var inning = await _dataDb.GetMocktestInningAsync(resultId);
             var journeyNo = await _dataDb.GetJourneyNoAsync(studentId, Module);

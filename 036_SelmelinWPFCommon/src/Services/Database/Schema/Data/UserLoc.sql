@@ -5,6 +5,7 @@ CREATE TABLE IF NOT EXISTS DATA_USER_LOC (
     current_unit  INTEGER NOT NULL DEFAULT 1,
     pace          INTEGER NOT NULL DEFAULT 1,
     journey_no    INTEGER NOT NULL DEFAULT 1,
+    pending_level_move INTEGER NOT NULL DEFAULT 0,
     updated_at    TEXT    NOT NULL DEFAULT '',
     PRIMARY KEY (student_id, module_name)
 );
