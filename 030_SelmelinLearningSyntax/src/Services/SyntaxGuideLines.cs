@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Selmelin.Learning.Syntax.Services.GuideLines;
 
 namespace Selmelin.Learning.Syntax.Services;
 

@@ -119,8 +119,8 @@ public sealed class SyntaxResultOutbox : IResultOutbox
 
             // Tag keeps the pending row itself; AcceptedAsync and RejectedAsync cast it back to
             // SyntaxResultPending to reach ResultId, LastStepNo and IsCompleted.
-            var letter = new ResultLetter { Module = Module, Key = resultUid, Tag = r, StudentId = r.StudentId };
-            letter.Head = new ResultLetterHead
+            var letter = new ResultLetter { Module = Module, Key = resultUid, Tag = r, StudentId = r.StudentId, Route = Route, Body = body };
+            letter = letter with { Head = new ResultLetterHead
             {
                 StudentId = r.StudentId,
                 ResultUid = resultUid,
@@ -133,12 +133,10 @@ public sealed class SyntaxResultOutbox : IResultOutbox
                 Score = r.ScoreFinal,
                 CorrectCount = r.CorrectCount,
                 SentenceCount = r.TotalCount
-            };
-            letter.Route = Route;
-            letter.Body = body;
-            letter.Table = Table;
+            } };
+            letter = letter with { Table = Table };
             // An unfinished result is marked in the note as "진행 중"; a completed one adds nothing.
-            letter.Note = $"unit={r.UnitNo} inning={r.Inning} step={r.LastStepNo}{(r.IsCompleted == 1 ? "" : " 진행 중")} logs={logs.Count} chunks={chunkCount} masteries={masteries.Count}";
+            letter = letter with { Note = $"unit={r.UnitNo} inning={r.Inning} step={r.LastStepNo}{(r.IsCompleted == 1 ? "" : " 진행 중")} logs={logs.Count} chunks={chunkCount} masteries={masteries.Count}" };
             letters.Add(letter);
         }
         return letters;

@@ -49,7 +49,7 @@ public sealed class SyntaxResultStore : IResultStore
         return resultId;
     }
 
-    public async Task<(int Inning, int JourneyNo)> ReadInningAsync(long resultId, int studentId)
+    public async Task<(int inning, int journeyNo)> ReadInningAsync(long resultId, int studentId)
     {
         // Uses the remembered inning, not resultId; the result id argument is not consulted.
         var inning = _inning;

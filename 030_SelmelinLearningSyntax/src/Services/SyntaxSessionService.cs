@@ -1,10 +1,9 @@
 using Selmelin.Learning.Kit.Scoring;
 using Selmelin.Learning.Syntax.Views.Phases;
-using Selmelin.Shared.Helpers;
 using Selmelin.Shared.Scoring;
 using Selmelin.WPF.Common.Models.Content;
 using Selmelin.WPF.Common.Models.Content.Syntax;
-using Selmelin.WPF.Common.Models.Mastery.Syntax;
+using Selmelin.WPF.Common.Models.Mastery;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.Network.ApiClients;
 

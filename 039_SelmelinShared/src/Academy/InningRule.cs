@@ -9,4 +9,7 @@ public static class InningRule
             if (!done[i]) return true;
         return false;
     }
+
+    /// <summary>한 유닛의 마친 회차 — 서버 기록과 이 PC 기록 중 큰 값. 서버 기록이 없으면(null) 이 PC 것만.</summary>
+    public static int Done(int? server, int local) => server is { } s ? Math.Max(s, local) : local;
 }

@@ -249,6 +249,22 @@ public partial class SyntaxExamView : UserControl
             double tailX = Math.Min(Math.Max(target, lo + Inset), lo + w - Inset);
             return (lo, tailX - lo);
         }
+
+        // 새 자리에 놓고 서서히 띄운다. 그 사이 다시 놓였으면(판이 바뀌면) 두지 않는다.
+        void ShowPlaced()
+        {
+            if (version != _version) return;
+            Guide.BeginAnimation(SyntaxGuideBubble.BodyWidthProperty, null);
+            Guide.BeginAnimation(SyntaxGuideBubble.TailXProperty, null);
+            Guide.BeginAnimation(Canvas.LeftProperty, null);
+            Guide.BeginAnimation(Canvas.TopProperty, null);
+            Guide.Tail = target.tail;
+            Guide.BodyWidth = w;
+            Guide.TailX = target.tailX;
+            Canvas.SetLeft(Guide, target.x);
+            Canvas.SetTop(Guide, target.top);
+            Guide.BeginAnimation(OpacityProperty, Ease(0, 1, FadeIn));
+        }
     }
 
     /// <summary>
