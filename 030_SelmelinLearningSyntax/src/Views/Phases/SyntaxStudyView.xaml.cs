@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Syntax.Phases;
+namespace Selmelin.Learning.Syntax.Views.Phases;
 
 /// <summary>SyntaxStudyView 사용자 컨트롤.</summary>
 public partial class SyntaxStudyView : UserControl

@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Syntax.Phases;
+namespace Selmelin.Learning.Syntax.Views.Phases;
 
 /// <summary>SyntaxResultView 사용자 컨트롤.</summary>
 public partial class SyntaxResultView : UserControl

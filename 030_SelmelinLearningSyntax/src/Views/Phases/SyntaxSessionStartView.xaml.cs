@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Syntax.Phases;
+namespace Selmelin.Learning.Syntax.Views.Phases;
 
 /// <summary>Syntax 세션 시작 안내 화면.</summary>
 public partial class SyntaxSessionStartView : UserControl
