@@ -8,6 +8,7 @@ using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;
 using Selmelin.WPF.Academy.Services.Ui;
 using Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
+using Selmelin.Learning.Syntax.Services;
 using Selmelin.Learning.Syntax.ViewModels.Phases;
 using Selmelin.WPF.Academy.ViewModels.Layout;
 using Selmelin.WPF.Academy.Views.Academy;
