@@ -36,7 +36,7 @@ public sealed class DoldrumsLayer : SceneLayer
         if (w is null) return false;
 
         // Boat parts tick only the boat and never pass this layer's size into the weather.
-        if (Part is DoldrumsPart.Boat or DoldrumsPart.BoatReflected)
+        if (Part is DoldrumsPart.BoatMirror or DoldrumsPart.BoatDrip)
             w.TickBoat(t);
         else
             w.Tick(t, ActualWidth, ActualHeight);

@@ -4,15 +4,6 @@ using System.Windows.Media;
 
 namespace Selmelin.Learning.Scenes.Ogygia
 {
-    public enum OgygiaPart
-    {
-        Sky,
-        Under,
-        Sea,
-        Front,
-        Pier
-    }
-
     public sealed partial class OgygiaWeather
     {
         private sealed partial class ai
