@@ -29,6 +29,7 @@ public static class ScenePicker
                            && !recent.Take(SeasonTurn - 1).Any(seasonKeys.Contains);   // 지난번이 계절이면 이번엔 다른 장면
             open = seasonNext || other.Count == 0 ? seasonal : other;
         }
+        else open = events;
         // The ! assumes the catalogue holds a Basic scene.
         if (open.Count == 0) { return all.FirstOrDefault(s => s.Kind == SceneKind.Basic)!; }
 
