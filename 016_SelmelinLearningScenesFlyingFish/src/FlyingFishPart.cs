@@ -1,0 +1,8 @@
+namespace Selmelin.Learning.Scenes.FlyingFish;
+
+public enum FlyingFishPart
+{
+    Sky,
+    Sea,
+    Front,
+}

@@ -1,0 +1,8 @@
+namespace Selmelin.Learning.Scenes.Spring;
+
+public enum SpringPart
+{
+    Sky,
+    Sea,
+    Front,
+}

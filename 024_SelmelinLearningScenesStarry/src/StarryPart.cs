@@ -1,0 +1,8 @@
+namespace Selmelin.Learning.Scenes.Starry;
+
+public enum StarryPart
+{
+    Sky,
+    Sea,
+    Lamp,
+}

@@ -1,0 +1,10 @@
+namespace Selmelin.Learning.Scenes.Sunshower;
+
+public enum SunshowerPart
+{
+    Sky,
+    Sea,
+    Front,
+    Boat,
+    Pier,
+}
