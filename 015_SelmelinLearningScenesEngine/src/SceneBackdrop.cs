@@ -70,3 +70,32 @@ public static class SceneBackdrop
         dc.DrawGeometry(null, pen, g);
     }
 }
+
+/// <summary>
+/// Scene time and view size shared by the layers of one weather: seconds since the first frame
+/// and the last size of at least 10 pixels. A repeated frame time is taken once.
+/// </summary>
+public sealed class SceneFrame
+{
+    private double _last = -1, _t0 = -1;
+
+    public double S { get; private set; }
+
+    public double W { get; private set; }
+
+    public double H { get; private set; }
+
+    public bool Sized => W >= 10 && H >= 10;
+
+    /// <summary>False when the frame is skipped: too small, or the same time again.</summary>
+    public bool Tick(double t, double w, double h)
+    {
+        if (w < 10 || h < 10 || t == _last) return false;
+        if (_t0 < 0) _t0 = t;
+        _last = t;
+        S = t - _t0;
+        W = w;
+        H = h;
+        return true;
+    }
+}

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using Selmelin.Learning.Scenes.Engine;
 using static Selmelin.Learning.Scenes.Engine.SceneBackdrop;
 
 namespace Selmelin.Learning.Scenes.FlyingFish;
@@ -25,42 +26,34 @@ public sealed class FlyingFishWeather
         new[] { 0.40, 0.36, 0.07, 200d, 0.35 },
     };
 
-    private double _last = -1, _t0 = -1, _s, _w, _h;
+    private readonly SceneFrame _f = new();
 
-    public void Tick(double t, double w, double h)
-    {
-        if (w < 10 || h < 10 || t == _last) return;
-        if (_t0 < 0) _t0 = t;
-        _last = t;
-        _s = t - _t0;
-        _w = w;
-        _h = h;
-    }
+    public void Tick(double t, double w, double h) => _f.Tick(t, w, h);
 
     public void Draw(FlyingFishPart part, DrawingContext dc)
     {
-        if (_w < 10 || _h < 10) return;
-        double w = _w, h = _h, hz = h * Horizon;
+        if (!_f.Sized) return;
+        double w = _f.W, h = _f.H, hz = h * Horizon, s = _f.S;
         switch (part)
         {
             case FlyingFishPart.Sky:
                 Sky(dc, SkyFill, w, h);
-                var r = h * 0.12 * (1 + 0.03 * Math.Sin(_s * 0.5));
+                var r = h * 0.12 * (1 + 0.03 * Math.Sin(s * 0.5));
                 dc.DrawEllipse(SunGlow, null, new Point(w * 0.72, h * 0.16), r, r);
                 foreach (var c in Clouds)
                 {
                     // Each cloud crosses from off the left edge to past the right edge once a period.
-                    var p = (_s / c[3] + c[4]) % 1;
+                    var p = (s / c[3] + c[4]) % 1;
                     var cw = c[1] * w;
                     dc.DrawEllipse(Cloud, null, new Point(-cw + p * (w + 2 * cw), c[0] * h), cw / 2, c[2] * h / 2);
                 }
                 break;
             case FlyingFishPart.Sea:
                 Sea(dc, SeaFill, w, h);
-                Crests(dc, Crest, w, _s, hz + 2, h, 9);
+                Crests(dc, Crest, w, s, hz + 2, h, 9);
                 break;
             case FlyingFishPart.Front:
-                Crests(dc, Spray, w, _s * 1.3, h * 0.93, h * 1.02, 2);
+                Crests(dc, Spray, w, s * 1.3, h * 0.93, h * 1.02, 2);
                 break;
         }
     }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
+using Selmelin.Learning.Scenes.Engine;
 using static Selmelin.Learning.Scenes.Engine.SceneBackdrop;
 
 namespace Selmelin.Learning.Scenes.Spring;
@@ -28,7 +29,7 @@ public sealed class SpringWeather
 
     private readonly Random _r = new();
     private readonly List<Petal> _petals = new();
-    private double _last = -1, _t0 = -1, _s, _w, _h;
+    private readonly SceneFrame _f = new();
 
     public SpringWeather()
     {
@@ -43,19 +44,15 @@ public sealed class SpringWeather
 
     public void Tick(double t, double w, double h)
     {
-        if (w < 10 || h < 10 || t == _last) return;
-        if (_t0 < 0) _t0 = t;
+        var before = _f.S;
+        if (!_f.Tick(t, w, h)) return;
         // Steps are capped so a stalled frame does not throw the petals across the view.
-        var dt = _last < 0 ? 0 : Math.Clamp(t - _last, 0, 0.05);
-        _last = t;
-        _s = t - _t0;
-        _w = w;
-        _h = h;
+        var dt = Math.Clamp(_f.S - before, 0, 0.05);
         for (var i = 0; i < _petals.Count; i++)
         {
             var p = _petals[i];
             p.Y += p.V * dt;
-            p.X += (0.012 + p.Sway * Math.Sin(_s * 0.9 + p.Ph)) * dt;
+            p.X += (0.012 + p.Sway * Math.Sin(_f.S * 0.9 + p.Ph)) * dt;
             p.Rot += p.Spin * dt;
             // A petal that leaves the bottom or the right edge starts again just above the top.
             if (p.Y > 1.05 || p.X > 1.05) _petals[i] = New(-0.05);
@@ -64,18 +61,18 @@ public sealed class SpringWeather
 
     public void Draw(SpringPart part, DrawingContext dc)
     {
-        if (_w < 10 || _h < 10) return;
-        double w = _w, h = _h;
+        if (!_f.Sized) return;
+        double w = _f.W, h = _f.H, s = _f.S;
         switch (part)
         {
             case SpringPart.Sky:
                 Sky(dc, SkyFill, w, h);
-                var r = h * 0.1 * (1 + 0.04 * Math.Sin(_s * 0.4));
+                var r = h * 0.1 * (1 + 0.04 * Math.Sin(s * 0.4));
                 dc.DrawEllipse(SunGlow, null, new Point(w * 0.25, h * 0.5), r, r);
                 break;
             case SpringPart.Sea:
                 Sea(dc, SeaFill, w, h);
-                Crests(dc, Crest, w, _s * 0.6, h * Horizon + 2, h, 7);
+                Crests(dc, Crest, w, s * 0.6, h * Horizon + 2, h, 7);
                 break;
             case SpringPart.Front:
                 var k = Math.Max(0.6, h / 900);

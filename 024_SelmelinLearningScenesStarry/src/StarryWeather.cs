@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using Selmelin.Learning.Scenes.Engine;
 using static Selmelin.Learning.Scenes.Engine.SceneBackdrop;
 
 namespace Selmelin.Learning.Scenes.Starry;
@@ -24,18 +25,10 @@ public sealed class StarryWeather
     private static readonly Brush LampGlow = Glow(Rgba(255, 196, 110, 0.75));
     private static readonly Brush Flame = Frozen(new SolidColorBrush(Color.FromRgb(255, 236, 180)));
 
-    private double _last = -1, _t0 = -1, _s, _w, _h;
+    private readonly SceneFrame _f = new();
     private double _lampLast = -1, _lamp0 = -1, _lampS;
 
-    public void Tick(double t, double w, double h)
-    {
-        if (w < 10 || h < 10 || t == _last) return;
-        if (_t0 < 0) _t0 = t;
-        _last = t;
-        _s = t - _t0;
-        _w = w;
-        _h = h;
-    }
+    public void Tick(double t, double w, double h) => _f.Tick(t, w, h);
 
     public void TickLamp(double t)
     {
@@ -53,8 +46,8 @@ public sealed class StarryWeather
             return;
         }
 
-        if (_w < 10 || _h < 10) return;
-        double w = _w, h = _h, hz = h * Horizon;
+        if (!_f.Sized) return;
+        double w = _f.W, h = _f.H, hz = h * Horizon, s = _f.S;
         double mx = w * 0.78, my = h * 0.2, mr = h * 0.045;
         if (part == StarryPart.Sky)
         {
@@ -68,15 +61,15 @@ public sealed class StarryWeather
         }
 
         Sea(dc, SeaFill, w, h);
-        Crests(dc, Crest, w, _s * 0.5, hz + 2, h, 8);
+        Crests(dc, Crest, w, s * 0.5, hz + 2, h, 8);
         // The moon's path: short glinting dashes under the moon, widening towards the viewer.
         for (var i = 0; i < 18; i++)
         {
             var k = (i + 0.5) / 18;
             var y = hz + (h - hz) * k * k;
-            var half = mr * (0.6 + 3 * k) * (0.7 + 0.3 * Math.Sin(_s * 1.7 + i * 1.3));
-            var x = mx + mr * 0.8 * Math.Sin(_s * 0.6 + i * 0.9);
-            dc.PushOpacity(0.35 + 0.45 * Math.Abs(Math.Sin(_s * 1.1 + i * 2.1)));
+            var half = mr * (0.6 + 3 * k) * (0.7 + 0.3 * Math.Sin(s * 1.7 + i * 1.3));
+            var x = mx + mr * 0.8 * Math.Sin(s * 0.6 + i * 0.9);
+            dc.PushOpacity(0.35 + 0.45 * Math.Abs(Math.Sin(s * 1.1 + i * 2.1)));
             dc.DrawRectangle(MoonPath, null, new Rect(x - half, y, half * 2, 1 + 2 * k));
             dc.Pop();
         }
