@@ -8,12 +8,15 @@ public sealed partial class OgygiaWeather
 {
     private void RenderBg(DrawingContext g, double W, double H)
     {
+        var frame = new FrameScope { W = W, H = H, Owner = this };
+        Func<double, double> Sxr = frame.ScaleX, Syr = frame.ScaleY;
+        Action<DrawingContext> Sky = frame.Render;
         double horizon = H * Hz;
         var skyRect = new Rect(0, 0, W, horizon + 3);
         g.DrawRectangle(Grad(0, 0, 0, horizon, new (Color, double)[]
         {
-            (bg((160, 158, 226), (138, 116, 198)), 0), (bg((200, 176, 232), (196, 150, 214)), 0.30), (bg((246, 194, 212), (248, 170, 192)), 0.56),
-            (bg((255, 208, 184), (255, 184, 156)), 0.78), (bg((255, 218, 158), (255, 196, 126)), 0.92), (bg((255, 228, 168), (255, 206, 136)), 1),
+            (MixColor((160, 158, 226), (138, 116, 198)), 0), (MixColor((200, 176, 232), (196, 150, 214)), 0.30), (MixColor((246, 194, 212), (248, 170, 192)), 0.56),
+            (MixColor((255, 208, 184), (255, 184, 156)), 0.78), (MixColor((255, 218, 158), (255, 196, 126)), 0.92), (MixColor((255, 228, 168), (255, 206, 136)), 1),
         }), null, skyRect);
         double sx = Sxr(SunX), sy = Syr(SunY);
         g.DrawRectangle(RGrad(sx, sy, H * 1.05, H * 1.05, new ((int, int, int), double, double)[]

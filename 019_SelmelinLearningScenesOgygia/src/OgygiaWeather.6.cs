@@ -20,6 +20,10 @@ namespace Selmelin.Learning.Scenes.Ogygia
             // type do not wag in step.
             double wag = Math.Sin(t * 7 + f.Ph) * 0.06;
             double hT = T.HT, hB = T.HB, nose = T.Nose, ny = 0.03;
+            var paint = new FishPainter { dc = dc, wag = wag, hT = hT, hB = hB, nose = nose, ny = ny, T = T };
+            void Fin(Geometry p, string c, string? e, double ew) => paint.FillEdged(p, c, e, ew);
+            void Band(double bx, double bw, double cv, Brush col) => paint.Band(bx, bw, cv, col);
+            void Gill(double x0, string col, string? rim) => paint.TailFan(x0, col, rim);
 
             // tail fin (caudal)
             var tail = Path(c =>

@@ -84,7 +84,7 @@ public sealed partial class OgygiaWeather
     /// <summary>Blends two colours half and half.</summary>
     internal static Color MixColor((double R, double G, double B) a, (double R, double G, double B) b) => C3(Mix(a, b, 0.5), 1);
     /// <summary>A 64 px radial gradient sprite built from the given stops.</summary>
-    internal static BitmapSource GradientSprite(((int, int, int), double, double)[] st) => Snap(V(g => g.DrawRectangle(RGrad(32, 32, 31, 31, st), null, new Rect(0, 0, 64, 64))), 64, 64);
+    internal static BitmapSource GradientSprite(params ((int, int, int), double, double)[] st) => Snap(V(g => g.DrawRectangle(RGrad(32, 32, 31, 31, st), null, new Rect(0, 0, 64, 64))), 64, 64);
     private sealed class Glint
     {
         public double X, Y, Per, Ph, Last, Sz;
