@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Portfolio.Services;
 using Selmelin.Learning.Portfolio.ViewModels;
 using Selmelin.WPF.Common.Services.Network.ApiClients;
@@ -15,6 +17,7 @@ public static class PortfolioModule
     {
         // Registered as IScreenEntry so the shell can find this entry by its "PORTFOLIO" key.
         services.AddSingleton<IScreenEntry, PortfolioEntrance>();
+        services.TryAddSingleton<IRecordingStore, FileRecordingStore>();
         services.AddSingleton<PortfolioRecordingStore>();
 
         services.AddSingleton<IResultOutbox, PortfolioResultOutbox>();

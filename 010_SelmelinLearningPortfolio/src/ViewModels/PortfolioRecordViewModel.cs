@@ -377,7 +377,7 @@ public sealed class PortfolioRecordViewModel : BaseViewModel
     }
 
     /// <summary>녹음기의 마이크 값을 파형 맨 앞 막대에 넣고 나머지를 한 칸씩 민다 — 화면 스레드에서.</summary>
-    private void PushLevel(float rms)
+    private void PushLevel(double rms)
     {
         // Example: RMS 0.05 × 8 = 0.4; RMS 0.2 or above clamps to 1.
         var level = Math.Clamp(rms * MicGain, 0, 1);

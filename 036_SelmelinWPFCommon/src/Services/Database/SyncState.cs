@@ -4,4 +4,5 @@ namespace Selmelin.WPF.Common.Services.Database;
 public static class SyncState
 {
     public const int Rejected = 2;
+    public const int Failed = 2;
 }
