@@ -36,6 +36,7 @@ using Selmelin.WPF.Academy.ViewModels.Academy.Writing;
 using Selmelin.WPF.Academy.ViewModels.Academy.LevelTest.Phases;
 using Selmelin.WPF.Academy.ViewModels.Academy.LevelTest;
 using Selmelin.WPF.Common.Extensions;
+using Selmelin.WPF.AppHost.Extensions;
 using Selmelin.WPF.Common.Models.Realtime;
 using Selmelin.WPF.Common.Services.Auth;
 using Selmelin.WPF.Common.Services.Database;
@@ -184,9 +185,9 @@ public partial class App : Application
 
     private static void RegisterServices(IServiceCollection services)
     {
-        // Selmelin.WPF.Common의 공통 인프라(HTTP, 설정, 로깅, 인증, Result) 등록.
+        // Selmelin.WPF.Common의 공통 인프라(HTTP, 설정, 로깅, 인증, Result) 등록 — 학습 호스트·화면 러너·결과 루프를 함께.
         // appSource: "academy" (appsettings.json의 로그 파일명 및 ApiBaseUrl 해석에 사용).
-        services.AddCommonInfrastructure("academy");
+        services.AddHostInfrastructure("academy");
 
 
         // ViewModels

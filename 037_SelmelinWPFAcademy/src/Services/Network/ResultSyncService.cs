@@ -12,6 +12,7 @@ using Selmelin.WPF.Common.Models.Session;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.Network;
 using Selmelin.WPF.Common.Services.System;
+using Selmelin.WPF.AppHost.Services.Learning;
 
 namespace Selmelin.WPF.Academy.Services.Network
 {
@@ -34,17 +35,19 @@ namespace Selmelin.WPF.Academy.Services.Network
         /// </summary>
         private readonly IApiService _api;
         private readonly LogService _log;
+        private readonly ResultLoop _loop;
 
         /// <summary>
         /// Single-slot gate: at most one sync pass at a time across all callers of this instance.
         /// </summary>
         private readonly SemaphoreSlim _gate = new(1, 1);
 
-        public ResultSyncService(DataDatabaseService dataDb, IApiService api, LogService log)
+        public ResultSyncService(DataDatabaseService dataDb, IApiService api, LogService log, ResultLoop loop)
         {
             _dataDb = dataDb;
             _api = api;
             _log = log;
+            _loop = loop;
         }
 
         #region 공통 진입점
@@ -64,14 +67,10 @@ namespace Selmelin.WPF.Academy.Services.Network
                 // Categories run strictly one after another. Per-result failures are caught inside
                 // each method, so one bad row never stops later categories. An exception from a
                 // GetPending... query still escapes the method and skips the categories after it.
-                await SyncPendingWordResultsInternalAsync();
-                await SyncPendingGrammarResultsInternalAsync();
-                await SyncPendingSyntaxResultsInternalAsync();
-                await SyncPendingReadingResultsInternalAsync();
-                await SyncPendingSpeakingResultsInternalAsync();
-                await SyncPendingWritingResultsInternalAsync();
+                // Word, grammar, syntax, reading, speaking, writing and level-test results go through
+                // the modules' outboxes in the host's result loop; listening has no module yet.
+                await _loop.SyncNowAsync(deviceSweep: true);
                 await SyncPendingListeningResultsInternalAsync();
-                await SyncPendingLevelTestSubmissionsInternalAsync();
             }
             finally
             {

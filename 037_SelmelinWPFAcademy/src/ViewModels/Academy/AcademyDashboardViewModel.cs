@@ -15,6 +15,7 @@ using Selmelin.WPF.Academy.Views.Academy.Speaking;
 using Selmelin.Learning.Syntax.Views;
 using Selmelin.Learning.Word.Views;
 using Selmelin.WPF.Academy.Views.Academy.Writing;
+using Selmelin.WPF.AppHost.Services.Learning;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.App;
@@ -92,7 +93,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy
             _services = services;
             _headerVm = headerVm;
 
-            // Names not listed, including PHONICS, do nothing when selected.
+            // Names not listed, including PHONICS, go to the screen runner by their key.
             EnterModuleCommand = new RelayCommand<string>(
                 async (string moduleName) =>
                 {
@@ -168,6 +169,10 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy
                             DataContext = listeningVm
                         };
                         _navigation.Navigate(listeningView);
+                    }
+                    else
+                    {
+                        await _services.GetRequiredService<Runner>().ScreenOpen(moduleName);
                     }
                 }
             );

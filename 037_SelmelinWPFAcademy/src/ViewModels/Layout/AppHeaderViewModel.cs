@@ -3,6 +3,7 @@ using Selmelin.WPF.Academy.ViewModels.Academy;
 using Selmelin.WPF.Academy.ViewModels.Startup;
 using Selmelin.WPF.Academy.Views.Academy;
 using Selmelin.WPF.Academy.Views.Startup;
+using Selmelin.WPF.AppHost.Services.Learning;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Auth;
 using Selmelin.WPF.Common.Services.Navigation;
@@ -86,6 +87,13 @@ namespace Selmelin.WPF.Academy.ViewModels.Layout
 
             HomeCommand = new RelayCommand(GoHome);
             LogoutCommand = new RelayCommand(async () => await LogoutAsync());
+
+            // 학습 모듈이 호스트에 알린 머리말·대시보드·로그아웃, 게스트 화면의 입구 복귀
+            var host = services.GetRequiredService<LearningHost>();
+            host.HeaderChanged += (_, _) => SetContext(host.CourseName, host.UnitName, host.IsLearning);
+            host.DashboardRequested += (_, _) => { IsLearning = false; GoHome(); };
+            host.LogoutRequested += async (_, _) => await SignOutAsync();
+            services.GetRequiredService<GuestHost>().EntranceRequested += async (_, _) => await SignOutAsync();
         }
 
         /// <summary>
@@ -137,6 +145,11 @@ namespace Selmelin.WPF.Academy.ViewModels.Layout
             if (result != MessageBoxResult.OK)
                 return;
 
+            await SignOutAsync();
+        }
+
+        private async Task SignOutAsync()
+        {
             // 학습 스코프/cleanup 정리
             _currentScope?.Dispose();
             _currentScope = null;
