@@ -205,7 +205,7 @@ public class LevelTestGrammarViewModel : BaseViewModel
             {
                 // 이 밴드에 문항이 없으면 판정만 수행한다.
                 var decA = await _sessionService.DecideGrammarBandAsync(
-                    _currentBand, _bandCorrectCount, _bandWrongCount, finalItemForBand: true, _arrival, _floorBand);
+                    _currentBand, _bandCorrectCount, _bandWrongCount, isSetExhausted: true, _arrival, _floorBand);
                 await ProcessBandDecisionAsync(decA);
                 return;
             }
@@ -337,9 +337,9 @@ public class LevelTestGrammarViewModel : BaseViewModel
             var decision = await _sessionService.DecideGrammarBandAsync(
                 _currentBand, _bandCorrectCount, _bandWrongCount, finalItemForBand, _arrival, _floorBand);
 
-            // CurrentItem means keep going in the same band; the index was already advanced, so
+            // Continue means keep going in the same band; the index was already advanced, so
             // the next item is shown.
-            if (decision.Progress == LevelTestGrammarProgress.CurrentItem)
+            if (decision.Progress == LevelTestGrammarProgress.Continue)
             {
                 ShowCurrentItem();
                 return;
@@ -370,8 +370,8 @@ public class LevelTestGrammarViewModel : BaseViewModel
     {
         switch (decision.Progress)
         {
-            case LevelTestGrammarProgress.Promote:
-            case LevelTestGrammarProgress.Relegate:
+            case LevelTestGrammarProgress.MoveUp:
+            case LevelTestGrammarProgress.MoveDown:
                 _currentBand = decision.NextBand;
                 _arrival = decision.ArrivalForNext;
                 // A new band resets the counters and reloads items; an empty band may chain

@@ -82,7 +82,7 @@ public partial class LevelTestGrammarView : UserControl
         }, System.Windows.Threading.DispatcherPriority.Input);
     }
 
-    // Enter submits the answer through the skip command.
+    // Enter submits the answer through the submit command.
     private void AnswerTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter)
@@ -93,9 +93,9 @@ public partial class LevelTestGrammarView : UserControl
         // Handled even when the command cannot run, so Enter never inserts a newline or reaches
         // other handlers.
         e.Handled = true;
-        if (DataContext is LevelTestGrammarViewModel vm && vm.SkipCommand.CanExecute(null))
+        if (DataContext is LevelTestGrammarViewModel vm && vm.SubmitCommand.CanExecute(null))
         {
-            vm.SkipCommand.Execute(null);
+            vm.SubmitCommand.Execute(null);
         }
     }
 }

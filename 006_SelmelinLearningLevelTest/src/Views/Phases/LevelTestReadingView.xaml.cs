@@ -76,7 +76,7 @@ public partial class LevelTestReadingView : UserControl
         }, System.Windows.Threading.DispatcherPriority.Input);
     }
 
-    // Enter submits the translation through the skip command.
+    // Enter submits the translation through the submit command.
     private void AnswerTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter)
@@ -87,9 +87,9 @@ public partial class LevelTestReadingView : UserControl
         // Handled even when the command cannot run, so Enter never inserts a newline or reaches
         // other handlers.
         e.Handled = true;
-        if (DataContext is LevelTestReadingViewModel vm && vm.SkipCommand.CanExecute(null))
+        if (DataContext is LevelTestReadingViewModel vm && vm.SubmitCommand.CanExecute(null))
         {
-            vm.SkipCommand.Execute(null);
+            vm.SubmitCommand.Execute(null);
         }
     }
 }

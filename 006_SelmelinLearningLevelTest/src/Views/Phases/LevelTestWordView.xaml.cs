@@ -60,7 +60,7 @@ public partial class LevelTestWordView : UserControl
         }
     }
 
-    // Enter submits the translation through the skip command.
+    // Enter submits the translation through the submit command.
     private void AnswerTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter)
@@ -71,9 +71,9 @@ public partial class LevelTestWordView : UserControl
         // Handled even when the command cannot run, so Enter never inserts a newline or reaches
         // other handlers.
         e.Handled = true;
-        if (DataContext is LevelTestWordViewModel vm && vm.SkipCommand.CanExecute(null))
+        if (DataContext is LevelTestWordViewModel vm && vm.SubmitCommand.CanExecute(null))
         {
-            vm.SkipCommand.Execute(null);
+            vm.SubmitCommand.Execute(null);
         }
     }
 
