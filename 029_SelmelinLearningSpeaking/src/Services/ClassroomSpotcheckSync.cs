@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Selmelin.Learning.Contract;
 using Selmelin.WPF.Common.Models.Session;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.Network;

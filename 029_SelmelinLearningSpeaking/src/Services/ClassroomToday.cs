@@ -52,14 +52,14 @@ public static class ClassroomToday
         var active = await dataDb.GetLatestClassroomSessionAsync(studentId);
         // With no session, or only one from an earlier day, today is reported as not done while
         // the progress count is still returned.
-        if (active is null || active.Value.SessionDay != AppClock.Today)
+        if (active is null || active.Value.AssignDate != AppClock.Today)
             return new ClassroomTodayState(false, count, total);
 
-        var todayLogs = await dataDb.GetClassroomLogsAsync(studentId, active.Value.SessionId);
+        var todayLogs = await dataDb.GetClassroomLogsAsync(studentId, active.Value.SessionNo);
         var byId = expressions.ToDictionary(e => e.ExpressionId);
         var doneReview = todayLogs.Where(l => l.Kind == "REVIEW").Select(l => l.ExpressionId).ToHashSet();
         var due = ClassroomStatus.PickDue(
-            statusMap.Values, active.Value.SessionId, doneReview,
+            statusMap.Values, active.Value.SessionNo, doneReview,
             id => byId.TryGetValue(id, out var e) ? e.OrderNo : null,
             isMaintain, maxReview, maintainPerSession);
 

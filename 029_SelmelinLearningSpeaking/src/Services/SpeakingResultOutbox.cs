@@ -113,7 +113,7 @@ public sealed class SpeakingResultOutbox : IResultOutbox
         return result;
     }
 
-    private System.Collections.Generic.List<LetterAttachment> Attachments(string uid, long studentId, long resultId)
+    private IReadOnlyList<LetterAttachment> Attachments(string uid, long studentId, long resultId)
         => _recordings.GetFiles(studentId, resultId)
             .Select(f => Attachment(uid, f.SentenceId, f.Path)).ToList();
 

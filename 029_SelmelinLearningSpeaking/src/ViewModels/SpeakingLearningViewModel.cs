@@ -174,9 +174,9 @@ namespace Selmelin.Learning.Speaking.ViewModels
         private async Task ApplyLevelJumpIfStampedAsync(int studentId)
         {
             var reset = await _dataDb.GetModuleLevelResetAsync(studentId, "SPEAKING");
-            // This only acts when the stamp's third field is 1. Any other stamp, or no stamp at
-            // all, leaves the level alone.
-            if (reset is not { Item3: 1 } stamp) return;
+            // This only acts when a level move is pending. No location, or nothing pending, leaves
+            // the level alone.
+            if (reset is not { Item2: 1 } stamp) return;
             // A level of 0 or below becomes 1, and anything higher is clamped to
             // 1..SpeakingMaxLevel. A stamped 12 becomes 8, and -3 becomes 1.
             var level = Math.Clamp(stamp.Item1 <= 0 ? 1 : stamp.Item1, 1, SpeakingMaxLevel);
@@ -265,7 +265,7 @@ namespace Selmelin.Learning.Speaking.ViewModels
                 }
                 var vm = new SpeakingStep2_ExamViewModel(
                     sentences, _audioRecorder, _movieScorer, _speechGrader, unitNo: Session.CurrentUnit,
-                    suppliesLessonContent: true, cdn: _services.GetRequiredService<ICdnService>());
+                    isReviewMode: true, cdn: _services.GetRequiredService<ICdnService>());
                 vm.ExitRequested = () => _ = LeaveToDashboardAsync();
                 vm.DevJumpToStep = DevJump;
                 vm.Completed = async results =>
@@ -320,7 +320,7 @@ namespace Selmelin.Learning.Speaking.ViewModels
                 AppLog.Info($"[Speaking] [2단계] 학습 시작 — NewSentences:{Session.NewSentences.Count}");
                 var vm = new SpeakingStep1_StudyViewModel(
                     Session.NewSentences, _audioRecorder, _movieScorer, _speechGrader,
-                    cdn, sfxPlayer, Session.CurrentUnit, practiceOnlyMode: false);
+                    cdn, sfxPlayer, Session.CurrentUnit, isFixMode: false);
                 vm.ExitRequested = () => _ = LeaveToDashboardAsync();
                 vm.DevJumpToStep = DevJump;
                 vm.Completed = async () =>
@@ -351,9 +351,9 @@ namespace Selmelin.Learning.Speaking.ViewModels
                 AppLog.Info($"[Speaking] [3단계] 시험 시작 — 문장수:{sentences.Count}");
                 var vm = new SpeakingStep2_ExamViewModel(
                     sentences, _audioRecorder, _movieScorer, _speechGrader,
-                    testedSentenceIds: sentences.Select(s => s.SentenceId).ToList(),
+                    newSentenceIds: sentences.Select(s => s.SentenceId).ToList(),
                     unitNo: Session.CurrentUnit,
-                    suppliesLessonContent: false,
+                    isReviewMode: false,
                     cdn: _services.GetRequiredService<ICdnService>());
                 vm.ExitRequested = () => _ = LeaveToDashboardAsync();
                 vm.DevJumpToStep = DevJump;
@@ -456,7 +456,7 @@ namespace Selmelin.Learning.Speaking.ViewModels
                 var sfxPlayer = _services.GetRequiredService<ISoundEffectPlayer>();
                 var vm = new SpeakingStep1_StudyViewModel(
                     wrongSentences, _audioRecorder, _movieScorer, _speechGrader,
-                    cdn, sfxPlayer, Session?.CurrentUnit ?? 0, practiceOnlyMode: true);
+                    cdn, sfxPlayer, Session?.CurrentUnit ?? 0, isFixMode: true);
                 vm.ExitRequested = () => _ = LeaveToDashboardAsync();
                 vm.DevJumpToStep = DevJump;
                 vm.Completed = async () =>
@@ -660,7 +660,7 @@ namespace Selmelin.Learning.Speaking.ViewModels
             // looked up only in that case too.
             if (resultId > 0) await _host.CompleteAsync(new ResultBody { Score = score }, false);
             var vm = new SpeakingExamResultViewModel(results, score, Session?.CurrentUnit ?? 0,
-                cdn: _services.GetRequiredService<ICdnService>(), freshUnitSentenceIds: Session?.NewSentences.Select(s => s.SentenceId).ToList());
+                cdn: _services.GetRequiredService<ICdnService>(), newSentenceIds: Session?.NewSentences.Select(s => s.SentenceId).ToList());
             vm.CloseRequested = () => CheckAndAdvanceAsync();
             vm.PointsRequested = () => CheckAndAdvanceAsync(thenPoints: true);
             CurrentPhaseViewModel = vm;

@@ -24,6 +24,9 @@ public class SpeakingExamResult
     // AI 판정 결과 — 판정하지 못했으면 Unjudged 판정이 실린다.
     public SpeechSentenceVerdict? Verdict { get; init; }
 
+    /// <summary>판정 출처(<see cref="SpeechJudgeSource"/>) — 기록에 남긴다.</summary>
+    public string? RecognitionPath => Verdict?.Source;
+
     // 채점 결과 (0=틀림/1=거의/2=정확). 2일 때만 IsCorrect.
     public int SelfGrade { get; init; } = 2;
 }

@@ -2,9 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using Selmelin.WPF.Academy.ViewModels.Academy.Speaking.Phases;
+using Selmelin.Learning.Speaking.ViewModels.Phases;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Speaking.Phases;
+namespace Selmelin.Learning.Speaking.Views.Phases;
 
 /// <summary>
 /// 말하기 1단계 학습 View. 학습 비디오 재생과 다시 듣기를 담당합니다.
@@ -84,5 +84,11 @@ public partial class SpeakingStep1_StudyView : UserControl
     {
         VideoPlayer.Position = TimeSpan.Zero;
         VideoPlayer.Play();
+    }
+
+    private async void SpeakButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is SpeakingStep1_StudyViewModel vm)
+            await vm.OnSpeakClickedAsync();
     }
 }

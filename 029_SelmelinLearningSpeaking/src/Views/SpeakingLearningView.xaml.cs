@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Speaking;
+namespace Selmelin.Learning.Speaking.Views;
 
 /// <summary>
 /// Speaking 학습 전체 화면 사용자 컨트롤입니다.

@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Speaking.Phases;
+namespace Selmelin.Learning.Speaking.Views.Phases;
 
 /// <summary>Speaking 결과 Phase 화면.</summary>
 public partial class SpeakingExamResultView : UserControl
