@@ -2,7 +2,6 @@ using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Common.Models.Content.Writing;
 using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Models.Result;
-using Selmelin.WPF.Common.Services.Authentication;
 using Selmelin.WPF.Common.Services.Network;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.Common.ViewModels.Base;
