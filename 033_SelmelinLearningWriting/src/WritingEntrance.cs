@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.Learning.Writing.Services;
 using Selmelin.Learning.Writing.ViewModels;
 using Selmelin.Learning.Writing.Views;
@@ -34,6 +36,7 @@ public static class WritingModule
         services.AddSingleton<IScreenEntry, WritingEntrance>();
         services.AddScoped<WritingLearningViewModel>();
 
+        services.TryAddSingleton<IWritingAnswerGrader>(sp => sp.GetRequiredService<ScoringService>());
         services.AddTransient<ViewModels.Phases.WritingStep4_TestViewModel>();
         services.AddTransient<ViewModels.Phases.WritingStep5_ResultViewModel>();
 

@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Writing.Phases;
+namespace Selmelin.Learning.Writing.Views.Phases;
 
 /// <summary>
 /// 라이팅 5단계: 단어·문장 테스트 결과 화면 뷰

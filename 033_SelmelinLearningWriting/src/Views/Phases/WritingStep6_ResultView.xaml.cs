@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Writing.Phases;
+namespace Selmelin.Learning.Writing.Views.Phases;
 
 /// <summary>
 /// 라이팅 6단계: 패턴 테스트 결과 화면 뷰

@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Writing.Phases;
+namespace Selmelin.Learning.Writing.Views.Phases;
 
 /// <summary>
 /// 라이팅 6단계: N회 반복 패턴 테스트 뷰

@@ -1,9 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Selmelin.WPF.Academy.ViewModels.Academy.Writing.Phases;
+using Selmelin.Learning.Writing.ViewModels.Phases;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Writing.Phases;
+namespace Selmelin.Learning.Writing.Views.Phases;
 
 /// <summary>
 /// 라이팅 3단계: 패턴 단어 영작 연습 뷰

@@ -1,9 +1,9 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using ViewModel = Selmelin.WPF.Academy.ViewModels.Academy.Writing.Phases.WritingStep2_VideoViewModel;
+using ViewModel = Selmelin.Learning.Writing.ViewModels.Phases.WritingStep2_VideoViewModel;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Writing.Phases;
+namespace Selmelin.Learning.Writing.Views.Phases;
 
 /// <summary>
 /// 라이팅 2단계: 학습 영상 시청 뷰
