@@ -145,8 +145,8 @@ namespace Selmelin.Learning.Writing.ViewModels.Phases
                 // unrecognised source is logged as "GPT".
                 var source = result.GradingSource switch
                 {
-                    "LEARNED" => "CACHE",
-                    "AUTO" => "ORIGIN",
+                    "CACHE" => "CACHE",
+                    "ORIGIN" => "ORIGIN",
                     _ => "GPT",
                 };
                 await _dataDb.InsertWritingLogAsync(_resultId, _studentId, q.SentenceId,
