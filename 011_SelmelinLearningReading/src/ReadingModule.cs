@@ -14,6 +14,8 @@ public static class ReadingModule
     public static IServiceCollection AddReadingModule(this IServiceCollection services)
     {
         services.AddScoped<ReadingResultStore>();
+        services.AddScoped<ReadingSyntaxRule>();
+        services.AddScoped<ReadingSyntaxNarrator>();
         services.AddSingleton<IResultOutbox, ReadingResultOutbox>();
         services.AddSingleton<IScreenEntry, ReadingEntrance>();
         services.AddSingleton<IScreenDictionary, ReadingDictionary>();

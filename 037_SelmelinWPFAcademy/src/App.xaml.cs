@@ -18,7 +18,7 @@ using Selmelin.WPF.Academy.ViewModels.Academy.Ebooks;
 using Selmelin.Learning.Grammar.Services;
 using Selmelin.Learning.Grammar.ViewModels;
 using Selmelin.WPF.Academy.ViewModels.Academy.Listening.Phases;
-using Selmelin.WPF.Academy.ViewModels.Academy.Reading;
+using Selmelin.Learning.Reading.ViewModels;
 using Selmelin.WPF.Academy.ViewModels.Academy.Speaking;
 using Selmelin.WPF.Academy.ViewModels.Academy.Speaking.Phases;
 using Selmelin.Learning.Syntax.Services;

@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using Selmelin.Learning.Reading.Services;
-using Selmelin.Learning.Reading.Services.ReadingSyntaxRule;
+using static Selmelin.Learning.Reading.Services.ReadingSyntaxRule;
 using Selmelin.WPF.Common.ViewModels.Base;
 
 namespace Selmelin.Learning.Reading.ViewModels.Phases;

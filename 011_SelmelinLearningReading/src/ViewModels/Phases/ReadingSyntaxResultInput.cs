@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Selmelin.Learning.Reading.Services.ReadingSyntaxRule;
+using static Selmelin.Learning.Reading.Services.ReadingSyntaxRule;
 using Selmelin.WPF.Common.ViewModels.Base;
 
 namespace Selmelin.Learning.Reading.ViewModels.Phases;

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Selmelin.Learning.Grammar.ViewModels;
 using Selmelin.WPF.Academy.ViewModels.Academy.Listening;
-using Selmelin.WPF.Academy.ViewModels.Academy.Reading;
+using Selmelin.Learning.Reading.ViewModels;
 using Selmelin.WPF.Academy.ViewModels.Academy.Speaking;
 using Selmelin.Learning.Syntax.ViewModels;
 using Selmelin.Learning.Word.ViewModels;
@@ -10,7 +10,7 @@ using Selmelin.WPF.Academy.ViewModels.Layout;
 using Selmelin.WPF.Academy.Views.Academy;
 using Selmelin.Learning.Grammar.Views;
 using Selmelin.WPF.Academy.Views.Academy.Listening;
-using Selmelin.WPF.Academy.Views.Academy.Reading;
+using Selmelin.Learning.Reading.Views;
 using Selmelin.WPF.Academy.Views.Academy.Speaking;
 using Selmelin.Learning.Syntax.Views;
 using Selmelin.Learning.Word.Views;

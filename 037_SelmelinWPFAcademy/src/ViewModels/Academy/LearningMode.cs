@@ -5,7 +5,7 @@ using System.Windows.Threading;
 using System.Text.Json;
 using System.Net.Http;
 using Selmelin.WPF.Common.Services.Security;
-using Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
+using Selmelin.Learning.Reading.ViewModels.Phases;
 using Selmelin.WPF.Academy.ViewModels.Academy.Writing.Utils;
 using Selmelin.WPF.Common.Diagnostics.Poly;
 

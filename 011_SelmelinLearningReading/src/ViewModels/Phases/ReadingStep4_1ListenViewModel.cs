@@ -7,11 +7,10 @@ using System.Threading.Tasks;
 using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Kit.Audio.Scoring;
-using Selmelin.WPF.Academy.ViewModels.Learning.Base;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
+namespace Selmelin.Learning.Reading.ViewModels.Phases
 {
     /// <summary>
     /// 리딩 Step 4-1 ViewModel — 듣고 따라 말하기 (반복)
@@ -152,7 +151,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
 
                     // Recording observes the same token, so StopFlow or Dispose ends a recording
                     // in progress.
-                    var recordingResult = await _recorder.RecordAsync(maxAttempts: 20, ct: ct);
+                    var recordingResult = await _recorder.RecordAsync(maxSeconds: 20, ct: ct);
 
                     // Reset before the cancellation check so the recording indicator and stop
                     // sound happen even when the flow is being stopped.

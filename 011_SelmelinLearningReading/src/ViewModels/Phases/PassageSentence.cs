@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
+namespace Selmelin.Learning.Reading.ViewModels.Phases
 {
     /// <summary>
     /// One sentence of the passage, holding every token in order, targets and plain words alike.

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
+namespace Selmelin.Learning.Reading.ViewModels.Phases;
 
 /// <summary>
 /// Summary over every chunk of every sentence. Values are computed once and do not follow later

@@ -3,7 +3,7 @@ using Selmelin.WPF.Common.ViewModels.Base;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Models.Content.Reading;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
+namespace Selmelin.Learning.Reading.ViewModels.Phases
 {
     public class ReadingSessionStartViewModel : BaseViewModel
     {
@@ -42,7 +42,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
         public async Task InitializeAsync(int unitId, ContentDatabaseService contentDb)
         {
             var unit   = await contentDb.GetReadingUnitByIdAsync(unitId);
-            var course = await contentDb.GetReadingCourseNameAsync(unit?.CourseId ?? 0);
+            var course = await contentDb.GetReadingCourseNameAsync(unit?.BookId ?? 0);
  
             CourseName = course ?? "";
             UnitTitle  = unit?.UnitTitle ?? "";

@@ -5,7 +5,7 @@ using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 using Selmelin.Learning.Kit.Audio.Scoring;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
+namespace Selmelin.Learning.Reading.ViewModels.Phases;
 
 /// <summary>
 /// Chunk translation step: each sentence is scored by the scorer once its last chunk is entered.

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
+namespace Selmelin.Learning.Reading.ViewModels.Phases;
 
 /// <summary>
 /// Vocabulary step: the student types each word in shuffled order, and a result must be shown

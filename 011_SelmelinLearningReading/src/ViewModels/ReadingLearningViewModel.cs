@@ -1,17 +1,11 @@
-using Microsoft.Extensions.DependencyInjection;
+using System.Diagnostics;
+using Selmelin.Learning.Contract;
 using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Kit.Audio.Scoring;
 using Selmelin.Learning.Kit.Scoring;
-using Selmelin.WPF.Academy.Services.Learning.Sessions;
-using Selmelin.WPF.Academy.Services.Network;
-using Selmelin.WPF.Academy.Services.Network.ApiClients;
-using Selmelin.WPF.Academy.Services.Ui;
-using Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
-using Selmelin.Learning.Syntax.Services;
-using Selmelin.Learning.Syntax.ViewModels.Phases;
-using Selmelin.WPF.Academy.ViewModels.Layout;
-using Selmelin.WPF.Academy.Views.Academy;
+using Selmelin.Learning.Reading.Services;
+using Selmelin.Learning.Reading.ViewModels.Phases;
 using Selmelin.WPF.Common.ViewModels.Base;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.Models.Content.Syntax;
@@ -19,10 +13,9 @@ using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Models.Result;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.App;
-using AcademyContext = Selmelin.WPF.Common.Services.App.AcademyContext;
 using Selmelin.WPF.Common.Services.Navigation;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading;
+namespace Selmelin.Learning.Reading.ViewModels;
 
 // === ReadingLearningViewModel 시작 ===
 /// <summary>
@@ -43,18 +36,20 @@ public class ReadingLearningViewModel : BaseViewModel
     private readonly ISoundEffectPlayer _soundEffects;
     private readonly IAudioRecorder _recorder;
     private readonly IReadingListenScorer _listenScorer;
-    private readonly SyntaxSessionService _syntaxSession;
+    private readonly ReadingSyntaxRule _syntaxRule;
     private readonly ScoringService _scoringService;
-    private readonly ResultSyncService _resultSync;
-    private readonly AppHeaderViewModel _headerVm;
-    private readonly LearningSessionApiClient _sessionClient;
-    private readonly AcademyContext _academyContext;
-    private LearningSessionScope? _scope;
+    private readonly ReadingSyntaxNarrator _narrator;
+    private readonly ILearningHost _host;
+    private readonly ReadingResultStore _store;
+    private LearningTicket? _ticket;
     private List<SyntaxSentence>? _step6ExamSentences;
+    private int _step6Level = 1;
 
-    // === HeaderVm 시작 ===
-    public AppHeaderViewModel HeaderVm => _headerVm;
-    // === HeaderVm 끝 ===
+    /// <summary>Set by the entrance before initialization, so the clock covers the whole opening.</summary>
+    public Stopwatch? EntryClock { get; set; }
+
+    /// <summary>An extra (bonus) unit from the READING key, or null for the regular lesson.</summary>
+    public ExtraUnit? Extra { get; set; }
 
     // === CurrentPhaseViewModel 시작 ===
     private BaseViewModel? _currentPhaseViewModel;
@@ -95,12 +90,11 @@ public class ReadingLearningViewModel : BaseViewModel
         ISoundEffectPlayer soundEffects,
         IAudioRecorder recorder,
         IReadingListenScorer listenScorer,
-        SyntaxSessionService syntaxSession,
+        ReadingSyntaxRule syntaxRule,
         ScoringService scoringService,
-        ResultSyncService resultSync,
-        AppHeaderViewModel headerVm,
-        LearningSessionApiClient sessionClient,
-        AcademyContext academyContext)
+        ReadingSyntaxNarrator narrator,
+        ILearningHost host,
+        ReadingResultStore store)
     {
         _services = services;
         _session = session;
@@ -114,12 +108,17 @@ public class ReadingLearningViewModel : BaseViewModel
         _soundEffects = soundEffects;
         _recorder = recorder;
         _listenScorer = listenScorer;
-        _syntaxSession = syntaxSession;
+        _syntaxRule = syntaxRule;
         _scoringService = scoringService;
-        _resultSync = resultSync;
-        _headerVm = headerVm;
-        _sessionClient = sessionClient;
-        _academyContext = academyContext;
+        _narrator = narrator;
+        _host = host;
+        _store = store;
+    }
+
+    public void StopAudio()
+    {
+        _audioPlayer.Stop();
+        _narrator.Cancel();
     }
     // === ReadingLearningViewModel 생성자 끝 ===
 
@@ -144,7 +143,7 @@ public class ReadingLearningViewModel : BaseViewModel
             OnSessionCompleted();
             return;
         }
-        CurrentCourseId = CurrentUnit.CourseId;
+        CurrentCourseId = CurrentUnit.BookId;
 
         // === 재응시/이어하기: 미완료 결과(P)가 있으면 그것을 재사용, 없으면 새로 생성 ===
         // 과거 완료(F) 레코드와 무관하게 진행중 레코드만 재사용한다.
@@ -193,18 +192,21 @@ public class ReadingLearningViewModel : BaseViewModel
     private async Task JumpToStepAsync(int currentStep)
     {
         // === 세션 시작(최초 1회) 시작 ===
-        if (_scope == null)
+        if (_ticket == null)
         {
-            // The learning scope is created once, on the first jump, and reused for every later
-            // screen; OnSessionCompleted completes it and clears it.
-            _scope = new LearningSessionScope(_sessionClient);
+            // The session is started with the host once, on the first jump; it finds the result row
+            // made by InitializeAsync through the store, and OnSessionCompleted ends it.
             int sid = _session.CurrentStudent?.StudentId ?? 0;
-            // With no student id the scope object still exists but is never started or registered
-            // with the header, though it is still completed at the end.
             if (sid > 0)
             {
-                await _scope.StartAsync(_academyContext.Code, sid, "READING");
-                _headerVm.RegisterLearningScope(_scope);
+                _store.BookId = CurrentCourseId;
+                _ticket = await _host.StartAsync(_store, new LearningSlot
+                {
+                    Module = "READING",
+                    UnitNo = CurrentUnitId,
+                    IsExtra = Extra != null,
+                    ExtraId = Extra?.ExtraId ?? 0
+                });
             }
         }
         // === 세션 시작(최초 1회) 끝 ===
@@ -347,9 +349,9 @@ public class ReadingLearningViewModel : BaseViewModel
             await _dataDb.UpdateReadingProgressAsync(_session.CurrentStudent.StudentId, CurrentUnitId, 3);
 
             // === [Read & Look Up 로그 저장] 시작 ===
-            var logs = new List<Common.Models.Log.ReadingLogEntry>
+            var logs = new List<ReadingLogEntry>
             {
-                new Common.Models.Log.ReadingLogEntry
+                new ReadingLogEntry
                 {
                     // One synthetic log row marks the read-through as done, always counted as
                     // correct with a score of 100.
@@ -584,7 +586,7 @@ public class ReadingLearningViewModel : BaseViewModel
     private async Task ShowStep5FillAsync()
     {
         // === [그래머 카드 조회] Content DB에서 카드 조회 시작 ===
-        Common.Models.Content.Reading.ReadingGrammarCard? card = null;
+        ReadingGrammarCard? card = null;
         // A failed card lookup is treated like a missing card, so the grammar test still gets its
         // chance.
         try
@@ -620,7 +622,7 @@ public class ReadingLearningViewModel : BaseViewModel
     private async Task ShowStep5_2GrammarTestAsync()
     {
         // === [문법 카드 및 시험 문항 조회] Content DB ===
-        Common.Models.Content.Reading.ReadingGrammarCard? card = null;
+        ReadingGrammarCard? card = null;
         try
         {
             // The card is read again here because this method is also entered directly when the
@@ -640,7 +642,7 @@ public class ReadingLearningViewModel : BaseViewModel
             return;
         }
 
-        var questions = new List<Common.Models.Content.Reading.ReadingGrammarTestQuestion>();
+        var questions = new List<ReadingGrammarTestQuestion>();
         try
         {
             questions = await _contentDb.GetReadingGrammarTestQuestionsAsync(card.CardId);
@@ -731,15 +733,21 @@ public class ReadingLearningViewModel : BaseViewModel
         // 시험 문장 목록을 저장해 두어 결과 처리 시 활용 (첫 문장 제외됨)
         _step6ExamSentences = examSentences;
 
-        // Palette level 1 is used for both the study and exam screens so their colors match.
-        var langColors = _syntaxSession.GetLevelPalette(1);
-        var studyVm = new SyntaxStudyViewModel(studySentences, CurrentCourseId, langColors, _syntaxSession);
+        // The demo sentence's pattern picks the syntax level and unit whose guide lines it follows;
+        // the exam uses the same level, so both screens show the same buttons.
+        var match = ReadingSyntaxGuideRule.MatchUnit(studySentences[0].GetSyntaxChunks());
+        _step6Level = match.Level;
+        var guide = ReadingSyntaxGuideRule.ForReading(match, await _syntaxRule.GetCourseUnitsAsync(match.Level));
+        var langColors = _syntaxRule.GetDemoPalette(_step6Level);
+        var studyVm = new ReadingStep6_1SyntaxDemoViewModel(studySentences, CurrentUnit?.UnitTitle ?? "", CurrentCourseId,
+            CurrentUnitId, guide, langColors, _narrator);
         studyVm.OnNextRequested = () => { _ = ShowStep6ExamAsync(); };
 
-        await studyVm.InitializeAsync();
         await UpdateHeaderContextAsync(true);
 
         CurrentPhaseViewModel = studyVm;
+        // The demo plays on its own; awaiting it would hold the screen until it ends.
+        _ = studyVm.InitializeAsync();
     }
 
     /// <summary>
@@ -755,8 +763,9 @@ public class ReadingLearningViewModel : BaseViewModel
             return;
         }
 
-        var langColors = _syntaxSession.GetLevelPalette(1);
-        var examVm = new SyntaxExamViewModel(_step6ExamSentences, CurrentCourseId, langColors, _syntaxSession, _scoringService);
+        var langColors = _syntaxRule.GetDemoPalette(_step6Level);
+        var examVm = new ReadingStep6_2SyntaxExamViewModel(_step6ExamSentences, CurrentCourseId, langColors,
+            _syntaxRule.LoadKoreanAnswersAsync, _scoringService, _step6Level, CurrentUnit?.UnitTitle);
         examVm.OnNextRequested = () =>
         {
             var results = examVm.Results;
@@ -772,19 +781,19 @@ public class ReadingLearningViewModel : BaseViewModel
     /// <summary>
     /// Step 6 결과 화면 (SyntaxPractice 패턴)
     /// </summary>
-    private async Task ShowStep6ResultAsync(IReadOnlyList<SyntaxSessionService.SyntaxSentenceResult> examResults)
+    private async Task ShowStep6ResultAsync(IReadOnlyList<ReadingSyntaxRule.ReadingSyntaxSentenceResult> examResults)
     {
         // Guards against a null field, so the loop below simply produces no inputs.
         if (_step6ExamSentences == null) _step6ExamSentences = new List<SyntaxSentence>();
 
-        var inputs = new List<SyntaxResultInput>();
+        var inputs = new List<ReadingSyntaxResultInput>();
         for (int i = 0; i < examResults.Count; i++)
         {
             // Results and exam sentences are paired by index, and any extra results beyond the
             // sentence list are dropped.
             if (i >= _step6ExamSentences.Count) break;
             var s = _step6ExamSentences[i];
-            inputs.Add(new SyntaxResultInput
+            inputs.Add(new ReadingSyntaxResultInput
             {
                 SentenceId = s.SentenceId,
                 EngText = s.EngText,
@@ -808,7 +817,7 @@ public class ReadingLearningViewModel : BaseViewModel
             ? $"[STEP 6] {CurrentUnit.UnitTitle}"
             : $"[STEP 6] Unit {CurrentUnitId}";
 
-        var resultVm = new SyntaxResultViewModel(subtitle, inputs, avgRaw, null, avgRaw);
+        var resultVm = new ReadingStep6_3SyntaxResultViewModel(subtitle, inputs, avgRaw, null, avgRaw);
         resultVm.OnCloseRequested = () =>
         {
             // The same average shown on screen is rounded and stored as the step6 score once the
@@ -825,7 +834,7 @@ public class ReadingLearningViewModel : BaseViewModel
     /// <summary>
     /// Step 6 완료 시 점수와 로그 처리 후 세션 종료
     /// </summary>
-    private async Task CompleteStep6Async(int? score, IReadOnlyList<SyntaxSessionService.SyntaxSentenceResult>? examResults)
+    private async Task CompleteStep6Async(int? score, IReadOnlyList<ReadingSyntaxRule.ReadingSyntaxSentenceResult>? examResults)
     {
         try
         {
@@ -845,7 +854,10 @@ public class ReadingLearningViewModel : BaseViewModel
 
             // The result is marked complete before progress resets to 0, so the next start creates
             // a new result row instead of resuming this one.
-            await _dataDb.MarkReadingResultCompletedAsync(CurrentResultId);
+            if (_ticket != null)
+                await _host.CompleteAsync(new ResultBody { Score = score }, deferSync: true);
+            else
+                await _dataDb.MarkReadingResultCompletedAsync(CurrentResultId);
 
             // 대단원 완료: current_step 리셋 + is_done 최초 완료 시 1
             await _dataDb.UpdateReadingProgressAsync(_session.CurrentStudent.StudentId, CurrentUnitId, 0);
@@ -870,7 +882,7 @@ public class ReadingLearningViewModel : BaseViewModel
         try
         {
             // 결과를 서버에 동기화 (best-effort)
-            await _resultSync.SyncWithImmediateRetryAsync();
+            await _host.SyncNowAsync();
         }
         catch (Exception)
         {
@@ -883,7 +895,7 @@ public class ReadingLearningViewModel : BaseViewModel
     /// <summary>
     /// Step 6 로그 엔트리 리스트 빌드
     /// </summary>
-    private static List<ReadingLogEntry> BuildStep6Logs(IReadOnlyList<SyntaxSessionService.SyntaxSentenceResult> examResults, IReadOnlyList<SyntaxSentence> sentences)
+    private static List<ReadingLogEntry> BuildStep6Logs(IReadOnlyList<ReadingSyntaxRule.ReadingSyntaxSentenceResult> examResults, IReadOnlyList<SyntaxSentence> sentences)
     {
         var logEntries = new List<ReadingLogEntry>();
         // Pairs results with sentences only up to the shorter list, so a count mismatch never
@@ -983,7 +995,8 @@ public class ReadingLearningViewModel : BaseViewModel
     private async Task UpdateHeaderContextAsync(bool isLearning)
     {
         string courseName = await _contentDb.GetReadingCourseNameAsync(CurrentCourseId);
-        _headerVm.SetContext(courseName, CurrentUnit?.UnitTitle, isLearning);
+        _host.SetHeaderContext(courseName, CurrentUnit?.UnitTitle ?? "");
+        _host.SetLearning(isLearning);
     }
 
     /// <summary>
@@ -996,21 +1009,18 @@ public class ReadingLearningViewModel : BaseViewModel
         {
             try
             {
-                // The scope is cleared only after it completes successfully; if completion fails,
-                // the exception is swallowed and the scope stays set.
-                if (_scope != null)
+                // The session is left with the host so the header drops the learning state.
+                if (_ticket != null)
                 {
-                    await _scope.CompleteAsync();
-                    _headerVm.ClearLearningScope();
-                    _scope = null;
+                    _host.StepLeft();
+                    _host.SetLearning(false);
+                    _ticket = null;
                 }
             }
             catch (Exception) { }
 
-            var shellVm = _services.GetRequiredService<AcademyShellViewModel>();
-            // The shell is refreshed before navigating, so the menu shows the updated progress.
-            await shellVm.RefreshCurrentChildAsync();
-            _navigation.Navigate(new AcademyShellView(shellVm));
+            // The host refreshes the dashboard as it opens it, so the menu shows the updated progress.
+            await _host.GoDashboardAsync();
         }
         catch (Exception)
         {

@@ -1,13 +1,13 @@
 using System.Windows.Controls;
 
-namespace Selmelin.WPF.Academy.Views.Academy.Reading.Phases;
+namespace Selmelin.Learning.Reading.Views.Phases;
 
-public partial class ReadingStep5_2GrammarTestView : UserControl
+public partial class ReadingStep5_1FillView : UserControl
 {
     /// <summary>
     /// The view has no code-behind logic; its layout and bindings come from the XAML.
     /// </summary>
-    public ReadingStep5_2GrammarTestView()
+    public ReadingStep5_1FillView()
     {
         InitializeComponent();
     }

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
+namespace Selmelin.Learning.Reading.ViewModels.Phases;
 
 /// <summary>
 /// Translation preview: every item must be revealed before CanGoNext turns true.

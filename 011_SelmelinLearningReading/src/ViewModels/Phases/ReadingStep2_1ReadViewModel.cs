@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases;
+namespace Selmelin.Learning.Reading.ViewModels.Phases;
 
 /// <summary>
 /// Read-along step: every sentence must be clicked at least once before saving is allowed.

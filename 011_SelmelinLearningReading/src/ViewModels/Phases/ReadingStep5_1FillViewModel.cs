@@ -6,11 +6,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;            // DispatcherTimer
 using Selmelin.Learning.Kit.Audio.Playback;
-using Selmelin.WPF.Academy.ViewModels.Learning.Base;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
+namespace Selmelin.Learning.Reading.ViewModels.Phases
 {
     /// <summary>
     /// 리딩 Step 5-1 ViewModel — 빈칸 채우기

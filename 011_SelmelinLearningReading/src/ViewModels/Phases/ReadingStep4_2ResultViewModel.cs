@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
+namespace Selmelin.Learning.Reading.ViewModels.Phases
 {
     /// <summary>
     /// 리딩 Step 4-2 ViewModel — 듣고 따라해보기 결과

@@ -3,7 +3,7 @@ using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
+namespace Selmelin.Learning.Reading.ViewModels.Phases
 {
     /// <summary>
     /// Step5-2 Grammar Test ViewModel. 문제를 순서대로 보여준다.

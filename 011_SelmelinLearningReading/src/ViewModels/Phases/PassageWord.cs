@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using Selmelin.WPF.Common.Models.Content.Reading;
 using Selmelin.WPF.Common.ViewModels.Base;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
+namespace Selmelin.Learning.Reading.ViewModels.Phases
 {
     /// <summary>
     /// Binding state for one passage token. Only target words get commands, a WordItem and a
@@ -89,7 +89,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
             for (int i = 1; i <= TotalRounds; i++)
             {
                 RepDotState state = i < CurrentRound  ? RepDotState.Done
-                                  : i == CurrentRound ? RepDotState.Current
+                                  : i == CurrentRound ? RepDotState.Now
                                   :                     RepDotState.Pending;
                 RepDots.Add(new RepDot { State = state });
             }

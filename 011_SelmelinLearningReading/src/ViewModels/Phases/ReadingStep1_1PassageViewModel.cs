@@ -11,7 +11,7 @@ using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Kit.Scoring;
 
-namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
+namespace Selmelin.Learning.Reading.ViewModels.Phases
 {
     /// <summary>
     /// Drives the passage phase and its meaning quiz: target words are learned in three
@@ -410,7 +410,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
                 word.WordItem!.WordId,
                 word.WordItem.Word,
                 word.MeaningLabel,
-                word.InputAnswer);
+                word.InputAnswer, null, null);
             return result.IsCorrect;
         }
 
@@ -531,7 +531,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Reading.Phases
                 {
                     Fragment = frag,
                     Meaning  = mean,
-                    Role     = isRoot ? DecompRole.Root : DecompRole.Attached
+                    Role     = isRoot ? DecompRole.Root : DecompRole.Affix
                 });
             }
             return list;
