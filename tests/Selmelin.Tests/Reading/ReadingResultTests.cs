@@ -1,0 +1,97 @@
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Selmelin.Learning.Contract;
+using Selmelin.Learning.Reading.Services;
+using Selmelin.WPF.Common.Models.Log;
+using Selmelin.WPF.Common.Services.Database;
+
+namespace Selmelin.Tests.Reading;
+
+public sealed class ReadingResultTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selmelin-reading-").FullName;
+    private readonly DataDatabaseService _db;
+
+    public ReadingResultTests() => _db = new DataDatabaseService(Path.Combine(_dir, "data.db"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task Lesson_row_is_started_stepped_completed_and_sent_with_its_logs_as_one_letter()
+    {
+        await _db.InitializeAsync();
+        var store = new ReadingResultStore(_db) { BookId = 3 };
+        var outbox = new ReadingResultOutbox(_db);
+
+        var id = await store.StartRowAsync(101, 12, 1);
+        Assert.Equal(new IncompleteRow(id, 1, 0), await store.FindIncompleteAsync(101, 12));
+        await _db.UpdateReadingStep1ScoreAsync(id, 80);
+        await _db.UpdateReadingStep2PassedAsync(id);
+        await _db.UpdateReadingProgressAsync(101, 12, 3);
+        Assert.Equal((12, 3, 0), await _db.GetReadingProgressAsync(101));
+        await _db.InsertReadingLogsAsync(id, 101,
+        [
+            new ReadingLogEntry { StepType = "READ", ItemId = 12, IsCorrect = true, Score = 100 },
+            new ReadingLogEntry
+            {
+                StepType = "SYNTAX", ItemId = 7, StudentInput = "소년은 / ", Score = 60,
+                Chunks = [new ReadingLogChunkEntry { ChunkIdx = 0, ChunkCode = "S", SyntaxCorrect = true, StudentKorInput = "소년은", KorCorrect = true, KorScore = 100, GradeStep = "CACHE" }],
+            },
+        ]);
+        await _db.UpdateReadingStep6ScoreAsync(id, 60);
+
+        await store.CompleteAsync(id, 300, new ResultBody { Score = 60 });
+        Assert.Equal(1, await store.MaxCompletedInningAsync(101, 12));
+        Assert.Null(await store.FindIncompleteAsync(101, 12));
+
+        var letter = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+        Assert.Equal(await store.ResultUidAsync(id), letter.Key);
+        Assert.Equal((true, 70, 3), (letter.Head!.IsCompleted, letter.Head.Score, letter.Head.Level));
+        var body = JsonSerializer.SerializeToElement(letter.Body);
+        Assert.Equal((80, 1, 300), (body.GetProperty("step1_score").GetInt32(), body.GetProperty("step2_passed").GetInt32(), body.GetProperty("duration_sec").GetInt32()));
+        var logs = body.GetProperty("logs");
+        Assert.Equal(2, logs.GetArrayLength());
+        Assert.Equal("CACHE", logs[1].GetProperty("chunks")[0].GetProperty("grade_step").GetString());
+
+        await outbox.AcceptedAsync(letter, default);
+        Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+    }
+
+    [Fact]
+    public async Task Row_sent_in_progress_goes_again_once_completed_and_a_refused_one_stays_back()
+    {
+        await _db.InitializeAsync();
+        var store = new ReadingResultStore(_db);
+        var outbox = new ReadingResultOutbox(_db);
+        var id = await store.StartRowAsync(101, 12, 1);
+
+        var early = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+        await _db.MarkReadingResultCompletedAsync(id);
+        await outbox.AcceptedAsync(early, default);
+
+        var done = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+        Assert.True(done.Head!.IsCompleted);
+        Assert.Null(done.Head.Score);
+        await outbox.RejectedAsync(done);
+        Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+    }
+
+    [Fact]
+    public async Task Finished_unit_moves_the_reading_place_to_the_next_unit_once_a_day()
+    {
+        await _db.InitializeAsync();
+        await _db.UpdateReadingProgressAsync(101, 1, 6);
+        Assert.Equal((1, 6, 0), await _db.GetReadingProgressAsync(101));
+
+        await _db.UpdateReadingProgressAsync(101, 1, 0);
+        await _db.MarkUnitStudiedAsync(101, "READING", true, 1);
+        Assert.Equal((2, 0, 0), await _db.GetReadingProgressAsync(101));
+
+        await _db.MarkUnitStudiedAsync(101, "READING", false, 1);
+        Assert.Equal((2, 0, 0), await _db.GetReadingProgressAsync(101));
+    }
+}
