@@ -36,13 +36,16 @@ using Selmelin.WPF.Academy.ViewModels.Academy.Writing;
 using Selmelin.WPF.Academy.ViewModels.Academy.LevelTest.Phases;
 using Selmelin.WPF.Academy.ViewModels.Academy.LevelTest;
 using Selmelin.WPF.Common.Extensions;
-using Selmelin.WPF.Common.Models.Realtime;
+using Selmelin.WPF.AppHost.Extensions;
+using Selmelin.WPF.AppHost.Models.Realtime;
 using Selmelin.WPF.Common.Services.Auth;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.Navigation;
-using Selmelin.WPF.Common.Services.Realtime;
+using Selmelin.WPF.AppHost.Services.Realtime;
 using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Services.System;
+using Selmelin.WPF.AppHost.ViewModels.Startup;
+using Selmelin.WPF.AppHost.Services.Network;
 
 namespace Selmelin.WPF.Academy;
 
@@ -186,7 +189,7 @@ public partial class App : Application
     {
         // Selmelin.WPF.Common의 공통 인프라(HTTP, 설정, 로깅, 인증, Result) 등록.
         // appSource: "academy" (appsettings.json의 로그 파일명 및 ApiBaseUrl 해석에 사용).
-        services.AddCommonInfrastructure("academy");
+        services.AddHostInfrastructure("academy");
 
 
         // ViewModels

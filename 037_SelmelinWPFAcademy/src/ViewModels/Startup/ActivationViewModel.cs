@@ -3,6 +3,8 @@ using Selmelin.WPF.Common.Services.Network;
 using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.Common.ViewModels.Base;
+using Selmelin.WPF.CentralClient.Services.Network;
+using Selmelin.WPF.CentralClient.Services.Security;
 
 namespace Selmelin.WPF.Academy.ViewModels.Startup;
 

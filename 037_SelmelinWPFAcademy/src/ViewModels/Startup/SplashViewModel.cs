@@ -5,6 +5,8 @@ using Selmelin.WPF.Common.Services.Navigation;
 using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.Common.ViewModels.Base;
+using Selmelin.WPF.AppHost.ViewModels.Startup;
+using Selmelin.WPF.CentralClient.Services.Security;
 
 namespace Selmelin.WPF.Academy.ViewModels.Startup
 {
@@ -93,9 +95,9 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
             await _updateService.CheckContentUpdateAsync();
 
             // 앱(EXE) 업데이트 확인 — 콘텐츠 다운로드 후, 위치 인증 전에 점검
-            var appStatus = await _updateService.CheckAppUpdateAsync(ThisAppType);
-            // Only ForceUpdateRequired stops startup; any other status continues.
-            if (appStatus == AppUpdateStatus.ForceUpdateRequired)
+            var appStatus = (await _updateService.CheckAppUpdateAsync(ThisAppType)).Status;
+            // Only ForceUpdate stops startup; any other status continues.
+            if (appStatus == AppUpdateStatus.ForceUpdate)
             {
                 // 강제 업데이트 — 앱 시작 차단 (체크마다 통신이라 새 버전을 다시 확인해 허용 시 풀림)
                 StatusMessage = "필수 업데이트가 있습니다. 인터넷 연결 후 앱을 재시작해 주세요.";

@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using Selmelin.WPF.Academy.ViewModels.Startup;
+using Selmelin.WPF.AppHost.ViewModels.Startup;
 
 namespace Selmelin.WPF.Academy.Views.Startup;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -9,6 +10,8 @@ using Selmelin.WPF.Common.Services.Interfaces;
 using Selmelin.WPF.Common.Services.Network;
 using Selmelin.WPF.Common.Services.Security;
 using Selmelin.Learning.Kit.Network;
+using Selmelin.WPF.AppHost.Services.Network;
+using Selmelin.WPF.CentralClient.Services.Security;
 
 namespace Selmelin.WPF.Academy.Services.Network.Gpt
 {
