@@ -37,6 +37,7 @@ using Selmelin.WPF.Academy.ViewModels.Academy.LevelTest.Phases;
 using Selmelin.WPF.Academy.ViewModels.Academy.LevelTest;
 using Selmelin.WPF.Common.Extensions;
 using Selmelin.WPF.AppHost.Extensions;
+using Selmelin.Learning.Scenes;
 using Selmelin.WPF.AppHost.Models.Realtime;
 using Selmelin.WPF.Common.Services.Auth;
 using Selmelin.WPF.Common.Services.Database;
@@ -190,6 +191,7 @@ public partial class App : Application
         // Selmelin.WPF.Common의 공통 인프라(HTTP, 설정, 로깅, 인증, Result) 등록.
         // appSource: "academy" (appsettings.json의 로그 파일명 및 ApiBaseUrl 해석에 사용).
         services.AddHostInfrastructure("academy");
+        services.AddScenesModule();
 
 
         // ViewModels

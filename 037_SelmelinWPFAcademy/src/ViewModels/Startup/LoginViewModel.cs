@@ -12,6 +12,7 @@ using Selmelin.WPF.Common.Services.Navigation;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.Common.ViewModels.Base;
 using Microsoft.Extensions.DependencyInjection;
+using Selmelin.Learning.Contract;
 
 namespace Selmelin.WPF.Academy.ViewModels.Startup
 {
@@ -124,6 +125,9 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
                 () => !IsLoading);
 
             EnterLevelTestCommand = new RelayCommand(async () => await EnterLevelTestAsync());
+
+            // 오늘의 장면을 로그인 화면 뒤에 세운다 — 못 세워도 로그인은 그대로 된다.
+            services.GetRequiredService<ILoginScene>().Change(System.DateTime.Now);
         }
 
         /// <summary>
