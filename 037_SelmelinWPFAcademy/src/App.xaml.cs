@@ -39,13 +39,16 @@ using Selmelin.Learning.Writing.ViewModels.Phases;
 using Selmelin.Learning.Writing.ViewModels;
 using Selmelin.WPF.Common.Extensions;
 using Selmelin.WPF.AppHost.Extensions;
-using Selmelin.WPF.Common.Models.Realtime;
+using Selmelin.Learning.Scenes;
+using Selmelin.WPF.AppHost.Models.Realtime;
 using Selmelin.WPF.Common.Services.Auth;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.Navigation;
-using Selmelin.WPF.Common.Services.Realtime;
+using Selmelin.WPF.AppHost.Services.Realtime;
 using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Services.System;
+using Selmelin.WPF.AppHost.ViewModels.Startup;
+using Selmelin.WPF.AppHost.Services.Network;
 
 namespace Selmelin.WPF.Academy;
 
@@ -190,6 +193,7 @@ public partial class App : Application
         // Selmelin.WPF.Common의 공통 인프라(HTTP, 설정, 로깅, 인증, Result) 등록 — 학습 호스트·화면 러너·결과 루프를 함께.
         // appSource: "academy" (appsettings.json의 로그 파일명 및 ApiBaseUrl 해석에 사용).
         services.AddHostInfrastructure("academy");
+        services.AddScenesModule();
 
 
         // ViewModels
