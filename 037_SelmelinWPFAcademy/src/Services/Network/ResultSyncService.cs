@@ -100,7 +100,7 @@ namespace Selmelin.WPF.Academy.Services.Network
 
         private async Task SyncPendingWordResultsInternalAsync()
         {
-            var pendingResults = await _dataDb.GetPendingWordResultsAsync();
+            var pendingResults = await _dataDb.GetPendingWordResultsAsync(ResultLoop.Limit);
             if (pendingResults.Count == 0) return;
 
             // Each result gets its own try, so a failure on one ResultId is logged and the loop
@@ -181,7 +181,7 @@ namespace Selmelin.WPF.Academy.Services.Network
                         // Marking happens only after the server confirmed. If this write fails,
                         // the row is still pending, and the same result is posted again on the
                         // next pass.
-                        await _dataDb.MarkWordResultSentAsync(r.ResultId);
+                        await _dataDb.MarkWordResultSentAsync(r.ResultId, r.Step1_1Passed, r.Step1_2Passed, r.Step1_3Passed, r.IsCompleted);
                         _log.Info($"[전송 완료-단어] ResultId={r.ResultId} (logs={logs.Count}, statuses={statuses.Count})");
                     }
                     else
@@ -202,7 +202,7 @@ namespace Selmelin.WPF.Academy.Services.Network
         {
             // Same send, check and mark sequence as the word results, against the grammar
             // endpoint.
-            var pendingResults = await _dataDb.GetPendingGrammarResultsAsync();
+            var pendingResults = await _dataDb.GetPendingGrammarResultsAsync(ResultLoop.Limit);
             if (pendingResults.Count == 0) return;
 
             foreach (var r in pendingResults)
@@ -252,7 +252,7 @@ namespace Selmelin.WPF.Academy.Services.Network
                     var element = JsonSerializer.Deserialize<JsonElement>(respText);
                     if (element.TryGetProperty("success", out var success) && success.GetBoolean())
                     {
-                        await _dataDb.MarkGrammarResultSentAsync(r.ResultId);
+                        await _dataDb.MarkGrammarResultSentAsync(r.ResultId, r.LastStepNo, r.IsCompleted);
                         _log.Info($"[전송 완료-문법] ResultId={r.ResultId} (logs={logs.Count}, masteries={masteries.Count})");
                     }
                     else
@@ -269,7 +269,7 @@ namespace Selmelin.WPF.Academy.Services.Network
 
         private async Task SyncPendingSyntaxResultsInternalAsync()
         {
-            var pendingResults = await _dataDb.GetPendingSyntaxResultsAsync();
+            var pendingResults = await _dataDb.GetPendingSyntaxResultsAsync(ResultLoop.Limit);
             if (pendingResults.Count == 0) return;
 
             foreach (var r in pendingResults)
@@ -353,7 +353,7 @@ namespace Selmelin.WPF.Academy.Services.Network
                     var element = JsonSerializer.Deserialize<JsonElement>(respText);
                     if (element.TryGetProperty("success", out var success) && success.GetBoolean())
                     {
-                        await _dataDb.MarkSyntaxResultSentAsync(r.ResultId);
+                        await _dataDb.MarkSyntaxResultSentAsync(r.ResultId, r.LastStepNo, r.IsCompleted);
                         _log.Info($"[전송 완료-구문] ResultId={r.ResultId} (logs={logs.Count}, chunks={totalChunks}, masteries={masteries.Count})");
                     }
                     else
@@ -374,7 +374,7 @@ namespace Selmelin.WPF.Academy.Services.Network
 
         private async Task SyncPendingReadingResultsInternalAsync()
         {
-            var pendingResults = await _dataDb.GetPendingReadingResultsAsync();
+            var pendingResults = await _dataDb.GetPendingReadingResultsAsync(ResultLoop.Limit);
             if (pendingResults.Count == 0) return;
 
             foreach (var r in pendingResults)
@@ -420,7 +420,7 @@ namespace Selmelin.WPF.Academy.Services.Network
                     var payload = new
                     {
                         studentId = r.StudentId,
-                        courseId = r.CourseId,
+                        courseId = r.BookId,
                         unitNo = r.UnitNo,
                         step1Score = r.Step1Score,
                         step2Passed = r.Step2Passed,
@@ -445,7 +445,7 @@ namespace Selmelin.WPF.Academy.Services.Network
                     var element = JsonSerializer.Deserialize<JsonElement>(respText);
                     if (element.TryGetProperty("success", out var success) && success.GetBoolean())
                     {
-                        await _dataDb.MarkReadingResultSentAsync(r.ResultId);
+                        await _dataDb.MarkReadingResultSentAsync(r.ResultId, r.IsCompleted == 1);
                         // totalChunks here is the sum of chunk rows across all reading logs of
                         // this result.
                         _log.Info($"[전송 완료-리딩] ResultId={r.ResultId} (logs={logs.Count}, chunks={totalChunks})");
@@ -468,7 +468,7 @@ namespace Selmelin.WPF.Academy.Services.Network
 
         private async Task SyncPendingSpeakingResultsInternalAsync()
         {
-            var pendingResults = await _dataDb.GetPendingSpeakingResultsAsync();
+            var pendingResults = await _dataDb.GetPendingSpeakingResultsAsync(ResultLoop.Limit);
             if (pendingResults.Count == 0) return;
 
             foreach (var r in pendingResults)
@@ -537,7 +537,7 @@ namespace Selmelin.WPF.Academy.Services.Network
 
         private async Task SyncPendingWritingResultsInternalAsync()
         {
-            var pendingResults = await _dataDb.GetPendingWritingResultsAsync();
+            var pendingResults = await _dataDb.GetPendingWritingResultsAsync(ResultLoop.Limit);
             if (pendingResults.Count == 0) return;
 
             foreach (var r in pendingResults)
@@ -602,7 +602,7 @@ namespace Selmelin.WPF.Academy.Services.Network
                     var element = JsonSerializer.Deserialize<JsonElement>(respText);
                     if (element.TryGetProperty("success", out var success) && success.GetBoolean())
                     {
-                        await _dataDb.MarkWritingResultSentAsync(r.ResultId);
+                        await _dataDb.MarkWritingResultSentAsync(r.ResultId, r.Step1Passed, r.Step2Passed, r.Step3Passed, r.IsCompleted);
                         _log.Info($"[전송 완료-영작] ResultId={r.ResultId} (writeLogs={writeLogs.Count}, speakLogs={speakLogs.Count})");
                     }
                     else

@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Academy.Services.Network;
+using Selmelin.WPF.AppHost.Services.Network;
 using Selmelin.WPF.Academy.Services.Network.ApiClients;
 using Selmelin.WPF.Academy.ViewModels.Academy.Listening.Phases;
 using Selmelin.WPF.Academy.ViewModels.Layout;

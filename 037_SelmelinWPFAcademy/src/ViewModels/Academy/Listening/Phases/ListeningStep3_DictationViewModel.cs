@@ -8,6 +8,7 @@ using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.ViewModels.Base;
 using Selmelin.WPF.Academy.Services.Network;
+using Selmelin.WPF.AppHost.Services.Network;
 using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Kit.Scoring;
 

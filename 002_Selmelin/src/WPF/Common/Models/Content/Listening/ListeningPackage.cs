@@ -18,6 +18,7 @@ public class ListeningQuestion
 {
     public long QuestionId { get; set; }
     public int ExamId { get; set; }
+    public int ListId { get; set; }
     public int QueNo { get; set; }
     public int AnswerNo { get; set; }
     public string Direction { get; set; } = "";

@@ -1,0 +1,51 @@
+CREATE TABLE IF NOT EXISTS DATA_LISTENING_RESULT (
+    result_id     INTEGER PRIMARY KEY AUTOINCREMENT,
+    result_uid    TEXT,
+    student_id    INTEGER NOT NULL,
+    unit_no       INTEGER NOT NULL,
+    step1_passed  INTEGER NOT NULL DEFAULT 0,
+    step2_passed  INTEGER NOT NULL DEFAULT 0,
+    step3_passed  INTEGER NOT NULL DEFAULT 0,
+    score_first   INTEGER,
+    score_final   INTEGER,
+    total_count   INTEGER NOT NULL DEFAULT 0,
+    correct_count INTEGER NOT NULL DEFAULT 0,
+    is_completed  INTEGER NOT NULL DEFAULT 0,
+    started_at    TEXT    NOT NULL DEFAULT '',
+    completed_at  TEXT    NOT NULL DEFAULT '',
+    sync_state    INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS IX_DATA_LISTENING_RESULT_STUDENT ON DATA_LISTENING_RESULT (student_id, unit_no);
+
+CREATE TABLE IF NOT EXISTS DATA_LISTENING_LOG (
+    log_id         INTEGER PRIMARY KEY AUTOINCREMENT,
+    result_id      INTEGER NOT NULL,
+    student_id     INTEGER NOT NULL,
+    list_id        INTEGER NOT NULL,
+    que_no         INTEGER NOT NULL,
+    exam_step      INTEGER NOT NULL,
+    student_answer TEXT    NOT NULL DEFAULT '',
+    is_correct     INTEGER NOT NULL DEFAULT 0,
+    answered_at    TEXT    NOT NULL DEFAULT ''
+);
+CREATE INDEX IF NOT EXISTS IX_DATA_LISTENING_LOG_RESULT ON DATA_LISTENING_LOG (result_id);
+
+CREATE TABLE IF NOT EXISTS DATA_LISTENING_DICTATION_LOG (
+    log_id        INTEGER PRIMARY KEY AUTOINCREMENT,
+    result_id     INTEGER NOT NULL,
+    student_id    INTEGER NOT NULL,
+    sentence_id   INTEGER NOT NULL,
+    attempt_count INTEGER NOT NULL DEFAULT 1,
+    is_correct    INTEGER NOT NULL DEFAULT 0,
+    student_input TEXT    NOT NULL DEFAULT '',
+    answered_at   TEXT    NOT NULL DEFAULT ''
+);
+CREATE INDEX IF NOT EXISTS IX_DATA_LISTENING_DICTATION_LOG_RESULT ON DATA_LISTENING_DICTATION_LOG (result_id);
+
+CREATE TABLE IF NOT EXISTS DATA_LISTENING_PROGRESS (
+    student_id      INTEGER PRIMARY KEY,
+    unit_id         INTEGER NOT NULL DEFAULT 0,
+    current_step    INTEGER NOT NULL DEFAULT 0,
+    current_word_no INTEGER NOT NULL DEFAULT 0,
+    updated_at      TEXT    NOT NULL DEFAULT ''
+);
