@@ -1,0 +1,118 @@
+using System.Reflection;
+using Dapper;
+using Microsoft.Data.Sqlite;
+using Selmelin.Learning.Kit.Audio.Playback;
+using Selmelin.WPF.Academy.ViewModels.Academy.Listening.Phases;
+using Selmelin.WPF.AppHost.Services.Network;
+using Selmelin.WPF.Common.Models.Content.Listening;
+using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.System;
+
+namespace Selmelin.Tests.Academy;
+
+/// <summary>The listening test (step 1) and the dictation (step 3) on a SQLite data file; no audio is played.</summary>
+public sealed class ListeningTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selmelin-listening-").FullName;
+    private readonly DataDatabaseService _db;
+    private static readonly ListeningUnit Unit = new() { UnitId = 7, CourseId = 1, UnitTitle = "Unit 7" };
+
+    public ListeningTests() => _db = new DataDatabaseService(Path.Combine(_dir, "data.db"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    private async Task<long> OpenResultAsync()
+    {
+        await _db.InitializeAsync();
+        await _db.EnsureListeningResultExistsAsync(101, Unit.UnitId);
+        return (await _db.GetListeningResultIdAsync(101, Unit.UnitId))!.Value;
+    }
+
+    [Fact]
+    public async Task Test_scores_the_last_answer_of_each_question_and_keeps_the_result_pending()
+    {
+        var resultId = await OpenResultAsync();
+        var vm = new ListeningStep1_TestViewModel(_db, new ContentDatabaseService(new LogService(_dir)), null!,
+            Silent.Of<IAudioPlayer>(), Silent.Of<IAudioCache>());
+        var done = false;
+        vm.OnNextRequested = () => done = true;
+        List<ListeningQuestion> questions =
+        [
+            new() { QueNo = 1, ListId = 11, AnswerNo = 2 },
+            new() { QueNo = 2, ListId = 12, AnswerNo = 4 },
+            new() { QueNo = 3, ListId = 13, AnswerNo = 1 },
+        ];
+        await vm.InitializeAsync(Unit, 101, resultId, questions);
+        foreach (var choice in new[] { 2, 3, 1 })
+            await vm.AnswerAsync(choice);
+
+        Assert.True(done);
+        var logs = await _db.GetListeningLogsByResultIdAsync(resultId);
+        Assert.Equal([true, false, true], logs.Select(l => l.IsCorrect));
+        var result = Assert.Single(await _db.GetPendingListeningResultsAsync());
+        Assert.Equal((1, 67, 67, 3, 2), (result.Step1Passed, result.ScoreFirst, result.ScoreFinal, result.TotalCount, result.CorrectCount));
+
+        var step2 = new ListeningStep2_ResultViewModel();
+        await step2.InitializeAsync(Unit, 101, resultId, questions, logs, new());
+        Assert.Equal(1, step2.WrongCount);
+    }
+
+    [Theory]
+    [InlineData(1, 8, 13)]
+    [InlineData(0, 0, 0)]
+    public void Score_rounds_half_away_from_zero(int correct, int total, int score) =>
+        Assert.Equal(score, ListeningStep1_TestViewModel.Score(correct, total));
+
+    [Fact]
+    public async Task Dictation_skips_an_empty_answer_retries_a_wrong_one_and_reveals_after_three()
+    {
+        var resultId = await OpenResultAsync();
+        var vm = new ListeningStep3_DictationViewModel(_db, new CdnService(null!, null!),
+            Silent.Of<IAudioPlayer>(), Silent.Of<IAudioCache>());
+        var done = false;
+        vm.OnNextRequested = () => done = true;
+        List<ListeningSentence> sentences =
+        [
+            new() { SentenceId = 1, ListId = 11, SentenceNo = 1, SentenceEn = "I went home." },
+            new() { SentenceId = 2, ListId = 11, SentenceNo = 2, SentenceEn = "We like apples." },
+        ];
+        await vm.InitializeAsync(Unit, 101, resultId, 1, sentences);
+
+        Assert.Equal("went", vm.Items.Single(i => i.IsBlank).Word);
+        await TypeAsync(vm, "");
+        await TypeAsync(vm, "gone");
+        Assert.Equal("", vm.Items.Single(i => i.IsBlank).StudentInput);
+        await TypeAsync(vm, "Went");
+        Assert.Equal("apples.", vm.Items.Single(i => i.IsBlank).Word);
+        foreach (var wrong in new[] { "apple", "aples", "apps" })
+            await TypeAsync(vm, wrong);
+
+        Assert.True(done);
+        Assert.Equal([true, false], vm.ProgressMarks);
+        var logs = await _db.GetListeningDictationLogsByResultIdAsync(resultId);
+        Assert.Equal([(1, 2, true, "went"), (2, 3, false, "apples.")],
+            logs.Select(l => (l.SentenceId, l.AttemptCount, l.IsCorrect, l.StudentInput)));
+        Assert.Equal((Unit.UnitId, 3, 2), await _db.GetListeningProgressAsync(101));
+    }
+
+    private static async Task TypeAsync(ListeningStep3_DictationViewModel vm, string text)
+    {
+        foreach (var ch in text) vm.OnCharacterInput(ch);
+        await vm.OnSpacePressedAsync();
+    }
+
+    /// <summary>Audio that does nothing: every call returns at once with a default value.</summary>
+    public class Silent : DispatchProxy
+    {
+        public static T Of<T>() where T : class => Create<T, Silent>();
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.ReturnType == typeof(Task) ? Task.CompletedTask
+            : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType)
+            : null;
+    }
+}
