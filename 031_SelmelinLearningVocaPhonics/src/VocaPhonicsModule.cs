@@ -1,8 +1,14 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Scoring;
+using Selmelin.Learning.Kit.Network;
 using Selmelin.Learning.VocaPhonics.Services;
 using Selmelin.Learning.VocaPhonics.ViewModels;
 using Selmelin.Learning.VocaPhonics.ViewModels.Phases;
+using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
 
 namespace Selmelin.Learning.VocaPhonics;
 
@@ -31,6 +37,13 @@ public static class VocaPhonicsModule
         services.AddSingleton<IResultOutbox, VocaPhonicsResultOutbox>();
         services.AddSingleton<IResultInbox, VocaPhonicsInbox>();
         services.AddSingleton<IScreenEntry, VocaPhonicsEntrance>();
+        services.AddSingleton<VocaPhonicsWordSound>();
+        services.TryAddSingleton<IVocaPhonicsShadowScorer, VocaPhonicsShadowScorer>();
+        services.TryAddSingleton<IRecordingStore, FileRecordingStore>();
+        services.TryAddSingleton<ISpeechGrader, WhisperSpeechGrader>();
+        services.TryAddSingleton<ILevelMoveAck, MiniServerLevelMoveAck>();
+        services.TryAddSingleton<StudentRecordApiClient>();
+        services.TryAddSingleton<LearnedDatabaseService>();
         services.AddScoped<VocaPhonicsIntroViewModel>();
         services.AddScoped<VocaPhonicsLearningViewModel>();
         // Step view models are transient, so each resolve gets fresh state.

@@ -16,8 +16,8 @@ namespace Selmelin.Learning.VocaPhonics.Services
         /// The caller must set this before CompleteAsync; it defaults to empty, which saves a
         /// result with no answers.
         /// </summary>
-        public IReadOnlyList<(long WordId, string Word, bool IsCorrect, string RecognizedText, string AnsweredAt)> Answers { get; set; }
-            = Array.Empty<(long, string, bool, string, string)>();
+        public IReadOnlyList<(long WordId, string Word, bool IsCorrect, string RecognizedText, string? GradingSource)> Answers { get; set; }
+            = Array.Empty<(long, string, bool, string, string?)>();
 
         public VocaPhonicsResultStore(DataDatabaseService dataDb, SessionService session)
         {

@@ -36,14 +36,14 @@ public partial class DataDatabaseService
         return rows;
     }
 
-    /// <summary>그 영역의 레벨과 레벨 이동 대기 표시. 학습 위치가 없으면 null.</summary>
-    public async Task<(int level, int pendingLevelMove)?> GetModuleLevelResetAsync(int studentId, string moduleName)
+    /// <summary>그 영역의 레벨, 레벨 이동 대기 표시와 지금 유닛. 학습 위치가 없으면 null.</summary>
+    public async Task<(int TargetLevel, int ResetType, int CorrectCount)?> GetModuleLevelResetAsync(int studentId, string moduleName)
     {
         await using var conn = await OpenAsync();
-        var rows = await conn.QueryAsync<(int, int)>(
-            "SELECT current_level, pending_level_move FROM DATA_USER_LOC WHERE student_id = @studentId AND module_name = @moduleName",
+        var rows = await conn.QueryAsync<(int, int, int)>(
+            "SELECT current_level, pending_level_move, current_unit FROM DATA_USER_LOC WHERE student_id = @studentId AND module_name = @moduleName",
             new { studentId, moduleName });
-        return rows.Select(r => ((int, int)?)r).FirstOrDefault();
+        return rows.Select(r => ((int, int, int)?)r).FirstOrDefault();
     }
 
     // ── 라이브러리 책 ──
