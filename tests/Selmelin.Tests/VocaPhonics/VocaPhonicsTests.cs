@@ -113,7 +113,7 @@ public sealed class VocaPhonicsTests : IDisposable
     [InlineData("kat", 100, "PASS")]
     [InlineData("dog", 0, "FAIL")]
     [InlineData("", 0, "NO_ATTEMPT")]
-    public void Shadow_score_is_the_letter_match_with_the_word_or_an_alias(string heard, int score, string verdict)
+    public void Shadow_score_is_the_spelling_score_of_what_was_heard_against_the_word_or_an_alias(string heard, int score, string verdict)
     {
         var v = VocaPhonicsShadowScorer.Score(heard, "cat", ["kat"]);
         Assert.Equal((score, verdict), (v.Score, v.Verdict));
