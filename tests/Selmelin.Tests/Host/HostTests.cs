@@ -103,7 +103,6 @@ public sealed class HostTests : IDisposable
     {
         var runner = _services.GetRequiredService<Runner>();
 
-        Assert.True(runner.Has(ScreenKeys.Grammar));
         Assert.Null(await runner.ScreenOpen("NO_SUCH_SCREEN"));
     }
 

@@ -30,8 +30,6 @@ public sealed class Runner
         _log = log;
     }
 
-    public bool Has(string key) => Find(key) is not null;
-
     /// <summary>키의 화면을 새 범위(scope)에서 열어 띄운다. 띄운 화면을 돌려주고, 모르는 키면 null.</summary>
     public async Task<object?> ScreenOpen(string key, Action? onClose = null, ExtraUnit? extra = null,
         VaultOptions? vault = null, DevOptions? dev = null)
