@@ -105,18 +105,6 @@ public static class MiniRoutes
         app.MapPost("/api/client-error", (JsonObject body) => Keep(store, body, "client-error"));
         app.MapPost("/api/client-error/warn-summary", (JsonObject body) => Keep(store, body, "warn-summary"));
 
-        // What the teacher's side writes and the program only reads: judgments, corrections, plans, shelves.
-        app.MapPost("/standin/desk/{list}", (string list, JsonNode body) =>
-        {
-            lock (store.Gate)
-            {
-                var rows = store.DeskOf(list);
-                var items = body is JsonArray a ? a.OfType<JsonObject>().ToList() : [body.AsObject()];
-                foreach (var item in items) rows.Add(item.DeepClone().AsObject());
-                return Results.Json(new { success = true, count = rows.Count });
-            }
-        });
-
         app.MapGet("/api/classroomspotcheck/pending/{studentId:int}", (int studentId) =>
         {
             lock (store.Gate)
