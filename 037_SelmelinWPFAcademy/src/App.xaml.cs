@@ -49,6 +49,19 @@ using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.AppHost.ViewModels.Startup;
 using Selmelin.WPF.AppHost.Services.Network;
+using Selmelin.Learning.Grammar;
+using Selmelin.Learning.History;
+using Selmelin.Learning.LevelTest;
+using Selmelin.Learning.Library;
+using Selmelin.Learning.Phonics;
+using Selmelin.Learning.Points;
+using Selmelin.Learning.Portfolio;
+using Selmelin.Learning.Reading;
+using Selmelin.Learning.Speaking;
+using Selmelin.Learning.Syntax;
+using Selmelin.Learning.VocaPhonics;
+using Selmelin.Learning.Word;
+using Selmelin.Learning.Writing;
 
 namespace Selmelin.WPF.Academy;
 
@@ -194,6 +207,7 @@ public partial class App : Application
         // appSource: "academy" (appsettings.json의 로그 파일명 및 ApiBaseUrl 해석에 사용).
         services.AddHostInfrastructure("academy");
         services.AddScenesModule();
+        services.AddSingleton<LearnedDatabaseService>();
 
 
         // ViewModels
@@ -231,15 +245,15 @@ public partial class App : Application
 
         // API 클라이언트
         services.AddSingleton<LearningSessionApiClient>();
-        services.AddSingleton<LevelTestApiClient>();
 
-        // 학습 세션 서비스
-        services.AddSingleton<WordSessionService>();
-        services.AddSingleton<GrammarSessionService>();
-        services.AddSingleton<SyntaxSessionService>();
-        services.AddSingleton<SpeakingSessionService>();
-        services.AddSingleton<LevelTestSessionService>();
+        // 채점·녹음 — 모듈 등록보다 먼저, 모듈의 TryAdd 가 같은 것을 또 넣지 않게
         services.AddSingleton<ScoringService>();
+        services.AddSingleton<IGrammarAnswerGrader>(sp => sp.GetRequiredService<ScoringService>());
+        services.AddSingleton<ISyntaxKorGrader>(sp => sp.GetRequiredService<ScoringService>());
+        services.AddSingleton<IWritingAnswerGrader>(sp => sp.GetRequiredService<ScoringService>());
+        services.AddSingleton<ISpeechGrader, WhisperSpeechGrader>();
+        services.AddSingleton<IRecordingStore, FileRecordingStore>();
+        services.AddSingleton<ILevelMoveAck, MiniServerLevelMoveAck>();
         // Reading translation is scored by the mock implementation.
         services.AddSingleton<IReadingTranslateScorer, MockReadingTranslateScorer>();
         services.AddSingleton<IWordMeaningScorer, WordMeaningScorer>();
@@ -249,7 +263,6 @@ public partial class App : Application
         // ─── 오디오 서비스 ──────────────────────────────
         services.AddSingleton<IAudioRecorder, NAudioRecorder>();
         services.AddSingleton<IVadDetector, NAudioVadDetector>();
-        services.AddSingleton<CdnService>();
         services.AddSingleton<IAudioCache, AudioCache>();
         services.AddSingleton<IAudioPlayer, AudioPlayer>();
         services.AddSingleton<ISoundEffectPlayer, SoundEffectPlayer>();
@@ -268,49 +281,30 @@ public partial class App : Application
         // WORD 세션 시작 화면 ViewModel
         services.AddSingleton<WordSessionStartViewModel>();
 
-        // WORD (TEST → RESULT 합본 단일 VM)
-        services.AddSingleton<WordLearningViewModel>();
-
-        // GRAMMAR (TEST → RESULT 합본 단일 VM) ─ WORD 패턴 동일
-        services.AddSingleton<GrammarLearningViewModel>();
-
-        // SYNTAX (TEST → RESULT 합본 단일 VM) ─ WORD/GRAMMAR 패턴 동일
-        services.AddSingleton<SyntaxLearningViewModel>();
-
-        // READING (READ1 → READ2 → READ3 합본 단일 VM) ─ WORD/GRAMMAR/SYNTAX 합본 패턴 동일
-        services.AddSingleton<ReadingLearningViewModel>();
-
-        // SPEAKING (START → PRONUNCIATION → TRANSLATION → HAPVIEW 합본 단일 VM)
-        services.AddSingleton<SpeakingLearningViewModel>();
-
-        // WRITING (STEP4 TEST → STEP5 RESULT 합본)
-        services.AddSingleton<WritingLearningViewModel>();
-
         // LISTENING (step1~step3 합본 단일 VM)
         services.AddSingleton<ListeningLearningViewModel>();
-
-        // LEVEL TEST (WORD→GRAMMAR→READING→COMPLETE 합본 단일 VM)
-        services.AddSingleton<LevelTestLearningViewModel>();
-        // These level-test phase view models are transient, so each resolve starts with fresh
-        // state, unlike the singleton LevelTestLearningViewModel.
-        services.AddTransient<LevelTestSessionStartViewModel>();
-        services.AddTransient<LevelTestWordViewModel>();
-        services.AddTransient<LevelTestGrammarViewModel>();
-        services.AddTransient<LevelTestReadingViewModel>();
-        services.AddTransient<LevelTestResultViewModel>();
 
         // LISTENING step1~step3
         services.AddSingleton<ListeningStep1_TestViewModel>();
         services.AddSingleton<ListeningStep2_ResultViewModel>();
         services.AddSingleton<ListeningStep3_DictationViewModel>();
 
-        // WRITING (Step4→Step5)
-        services.AddTransient<WritingStep4_TestViewModel>();
-        services.AddTransient<WritingStep5_ResultViewModel>();
-
-        // SPEAKING 세션 시작
-        services.AddTransient<SpeakingSessionStartViewModel>();
         services.AddSingleton<OrientationViewModel>();
+
+        // 학습 모듈 — 저마다 입구(IScreenEntry)·결과 저장·보낼 글함과 화면 ViewModel 을 등록한다
+        services.AddGrammarModule();
+        services.AddHistoryModule();
+        services.AddLevelTestModule();
+        services.AddLibraryModule();
+        services.AddPhonicsModule();
+        services.AddPointsModule();
+        services.AddPortfolioModule();
+        services.AddReadingModule();
+        services.AddSpeakingModule();
+        services.AddSyntaxModule();
+        services.AddVocaPhonicsModule();
+        services.AddWordModule();
+        services.AddWritingModule();
 
     }
 

@@ -1,21 +1,10 @@
 using Microsoft.Extensions.DependencyInjection;
-using Selmelin.Learning.Grammar.ViewModels;
 using Selmelin.WPF.Academy.ViewModels.Academy.Listening;
-using Selmelin.Learning.Speaking.ViewModels;
-using Selmelin.Learning.Reading.ViewModels;
-using Selmelin.Learning.Syntax.ViewModels;
-using Selmelin.Learning.Word.ViewModels;
-using Selmelin.Learning.Writing.ViewModels;
 using Selmelin.WPF.Academy.ViewModels.Layout;
 using Selmelin.WPF.Academy.Views.Academy;
-using Selmelin.Learning.Grammar.Views;
 using Selmelin.WPF.Academy.Views.Academy.Listening;
-using Selmelin.Learning.Speaking.Views;
-using Selmelin.Learning.Reading.Views;
-using Selmelin.Learning.Syntax.Views;
-using Selmelin.Learning.Word.Views;
 using Selmelin.WPF.AppHost.Services.Learning;
-using Selmelin.Learning.Writing.Views;
+using Selmelin.Learning.Contract;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.App;
@@ -93,74 +82,12 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy
             _services = services;
             _headerVm = headerVm;
 
-            // Names not listed, including PHONICS, go to the screen runner by their key.
+            // LISTENING is this program's own screen; every other key, the modules' included, goes to the screen runner;
+            // a screen that closes itself (classroom, vault popup) goes back to the dashboard.
             EnterModuleCommand = new RelayCommand<string>(
                 async (string moduleName) =>
                 {
-                    // Each branch awaits InitializeAsync before navigating, so the view opens with
-                    // its data already loaded.
-                    if (moduleName == "WORD")
-                    {
-                        // WordLearningViewModel 생성 및 초기화
-                        var wordVm = _services.GetRequiredService<WordLearningViewModel>();
-                        await wordVm.InitializeAsync();
-                        var wordView = new WordLearningView
-                        {
-                            DataContext = wordVm
-                        };
-                        _navigation.Navigate(wordView);
-                    }
-                    else if (moduleName == "GRAMMAR")
-                    {
-                        var grammarVm = _services.GetRequiredService<GrammarLearningViewModel>();
-                        await grammarVm.InitializeAsync();
-                        var grammarView = new GrammarLearningView
-                        {
-                            DataContext = grammarVm
-                        };
-                        _navigation.Navigate(grammarView);
-                    }
-                    else if (moduleName == "SYNTAX")
-                    {
-                        var syntaxVm = _services.GetRequiredService<SyntaxLearningViewModel>();
-                        await syntaxVm.InitializeAsync();
-                        var syntaxView = new SyntaxLearningView
-                        {
-                            DataContext = syntaxVm
-                        };
-                        _navigation.Navigate(syntaxView);
-                    }
-                    else if (moduleName == "READING")
-                    {
-                        var readingVm = _services.GetRequiredService<ReadingLearningViewModel>();
-                        await readingVm.InitializeAsync();
-                        var readingView = new ReadingLearningView
-                        {
-                            DataContext = readingVm
-                        };
-                        _navigation.Navigate(readingView);
-                    }
-                    else if (moduleName == "SPEAKING")
-                    {
-                        var speakingVm = _services.GetRequiredService<SpeakingLearningViewModel>();
-                        await speakingVm.InitializeAsync();
-                        var speakingView = new SpeakingLearningView
-                        {
-                            DataContext = speakingVm
-                        };
-                        _navigation.Navigate(speakingView);
-                    }
-                    else if (moduleName == "WRITING")
-                    {
-                        var writingVm = _services.GetRequiredService<WritingLearningViewModel>();
-                        await writingVm.InitializeAsync();
-                        var writingView = new WritingLearningView
-                        {
-                            DataContext = writingVm
-                        };
-                        _navigation.Navigate(writingView);
-                    }
-                    else if (moduleName == "LISTENING")
+                    if (moduleName == "LISTENING")
                     {
                         var listeningVm = _services.GetRequiredService<ListeningLearningViewModel>();
                         await listeningVm.InitializeAsync();
@@ -172,7 +99,8 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy
                     }
                     else
                     {
-                        await _services.GetRequiredService<Runner>().ScreenOpen(moduleName);
+                        await _services.GetRequiredService<Runner>().ScreenOpen(moduleName,
+                            () => _ = _services.GetRequiredService<IStudentHost>().GoDashboardAsync());
                     }
                 }
             );

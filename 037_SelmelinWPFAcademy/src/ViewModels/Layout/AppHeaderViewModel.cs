@@ -74,6 +74,9 @@ namespace Selmelin.WPF.Academy.ViewModels.Layout
         public ICommand HomeCommand { get; }
         public ICommand LogoutCommand { get; }
 
+        /// <summary>머리말에서 여는 화면(POINTS, POINT_VAULT, HISTORY) — 키로 화면 러너가 연다.</summary>
+        public ICommand OpenScreenCommand { get; }
+
         public AppHeaderViewModel(
             SessionService session,
             NavigationService navigation,
@@ -87,6 +90,8 @@ namespace Selmelin.WPF.Academy.ViewModels.Layout
 
             HomeCommand = new RelayCommand(GoHome);
             LogoutCommand = new RelayCommand(async () => await LogoutAsync());
+            OpenScreenCommand = new RelayCommand<string>(async key =>
+                await services.GetRequiredService<Runner>().ScreenOpen(key!, GoHome));
 
             // 학습 모듈이 호스트에 알린 머리말·대시보드·로그아웃, 게스트 화면의 입구 복귀
             var host = services.GetRequiredService<LearningHost>();

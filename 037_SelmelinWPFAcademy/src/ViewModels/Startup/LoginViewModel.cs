@@ -2,9 +2,8 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Academy.ViewModels.Academy;
-using Selmelin.Learning.LevelTest.ViewModels;
 using Selmelin.WPF.Academy.Views.Academy;
-using Selmelin.Learning.LevelTest.Views;
+using Selmelin.WPF.AppHost.Services.Learning;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Auth;
 using Selmelin.WPF.Common.Services.Database;
@@ -171,7 +170,10 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
                     // The shell is reset before navigation so a shared instance does not show the
                     // previous student's state.
                     await shellVm.ResetForNewLoginAsync();
-                    _navigationService.Navigate(new AcademyShellView(shellVm));
+                    // 로그인 관문이 첫 화면을 정한다 — 빈 키면 대시보드
+                    var firstKey = await _services.GetRequiredService<ILoginGate>().FirstScreenKeyAsync(result.Student.StudentId);
+                    if (firstKey.Length == 0 || await _services.GetRequiredService<Runner>().ScreenOpen(firstKey) is null)
+                        _navigationService.Navigate(new AcademyShellView(shellVm));
                 }
                 else
                 {
@@ -193,9 +195,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
         /// </summary>
         private async System.Threading.Tasks.Task EnterLevelTestAsync()
         {
-            var vm = _services.GetRequiredService<LevelTestLearningViewModel>();
-            await vm.InitializeAsync();
-            _navigationService.Navigate(new LevelTestLearningView { DataContext = vm });
+            await _services.GetRequiredService<Runner>().ScreenOpen(ScreenKeys.LevelTest);
         }
     }
 }
