@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Phonics.Services;
 using Selmelin.Learning.Phonics.ViewModels;
@@ -13,6 +14,7 @@ public static class PhonicsModule
         // Singletons here live for the whole container and are shared across every screen scope.
         services.AddSingleton<PhonicsScheduleService>();
         services.AddSingleton<PhonicsFinalTestRecordingStore>();
+        services.TryAddSingleton<Selmelin.Learning.Kit.Audio.Scoring.IPhonemeRecognizer, PhonicsPhonemeRecognizer>();
         // The result store is scoped, so view models resolved in the same scope share one
         // instance.
         services.AddScoped<PhonicsResultStore>();
