@@ -1,5 +1,5 @@
 // Local stand-in for the academy's CDN: builds the content database at start from
-// Data/content-schema.sql and Data/content-data.sql, and gives its version and SHA-256.
+// Data/content-schema.sql, Data/content-data.sql and each module's Data/content-*.sql, and gives its version and SHA-256.
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 
@@ -30,10 +30,12 @@ public sealed class ContentDb
         using (var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
         {
             conn.Open();
-            foreach (var file in new[] { "content-schema.sql", "content-data.sql" })
+            var modules = Directory.GetFiles(dataDir, "content-*.sql").Select(System.IO.Path.GetFileName).Order()
+                .Where(f => f is not ("content-schema.sql" or "content-data.sql"));
+            foreach (var file in new[] { "content-schema.sql", "content-data.sql" }.Concat(modules))
             {
                 using var cmd = conn.CreateCommand();
-                cmd.CommandText = File.ReadAllText(System.IO.Path.Combine(dataDir, file));
+                cmd.CommandText = File.ReadAllText(System.IO.Path.Combine(dataDir, file!));
                 cmd.ExecuteNonQuery();
             }
             using var read = conn.CreateCommand();
