@@ -10,7 +10,7 @@ namespace Selmelin.Tests.AppHost;
 /// <summary>The central-server client as the program builds it, over a given base address.</summary>
 internal static class Central
 {
-    public const string StandIn = "http://127.0.0.1:5080";
+    public static readonly string StandIn = Environment.GetEnvironmentVariable("SELMELIN_STANDIN") ?? "http://127.0.0.1:5080";
 
     public static LogService Log { get; } = new(Path.Combine(Path.GetTempPath(), "selmelin-apphost-tests", "logs"));
 

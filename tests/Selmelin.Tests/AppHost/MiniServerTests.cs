@@ -19,7 +19,7 @@ public class MiniServerTests
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["CentralServerBaseUrl"] = Central.StandIn,
-            ["MiniServerBaseUrl"] = "http://127.0.0.1:5080",
+            ["MiniServerBaseUrl"] = Central.StandIn,
         }).Build());
         services.AddHostInfrastructure("teacher");
 

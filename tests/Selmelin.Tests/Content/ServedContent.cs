@@ -7,7 +7,7 @@ internal static class ServedContent
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("selmelin-served-").FullName, "selmelin_content.db");
         using var http = new HttpClient();
-        File.WriteAllBytes(path, http.GetByteArrayAsync("http://127.0.0.1:5080/cdn/content/selmelin_content.db").GetAwaiter().GetResult());
+        File.WriteAllBytes(path, http.GetByteArrayAsync(AppHost.Central.StandIn + "/cdn/content/selmelin_content.db").GetAwaiter().GetResult());
         return path;
     });
 

@@ -56,7 +56,7 @@ public class PointVaultTests
     /// <summary>IApiService over a plain HttpClient; only the raw calls the clients use are answered.</summary>
     public class StandInApi : DispatchProxy
     {
-        private static readonly HttpClient Http = new() { BaseAddress = new Uri("http://127.0.0.1:5080") };
+        private static readonly HttpClient Http = new() { BaseAddress = new Uri(AppHost.Central.StandIn) };
 
         public static IApiService Create() => Create<IApiService, StandInApi>();
 

@@ -120,7 +120,7 @@ public sealed class StartTests : IDisposable
     /// <summary>IApiService over a plain HttpClient to the stand-in, carrying the login token as the program's does.</summary>
     public class StandInApi : DispatchProxy
     {
-        private readonly HttpClient _http = new() { BaseAddress = new Uri("http://127.0.0.1:5080") };
+        private readonly HttpClient _http = new() { BaseAddress = new Uri(AppHost.Central.StandIn) };
 
         public static IApiService Create() => Create<IApiService, StandInApi>();
 
