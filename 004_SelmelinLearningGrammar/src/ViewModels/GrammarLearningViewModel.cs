@@ -354,7 +354,7 @@ public class GrammarLearningViewModel : BaseViewModel
         // 로그 저장 (step=1:1차, step=2:재시험)
         var logs = new List<GrammarLogEntry>();
         // First-attempt logs use the exam order, so index i matches examItems[i], Results[i] and
-        // the answer histories. Short-answer exams log the typed text; other exams log the
+        // the answer histories. Short-answer items log the typed text; other items log the
         // selected choice number.
         for (int i = 0; i < examItems.Count; i++)
             logs.Add(new GrammarLogEntry
@@ -362,7 +362,7 @@ public class GrammarLearningViewModel : BaseViewModel
                 GrammarId = examItems[i].GrammarId,
                 ExamStep = 1,
                 IsCorrect = _examVm.Results[i],
-                StudentAnswer = _examVm.IsShortAnswer ? _examVm.StudentAnswerHistory[i] : _examVm.SelectedNumberHistory[i]?.ToString()
+                StudentAnswer = examItems[i].IsShortAnswer ? _examVm.StudentAnswerHistory[i] : _examVm.SelectedNumberHistory[i]?.ToString()
             });
         if (_retestVm != null)
             for (int i = 0; i < _retestVm.Results.Count; i++)

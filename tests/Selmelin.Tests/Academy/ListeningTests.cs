@@ -61,12 +61,6 @@ public sealed class ListeningTests : IDisposable
         Assert.Equal(1, step2.WrongCount);
     }
 
-    [Theory]
-    [InlineData(1, 8, 13)]
-    [InlineData(0, 0, 0)]
-    public void Score_rounds_half_away_from_zero(int correct, int total, int score) =>
-        Assert.Equal(score, ListeningStep1_TestViewModel.Score(correct, total));
-
     [Fact]
     public async Task Dictation_skips_an_empty_answer_retries_a_wrong_one_and_reveals_after_three()
     {

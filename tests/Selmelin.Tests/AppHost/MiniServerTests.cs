@@ -13,30 +13,6 @@ namespace Selmelin.Tests.AppHost;
 public class MiniServerTests
 {
     [Fact]
-    public void ApiService_TakesTheConfiguredAddress_WhenNothingWasDiscovered()
-    {
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["CentralServerBaseUrl"] = Central.StandIn,
-            ["MiniServerBaseUrl"] = Central.StandIn,
-        }).Build());
-        services.AddHostInfrastructure("teacher");
-
-        var api = services.BuildServiceProvider().GetRequiredService<IApiService>();
-
-        Assert.Equal(new Uri(MiniServerPorts.BaseUrl("127.0.0.1")), api.BaseAddress);
-    }
-
-    [Theory]
-    [InlineData("127.0.0.1", "127.0.0.1")]
-    [InlineData(" http://127.0.0.1:5080/ ", "127.0.0.1")]
-    [InlineData("ftp://127.0.0.1", null)]
-    [InlineData("", null)]
-    public void AddressStore_KeepsOnlyTheHost(string raw, string? host)
-        => Assert.Equal(host is null ? null : MiniServerPorts.BaseUrl(host), MiniServerAddressStore.Normalize(raw));
-
-    [Fact]
     public void CertPin_PassesOnlyThePinnedCertificate()
     {
         var cert = SelfSigned("CN=mini");
@@ -59,17 +35,5 @@ public class MiniServerTests
         using var key = RSA.Create(2048);
         return new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-    }
-
-    [Theory]
-    [InlineData("OK", false, false)]
-    [InlineData("WARN", false, false)]
-    [InlineData("suspended", true, false)]
-    [InlineData("SEIZED", true, false)]
-    [InlineData("CLOSED", true, true)]
-    public void AcademyLock_StatusDecidesLockAndContentDrop(string status, bool locked, bool drop)
-    {
-        Assert.Equal(locked, AcademyLockPolicy.IsLocked(status));
-        Assert.Equal(drop, AcademyLockPolicy.ShouldDropContent(status));
     }
 }

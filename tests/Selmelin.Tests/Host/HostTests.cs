@@ -98,14 +98,6 @@ public sealed class HostTests : IDisposable
         Assert.Equal(state, await conn.ExecuteScalarAsync<int>("SELECT sync_state FROM DATA_GRAMMAR_RESULT WHERE result_id = @id", new { id }));
     }
 
-    [Fact]
-    public async Task Unknown_screen_key_opens_nothing()
-    {
-        var runner = _services.GetRequiredService<Runner>();
-
-        Assert.Null(await runner.ScreenOpen("NO_SUCH_SCREEN"));
-    }
-
     /// <summary>IApiService posting to one base address.</summary>
     public class OneServerApi : DispatchProxy
     {

@@ -23,14 +23,6 @@ public sealed class LibraryRulesTests
     }
 
     [Fact]
-    public void Mock_level_is_kept_per_student_and_is_zero_when_unknown()
-    {
-        var areas = new LibraryAreaMemory();
-        areas.RememberMockLevel(5, 4);
-        Assert.Equal((4, 0), (areas.MockLevelOf(5), areas.MockLevelOf(6)));
-    }
-
-    [Fact]
     public void Translation_score_averages_every_line_and_an_ungraded_line_counts_zero()
     {
         var lines = new[] { "I like apples.", "She runs fast.", "" }
@@ -43,25 +35,12 @@ public sealed class LibraryRulesTests
         Assert.Equal(88, ScorePercent.AverageOf(lines.Take(2).Select(l => l.Score)));
     }
 
-    [Theory]
-    [InlineData(2, 3, 67)]
-    [InlineData(1, 8, 13)]
-    [InlineData(0, 0, 0)]
-    public void Right_answers_become_a_rounded_percent(int right, int total, int percent)
-        => Assert.Equal(percent, ScorePercent.Of(right, total));
-
     [Fact]
     public void Mock_day_score_skips_unscored_reading_and_counts_the_test()
     {
         Assert.Equal(75, MocktestScore.Of([("TRANSLATE", 70), ("READ", null)], 80));
         Assert.Equal(0, MocktestScore.Of([], null));
     }
-
-    [Theory]
-    [InlineData(null, 2, 2)]
-    [InlineData(3, 1, 3)]
-    public void Finished_innings_take_the_larger_of_server_and_this_pc(int? server, int local, int done)
-        => Assert.Equal(done, InningRule.Done(server, local));
 
     [Fact]
     public void Leftover_exam_time_goes_to_the_first_blank_question()

@@ -31,17 +31,17 @@ public class PointVaultTests
     }
 
     [Theory]
-    [InlineData(103, -5, false)]  // a negative award counts as nothing earned
-    [InlineData(999, 30, true)]   // unknown student: no summary, the base stays at zero
-    [InlineData(0, 30, true)]     // no student signed in: nothing loads
-    public async Task Odd_awards_never_show_a_negative_amount(int studentId, int coins, bool zeroBase)
+    [InlineData(103, -5, 0, false)]  // a negative award counts as nothing earned
+    [InlineData(999, 30, 30, true)]  // unknown student: no summary, the base stays at zero
+    [InlineData(0, 30, 0, true)]     // no student signed in: nothing loads
+    public async Task Odd_awards_never_show_a_negative_amount(int studentId, int coins, int earned, bool zeroBase)
     {
         int total = studentId == 103 ? (await Api.GetSummaryAsync(103))!.TotalPoints : 0;
         var vm = new PointVaultViewModel(Api, null!, new Student(studentId), null!);
 
         await vm.InitializeAsync(coins);
 
-        Assert.Equal(studentId > 0 ? Math.Max(0, coins) : 0, vm.EarnedPoints);
+        Assert.Equal(earned, vm.EarnedPoints);
         Assert.Equal(zeroBase ? 0 : total, vm.BaseTotalPoints);
     }
 

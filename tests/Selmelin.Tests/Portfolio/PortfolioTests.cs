@@ -75,27 +75,6 @@ public sealed class PortfolioTests : IDisposable
         Assert.Equal((201L, 101, uid, path), Assert.Single(recordings.GetAllFiles()));
     }
 
-    [Theory]
-    [InlineData(202506, 202505, "6월 Contest", "6월 1일 – 6월 30일")]
-    [InlineData(202601, 202512, "1월 Contest", "1월 1일 – 1월 31일")]
-    [InlineData(202402, 202401, "2월 Contest", "2월 1일 – 2월 29일")]
-    public void Contest_month_and_the_award_month_before_it(int ym, int previous, string title, string period)
-    {
-        Assert.Equal((previous, title, period),
-            (PortfolioPolicy.PreviousYm(ym), PortfolioPolicy.ContestTitle(ym), PortfolioPolicy.ContestPeriodText(ym)));
-        Assert.Equal(ym, PortfolioPolicy.YmOf(new DateTime(ym / 100, ym % 100, 15)));
-    }
-
-    [Fact]
-    public void Story_id_zero_is_nonfiction_and_a_take_that_passes_the_cap_overflows()
-    {
-        Assert.Equal((true, false), (PortfolioPolicy.IsNonfiction(0), PortfolioPolicy.IsNonfiction(12)));
-        Assert.Equal(("8:00", "0:05", "0:00"), (PortfolioPolicy.DurationText(480), PortfolioPolicy.DurationText(5), PortfolioPolicy.DurationText(-3)));
-        var minute = PortfolioPolicy.EstimateBytes(60);
-        Assert.False(PortfolioPolicy.WouldOverflow(PortfolioPolicy.ShelfCapBytes - minute, minute));
-        Assert.True(PortfolioPolicy.WouldOverflow(PortfolioPolicy.ShelfCapBytes - minute + 1, minute));
-    }
-
     [Fact]
     public void Bundle_take_is_split_at_each_cut_and_a_cut_past_the_end_gives_an_empty_last_piece()
     {

@@ -41,8 +41,9 @@ public partial class DataDatabaseService
                 ? $"EXISTS (SELECT 1 FROM DATA_EXTRA_STUDY x WHERE x.result_uid = {table}.result_uid)"
                 : "0";
             var rows = await conn.QueryAsync<HistoryRow>(
-                $@"SELECT {Col("result_id", "0")} AS ResultId, {Col("unit_no", Col("book_id", "0"))} AS UnitNo,
-                          {Col("inning", "1")} AS Inning, {Col("score", "NULL")} AS Score,
+                $@"SELECT {Col("result_id", "0")} AS ResultId, {Col("unit_no", Col("unit_id", Col("book_id", Col("day_no", Col("course_id", "0")))))} AS UnitNo,
+                          {Col("inning", "1")} AS Inning,
+                          {Col("score", Col("score_final", Col("test_score", Col("write_score", Col("write_score_final", "NULL")))))} AS Score,
                           {Col("total_count", "0")} AS TotalCount, {Col("correct_count", "0")} AS CorrectCount,
                           completed_at AS CompletedAt, {extra} AS IsExtra
                      FROM {table}
