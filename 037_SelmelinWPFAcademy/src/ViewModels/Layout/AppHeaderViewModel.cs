@@ -93,12 +93,16 @@ namespace Selmelin.WPF.Academy.ViewModels.Layout
             OpenScreenCommand = new RelayCommand<string>(async key =>
                 await services.GetRequiredService<Runner>().ScreenOpen(key!, GoHome));
 
-            // 학습 모듈이 호스트에 알린 머리말·대시보드·로그아웃, 게스트 화면의 입구 복귀
+            // 학습 모듈이 호스트에 알린 머리말·대시보드·로그아웃
             var host = services.GetRequiredService<LearningHost>();
             host.HeaderChanged += (_, _) => SetContext(host.CourseName, host.UnitName, host.IsLearning);
-            host.DashboardRequested += (_, _) => { IsLearning = false; GoHome(); };
+            host.DashboardRequested += async (_, _) =>
+            {
+                IsLearning = false;
+                await services.GetRequiredService<AcademyShellViewModel>().RefreshCurrentChildAsync();
+                GoHome();
+            };
             host.LogoutRequested += async (_, _) => await SignOutAsync();
-            services.GetRequiredService<GuestHost>().EntranceRequested += async (_, _) => await SignOutAsync();
         }
 
         /// <summary>

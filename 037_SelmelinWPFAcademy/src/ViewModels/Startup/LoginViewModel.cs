@@ -3,6 +3,7 @@ using System.Windows.Input;
 using Selmelin.WPF.Academy.Services.Learning.Sessions;
 using Selmelin.WPF.Academy.ViewModels.Academy;
 using Selmelin.WPF.Academy.Views.Academy;
+using Selmelin.WPF.Academy.Views.Startup;
 using Selmelin.WPF.AppHost.Services.Learning;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Auth;
@@ -124,6 +125,9 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
                 () => !IsLoading);
 
             EnterLevelTestCommand = new RelayCommand(async () => await EnterLevelTestAsync());
+
+            // 게스트 화면(레벨테스트)이 끝나면 이 로그인 화면으로 돌아온다
+            services.GetRequiredService<GuestHost>().EntranceRequested += (_, _) => navigationService.Navigate(new LoginView { DataContext = this });
 
             // 오늘의 장면을 로그인 화면 뒤에 세운다 — 못 세워도 로그인은 그대로 된다.
             services.GetRequiredService<ILoginScene>().Change(System.DateTime.Now);
