@@ -99,6 +99,17 @@ public sealed class ListeningTests : IDisposable
         Assert.Equal((Unit.UnitId, 3, 2), await _db.GetListeningProgressAsync(101));
     }
 
+    [Fact]
+    public async Task Day_done_by_a_student_with_no_position_row_moves_them_to_unit_2()
+    {
+        await _db.InitializeAsync();
+        await _db.MarkUnitStudiedAsync(101, "LISTENING", true, await _db.GetUserLocPaceAsync(101, "LISTENING"));
+        using (var conn = new SqliteConnection($"Data Source={Path.Combine(_dir, "data.db")}"))
+            conn.Execute("UPDATE DATA_USER_LOC SET updated_at = '2000-01-01'");
+
+        Assert.Equal((2, 2), await _db.GetUnitRangeToStudyAsync(101, "LISTENING"));
+    }
+
     private static async Task TypeAsync(ListeningStep3_DictationViewModel vm, string text)
     {
         foreach (var ch in text) vm.OnCharacterInput(ch);

@@ -44,12 +44,12 @@ public partial class DataDatabaseService
             new { studentId, moduleName }) ?? 1;
     }
 
-    /// <summary>하루에 나아가는 유닛 수. 위치가 없으면 0 — 부르는 쪽이 1로 올린다.</summary>
+    /// <summary>하루에 나아가는 유닛 수. 위치가 없으면 1.</summary>
     public async Task<int> GetUserLocPaceAsync(int studentId, string moduleName)
     {
         await using var conn = await OpenAsync();
         return await conn.ExecuteScalarAsync<int?>(
             "SELECT pace FROM DATA_USER_LOC WHERE student_id = @studentId AND module_name = @moduleName",
-            new { studentId, moduleName }) ?? 0;
+            new { studentId, moduleName }) ?? 1;
     }
 }
