@@ -13,6 +13,7 @@ public partial class ListeningStep3_DictationView : UserControl
     public ListeningStep3_DictationView()
     {
         InitializeComponent();
+        Loaded += (_, _) => Root.Focus();
     }
 
     /// <summary>
