@@ -49,6 +49,7 @@ using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.AppHost.ViewModels.Startup;
 using Selmelin.WPF.AppHost.Services.Network;
+using Selmelin.WPF.CentralClient.Services.Security;
 using Selmelin.Learning.Grammar;
 using Selmelin.Learning.History;
 using Selmelin.Learning.LevelTest;
@@ -128,6 +129,7 @@ public partial class App : Application
         // The first sync waits for the splash to finish. If it throws, nothing below it runs, so
         // there is no timer and no SignalR connection.
         await splashVm.InitializeAsync();
+        await dataDb.SetAcademyCodeAsync(ActivationStore.AcademyCodeOf("academy") ?? "");
 
         // ── 동기화 타이머 시작 (5분 주기) ──────────────────
         var syncService = _host.Services.GetRequiredService<ResultSyncService>();

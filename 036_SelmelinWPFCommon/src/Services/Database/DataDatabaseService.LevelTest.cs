@@ -24,6 +24,16 @@ public partial class DataDatabaseService
             "SELECT value FROM DATA_APP_SETTING WHERE key = 'academy_code'") ?? "";
     }
 
+    /// <summary>이 PC 학원의 코드를 적는다 — 앱이 시작할 때 활성화 기록에서.</summary>
+    public async Task SetAcademyCodeAsync(string academyCode)
+    {
+        await using var conn = await OpenAsync();
+        await conn.ExecuteAsync(
+            @"INSERT INTO DATA_APP_SETTING (key, value) VALUES ('academy_code', @academyCode)
+              ON CONFLICT(key) DO UPDATE SET value = excluded.value",
+            new { academyCode });
+    }
+
     /// <summary>이 학원에서 같은 접두어로 시작하는 수험 번호가 몇 개 있는가.</summary>
     public async Task<int> GetLevelTestSubmissionSequenceAsync(string academyCode, string basePrefix)
     {
