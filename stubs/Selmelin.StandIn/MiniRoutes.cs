@@ -1,5 +1,5 @@
 // Local stand-in for the academy's mini server (MiniServerBaseUrl): login, location check,
-// academy lock, media, learning sessions, the teacher's desk lists and the /hubs/ping hub.
+// academy lock, media, learning sessions, level-move acks, the teacher's desk lists and the /hubs/ping hub.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.SignalR;
 
@@ -39,11 +39,14 @@ public static class MiniRoutes
             }
         });
 
-        // The location check: answers only a student who logged in here.
+        // The location check, made before anyone logs in: answers a device that sends its fingerprint
+        // and the code of an academy served here.
         app.MapGet("/api/wordresult/{id:long}", (long id, HttpRequest req) =>
         {
             lock (store.Gate)
-                return store.StudentOf(req) is null ? Results.Unauthorized() : Results.Json(new { success = true });
+                return store.Academy(req.Headers["X-Selmelin-Code"]) is null || string.IsNullOrWhiteSpace(req.Headers["X-Selmelin-Fp"])
+                    ? Results.StatusCode(StatusCodes.Status403Forbidden)
+                    : Results.Json(new { success = true });
         });
 
         app.MapGet("/api/academy/lock", () =>
@@ -98,6 +101,18 @@ public static class MiniRoutes
                 if (!store.Sessions.TryGetValue(sessionId, out var s)) return Results.NotFound();
                 s["endReason"] = J.Str(body, "endReason");
                 s["endedAt"] = DateTime.Now;
+                return Results.Json(new { success = true });
+            }
+        });
+
+        app.MapPost("/api/level-move/ack", (JsonObject body) =>
+        {
+            lock (store.Gate)
+            {
+                if (store.Student(J.Int(body, "studentId") ?? 0) is null) return Results.NotFound();
+                var ack = body.DeepClone().AsObject();
+                ack["ackedAt"] = DateTime.Now;
+                store.LevelMoveAcks.Add(ack);
                 return Results.Json(new { success = true });
             }
         });

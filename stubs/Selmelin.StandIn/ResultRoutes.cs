@@ -1,5 +1,6 @@
 // Local stand-in for the academy mini server's result side: keeps the result letters and recordings
-// the module outboxes send, and answers the record, library and mock-test queries from them.
+// the module outboxes send (a classroom review failure comes as one multipart letter with its recording),
+// and answers the record, library and mock-test queries from them.
 using System.Text.Json.Nodes;
 
 namespace Selmelin.StandIn;
@@ -21,15 +22,16 @@ public static class ResultRoutes
         ["/api/portfolio"] = "PORTFOLIO",
         ["/api/vocaphonicsresult"] = "VOCAPHONICS",
         ["/api/phonicsresult"] = "PHONICS",
-        ["/api/phonicsfinaltest"] = "PHONICS_FINAL",
+        ["/api/phonicsfinaltest"] = "PHONICS_TEST",
         ["/api/level-test/submit"] = "LEVELTEST",
-        ["/api/classroomreview/failure"] = "CLASSROOM_REVIEW",
     };
+
+    const string ReviewRoute = "/api/classroomreview/failure";
 
     static readonly string[] RecordingRoutes =
     [
         "/api/speakingresult/recording", "/api/portfolio/recording",
-        "/api/vocaphonicsresult/recording", "/api/phonicsfinaltest/recording",
+        "/api/vocaphonicsresult/recording", "/api/phonicsfinaltest/recording", ReviewRoute,
     ];
 
     public static void MapResults(this WebApplication app)
@@ -75,6 +77,8 @@ public static class ResultRoutes
                     store.Uploads.RemoveAll(u => u.Route == route && u.FileName == upload.FileName
                         && u.Fields.OrderBy(f => f.Key).SequenceEqual(fields.OrderBy(f => f.Key)));
                     store.Uploads.Add(upload);
+                    if (route == ReviewRoute)
+                        Keep(store, route, "CLASSROOM_REVIEW", new JsonObject(fields.Select(f => KeyValuePair.Create(f.Key, (JsonNode?)f.Value))));
                 }
                 return Results.Json(new { success = true, bytes = ms.Length });
             });
@@ -96,7 +100,7 @@ public static class ResultRoutes
                             level = g.Key.Level,
                             unitNo = g.Key.Unit,
                             lastInning = g.Max(l => J.Int(l.Body, "inning") ?? 1),
-                            bestScore = g.Max(ScoreOf),
+                            bestScore = g.Max(ScoreOf) ?? 0,
                             completed = g.Any(IsCompleted),
                             writeScore = J.Int(last, "writeScoreFinal"),
                             speakScore = J.Int(last, "speakScoreFinal"),
@@ -118,13 +122,13 @@ public static class ResultRoutes
                     .OrderByDescending(x => x.At)
                     .Select(x => new
                     {
-                        moduleName = x.Letter.Module,
+                        moduleName = x.Letter.Module == "READING2" ? "MOCKTEST" : x.Letter.Module,
                         resultId = x.Letter.Id,
                         unitNo = (int)UnitOf(x.Letter),
                         inning = J.Int(x.Letter.Body, "inning") ?? 1,
-                        score = (int?)ScoreOf(x.Letter),
-                        totalCount = J.Int(x.Letter.Body, "totalCount", "testTotal") ?? 0,
-                        correctCount = J.Int(x.Letter.Body, "correctCount", "testCorrect") ?? 0,
+                        score = ScoreOf(x.Letter),
+                        totalCount = J.Int(x.Letter.Body, "totalCount", "testTotal", "writeTotal") ?? 0,
+                        correctCount = J.Int(x.Letter.Body, "correctCount", "testCorrect", "writeCorrect") ?? 0,
                         completedAt = x.At.ToString("yyyy-MM-ddTHH:mm:ss"),
                         isExtra = J.Bool(x.Letter.Body, "isExtra", "isExtraStudy"),
                     }).ToList();
@@ -247,10 +251,11 @@ public static class ResultRoutes
         return letter;
     }
 
-    public static long UnitOf(Letter l) => J.Long(l.Body, "unitNo", "unitId", "dayNo", "bookId") ?? 0;
+    public static long UnitOf(Letter l) => J.Long(l.Body, "unitNo", "unitId", "dayNo", "bookId", "courseId") ?? 0;
 
-    public static int ScoreOf(Letter l)
-        => J.Int(l.Body, "scoreFinal", "score", "writeScoreFinal", "testScore") ?? 0;
+    /// <summary>The letter's score; null when it carries none (a library book).</summary>
+    public static int? ScoreOf(Letter l)
+        => J.Int(l.Body, "scoreFinal", "score", "writeScoreFinal", "testScore", "writeScore");
 
     public static bool IsCompleted(Letter l)
         => J.Get(l.Body, "isCompleted") is not null ? J.Bool(l.Body, "isCompleted") : J.Str(l.Body, "completedAt") is { Length: > 0 };

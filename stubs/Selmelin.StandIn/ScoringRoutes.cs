@@ -33,6 +33,9 @@ public static class ScoringRoutes
             return Score(J.Str(body, "student_answer"), accepted);
         });
 
+        app.MapPost("/api/scoring/grade-english-word", (JsonObject body)
+            => Score(J.Str(body, "student_answer"), [J.Str(body, "answer")]));
+
         app.MapPost("/api/scoring/grade-word-meaning", (JsonObject body)
             => Score(J.Str(body, "student_answer"), Meanings(J.Str(body, "answer_meaning"))));
 
@@ -42,8 +45,8 @@ public static class ScoringRoutes
                 .Concat(J.Arr(body, "allowedMeanings").Select(a => a?.ToString()));
             return Score(J.Str(body, "studentAnswer"), accepted);
         });
-        app.MapPost("/api/level-test/grade-grammar", (JsonObject body)
-            => Score(J.Str(body, "studentAnswer"), [J.Str(body, "primaryAnswer")]));
+        app.MapPost("/api/level-test/grade-grammar", (JsonObject body) => Score(J.Str(body, "studentAnswer"),
+            J.Arr(body, "allowedAnswers").Select(a => a?.ToString()).Append(J.Str(body, "primaryAnswer"))));
         app.MapPost("/api/level-test/grade-reading", (JsonObject body)
             => Score(J.Str(body, "studentAnswer"), [J.Str(body, "primaryTranslation")]));
 

@@ -33,6 +33,7 @@ public sealed class Store
     public List<JsonObject> ClientErrors { get; } = [];
     public List<JsonObject> UpdateReports { get; } = [];
     public Dictionary<string, JsonObject> HomeworkResults { get; } = [];
+    public List<JsonObject> LevelMoveAcks { get; } = [];
 
     long _nextId = 1000;
     public long NextId() => ++_nextId;

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.Configuration;
+using Selmelin.WPF.AppHost.Services.Network;
 using Selmelin.WPF.CentralClient.Services.Network;
 using Selmelin.WPF.Common.Services.System;
 
@@ -19,6 +21,16 @@ internal static class Central
 
     public static CentralServerApiService Client(string baseUrl, string appType = "academy")
         => new(Config("CentralServerBaseUrl", baseUrl), Log, appType);
+
+    /// <summary>The program's own ApiService (its headers, token and multipart letters) with its HTTP client pointed at the stand-in.</summary>
+    public static ApiService Api(string appType = "academy")
+    {
+        var api = new ApiService(Config("MiniServerBaseUrl", StandIn), appType, Log, Client(StandIn, appType));
+        typeof(ApiService).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(api, new HttpClient { BaseAddress = new Uri(StandIn) });
+        api.RefreshActivationHeaders();
+        return api;
+    }
 }
 
 /// <summary>A loopback HTTP server that answers every request with one JSON body.</summary>

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Selmelin.WPF.AppHost.Extensions;
 using Selmelin.WPF.AppHost.Services.Network;
 using Selmelin.WPF.Common.Services.Network;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
 using Selmelin.WPF.CentralClient.Services.Security;
 
 namespace Selmelin.Tests.AppHost;
@@ -26,6 +27,19 @@ public class MiniServerTests
         var api = services.BuildServiceProvider().GetRequiredService<IApiService>();
 
         Assert.Equal(new Uri(MiniServerPorts.BaseUrl("127.0.0.1")), api.BaseAddress);
+    }
+
+    [Fact]
+    public async Task Seeded_desk_lists_backups_media_and_photos_reach_the_clients()
+    {
+        var api = Central.Api();
+
+        Assert.Contains(7001, (await new LibraryShelfClient(api).GetLibraryRecordsAsync(101))!.AssignedBookIds);
+        Assert.True(HomeworkAnswerApiClient.HasOpen((await new HomeworkAnswerApiClient(api).GetMonthAsync(101, new DateTime(2026, 12, 1)))!));
+        var backups = await Central.Client(Central.StandIn).GetBackupListAsync("LOCAL-ACADEMY", "academy", DeviceFingerprint.Get());
+        Assert.Equal(22, Assert.Single(backups!.Items).SizeBytes);
+        Assert.NotNull(await new CdnService(api, Central.Log).GetImageBytesAsync("library/7001/cover.png"));
+        Assert.NotNull(await new PointsApiClient(api).GetPhotoBytesAsync(101));
     }
 
     [Theory]

@@ -1,7 +1,17 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
+using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Library.Services;
+using Selmelin.Learning.Phonics.Services;
 using Selmelin.Shared.Academy;
+using Selmelin.Tests.AppHost;
+using Selmelin.WPF.AppHost.Services.Learning;
+using Selmelin.WPF.Common.Models.Domain;
+using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
+using Selmelin.WPF.Common.Services.System;
 
 namespace Selmelin.Tests.History;
 
@@ -35,6 +45,38 @@ public class HistoryTests
             rows.Select(r => (r.ModuleName, r.ResultId, r.UnitNo, r.Score ?? -1, r.IsExtra)));
         Assert.Equal(2, rows[0].Inning);
         File.Delete(path);
+    }
+
+    [Fact]
+    public async Task Server_history_gives_mock_test_book_and_phonics_final_cards_as_the_client_reads_them()
+    {
+        const int student = 9301;
+        var dir = Directory.CreateTempSubdirectory("selmelin-history-").FullName;
+        var db = new DataDatabaseService(Path.Combine(dir, "data.db"));
+        await db.InitializeAsync();
+        var mock = new LibraryMockResultStore(db) { Level = 3 };
+        var day = await mock.StartRowAsync(student, 4, 1);
+        await db.SaveMocktestTestAsync(day, student, 80, 5, 4, 300, []);
+        await mock.CompleteAsync(day, 600, new ResultBody { Score = 80 });
+        await db.CompleteLibraryBookAsync(await db.OpenLibraryBookAsync(student, 7001, 1, 1, null), 125);
+        var final = await db.StartPhonicsFinalTestAsync(student, 2);
+        await db.InsertPhonicsFinalTestLogAsync(final, student, 503, 1, "cloze", "pig", "pig", null, true);
+        await db.CompletePhonicsFinalTestAsync(final);
+        var session = new SessionService();
+        session.Login("S9301", "student", new StudentInfo { StudentId = student });
+        var api = Central.Api();
+        var recordings = new PhonicsFinalTestRecordingStore(new FileRecordingStore(Path.Combine(dir, "rec")));
+
+        await new ResultLoop([new LibraryMockResultOutbox(db), new LibraryResultOutbox(db), new PhonicsFinalOutbox(db, recordings)],
+            [], api, session, Central.Log).SyncNowAsync();
+        var cards = (await new StudentRecordApiClient(api).GetHistoryAsync(student, AppClock.TodayDate, AppClock.TodayDate))!
+            .Select(c => (c.ModuleName, c.UnitNo, c.Score)).ToList();
+
+        Assert.Contains(("MOCKTEST", 4, (int?)80), cards);
+        Assert.Contains(("LIBRARY", 7001, (int?)null), cards);
+        Assert.Contains(("PHONICS_TEST", 2, (int?)100), cards);
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(dir, recursive: true);
     }
 
     [Theory]

@@ -50,4 +50,14 @@ public sealed class LevelTestSubmissionTests : IDisposable
         Assert.Empty(await _db.GetLevelTestLogsBySubmissionIdAsync(id));
         Assert.Equal(1, await _db.GetLevelTestSubmissionSequenceAsync("A1", "260101-Kim"));
     }
+
+    [Fact]
+    public async Task Grammar_answer_passes_on_an_allowed_answer_as_well_as_the_primary_one()
+    {
+        var service = new LevelTestSessionService(null!, new LevelTestApiClient(PointVaultTests.StandInApi.Create()));
+        var item = new LevelTestGrammarItem { GrammarId = 7, PrimaryAnswer = "I am happy.", AllowedAnswers = ["I'm happy."] };
+
+        Assert.True(await service.GradeGrammarAnswerAsync(item, "I'm happy"));
+        Assert.False(await service.GradeGrammarAnswerAsync(item, "I happy"));
+    }
 }

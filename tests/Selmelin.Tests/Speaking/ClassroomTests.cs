@@ -1,6 +1,9 @@
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Speaking.Services;
+using Selmelin.Tests.AppHost;
+using Selmelin.WPF.AppHost.Services.Learning;
+using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Models.Content.Speaking;
 using Selmelin.WPF.Common.Models.Session;
 using Selmelin.WPF.Common.Services.Database;
@@ -57,7 +60,7 @@ public sealed class ClassroomTests : IDisposable
     }
 
     [Fact]
-    public async Task Only_failed_pc_reviews_with_a_recording_become_letters()
+    public async Task Only_failed_pc_reviews_with_a_recording_become_letters_and_go_out_with_the_recording()
     {
         await _db.InitializeAsync();
         var outbox = new ClassroomReviewOutbox(_db);
@@ -71,7 +74,8 @@ public sealed class ClassroomTests : IDisposable
         Assert.Equal(wav, letter.File!.Path);
         Assert.Equal("3", ((Dictionary<string, string>)letter.Body!)["sentenceId"]);
 
-        await outbox.AcceptedAsync(letter, default);
+        await new ResultLoop([outbox], [], Central.Api(), new SessionService(), Central.Log).SyncNowAsync();
+        Assert.False(File.Exists(wav));
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, Student)));
     }
 

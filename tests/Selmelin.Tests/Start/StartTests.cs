@@ -3,7 +3,9 @@ using System.Net.Http.Json;
 using System.Reflection;
 using Dapper;
 using Microsoft.Data.Sqlite;
+using Selmelin.Tests.AppHost;
 using Selmelin.WPF.Academy.Services.Auth;
+using Selmelin.WPF.CentralClient.Services.Security;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Auth;
@@ -82,24 +84,30 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
-    public async Task Login_with_a_right_code_loads_the_student_opens_the_location_and_logout_closes_it()
+    public async Task Location_is_checked_from_the_activated_device_before_login_and_login_loads_the_student()
     {
+        const string appType = "start-test-device";
         var session = new SessionService();
         var academy = new AcademyContext();
-        IAuthService auth = new AuthServiceWithLocation(session, _data, StandInApi.Create(), academy);
+        ActivationStore.Save(new ActivationInfo(appType, DeviceFingerprint.Get(), 1, "Local Academy", DateTime.Now, "LOCAL-ACADEMY"));
+        try
+        {
+            IAuthService auth = new AuthServiceWithLocation(session, _data, Central.Api(appType), academy);
+            Assert.True(await auth.VerifyLocationAsync());
 
-        var result = await auth.LoginAsync("S101");
+            var result = await auth.LoginAsync("S101");
 
-        Assert.True(result.Success, result.ErrorMessage);
-        Assert.Equal(("Kim Minji", 101, true), (result.Student!.Name, result.Student.StudentId, result.Student.OrientationCompleted));
-        Assert.Same(result.Student, session.CurrentStudent);
-        Assert.Equal("LOCAL-ACADEMY", academy.Code);
-        Assert.True(await auth.VerifyLocationAsync());
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Equal(("Kim Minji", 101, true), (result.Student!.Name, result.Student.StudentId, result.Student.OrientationCompleted));
+            Assert.Same(result.Student, session.CurrentStudent);
+            Assert.Equal("LOCAL-ACADEMY", academy.Code);
 
-        await auth.LogoutAsync();
-        Assert.Null(session.CurrentStudent);
-        Assert.Equal("", academy.Code);
-        Assert.False(await auth.VerifyLocationAsync());
+            await auth.LogoutAsync();
+            Assert.Null(session.CurrentStudent);
+            Assert.Equal("", academy.Code);
+        }
+        finally { ActivationStore.Clear(appType); }
+        Assert.False(await new AuthServiceWithLocation(session, _data, Central.Api(appType), academy).VerifyLocationAsync());
     }
 
     [Theory]

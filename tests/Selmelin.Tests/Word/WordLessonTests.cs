@@ -3,6 +3,8 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Word.Services;
+using Selmelin.Tests.AppHost;
+using Selmelin.WPF.Academy.Services.Network.Gpt;
 using Selmelin.WPF.Common.Models.Content.Word;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Models.Log;
@@ -25,7 +27,8 @@ public sealed class WordLessonTests : IDisposable
     public WordLessonTests()
     {
         _db = new DataDatabaseService(Path.Combine(_dir, "data.db"));
-        _words = new WordSessionService(new ContentDatabaseService(new LogService(_dir)), _db, null!);
+        _words = new WordSessionService(new ContentDatabaseService(new LogService(_dir)), _db,
+            new MiniServerGptClient(new HttpClient(), Central.Config("MiniServerBaseUrl", Central.StandIn), Central.Api()));
         _session.Login("S7", "STUDENT", new StudentInfo { StudentId = Student });
     }
 
@@ -142,6 +145,15 @@ public sealed class WordLessonTests : IDisposable
         Assert.Empty(Statuses());
 
         Assert.Equal(0, await _words.ScoreAsync(Item(1, null), "  "));
+    }
+
+    [Fact]
+    public async Task Typed_answer_is_scored_against_its_word_by_the_servers_scorer()
+    {
+        SessionWordItem Word(string word) => new() { Content = new WordItem { WordId = 101, Word = word } };
+
+        Assert.Equal(100, await _words.ScoreAsync(Word("apple"), "apple"));
+        Assert.Equal(0, await _words.ScoreAsync(Word("river"), "rivr"));
     }
 
     [Fact]
