@@ -1,6 +1,7 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
 using Selmelin.Content;
+using Selmelin.Tests.Content;
 
 namespace Selmelin.Tests.Academy;
 
@@ -30,5 +31,14 @@ public sealed class EbookShelfTests : IDisposable
 
         Assert.Equal(["First", "Second"], books.Select(b => b.CourseTitle));
         Assert.All(books, b => Assert.Equal(1, b.Level));
+    }
+
+    [Fact]
+    public async Task Served_content_shelves_courses_for_each_seeded_level()
+    {
+        var content = new ContentDbReader(ServedContent.DbPath);
+
+        Assert.Equal(["My First Words", "Colors and Shapes"], (await content.GetEbookCoursesAsync(1)).Select(b => b.CourseTitle));
+        Assert.NotEmpty(await content.GetEbookCoursesAsync(2));
     }
 }

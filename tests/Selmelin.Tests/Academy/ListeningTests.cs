@@ -1,10 +1,13 @@
 using System.Reflection;
 using Dapper;
 using Microsoft.Data.Sqlite;
+using Selmelin.Content;
 using Selmelin.Learning.Kit.Audio.Playback;
+using Selmelin.Tests.Content;
 using Selmelin.WPF.Academy.ViewModels.Academy.Listening.Phases;
 using Selmelin.WPF.AppHost.Services.Network;
 using Selmelin.WPF.Common.Models.Content.Listening;
+using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Services.Database;
 using Selmelin.WPF.Common.Services.System;
 
@@ -97,6 +100,44 @@ public sealed class ListeningTests : IDisposable
         Assert.Equal([(1, 2, true, "went"), (2, 3, false, "apples.")],
             logs.Select(l => (l.SentenceId, l.AttemptCount, l.IsCorrect, l.StudentInput)));
         Assert.Equal((Unit.UnitId, 3, 2), await _db.GetListeningProgressAsync(101));
+    }
+
+    [Fact]
+    public async Task Lesson_at_the_seeded_place_runs_on_the_served_content_from_the_test_through_the_dictation()
+    {
+        await _db.InitializeAsync();
+        await _db.UpsertStudentFromServerAsync(101, "LOCAL-ACADEMY", "S101", "Kim Minji", 1, true, "", "",
+            [new UserLocSync { ModuleName = "LISTENING", CurrentLevel = 1, CurrentUnit = 1, Pace = 2 }]);
+        var content = new ContentDbReader(ServedContent.DbPath);
+        var (start, end) = await _db.GetUnitRangeToStudyAsync(101, "LISTENING");
+        Assert.NotEmpty(await content.GetListeningQuestionsByUnitAsync(end));
+        var unit = (await content.GetListeningUnitByIdAsync(start))!;
+        var questions = await content.GetListeningQuestionsByUnitAsync(unit.UnitId);
+        await _db.EnsureListeningResultExistsAsync(101, unit.UnitId);
+        var resultId = (await _db.GetListeningResultIdAsync(101, unit.UnitId))!.Value;
+
+        var test = new ListeningStep1_TestViewModel(_db, new ContentDatabaseService(new LogService(_dir)), null!,
+            Silent.Of<IAudioPlayer>(), Silent.Of<IAudioCache>());
+        await test.InitializeAsync(unit, 101, resultId, questions);
+        foreach (var q in questions)
+            await test.AnswerAsync(q == questions[0] ? q.AnswerNo % ListeningStep1_TestViewModel.ChoiceCount + 1 : q.AnswerNo);
+        var scripts = (await content.GetListeningSentencesByListIdsAsync(questions.Select(q => q.ListId).ToList()))
+            .GroupBy(s => s.ListId).ToDictionary(g => g.Key, g => g.OrderBy(s => s.SentenceNo).ToList());
+        var result = new ListeningStep2_ResultViewModel();
+        await result.InitializeAsync(unit, 101, resultId, questions, await _db.GetListeningLogsByResultIdAsync(resultId), scripts);
+        Assert.Equal(1, result.WrongCount);
+
+        var dictation = new ListeningStep3_DictationViewModel(_db, new CdnService(null!, null!),
+            Silent.Of<IAudioPlayer>(), Silent.Of<IAudioCache>());
+        var done = false;
+        dictation.OnNextRequested = () => done = true;
+        var wrong = scripts[questions[0].ListId];
+        await dictation.InitializeAsync(unit, 101, resultId, await content.GetListeningBlankNoByCourseAsync(unit.CourseId), wrong);
+        foreach (var _ in wrong)
+            await TypeAsync(dictation, dictation.Items.Single(i => i.IsBlank).Word);
+        Assert.True(done);
+        await _db.MarkListeningSessionCompletedAsync(101, unit.UnitId);
+        Assert.True(await _db.IsListeningUnitCompletedTodayAsync(101, unit.UnitId));
     }
 
     private static async Task TypeAsync(ListeningStep3_DictationViewModel vm, string text)

@@ -1,9 +1,15 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using Selmelin.Content;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Library.Services;
+using Selmelin.Learning.Library.ViewModels.Phases;
+using Selmelin.Learning.Library.ViewModels.Phases.Mock;
+using Selmelin.Tests.Content;
+using Selmelin.Tests.Points;
 using Selmelin.WPF.Common.Models.Content.Library;
 using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
 
 namespace Selmelin.Tests.Library;
 
@@ -96,5 +102,60 @@ public sealed class LibraryResultTests : IDisposable
         Assert.Equal((70, 2), (translate.BestScore, translate.Tries));
         Assert.Equal((null, 40, 120), (read.BestScore, read.ReadSec, read.Wpm));
         Assert.Equal("first", Assert.Single(await _db.GetMocktestStepLogsAsync(id)).MyAnswer);
+    }
+
+    [Fact]
+    public async Task Mock_day_of_level_one_on_the_served_content_is_answered_and_every_passage_step_opens_to_completion()
+    {
+        await _db.InitializeAsync();
+        var content = new ContentDbReader(ServedContent.DbPath);
+        var shelfDay = Assert.Single(await content.GetMocktestShelfAsync(1));
+        Assert.Equal((2, 2), (shelfDay.PassageCount, shelfDay.QuestionCount));
+        var day = (await content.GetMocktestDayAsync(1, shelfDay.DayNo))!;
+
+        var lines = day.Passages.SelectMany(p => p.Questions.Select(q => new MockAnswerLine(q, p.PassageId, q.AnswerNo, 40))).ToList();
+        Assert.All(lines, l => Assert.True(l.IsCorrect && l.Question.Choices[l.MyAnswer - 1].Length > 0));
+
+        var id = await _db.OpenMocktestDayAsync(101, 1, day.DayNo, null);
+        await _db.SaveMocktestTestAsync(id, 101, 100, lines.Count, lines.Count, 80,
+            lines.Select(l => new MocktestLogLine { QuestionId = l.Question.QuestionId, PassageId = l.PassageId, MyAnswer = l.MyAnswer, IsCorrect = l.IsCorrect, SolveSec = l.SolveSec }).ToList());
+        var record = (await _db.GetMocktestRecordAsync(id))!;
+        while (LibraryMockDayViewModel.NextActivity(day, record) is var (index, step))
+        {
+            await _db.SaveMocktestStepAsync(id, 101, day.Passages[index].PassageId, step, step == "READ" ? null : 100, step == "READ" ? 60 : null, null, null);
+            record = (await _db.GetMocktestRecordAsync(id))!;
+        }
+        Assert.Equal(6, record.Steps.Count);
+        await _db.CompleteMocktestDayAsync(id, 900);
+        Assert.True((await _db.GetMocktestRecordAsync(id))!.IsCompleted);
+    }
+
+    [Fact]
+    public async Task Story_chapters_and_the_seeded_book_open_every_step_and_a_chapter_is_recorded_under_its_story()
+    {
+        await _db.InitializeAsync();
+        var content = new ContentDbReader(ServedContent.DbPath);
+        var books = (await content.GetReadingBooksAsync()).ToDictionary(b => b.BookId);
+        var story = Assert.Single(await content.GetReadingStoriesAllAsync(), s => books[s.BookId] is { IsFiction: true, Level: 1 });
+        var chapters = await content.GetReadingUnitsByStoryAsync(story.StoryId);
+        Assert.Equal(story.UnitCount, chapters.Count);
+        foreach (var unit in chapters)
+        {
+            var sentences = await content.GetReadingSentencesByUnitAsync(unit.UnitId);
+            var words = await content.GetReadingWordsByUnitAsync(unit.UnitId);
+            Assert.All(LibraryChapterSteps.OpenOf(sentences, words, await content.GetReadingQuizzesByUnitAsync(unit.UnitId)), Assert.True);
+            Assert.All(LibraryChapterMaterial.WordSpots(words, sentences), w => Assert.NotNull(w.Spot));
+            Assert.Equal(story.StoryId, LibraryBookIds.StoryOf(unit.UnitId));
+        }
+        var book = (await new LibraryShelfClient(PointVaultTests.StandInApi.Create()).GetBookAsync(7001))!;
+        Assert.All(LibraryBookStartViewModel.OpenSteps(book), Assert.True);
+
+        var chapter = chapters[0];
+        var id = await _db.OpenLibraryBookAsync(101, chapter.UnitId, 1, books[story.BookId].Level, null);
+        foreach (var code in LibraryChapterSteps.Codes)
+            await _db.SaveLibraryStepAsync(id, 101, chapter.UnitId, code, code == "READ" ? null : 100, null);
+        await _db.CompleteLibraryBookAsync(id, 300);
+        var body = JsonSerializer.SerializeToElement(Assert.Single(await new LibraryResultOutbox(_db).TakeAsync(new SyncRound(10, false, 101))).Body);
+        Assert.Equal((chapter.UnitId, 5), (body.GetProperty("bookId").GetInt32(), body.GetProperty("lastStepNo").GetInt32()));
     }
 }

@@ -1,11 +1,15 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using Selmelin.Content;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Portfolio.Services;
 using Selmelin.Learning.Portfolio.ViewModels;
 using Selmelin.Shared.Academy;
+using Selmelin.Tests.Content;
+using Selmelin.Tests.Points;
 using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
 
 namespace Selmelin.Tests.Portfolio;
 
@@ -107,5 +111,20 @@ public sealed class PortfolioTests : IDisposable
 
         var late = PortfolioRecordViewModel.Split(wav, [9.0]);
         Assert.Equal([5, 0], late.Select(p => p.Seconds));
+    }
+
+    [Fact]
+    public async Task Book_list_on_the_served_content_has_a_story_per_level_and_every_chapter_and_the_seeded_book_have_timed_lines()
+    {
+        var content = new ContentDbReader(ServedContent.DbPath);
+        var books = (await content.GetReadingBooksAsync()).ToDictionary(b => b.BookId);
+        var stories = await content.GetReadingStoriesAllAsync();
+        Assert.Equal([1, 2], stories.Where(s => books[s.BookId].IsFiction).Select(s => books[s.BookId].Level).Order());
+        foreach (var story in stories)
+            foreach (var unit in await content.GetReadingUnitsByStoryAsync(story.StoryId))
+                Assert.All(await content.GetReadingSentencesByUnitAsync(unit.UnitId), s => Assert.True(s.AudioEnd > s.AudioStart));
+
+        var book = (await new LibraryShelfClient(PointVaultTests.StandInApi.Create()).GetBookAsync(7001))!;
+        Assert.All(book.Sentences, s => Assert.True(s.AudioEnd > s.AudioStart));
     }
 }

@@ -1,7 +1,11 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using Selmelin.Content;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Reading.Services;
+using Selmelin.Learning.Reading.ViewModels.Phases;
+using Selmelin.Tests.Content;
+using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Services.Database;
 
@@ -59,6 +63,37 @@ public sealed class ReadingResultTests : IDisposable
 
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+    }
+
+    [Fact]
+    public async Task Lesson_at_the_seeded_place_opens_on_the_served_content_and_every_step_has_its_material()
+    {
+        await _db.InitializeAsync();
+        await _db.UpsertStudentFromServerAsync(101, "LOCAL-ACADEMY", "S101", "Kim Minji", 1, true, "", "",
+            [new UserLocSync { ModuleName = "READING", CurrentLevel = 1, CurrentUnit = 100110011 }]);
+        var content = new ContentDbReader(ServedContent.DbPath);
+
+        var (unitId, step, _) = await _db.GetReadingProgressAsync(101);
+        var unit = (await content.GetReadingUnitByIdAsync(unitId))!;
+        Assert.Equal((0, "The Little Seed"), (step, await content.GetReadingCourseNameAsync(unit.BookId)));
+        var sentences = await content.GetReadingSentencesByUnitAsync(unitId);
+        var passage = new ReadingStep1_1PassageViewModel(sentences, await content.GetReadingWordsByUnitAsync(unitId), null!, null!, null!, null!);
+        await passage.InitializeAsync();
+        Assert.Equal(5, passage.TargetTotal);
+        Assert.All(sentences.Select(s => new SentenceWriteItem(s)), s => Assert.Equal(s.Chunks.Count, s.AnsChunks.Length));
+        var card = (await content.GetReadingGrammarCardAsync(unitId))!;
+        Assert.Equal((1, 2), (card.GetBlankChoices().Length, (await content.GetReadingGrammarTestQuestionsAsync(card.CardId)).Count));
+        var syntax = await content.GetReadingSyntaxSentencesAsync(unitId);
+        Assert.All(syntax.Skip(1), s => Assert.Equal(s.GetKorChunks().Length, ReadingSyntaxScript.Build(s, unit.UnitTitle, 1, true).Chunks.Length));
+
+        var id = await _db.InsertReadingResultStartedAsync(101, await _db.GetAcademyIdAsync(), unit.BookId, unitId);
+        var store = new ReadingResultStore(_db) { BookId = unit.BookId };
+        Assert.Equal(id, (await store.FindIncompleteAsync(101, unitId))?.ResultId);
+        await store.CompleteAsync(id, 300, new ResultBody { Score = 80 });
+        await _db.UpdateReadingProgressAsync(101, unitId, 0);
+        await _db.MarkUnitStudiedAsync(101, "READING", true, 1);
+        Assert.Equal(1, await store.MaxCompletedInningAsync(101, unitId));
+        Assert.NotNull(await content.GetReadingUnitByIdAsync((await _db.GetReadingProgressAsync(101)).unitId));
     }
 
     [Fact]
