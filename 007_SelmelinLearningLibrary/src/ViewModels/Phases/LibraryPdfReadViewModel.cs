@@ -22,6 +22,7 @@ namespace Selmelin.Learning.Library.ViewModels.Phases
         public string PdfUrl => _pdfUrl ?? _unit.PdfUrl ?? "";
         public string AudioUrl => _audioUrl ?? _unit.AudioUrl ?? "";
         public string SentencesJson { get; }
+        public IReadOnlyList<ReadingSentence> Sentences => _sentences;
         public int TotalSentences => _sentences.Count;
         private int _clickedCount;
         public int ClickedCount
@@ -61,9 +62,13 @@ namespace Selmelin.Learning.Library.ViewModels.Phases
             _audioUrl = string.IsNullOrWhiteSpace(signedAudioUrl) ? null : signedAudioUrl;
             SentencesJson = BuildSentencesJson(sentences);
             ExitCommand = new RelayCommand(() => exit?.Invoke());
+            SentenceCommand = new RelayCommand<int>(NotifySentenceClicked);
+            NextCommand = new RelayCommand(NotifySaveTriggered);
         }
 
         public ICommand ExitCommand { get; }
+        public ICommand SentenceCommand { get; }
+        public ICommand NextCommand { get; }
 
         public Task InitializeAsync()
         {

@@ -8,8 +8,5 @@ namespace Selmelin.Learning.Library.Views.Phases;
 /// </summary>
 public partial class LibraryReadAlongView : UserControl
 {
-    /// <summary>
-    /// This view's own layout is an empty grid.
-    /// </summary>
     public LibraryReadAlongView() => InitializeComponent();
 }
