@@ -73,3 +73,103 @@ public sealed class Store
 
     public JsonObject? Student(int studentId) => Students.FirstOrDefault(s => J.Int(s, "studentId") == studentId);
 }
+
+/// <summary>One result letter as the program sent it. A letter sent again under the same uid replaces the earlier one.</summary>
+public sealed class Letter
+{
+    public long Id { get; init; }
+    public required string Route { get; init; }
+    public required string Module { get; init; }
+    public required string Uid { get; set; }
+    public int StudentId { get; set; }
+    public required JsonObject Body { get; set; }
+    public DateTime ReceivedAt { get; set; }
+    public bool IsShared { get; set; }
+    public DateTime? SharedAt { get; set; }
+    public int AwardedPoints { get; set; }
+}
+
+/// <summary>A file sent with multipart form fields (recordings).</summary>
+public sealed record Upload(string Route, Dictionary<string, string> Fields, string FileName, string ContentType, byte[] Bytes)
+{
+    public string? Field(string name) => Fields.FirstOrDefault(f => J.Norm(f.Key) == J.Norm(name)).Value;
+}
+
+public sealed record PointLog(long LogId, int StudentId, string PointType, int Points, string AreaCode,
+    string RuleCode, string ReasonText, string? TeacherName, DateTime CreatedAt)
+{
+    public int Ym => CreatedAt.Year * 100 + CreatedAt.Month;
+}
+
+/// <summary>Field reading that tolerates both snake_case and camelCase/PascalCase names, as the clients send both.</summary>
+public static class J
+{
+    public static string Norm(string name) => name.Replace("_", "").ToLowerInvariant();
+
+    public static JsonNode? Get(JsonObject? o, params string[] names)
+    {
+        if (o is null) return null;
+        foreach (var name in names)
+        {
+            var n = Norm(name);
+            foreach (var (key, value) in o)
+                if (Norm(key) == n && value is not null) return value;
+        }
+        // Letters may carry their fields in a head or body object.
+        foreach (var inner in new[] { "head", "body" })
+            if (o[inner] is JsonObject child && Get(child, names) is { } found) return found;
+        return null;
+    }
+
+    public static string? Str(JsonObject? o, params string[] names) => Get(o, names) switch
+    {
+        JsonValue v when v.GetValueKind() == JsonValueKind.String => v.GetValue<string>(),
+        JsonValue v => v.ToJsonString(),
+        _ => null,
+    };
+
+    public static long? Long(JsonObject? o, params string[] names) => Get(o, names) switch
+    {
+        JsonValue v when v.TryGetValue<long>(out var l) => l,
+        JsonValue v when v.TryGetValue<double>(out var d) => (long)d,
+        JsonValue v when v.TryGetValue<bool>(out var b) => b ? 1 : 0,
+        JsonValue v when v.TryGetValue<string>(out var s) && long.TryParse(s, out var p) => p,
+        _ => null,
+    };
+
+    public static int? Int(JsonObject? o, params string[] names) => (int?)Long(o, names);
+
+    public static bool Bool(JsonObject? o, params string[] names) => Get(o, names) switch
+    {
+        JsonValue v when v.TryGetValue<bool>(out var b) => b,
+        JsonValue v when v.TryGetValue<long>(out var l) => l != 0,
+        JsonValue v when v.TryGetValue<string>(out var s) => s is "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase),
+        _ => false,
+    };
+
+    public static JsonArray Arr(JsonObject? o, params string[] names) => Get(o, names) as JsonArray ?? [];
+
+    public static DateTime? Date(JsonObject? o, params string[] names)
+        => DateTime.TryParse(Str(o, names), out var d) ? d : null;
+
+    public static JsonNode? Copy(JsonNode? n) => n?.DeepClone();
+
+    /// <summary>Compares dotted versions ("1.0.10" &gt; "1.0.9"); missing parts count as 0.</summary>
+    public static int CompareVersions(string? a, string? b)
+    {
+        var x = (a ?? "").Split('.');
+        var y = (b ?? "").Split('.');
+        for (var i = 0; i < Math.Max(x.Length, y.Length); i++)
+        {
+            var p = i < x.Length && int.TryParse(x[i], out var xi) ? xi : 0;
+            var q = i < y.Length && int.TryParse(y[i], out var yi) ? yi : 0;
+            if (p != q) return p.CompareTo(q);
+        }
+        return 0;
+    }
+
+    /// <summary>Answer comparison for the plain scorers: case, spacing and end punctuation do not count.</summary>
+    public static string Plain(string? s)
+        => string.Join(' ', (s ?? "").Trim().TrimEnd('.', '!', '?').ToLowerInvariant()
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries));
+}
