@@ -502,16 +502,18 @@ public class ReadingLearningViewModel : BaseViewModel
         var vm = new ReadingStep4_1ListenViewModel(CurrentUnit, sentences, _audioCache, _audioPlayer, _soundEffects, _recorder, _listenScorer);
 
         // Continue saves the scores first and then shows the result screen, while Skip only moves
-        // progress forward and goes directly to the save routine.
+        // progress forward and opens Step 5.
         vm.OnNextRequested = async () => await ShowStep4ResultAsync(vm.Sentences);
-        // After a skip, nothing opens the next screen, because CompleteStep4Async does not
-        // navigate and this callback does nothing afterwards.
-        vm.OnSkipRequested = async () => await CompleteStep4Async(vm.Sentences, true);
+        vm.OnSkipRequested = async () =>
+        {
+            await CompleteStep4Async(vm.Sentences, true);
+            await ShowStep5FillAsync();
+        };
 
-        await vm.InitializeAsync();
+        // Shown before initialization, which skips to Step 5 when the unit has no audio.
         await UpdateHeaderContextAsync(true);
-
         CurrentPhaseViewModel = vm;
+        await vm.InitializeAsync();
     }
 
     /// <summary>
@@ -610,10 +612,10 @@ public class ReadingLearningViewModel : BaseViewModel
         var vm = new ReadingStep5_1FillViewModel(card, _audioCache, _audioPlayer, _soundEffects);
         vm.OnNextRequested = async () => await ShowStep5_2GrammarTestAsync();
 
-        await vm.InitializeAsync();
+        // Shown before initialization, which goes on to the test when the card has no audio.
         await UpdateHeaderContextAsync(true);
-
         CurrentPhaseViewModel = vm;
+        await vm.InitializeAsync();
     }
 
     /// <summary>

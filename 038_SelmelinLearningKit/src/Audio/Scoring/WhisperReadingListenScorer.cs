@@ -47,8 +47,7 @@ namespace Selmelin.Learning.Kit.Audio.Scoring
                 if (_factory != null)
                     return;
 
-                // A missing model file throws out of ScoreAsync, because this call sits outside
-                // the STT try/catch; callers must handle FileNotFoundException.
+                // A missing model file throws here; ScoreAsync turns it into a score of 0.
                 if (!File.Exists(_modelPath))
                 {
                     throw new FileNotFoundException(
@@ -77,13 +76,13 @@ namespace Selmelin.Learning.Kit.Audio.Scoring
             string answerText,
             string[] wordPlus)
         {
-            // 1. 팩토리 초기화 (최초 1회)
-            await EnsureFactoryAsync();
-
-            // 2. Whisper STT 처리
             string studentText = "";
             try
             {
+                // 1. 팩토리 초기화 (최초 1회)
+                await EnsureFactoryAsync();
+
+                // 2. Whisper STT 처리
                 // A new processor is built per call over the shared factory; WithNoContext keeps
                 // one answer's text from conditioning the next, and one core is left free for the
                 // UI.

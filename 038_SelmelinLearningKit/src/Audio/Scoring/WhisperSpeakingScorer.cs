@@ -71,8 +71,8 @@ namespace Selmelin.Learning.Kit.Audio.Scoring
 
             try
             {
-                // Unlike the reading scorer, factory setup is inside the try, so a missing model
-                // file also yields an empty string here.
+                // Factory setup is inside the try, so a missing model file also yields an empty
+                // string here.
                 await EnsureFactoryAsync();
 
                 // No thread count or NoContext option is set here, so Whisper.net defaults apply
