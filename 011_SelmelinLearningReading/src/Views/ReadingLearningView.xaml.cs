@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Selmelin.Learning.Reading.ViewModels;
+using Selmelin.Learning.Reading.ViewModels.Phases;
 
 namespace Selmelin.Learning.Reading.Views;
 
@@ -14,5 +16,19 @@ public partial class ReadingLearningView : UserControl
         InitializeComponent();
 
         Unloaded += (_, _) => (DataContext as ReadingLearningViewModel)?.StopAudio();
+    }
+
+    private async void Chunk_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || DataContext is not ReadingLearningViewModel { CurrentPhaseViewModel: ReadingStep3_2WriteViewModel write })
+            return;
+        e.Handled = true;
+        await write.OnChunkEnterPressedAsync((ChunkInput)((FrameworkElement)sender).DataContext);
+    }
+
+    private void Chunk_Loaded(object sender, RoutedEventArgs e)
+    {
+        var box = (TextBox)sender;
+        ((ChunkInput)box.DataContext).FocusRequested += (_, _) => box.Focus();
     }
 }
