@@ -2,6 +2,8 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Grammar.Services;
+using Selmelin.Learning.Kit.Scoring;
+using Selmelin.Tests.Content;
 using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Services.Database;
 
@@ -53,6 +55,38 @@ public sealed class GrammarResultTests : IDisposable
 
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+    }
+
+    [Fact]
+    public async Task Lesson_for_a_new_student_opens_on_the_served_content_and_is_passed_with_its_reference_answers()
+    {
+        await _db.InitializeAsync();
+        var content = ServedContent.Service(_dir);
+        var learned = new LearnedDatabaseService(Path.Combine(_dir, "learned.db"));
+        await learned.InitializeAsync();
+        var session = new GrammarSessionService(content, _db);
+        var (unitId, _) = await _db.GetUnitRangeToStudyAsync(101, "GRAMMAR");
+        var unit = (await content.GetGrammarUnitByIdAsync(unitId))!;
+        Assert.True(await session.HasVideoAsync(unitId) && await session.HasExplAsync(unitId));
+        Assert.NotNull(await content.GetGrammarCourseNameAsync(unit.CourseId));
+
+        var items = await session.LoadExamItemsAsync(unitId, 10);
+        Assert.Contains(items, i => i.IsMultipleChoice);
+        var written = Assert.Single(items, i => i.IsShortAnswer);
+        var extra = (await content.GetAnswersByItemIdAsync(written.GrammarId)).Select(a => a.AnswerText).ToList();
+        var graded = await new ScoringService(content, learned, null!, null!).ScoreGrammarAnswerAsync(
+            unit.CourseId, unitId, written.GrammarId, written.Direction, written.Example ?? "", written.Answer ?? "", extra, extra[0], 101);
+        Assert.True(graded.IsCorrect);
+
+        var store = new GrammarResultStore(_db);
+        var id = await store.StartRowAsync(101, unitId, 1);
+        (store.ScoreFirst, store.TotalCount, store.CorrectCount) = (100, items.Count, items.Count);
+        await store.CompleteAsync(id, 120, new ResultBody { Score = 100 });
+        var reviewUnit = unitId + await session.GetGrammarReviewIntervalAsync(1);
+        foreach (var tag in unit.GetTagCodes()) await _db.InsertGrammarMasteryAsync(101, tag, unitId, reviewUnit);
+
+        Assert.Equal(100, (await _db.GetTodayGrammarResultAsync(101, unitId))!.ScoreFinal);
+        Assert.NotEmpty(await session.LoadReviewItemsAsync(101, reviewUnit));
     }
 
     [Fact]

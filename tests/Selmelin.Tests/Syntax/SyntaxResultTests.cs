@@ -1,9 +1,14 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.Learning.Syntax.Services;
+using Selmelin.Tests.Content;
+using Selmelin.Tests.Points;
 using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.Network.ApiClients;
+using static Selmelin.Learning.Syntax.Services.SyntaxSessionService;
 
 namespace Selmelin.Tests.Syntax;
 
@@ -63,6 +68,47 @@ public sealed class SyntaxResultTests : IDisposable
 
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+    }
+
+    [Fact]
+    public async Task Lesson_for_a_new_student_opens_on_the_served_content_and_its_exam_is_passed_with_the_reference_chunks()
+    {
+        await _db.InitializeAsync();
+        var content = ServedContent.Service(_dir);
+        var learned = new LearnedDatabaseService(Path.Combine(_dir, "learned.db"));
+        await learned.InitializeAsync();
+        var session = new SyntaxSessionService(content, _db, new StudentRecordApiClient(PointVaultTests.StandInApi.Create()));
+        var (seq, _) = await _db.GetUnitRangeToStudyAsync(101, "SYNTAX");
+        var unit = (await session.GetUnitAsync((await content.GetSyntaxUnitIdOfSeqAsync(seq))!.Value))!;
+        var study = await session.LoadStudySentencesAsync(unit.UnitId);
+        Assert.NotEmpty(SyntaxDemoScript.DemoPart(study));
+        Assert.NotNull(await content.GetSyntaxCourseNameAsync(unit.CourseId));
+
+        var grader = new ScoringService(content, learned, null!, null!);
+        var solo = SyntaxDemoScript.SoloPart(study, await session.LoadExamSentencesAsync(unit.UnitId));
+        Assert.NotEmpty(solo);
+        foreach (var s in solo)
+        {
+            var plan = SyntaxDemoScript.Build(s, unit.UnitTitle, unit.CourseId, true);
+            var chunks = plan.Chunks.Select(c => new StudentChunk { WordIndices = [.. c.WordIndices], ComponentCode = c.Role, Kind = c.Kind }).ToList();
+            Assert.Equal(1d, JudgeSentence(plan, s.SentenceId, chunks, plan.Form?.Kind).ScoreRatio);
+            var kor = await grader.JudgeSentenceAsync(unit.CourseId, unit.UnitId, s.SentenceId, "-", plan.Chunks.Length,
+                s.GetEngChunks(), await session.LoadKoreanAnswersAsync(s.SentenceId), s.GetKorChunks());
+            Assert.All(kor, k => Assert.Equal(100, k.Score));
+        }
+        var other = await grader.JudgeSentenceAsync(unit.CourseId, unit.UnitId, solo[0].SentenceId, "-", 3,
+            solo[0].GetEngChunks(), await session.LoadKoreanAnswersAsync(solo[0].SentenceId), ["그녀가", "달린다", "빨리"]);
+        Assert.Equal([("MORPH", 100d), ("ADMIN", 100d), ("MORPH", 50d)], other.Select(k => (k.GradeStep, k.Score)));
+
+        var store = new SyntaxResultStore(_db);
+        var id = await store.StartRowAsync(101, unit.UnitId, 1);
+        (store.ScoreFirst, store.TotalCount, store.CorrectCount) = (100, solo.Count, solo.Count);
+        await store.CompleteAsync(id, 240, new ResultBody { Score = 100 });
+        var reviewUnit = unit.UnitId + await session.GetSyntaxReviewIntervalAsync(1);
+        await _db.InsertSyntaxMasteryAsync(101, unit.TagCode, unit.UnitId, reviewUnit);
+
+        Assert.NotNull(await _db.GetTodaySyntaxResultAsync(101, unit.UnitId));
+        Assert.NotEmpty(await session.LoadReviewSentencesAsync(101, reviewUnit));
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using Selmelin.Learning.Contract;
 using Selmelin.Learning.Kit.Scoring;
 using Selmelin.Learning.Writing.Services;
 using Selmelin.Learning.Writing.ViewModels.Phases;
+using Selmelin.Tests.Content;
 using Selmelin.Tests.Points;
 using Selmelin.WPF.Common.Models.Content.Writing;
 using Selmelin.WPF.Common.Models.Result;
@@ -87,6 +88,46 @@ public sealed class WritingResultTests : IDisposable
 
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 101)));
+    }
+
+    [Fact]
+    public async Task Lesson_for_a_new_student_opens_on_the_served_content_and_its_test_takes_a_reference_line_and_a_synonym()
+    {
+        await _db.InitializeAsync();
+        await _learned.InitializeAsync();
+        var content = ServedContent.Service(_dir);
+        var (unitId, _) = await _db.GetUnitRangeToStudyAsync(101, "WRITING");
+        var unit = (await content.GetWritingUnitByIdAsync(unitId))!;
+        Assert.NotNull(await content.GetWritingCourseNameAsync(unit.CourseId));
+        Assert.NotEmpty(await content.GetWritingPatternSpeakingByUnitAsync(unitId));
+
+        var words = await content.GetWritingWordsByUnitIdAsync(unitId);
+        var voca = new WritingStep1_VocaViewModel(words, unit, 101, _db, new Dictionary<int, string>());
+        var vocaDone = false;
+        voca.OnNextRequested = () => vocaDone = true;
+        await voca.InitializeAsync();
+        foreach (var word in words)
+        {
+            voca.UserInput = word.Word;
+            await voca.SubmitAsync();
+        }
+        Assert.True(vocaDone);
+
+        var id = await new WritingResultStore(_db).StartRowAsync(101, unitId, 1);
+        var test = new WritingStep4_TestViewModel(new ScoringService(content, _learned, null!, null!), _db,
+            new StudentRecordApiClient(PointVaultTests.StandInApi.Create()));
+        var testDone = false;
+        test.OnNextRequested = () => testDone = true;
+        test.Initialize(unit, 101, id, await content.GetWritingSentencesByUnitAsync(unitId, "STUDY"), "");
+        foreach (var answer in new[] { "My brother is very tall.", "She isn't small." })
+        {
+            test.UserInput = answer;
+            await test.SubmitAsync();
+        }
+
+        Assert.True(testDone);
+        var row = await _db.GetWritingResultByIdAsync(id);
+        Assert.Equal((100, 2, 2), (row!.WriteScoreFinal, row.WriteTotalCount, row.WriteCorrectCount));
     }
 
     [Fact]
