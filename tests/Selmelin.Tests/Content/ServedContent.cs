@@ -1,3 +1,7 @@
+using Selmelin.WPF.Common.Constants;
+using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.System;
+
 namespace Selmelin.Tests.Content;
 
 /// <summary>The content database as the stand-in's CDN serves it, downloaded once per test run.</summary>
@@ -11,5 +15,20 @@ internal static class ServedContent
         return path;
     });
 
+    private static readonly Lazy<string> Installed = new(() =>
+    {
+        Directory.CreateDirectory(AppConfig.ContentDbFolder);
+        var path = Path.Combine(AppConfig.ContentDbFolder, "selmelin_content.db");
+        File.Copy(DbPath, path, overwrite: true);
+        return path;
+    });
+
     public static string DbPath => Downloaded.Value;
+
+    /// <summary>The program's content service, reading the served database from the folder the program keeps it in.</summary>
+    public static ContentDatabaseService Service(string logDir)
+    {
+        _ = Installed.Value;
+        return new ContentDatabaseService(new LogService(logDir));
+    }
 }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.LevelTest.Services;
+using Selmelin.Tests.Content;
 using Selmelin.Tests.Points;
 using Selmelin.WPF.Common.Models.Content.LevelTest;
 using Selmelin.WPF.Common.Services.Database;
@@ -49,5 +50,65 @@ public sealed class LevelTestSubmissionTests : IDisposable
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 0)));
         Assert.Empty(await _db.GetLevelTestLogsBySubmissionIdAsync(id));
         Assert.Equal(1, await _db.GetLevelTestSubmissionSequenceAsync("A1", "260101-Kim"));
+    }
+
+    [Fact]
+    public async Task Guest_sitting_runs_word_grammar_and_reading_on_the_served_content_to_a_sent_result()
+    {
+        await _db.InitializeAsync();
+        var service = new LevelTestSessionService(ServedContent.Service(_dir), new LevelTestApiClient(PointVaultTests.StandInApi.Create()));
+        var outbox = new LevelTestOutbox(_db, new LogService(Path.Combine(_dir, "logs")));
+        const string grade = "초등 1~2학년";
+        var id = await _db.InsertLevelTestSubmissionHeaderAsync("LOCAL-ACADEMY", "260101-Guest", "Guest", grade, "1년 이하", "중", 1, "없음", "", "", "");
+        async Task<bool> LogAsync(string phase, int level, int batchNo, int questionId, string answer, Task<bool> grading)
+        {
+            var ok = await grading;
+            await _db.InsertLevelTestLogAsync(id, phase, level, batchNo, questionId, answer, ok, null);
+            return ok;
+        }
+
+        // Words: level 1 passed with accepted meanings, level 2 left blank, so level 1 is confirmed.
+        var (level, batch, arrival) = (LevelTestSessionService.MapWordStartLevel(grade, "1년 이하", "중"), 1, LevelTestArrival.Start);
+        LevelTestWordBatchDecision word;
+        do
+        {
+            int correct = 0, answered = 0;
+            foreach (var item in await service.LoadWordBatchAsync(level, batch))
+            {
+                var answer = level == 1 ? item.AllowedMeanings.FirstOrDefault() ?? item.PrimaryMeaning : "";
+                if (await LogAsync("WORD", level, batch, item.WordId, answer, service.GradeWordAnswerAsync(item, answer))) correct++;
+                if (LevelTestSessionService.IsBatchOutcomeDetermined(correct, ++answered, batch)) break;
+            }
+            word = await service.DecideWordBatchAsync(level, correct, batch, arrival);
+            (level, batch, arrival) = (word.NextLevel, word.NextBatchNo, word.ArrivalForNext);
+        } while (word.Decision != LevelTestDecision.Confirm);
+
+        // Grammar: band 1 answered right moves up to band 2, which holds no items, so its entrance level is confirmed.
+        var band = LevelTestSessionService.MapGrammarStartBand(word.FinalLevel, grade, "없음");
+        var bandLevel = LevelTestSessionService.BandEntrance(band);
+        var items = (await service.LoadGrammarBatchAsync(bandLevel, 1)).Concat(await service.LoadGrammarBatchAsync(bandLevel, 2)).ToList();
+        var right = 0;
+        foreach (var item in items)
+            if (await LogAsync("GRAMMAR", bandLevel, item.BatchNo, item.GrammarId, item.PrimaryAnswer, service.GradeGrammarAnswerAsync(item, item.PrimaryAnswer))) right++;
+        var floor = LevelTestSessionService.GrammarFloorBand(grade);
+        var up = await service.DecideGrammarBandAsync(band, right, items.Count - right, true, LevelTestArrival.Start, floor);
+        var nextBandIsEmpty = (await service.LoadGrammarBatchAsync(LevelTestSessionService.BandEntrance(up.NextBand), 1)).Count == 0;
+        var grammar = await service.DecideGrammarBandAsync(up.NextBand, 0, 0, nextBandIsEmpty, up.ArrivalForNext, floor);
+
+        // Reading: every planned sentence translated as its reference.
+        var center = LevelTestSessionService.ResolveReadingCenterBand(grammar.FinalLevel, word.FinalLevel);
+        var plan = await service.LoadReadingPlanAsync(center);
+        foreach (var p in plan)
+            Assert.True(await LogAsync("READING", p.Level, (int)p.Tier, p.Item.ReadingId, p.Item.PrimaryTranslation, service.GradeReadingAnswerAsync(p.Item, p.Item.PrimaryTranslation)));
+
+        await _db.UpdateLevelTestSubmissionWordFinalLevelAsync(id, word.FinalLevel);
+        await _db.UpdateLevelTestSubmissionGrammarFinalLevelAsync(id, grammar.FinalLevel);
+        await _db.UpdateLevelTestSubmissionReadingFinalLevelAsync(id, LevelTestSessionService.ReadingCenterLevel(center));
+        await _db.UpdateLevelTestSubmissionCompletedAtAsync(id, AppClock.Now.ToString("o"));
+
+        Assert.Equal((LevelTestConfirmReason.ReturnedFromUpper, 20, 20, 6), (word.ConfirmReason, items.Count, right, plan.Count));
+        var body = JsonSerializer.SerializeToElement(Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 0))).Body);
+        Assert.Equal((1, 3, 3), (body.GetProperty("word_final_level").GetInt32(), body.GetProperty("grammar_final_level").GetInt32(), body.GetProperty("reading_final_level").GetInt32()));
+        Assert.Equal(9 + 5 + 20 + 6, body.GetProperty("logs").GetArrayLength());
     }
 }

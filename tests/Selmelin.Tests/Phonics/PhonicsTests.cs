@@ -4,7 +4,9 @@ using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Phonics.Services;
+using Selmelin.Learning.Phonics.ViewModels.Phases;
 using Selmelin.Shared.Academy;
+using Selmelin.Tests.Content;
 using Selmelin.WPF.Common.Models.Content.Phonics;
 using Selmelin.WPF.Common.Models.Result;
 using Selmelin.WPF.Common.Services.Database;
@@ -58,6 +60,61 @@ public sealed class PhonicsTests : IDisposable
 
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(Round));
+    }
+
+    [Fact]
+    public async Task Todays_unit_opens_on_the_served_content_and_its_checked_answers_score_it()
+    {
+        var db = await DbAsync();
+        await db.UpdatePhonicsLocAsync(7, 1, 1, false, 0);
+        var content = ServedContent.Service(_dir);
+        var unit = Assert.Single((await new PhonicsScheduleService(content, db, null!).GetTodayPlanAsync(7))!.Units);
+        var steps = await content.GetPhonicsStepsByUnitAsync(unit.UnitId);
+        var store = new PhonicsResultStore(db) { Steps = steps };
+        var id = await store.StartRowAsync(7, (int)unit.UnitId, 1);
+
+        foreach (var step in steps)
+        {
+            var rows = await content.GetPhonicsDataByStepAsync(step.StepId);
+            Assert.NotEqual(step.StudyType, PhonicsSessionStartViewModel.GetStudyTypeDisplayName(step.StudyType));
+            Assert.True(rows.Count > 0 || step.Val is not null, step.StudyType);
+            foreach (var row in rows.Where(r => r.WordChoice is not null))
+            {
+                var pick = row.WordChoice!.Split(',', StringSplitOptions.TrimEntries).Single(c => PhonicsCheckViewModel.IsCorrect(c, row.WordRed!));
+                await db.InsertPhonicsLogAsync(id, 7, step.StepId, step.StudyType, row.Word, pick, true);
+            }
+            await store.MarkStepAsync(id, step.StepNo);
+        }
+        await store.CompleteAsync(id, 60, ResultBody.None);
+
+        Assert.Equal((1, 5), (unit.UnitNo, steps.Count));
+        Assert.Equal(100, Assert.Single(await db.GetPhonicsStepScoresAsync(id)).Value);
+        Assert.Equal(2, (await db.GetPhonicsLocAsync(7))!.Value.unitId);
+    }
+
+    [Fact]
+    public async Task Final_test_due_at_the_course_end_opens_on_the_served_content_and_then_waits_for_the_teacher()
+    {
+        var db = await DbAsync();
+        await db.UpdatePhonicsLocAsync(7, 1, 0, false, 0);
+        var content = ServedContent.Service(_dir);
+        var schedule = new PhonicsScheduleService(content, db, null!);
+        var plan = (await schedule.GetTodayPlanAsync(7))!;
+        Assert.True(plan.IsFinalTestDue);
+        var questions = await content.GetPhonicsFinalTestAsync(plan.FinalTestCourseId);
+
+        var id = await db.StartPhonicsFinalTestAsync(7, plan.FinalTestCourseId);
+        foreach (var q in questions)
+        {
+            var expected = string.IsNullOrWhiteSpace(q.Answer) ? q.Question : q.Answer;
+            if (q.WordMask is not null) Assert.Contains(expected, q.Choices!.Split(',', StringSplitOptions.TrimEntries));
+            await db.InsertPhonicsFinalTestLogAsync(id, 7, q.FinalTestId, q.QuestionNo, q.QuestionType, q.Question,
+                q.IsSpeak ? "" : expected, q.IsSpeak ? $"q{q.QuestionNo}.wav" : null, q.IsSpeak ? null : true);
+        }
+        await db.CompletePhonicsFinalTestAsync(id);
+
+        Assert.Equal((2, 2), (questions.Count(q => q.IsSpeak), questions.Count(q => !q.IsSpeak)));
+        Assert.True((await schedule.GetTodayPlanAsync(7))!.IsFinalTestPending);
     }
 
     [Fact]

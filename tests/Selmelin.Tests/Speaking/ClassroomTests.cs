@@ -1,6 +1,8 @@
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Speaking.Services;
+using Selmelin.Learning.Speaking.ViewModels.Classroom;
+using Selmelin.Tests.Content;
 using Selmelin.WPF.Common.Models.Content.Speaking;
 using Selmelin.WPF.Common.Models.Session;
 using Selmelin.WPF.Common.Services.Database;
@@ -54,6 +56,25 @@ public sealed class ClassroomTests : IDisposable
         map = await _db.GetClassroomStatusMapAsync(Student);
         Assert.True(ClassroomToday.IsDone(logs, ClassroomToday.NothingLeft(0, false, logs, Expressions, map)));
         Assert.Single(ClassroomStatus.PickDue(map.Values, sessionNo + 1, new HashSet<int> { 2 }, id => id, false, 14, 5));
+    }
+
+    [Fact]
+    public async Task Classroom_opens_on_the_served_expressions_and_today_is_done_after_the_new_ones()
+    {
+        await _db.InitializeAsync();
+        var content = ServedContent.Service(_dir);
+        var sessionNo = await _db.StartClassroomSessionAsync(Student);
+        var expressions = await content.GetClassroomExpressionsAsync();
+
+        foreach (var e in expressions.Take(ClassroomToday.NewPerSession))
+        {
+            await _db.InsertClassroomStatusAsync(new ClassroomStatus { StudentId = Student, ExpressionId = e.ExpressionId, NextDueSession = sessionNo + 1, CycleNo = 1, LastUpdatedAt = "" });
+            await LogAsync(sessionNo, e.ExpressionId, "NEW", true);
+        }
+
+        Assert.Equal(new ClassroomTodayState(true, 2, 4),
+            await ClassroomToday.ReadAsync(_db, content, Student, ClassroomLessonViewModel.MaxReview, ClassroomLessonViewModel.MaintainPerSession));
+        Assert.Equal(expressions.Select(e => e.SentenceEn), (await content.GetClassroomDialoguesAsync()).Select(d => d.StudentEn));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using Selmelin.Learning.Contract;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.Speaking.Services;
 using Selmelin.Learning.Speaking.ViewModels.Phases;
+using Selmelin.Tests.Content;
 using Selmelin.WPF.Common.Models.Content.Speaking;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Models.Session;
@@ -79,6 +80,28 @@ public sealed class SpeakingLessonTests : IDisposable
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, Student)));
         Assert.Single(await outbox.LeftoverAttachmentsAsync());
+    }
+
+    [Fact]
+    public async Task First_unit_of_level_1_opens_on_the_served_content_and_its_exam_completes_it()
+    {
+        await _db.InitializeAsync();
+        using (var conn = new SqliteConnection($"Data Source={_db.DbPath}"))
+            conn.Execute("INSERT INTO DATA_USER_LOC (student_id, module_name, current_level, current_unit) VALUES (@Student, 'SPEAKING', 1, 1)", new { Student });
+        var speaking = new SpeakingSessionService(_db, ServedContent.Service(_dir));
+        var session = await speaking.LoadSessionAsync(Student, 1);
+        var store = new SpeakingResultStore(_db, _session) { Level = 1 };
+
+        var id = await store.StartRowAsync(Student, 1, 1);
+        var outcomes = await speaking.ApplyExamStatusAsync(Student, 1,
+            session.NewSentences.Select(s => new SpeakingExamResult { Sentence = s, SelfGrade = 2, IsCorrect = true }).ToList());
+        var summary = await speaking.SaveExamStageAsync(Student, id, session, [], outcomes);
+        await store.CompleteAsync(id, 120, new ResultBody { Score = summary.Score });
+
+        Assert.Equal((2, 3), (session.TotalUnitsInLevel, session.NewSentences.Count));
+        Assert.All(session.NewSentences, s => Assert.False(string.IsNullOrEmpty(s.SentenceKo) || string.IsNullOrEmpty(s.VideoClipUrl)));
+        Assert.Equal((100, 3), (summary.Score, summary.TotalCount));
+        Assert.True(await _db.IsSpeakingUnitCompletedTodayAsync(Student, 1));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using Selmelin.Learning.Contract;
 using Selmelin.Learning.Kit.Audio.Recording;
 using Selmelin.Learning.VocaPhonics.Services;
 using Selmelin.Shared.Academy;
+using Selmelin.Tests.Content;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Database;
@@ -61,6 +62,27 @@ public sealed class VocaPhonicsTests : IDisposable
         var logs = await db.GetVocaPhonicsLogsForSyncAsync(id);
         Assert.Equal(["WHISPER", "NO_AUDIO"], logs.Select(l => l.GradingSource));
         Assert.All(logs, l => Assert.NotEqual("", l.AnsweredAt));
+    }
+
+    [Fact]
+    public async Task New_students_first_unit_opens_on_the_served_content_and_its_test_moves_the_location()
+    {
+        var db = await DbAsync();
+        var schedule = new VocaPhonicsScheduleService(ServedContent.Service(_dir), db, null!);
+        var unit = Assert.Single((await schedule.GetTodayPlanAsync(7))!.Units);
+        var store = Store(db);
+        store.WordCount = unit.Words.Count;
+
+        var id = await store.StartRowAsync(7, (int)unit.UnitId, 1);
+        foreach (var step in new[] { 1, 2, 3 })
+            await store.MarkStepAsync(id, step);
+        store.Answers = unit.Words.Select(w => (w.WordId, w.Word, true, w.Word, (string?)"WHISPER")).ToList();
+        await store.CompleteAsync(id, 90, new ResultBody { Score = 20 * unit.Words.Count });
+
+        Assert.Equal((1, 5), (unit.UnitNo, unit.Words.Count));
+        Assert.All(unit.Words, w => Assert.False(string.IsNullOrEmpty(w.Meaning) || string.IsNullOrEmpty(w.AudioUrl)));
+        Assert.Equal(2, (await db.GetVocaPhonicsLocAsync(7)).UnitId);
+        Assert.True((await schedule.GetTodayPlanAsync(7))!.IsRestudy);
     }
 
     [Fact]
