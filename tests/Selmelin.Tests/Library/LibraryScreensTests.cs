@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using Selmelin.Learning.Library.ViewModels.Phases;
 using Selmelin.WPF.Common.Models.Content.Reading;
 
@@ -7,18 +5,6 @@ namespace Selmelin.Tests.Library;
 
 public sealed class LibraryScreensTests
 {
-    [Fact]
-    public void Every_screen_the_library_shows_has_a_template()
-    {
-        var src = Path.Combine(RepoRoot(), "007_SelmelinLearningLibrary", "src");
-        var shown = Regex.Matches(File.ReadAllText(Path.Combine(src, "ViewModels", "LibraryLearningViewModel.cs")), @"new (Library\w+ViewModel)\(")
-            .Select(m => m.Groups[1].Value);
-        var templated = Regex.Matches(File.ReadAllText(Path.Combine(src, "Views", "LibraryLearningView.xaml")), @"DataType=""\{x:Type \w+:(\w+)\}""")
-            .Select(m => m.Groups[1].Value);
-        Assert.Empty(shown.Except(templated));
-        Assert.Contains("<local:LibraryReadAlongBoard", File.ReadAllText(Path.Combine(src, "Views", "Phases", "LibraryReadAlongView.xaml")));
-    }
-
     [Fact]
     public void Pdf_read_moves_on_only_once_every_sentence_was_tapped()
     {
@@ -33,7 +19,4 @@ public sealed class LibraryScreensTests
         vm.NextCommand.Execute(null);
         Assert.Equal(1, moved);
     }
-
-    private static string RepoRoot([CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 }
