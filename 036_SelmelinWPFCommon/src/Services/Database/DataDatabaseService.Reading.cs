@@ -17,12 +17,12 @@ public partial class DataDatabaseService
 
     static string ReadingNow() => AppClock.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
-    /// <summary>이 PC 학원의 id(DATA_APP_SETTING 'academy_id'). 설정이 없으면 0.</summary>
+    /// <summary>이 PC 학원의 id — 학원 코드(DATA_APP_SETTING 'academy_code')가 곧 학원 번호다. 설정이 없으면 0.</summary>
     public async Task<int> GetAcademyIdAsync()
     {
         await using var conn = await OpenAsync();
         var value = await conn.ExecuteScalarAsync<string?>(
-            "SELECT value FROM DATA_APP_SETTING WHERE key = 'academy_id'");
+            "SELECT value FROM DATA_APP_SETTING WHERE key = 'academy_code'");
         return int.TryParse(value, out var id) ? id : 0;
     }
 
