@@ -71,10 +71,12 @@ public partial class SpeakingStep1_StudyView : UserControl
     }
 
     /// <summary>
-    /// 미디어 파일 로드/재생 실패 시 호출. 실패 이벤트는 무시합니다.
+    /// 미디어 파일 로드/재생 실패 시 호출. ViewModel로 위임(안내 후 말하기 대기).
     /// </summary>
     private void VideoPlayer_MediaFailed(object? sender, ExceptionRoutedEventArgs e)
     {
+        if (DataContext is SpeakingStep1_StudyViewModel vm)
+            vm.HandleMediaFailed(e.ErrorException?.Message ?? "");
     }
 
     /// <summary>

@@ -82,10 +82,11 @@ public partial class WritingStep2_VideoView : UserControl
     }
 
     /// <summary>
-    /// 비디오 로드 실패 핸들러
+    /// 비디오 로드 실패 핸들러 — 재생할 수 없는 영상은 끝난 것으로 넘겨 다음으로 갈 수 있게 한다.
     /// </summary>
-    private void VideoPlayer_MediaFailed(object sender, ExceptionRoutedEventArgs e)
+    private async void VideoPlayer_MediaFailed(object sender, ExceptionRoutedEventArgs e)
     {
+        if (_vm != null) await _vm.OnVideoEndedAsync();
     }
 
     private void ReplayButton_Click(object sender, RoutedEventArgs e)
