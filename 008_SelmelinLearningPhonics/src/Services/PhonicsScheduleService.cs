@@ -106,9 +106,9 @@ public class PhonicsScheduleService
         // Past the end the level is pinned to the last one, since the roadmap cannot map a
         // sequence beyond its units.
         var clampedLevel = allFinished ? roadmap.LevelCount : roadmap.LevelOfUnitSeq(unitId);
-        if (!corrected && clampedLevel != level)
+        if (!corrected && (loc == null || clampedLevel != level))
         {
-            // 위치에서 얻은 레벨이 저장값과 다르면 DB에 반영 — 보정분은 건드리지 않는다
+            // 저장된 위치가 없거나 위치에서 얻은 레벨이 저장값과 다르면 DB에 반영 — 보정분은 건드리지 않는다
             await _dataDb.UpdatePhonicsLocAsync(studentId, clampedLevel, unitId, false, 1);
         }
 

@@ -63,10 +63,9 @@ public sealed class PhonicsTests : IDisposable
     }
 
     [Fact]
-    public async Task Todays_unit_opens_on_the_served_content_and_its_checked_answers_score_it()
+    public async Task New_students_unit_opens_on_the_served_content_scores_its_checked_answers_and_moves_their_place_on()
     {
         var db = await DbAsync();
-        await db.UpdatePhonicsLocAsync(7, 1, 1, false, 0);
         var content = ServedContent.Service(_dir);
         var unit = Assert.Single((await new PhonicsScheduleService(content, db, null!).GetTodayPlanAsync(7))!.Units);
         var steps = await content.GetPhonicsStepsByUnitAsync(unit.UnitId);
