@@ -1,4 +1,4 @@
--- Level test (006) in the stand-in's content database: words for levels 1-2 (two batches each), grammar for level 1 (band 1) and reading sentences for levels 1 and 3.
+-- Level test (006) in the stand-in's content database: words for levels 1-10 (two batches each), grammar for level 1 (band 1) and reading sentences for levels 1 and 3.
 CREATE TABLE CONTENT_LEVELTEST_WORD (
     word_id         INTEGER PRIMARY KEY,
     level           INTEGER NOT NULL,
@@ -75,6 +75,182 @@ INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_mean
 INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (2208, 2, 2, 'strong', '강한');
 INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (2209, 2, 2, 'tired', '피곤한');
 INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (2210, 2, 2, 'warm', '따뜻한');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3101, 3, 1, 'across', '건너서');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3102, 3, 1, 'borrow', '빌리다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3103, 3, 1, 'careful', '조심스러운');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3104, 3, 1, 'dangerous', '위험한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3105, 3, 1, 'early', '이른');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3106, 3, 1, 'forget', '잊다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3107, 3, 1, 'heavy', '무거운');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3108, 3, 1, 'invite', '초대하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3109, 3, 1, 'language', '언어');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3110, 3, 1, 'market', '시장');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3201, 3, 2, 'answer', '대답');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3202, 3, 2, 'build', '짓다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3203, 3, 2, 'choose', '고르다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3204, 3, 2, 'decide', '결정하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3205, 3, 2, 'enough', '충분한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3206, 3, 2, 'famous', '유명한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3207, 3, 2, 'gift', '선물');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3208, 3, 2, 'healthy', '건강한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3209, 3, 2, 'island', '섬');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (3210, 3, 2, 'journey', '여행');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4101, 4, 1, 'advice', '조언');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4102, 4, 1, 'believe', '믿다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4103, 4, 1, 'century', '세기');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4104, 4, 1, 'daily', '매일의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4105, 4, 1, 'environment', '환경');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4106, 4, 1, 'foreign', '외국의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4107, 4, 1, 'government', '정부');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4108, 4, 1, 'history', '역사');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4109, 4, 1, 'increase', '증가하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4110, 4, 1, 'knowledge', '지식');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4201, 4, 2, 'medicine', '약');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4202, 4, 2, 'neighbor', '이웃');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4203, 4, 2, 'opinion', '의견');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4204, 4, 2, 'population', '인구');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4205, 4, 2, 'quality', '품질');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4206, 4, 2, 'reason', '이유');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4207, 4, 2, 'similar', '비슷한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4208, 4, 2, 'temperature', '온도');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4209, 4, 2, 'useful', '유용한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (4210, 4, 2, 'village', '마을');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5101, 5, 1, 'achieve', '성취하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5102, 5, 1, 'benefit', '이익');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5103, 5, 1, 'compare', '비교하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5104, 5, 1, 'describe', '묘사하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5105, 5, 1, 'effort', '노력');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5106, 5, 1, 'flexible', '유연한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5107, 5, 1, 'generous', '관대한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5108, 5, 1, 'honest', '정직한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5109, 5, 1, 'imagine', '상상하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5110, 5, 1, 'improve', '개선하다');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5201, 5, 2, 'lecture', '강의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5202, 5, 2, 'mention', '언급하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5203, 5, 2, 'necessary', '필요한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5204, 5, 2, 'observe', '관찰하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5205, 5, 2, 'patient', '참을성 있는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5206, 5, 2, 'recent', '최근의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5207, 5, 2, 'recommend', '추천하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5208, 5, 2, 'solution', '해결책');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5209, 5, 2, 'traditional', '전통적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (5210, 5, 2, 'volunteer', '자원봉사자');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6101, 6, 1, 'abandon', '버리다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6102, 6, 1, 'admire', '존경하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6103, 6, 1, 'anxious', '불안한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6104, 6, 1, 'available', '이용할 수 있는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6105, 6, 1, 'consume', '소비하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6106, 6, 1, 'contribute', '기여하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6107, 6, 1, 'curious', '호기심 많은');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6108, 6, 1, 'emphasize', '강조하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6109, 6, 1, 'essential', '필수적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6110, 6, 1, 'evidence', '증거');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6201, 6, 2, 'frequent', '잦은');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6202, 6, 2, 'genuine', '진짜의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6203, 6, 2, 'identify', '확인하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6204, 6, 2, 'influence', '영향');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6205, 6, 2, 'maintain', '유지하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6206, 6, 2, 'obvious', '명백한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6207, 6, 2, 'permanent', '영구적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6208, 6, 2, 'reduce', '줄이다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6209, 6, 2, 'reliable', '믿을 수 있는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (6210, 6, 2, 'survive', '살아남다');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7101, 7, 1, 'accurate', '정확한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7102, 7, 1, 'adequate', '적절한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7103, 7, 1, 'artificial', '인공의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7104, 7, 1, 'collapse', '붕괴하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7105, 7, 1, 'conscious', '의식하는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7106, 7, 1, 'declare', '선언하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7107, 7, 1, 'distinguish', '구별하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7108, 7, 1, 'eliminate', '제거하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7109, 7, 1, 'enormous', '거대한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7110, 7, 1, 'exaggerate', '과장하다');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7201, 7, 2, 'fragile', '깨지기 쉬운');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7202, 7, 2, 'hesitate', '망설이다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7203, 7, 2, 'inevitable', '피할 수 없는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7204, 7, 2, 'legitimate', '합법적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7205, 7, 2, 'modest', '겸손한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7206, 7, 2, 'neglect', '소홀히 하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7207, 7, 2, 'occupy', '차지하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7208, 7, 2, 'persuade', '설득하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7209, 7, 2, 'reluctant', '꺼리는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (7210, 7, 2, 'sufficient', '충분한');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8101, 8, 1, 'abundant', '풍부한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8102, 8, 1, 'ambiguous', '모호한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8103, 8, 1, 'arbitrary', '임의의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8104, 8, 1, 'coherent', '일관성 있는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8105, 8, 1, 'compensate', '보상하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8106, 8, 1, 'deteriorate', '악화되다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8107, 8, 1, 'diminish', '줄어들다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8108, 8, 1, 'elaborate', '정교한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8109, 8, 1, 'feasible', '실현 가능한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8110, 8, 1, 'hypothesis', '가설');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8201, 8, 2, 'implicit', '암시적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8202, 8, 2, 'incentive', '장려책');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8203, 8, 2, 'meticulous', '꼼꼼한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8204, 8, 2, 'notorious', '악명 높은');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8205, 8, 2, 'obsolete', '구식의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8206, 8, 2, 'plausible', '그럴듯한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8207, 8, 2, 'prevail', '우세하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8208, 8, 2, 'scrutiny', '정밀 조사');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8209, 8, 2, 'subtle', '미묘한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (8210, 8, 2, 'vulnerable', '취약한');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9101, 9, 1, 'alleviate', '완화하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9102, 9, 1, 'benevolent', '자비로운');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9103, 9, 1, 'candid', '솔직한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9104, 9, 1, 'complacent', '자기만족적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9105, 9, 1, 'conspicuous', '눈에 띄는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9106, 9, 1, 'deference', '존중');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9107, 9, 1, 'discrepancy', '불일치');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9108, 9, 1, 'eloquent', '유창한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9109, 9, 1, 'ephemeral', '덧없는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9110, 9, 1, 'exacerbate', '악화시키다');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9201, 9, 2, 'fastidious', '까다로운');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9202, 9, 2, 'gregarious', '사교적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9203, 9, 2, 'impeccable', '흠잡을 데 없는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9204, 9, 2, 'inadvertent', '무심코 한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9205, 9, 2, 'indigenous', '토착의');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9206, 9, 2, 'lucid', '명쾌한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9207, 9, 2, 'mitigate', '경감하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9208, 9, 2, 'ostentatious', '과시하는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9209, 9, 2, 'pragmatic', '실용적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (9210, 9, 2, 'reticent', '과묵한');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10101, 10, 1, 'acquiesce', '묵인하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10102, 10, 1, 'belligerent', '호전적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10103, 10, 1, 'capricious', '변덕스러운');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10104, 10, 1, 'circumvent', '피해 가다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10105, 10, 1, 'clandestine', '은밀한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10106, 10, 1, 'disparage', '깎아내리다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10107, 10, 1, 'equivocal', '애매한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10108, 10, 1, 'fortuitous', '우연한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10109, 10, 1, 'idiosyncrasy', '특이성');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10110, 10, 1, 'impetuous', '성급한');
+
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10201, 10, 2, 'inexorable', '냉혹한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10202, 10, 2, 'magnanimous', '아량 있는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10203, 10, 2, 'obfuscate', '흐리게 하다');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10204, 10, 2, 'parsimonious', '인색한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10205, 10, 2, 'perfunctory', '형식적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10206, 10, 2, 'recalcitrant', '완강한');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10207, 10, 2, 'sanguine', '낙관적인');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10208, 10, 2, 'sycophant', '아첨꾼');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10209, 10, 2, 'ubiquitous', '어디에나 있는');
+INSERT INTO CONTENT_LEVELTEST_WORD (word_id, level, batch_no, word, primary_meaning) VALUES (10210, 10, 2, 'vicarious', '대리의');
 
 INSERT INTO CONTENT_LEVELTEST_WORD_MEANING (word_id, meaning) VALUES (1105, '계란');
 INSERT INTO CONTENT_LEVELTEST_WORD_MEANING (word_id, meaning) VALUES (1110, '해');

@@ -63,6 +63,22 @@ public sealed class LevelTestSubmissionTests : IDisposable
     }
 
     [Fact]
+    public async Task Word_section_passed_at_every_level_climbs_the_served_content_to_the_ceiling()
+    {
+        var service = new LevelTestSessionService(ServedContent.Service(_dir), null!);
+        var (level, arrival) = (1, LevelTestArrival.Start);
+        LevelTestWordBatchDecision word;
+        do
+        {
+            Assert.Equal((10, 10), ((await service.LoadWordBatchAsync(level, 1)).Count, (await service.LoadWordBatchAsync(level, 2)).Count));
+            word = await service.DecideWordBatchAsync(level, 9, 1, arrival);
+            (level, arrival) = (word.NextLevel, word.ArrivalForNext);
+        } while (word.Decision != LevelTestDecision.Confirm);
+
+        Assert.Equal((10, LevelTestConfirmReason.MaxLevelCeiling), (word.FinalLevel, word.ConfirmReason));
+    }
+
+    [Fact]
     public async Task Guest_sitting_runs_word_grammar_and_reading_on_the_served_content_to_a_sent_result()
     {
         await _db.InitializeAsync();
