@@ -97,6 +97,21 @@ public sealed class ListeningTests : IDisposable
     }
 
     [Fact]
+    public async Task Dictation_plays_the_sentence_on_entry_and_after_a_wrong_answer_while_the_keys_go_to_the_blanks()
+    {
+        var resultId = await OpenResultAsync();
+        var player = DispatchProxy.Create<IAudioPlayer, Clips>();
+        var vm = new ListeningStep3_DictationViewModel(_db, new CdnService(null!, null!),
+            player, DispatchProxy.Create<IAudioCache, Clips>()) { IsTypingInProgress = true };
+        await vm.InitializeAsync(Unit, 101, resultId, 1,
+            [new() { SentenceId = 1, ListId = 11, SentenceNo = 1, SentenceEn = "I went home.", AudioClipUrl = "http://cdn/1.mp3" }]);
+        await TypeAsync(vm, "gone");
+        vm.PlayAudioCommand.Execute(null);
+
+        Assert.Equal(2, ((Clips)(object)player).Plays);
+    }
+
+    [Fact]
     public async Task Day_done_by_a_student_with_no_position_row_moves_them_to_unit_2()
     {
         await _db.InitializeAsync();
@@ -160,5 +175,17 @@ public sealed class ListeningTests : IDisposable
             method!.ReturnType == typeof(Task) ? Task.CompletedTask
             : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType)
             : null;
+    }
+
+    /// <summary>Audio that holds a one-byte clip for every address and counts what it is asked to play.</summary>
+    public class Clips : Silent
+    {
+        public int Plays { get; private set; }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == nameof(IAudioPlayer.PlayAsync)) Plays++;
+            return method.ReturnType == typeof(byte[]) ? new byte[] { 1 } : base.Invoke(method, args);
+        }
     }
 }

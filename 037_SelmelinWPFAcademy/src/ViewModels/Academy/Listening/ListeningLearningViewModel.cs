@@ -211,7 +211,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Listening
                 if (sid > 0)
                 {
                     await _scope.StartAsync(_academyContext.Code, sid, "LISTENING");
-                    _headerVm.RegisterLearningScope(_scope);
+                    _headerVm.RegisterLearningScope(_scope, () => _scope = null);
                 }
             }
 
@@ -235,7 +235,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Listening
                 if (sid > 0)
                 {
                     await _scope.StartAsync(_academyContext.Code, sid, "LISTENING");
-                    _headerVm.RegisterLearningScope(_scope);
+                    _headerVm.RegisterLearningScope(_scope, () => _scope = null);
                 }
             }
             switch (currentStep)

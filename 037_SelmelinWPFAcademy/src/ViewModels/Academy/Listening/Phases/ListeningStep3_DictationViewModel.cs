@@ -308,7 +308,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Listening.Phases
                 return;
 
             // Typing 중(빈칸 입력 중)엔 Play 버튼을 막는다(바인딩으로도 막지만, 혹시 직접 호출 대비).
-            if (IsTypingInProgress)
+            if (manual && IsTypingInProgress)
                 return;
 
             var s = _sentences[_currentSentenceIndex];
