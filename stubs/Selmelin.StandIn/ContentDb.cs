@@ -1,5 +1,6 @@
 // Local stand-in for the academy's CDN: builds the content database at start from
-// Data/content-schema.sql, Data/content-data.sql and each module's Data/content-*.sql, and gives its version and SHA-256.
+// Data/content-schema.sql, Data/content-data.sql and each module's Data/content-*.sql, and gives its version and SHA-256
+// and a syntax unit's seq_no.
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 
@@ -45,5 +46,16 @@ public sealed class ContentDb
 
         var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
         return new ContentDb(path, version, sha);
+    }
+
+    /// <summary>The syntax unit's seq_no, which DATA_USER_LOC.current_unit holds for SYNTAX; 0 when no such unit.</summary>
+    public long SyntaxSeqOf(long unitId)
+    {
+        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT seq_no FROM CONTENT_SYNTAX_UNIT WHERE unit_id = $unitId";
+        cmd.Parameters.AddWithValue("$unitId", unitId);
+        return cmd.ExecuteScalar() is long seq ? seq : 0;
     }
 }

@@ -1,6 +1,7 @@
 // Local stand-in for the academy mini server's result side: keeps the result letters and recordings
 // the module outboxes send (a classroom review failure comes as one multipart letter with its recording),
-// and answers the record, library and mock-test queries from them.
+// and answers the record, library and mock-test queries from them. A finished unit moves the student's place
+// (the userLocs the login hands out) past it.
 using System.Text.Json.Nodes;
 
 namespace Selmelin.StandIn;
@@ -37,6 +38,7 @@ public static class ResultRoutes
     public static void MapResults(this WebApplication app)
     {
         var store = app.Services.GetRequiredService<Store>();
+        var content = app.Services.GetRequiredService<ContentDb>();
 
         foreach (var (route, module) in Modules)
             app.MapPost(route, (JsonObject body) =>
@@ -44,6 +46,7 @@ public static class ResultRoutes
                 lock (store.Gate)
                 {
                     var letter = Keep(store, route, module, body);
+                    MovePlace(store, content, letter);
                     var award = Points.AwardFor(store, letter);
                     return Results.Json(new
                     {
@@ -249,6 +252,23 @@ public static class ResultRoutes
         };
         store.Letters.Add(letter);
         return letter;
+    }
+
+    /// <summary>
+    /// A finished unit of the day's range (current unit up to pace units on) moves the place past it and stamps it
+    /// today; an extra unit or one done again leaves it.
+    /// </summary>
+    static void MovePlace(Store store, ContentDb content, Letter letter)
+    {
+        if (!IsCompleted(letter) || J.Bool(letter.Body, "isExtra", "isExtraStudy", "extra")) return;
+        var place = J.Arr(store.Student(letter.StudentId), "userLocs").OfType<JsonObject>()
+            .FirstOrDefault(p => J.Str(p, "moduleName") == letter.Module);
+        if (place is null) return;
+        var unit = letter.Module == "SYNTAX" ? content.SyntaxSeqOf(UnitOf(letter)) : UnitOf(letter);
+        var current = J.Long(place, "currentUnit") ?? 1;
+        if (unit < current || unit >= current + Math.Max(1, J.Int(place, "pace") ?? 1)) return;
+        place["currentUnit"] = unit + 1;
+        place["updatedAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
     }
 
     public static long UnitOf(Letter l) => J.Long(l.Body, "unitNo", "unitId", "dayNo", "bookId", "courseId") ?? 0;

@@ -3,7 +3,12 @@ using System.Net.Http.Json;
 using System.Reflection;
 using Dapper;
 using Microsoft.Data.Sqlite;
+using Selmelin.Learning.Contract;
+using Selmelin.Learning.Grammar.Services;
+using Selmelin.Learning.Syntax.Services;
 using Selmelin.Tests.AppHost;
+using Selmelin.Tests.Content;
+using Selmelin.WPF.AppHost.Services.Learning;
 using Selmelin.WPF.Academy.Services.Auth;
 using Selmelin.WPF.CentralClient.Services.Security;
 using Selmelin.WPF.Common.Models.Domain;
@@ -108,6 +113,25 @@ public sealed class StartTests : IDisposable
         }
         finally { ActivationStore.Clear(appType); }
         Assert.False(await new AuthServiceWithLocation(session, _data, Central.Api(appType), academy).VerifyLocationAsync());
+    }
+
+    [Fact]
+    public async Task Next_login_after_a_finished_unit_gives_the_next_unit_in_the_modules_own_numbering()
+    {
+        var session = new SessionService();
+        var api = Central.Api();
+        var auth = new AuthServiceWithLocation(session, _data, api, new AcademyContext());
+        async Task<int> Unit(string module) => (await _data.GetUserLocsForDashboardAsync(102)).Single(l => l.ModuleName == module).CurrentUnit;
+        Assert.True((await auth.LoginAsync("S102")).Success);
+        var (grammarUnit, seq) = (await Unit("GRAMMAR"), await Unit("SYNTAX"));
+        var syntaxUnit = (await ServedContent.Service(_dir).GetSyntaxUnitIdOfSeqAsync(seq))!.Value;
+        foreach (var (store, unit) in new (IResultStore, int)[] { (new GrammarResultStore(_data), grammarUnit), (new SyntaxResultStore(_data), syntaxUnit) })
+            await store.CompleteAsync(await store.StartRowAsync(102, unit, 1), 60, new ResultBody { Score = 90 });
+
+        await new ResultLoop([new GrammarResultOutbox(_data), new SyntaxResultOutbox(_data)], [], api, session, Central.Log).SyncNowAsync();
+        Assert.True((await auth.LoginAsync("S102")).Success);
+
+        Assert.Equal((grammarUnit + 1, seq + 1), (await Unit("GRAMMAR"), await Unit("SYNTAX")));
     }
 
     [Theory]
