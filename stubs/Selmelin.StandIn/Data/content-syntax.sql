@@ -1,4 +1,4 @@
--- Syntax lessons' content (CONTENT_SYNTAX_*): courses (one a level), units in seq_no order, study and exam sentences, review sentences, and the accepted Korean for each chunk.
+-- Syntax lessons' content (CONTENT_SYNTAX_*): courses (one a level), units in seq_no order, study and exam sentences, review sentences, and the accepted Korean for each chunk (also for reading step 6's exam sentences, whose ids are in CONTENT_READING_SYNTAX_LIST).
 CREATE TABLE CONTENT_SYNTAX_COURSE (
     course_id    INTEGER PRIMARY KEY,
     course_title TEXT NOT NULL,
@@ -37,7 +37,7 @@ CREATE TABLE CONTENT_SYNTAX_LIST (
 );
 CREATE TABLE CONTENT_SYNTAX_KOR_ANSWER (
     seq         INTEGER PRIMARY KEY,
-    sentence_id INTEGER NOT NULL REFERENCES CONTENT_SYNTAX_LIST(sentence_id),
+    sentence_id INTEGER NOT NULL,
     chunk_idx   INTEGER NOT NULL,
     kor_input   TEXT NOT NULL,
     created_dt  TEXT NOT NULL
@@ -105,7 +105,27 @@ INSERT INTO CONTENT_SYNTAX_KOR_ANSWER (seq, sentence_id, chunk_idx, kor_input, c
     (20, 2001, 1, '열어라', '2025-01-01'),
     (21, 2001, 2, '[문]을', '2025-01-01'),
     (22, 2002, 1, '가자', '2025-01-01'),
-    (23, 2002, 2, '[공원]에', '2025-01-01');
+    (23, 2002, 2, '[공원]에', '2025-01-01'),
+    (24, 11012, 1, '[씨앗]은', '2025-01-01'),
+    (25, 11012, 2, '필요하다', '2025-01-01'),
+    (26, 11012, 3, '[물]이', '2025-01-01'),
+    (27, 11013, 1, '[그녀]는', '2025-01-01'),
+    (28, 11013, 2, '심는다', '2025-01-01'),
+    (29, 11013, 3, '[그것]을', '2025-01-01'),
+    (30, 11013, 4, '[정원]에', '2025-01-01'),
+    (31, 12012, 1, '[그녀]는', '2025-01-01'),
+    (32, 12012, 2, '웃는다', '2025-01-01'),
+    (33, 12012, 3, '꽃을 보고', '2025-01-01'),
+    (34, 12013, 1, '[초록 잎]이', '2025-01-01'),
+    (35, 12013, 2, '나온다', '2025-01-01'),
+    (36, 21012, 1, '[바람]이', '2025-01-01'),
+    (37, 21012, 2, '가져갔다', '2025-01-01'),
+    (38, 21012, 3, '[연]을', '2025-01-01'),
+    (39, 21012, 4, '멀리', '2025-01-01'),
+    (40, 21013, 1, '[톰]은', '2025-01-01'),
+    (41, 21013, 2, '찾았다', '2025-01-01'),
+    (42, 21013, 3, '[그것]을', '2025-01-01'),
+    (43, 21013, 4, '하루 종일', '2025-01-01');
 
 INSERT INTO CONTENT_SYNTAX_REVIEW_LIST (sentence_id, unit_id, tag_code, eng_text, eng_chunk, kor_text, kor_chunk, syntax_chunk, difficulty, created_dt) VALUES
     (5001, 101, 'SX-SV', 'The baby sleeps.', 'The baby / sleeps.', '아기가 잔다.', '아기가 / 잔다', 'S / V', 1, '2025-01-01'),

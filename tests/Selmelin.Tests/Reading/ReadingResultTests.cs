@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Selmelin.Content;
 using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.Learning.Reading.Services;
 using Selmelin.Learning.Reading.ViewModels.Phases;
 using Selmelin.Tests.Content;
@@ -94,6 +95,21 @@ public sealed class ReadingResultTests : IDisposable
         await _db.MarkUnitStudiedAsync(101, "READING", true, 1);
         Assert.Equal(1, await store.MaxCompletedInningAsync(101, unitId));
         Assert.NotNull(await content.GetReadingUnitByIdAsync((await _db.GetReadingProgressAsync(101)).unitId));
+    }
+
+    [Fact]
+    public async Task Step6_exam_translation_is_judged_against_its_accepted_chunks_on_the_served_content()
+    {
+        var content = ServedContent.Service(_dir);
+        var learned = new LearnedDatabaseService(Path.Combine(_dir, "learned.db"));
+        await learned.InitializeAsync();
+        var exam = (await content.GetReadingSyntaxSentencesAsync(100110011)).Skip(1).First();
+        var plan = ReadingSyntaxScript.Build(exam, null, 1, true);
+
+        var kor = await new ScoringService(content, learned, null!, null!).JudgeSentenceAsync(1, exam.UnitId, exam.SentenceId, "-", plan.Chunks.Length,
+            exam.GetEngChunks(), await new ReadingSyntaxRule(content).LoadKoreanAnswersAsync(exam.SentenceId), ["씨앗이", "필요하다", "물을"]);
+
+        Assert.Equal([("MORPH", 100d), ("ADMIN", 100d), ("MORPH", 50d)], kor.Select(k => (k.GradeStep, k.Score)));
     }
 
     [Fact]
