@@ -5,6 +5,7 @@ using Selmelin.Learning.Contract;
 using Selmelin.Learning.Library.Services;
 using Selmelin.Learning.Library.ViewModels.Phases;
 using Selmelin.Learning.Library.ViewModels.Phases.Mock;
+using Selmelin.Tests.AppHost;
 using Selmelin.Tests.Content;
 using Selmelin.Tests.Points;
 using Selmelin.WPF.Common.Models.Content.Library;
@@ -157,5 +158,33 @@ public sealed class LibraryResultTests : IDisposable
         await _db.CompleteLibraryBookAsync(id, 300);
         var body = JsonSerializer.SerializeToElement(Assert.Single(await new LibraryResultOutbox(_db).TakeAsync(new SyncRound(10, false, 101))).Body);
         Assert.Equal((chapter.UnitId, 5), (body.GetProperty("bookId").GetInt32(), body.GetProperty("lastStepNo").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Translations_are_graded_group_by_group_against_the_sentence_the_stand_in_holds()
+    {
+        var client = new LibraryShelfClient(Central.Api());
+        var content = new ContentDbReader(ServedContent.DbPath);
+        async Task<LibraryTranslateLine> Graded(TranslateSentence sentence, LibraryTranslateViewModel.GradeFunc grade, int[] cuts, string[] answers)
+        {
+            var line = new LibraryTranslateLine(sentence, 0) { State = TranslateState.Active };
+            line.SetWritten(cuts, answers);
+            line.Grade = await grade(sentence.SentenceId, line.Cuts.ToList(), line.Answers);
+            return line;
+        }
+
+        var book = await Graded(TranslateSentence.From((await client.GetBookAsync(7001))!.Sentences[0]), client.GradeTranslationAsync,
+            [2], ["벌은 함께 산다", "아무 말"]);
+        Assert.Equal((50, false), (book.Score, book.CutDiffers));
+        Assert.Equal([(100, "벌은 함께 산다"), (0, "벌집에서")], book.Groups.Select(g => (g.Score, g.Answer)));
+
+        var mock = await Graded(TranslateSentence.From((await content.GetMocktestSentenceAsync(910101))!), client.GradeMockTranslationAsync,
+            [1, 4], ["우리 마을", "도서관은 문을 닫을 것입니다", "2주 동안"]);
+        Assert.Equal((100, true), (mock.Score, mock.CutDiffers));
+        Assert.Equal([2, 1], mock.Groups.Select(g => g.Cuts.Count));
+
+        var chapter = LibraryChapterMaterial.TranslateSentences(await content.GetReadingSentencesByUnitAsync(100110011))[0];
+        Assert.Equal(100, (await Graded(chapter, client.GradeReadingTranslationAsync, [], ["미아는 작은 씨앗을 가지고 있다."])).Score);
+        Assert.Null(await client.GradeReadingTranslationAsync(1, [], ["아무 말"]));
     }
 }

@@ -2,9 +2,12 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Selmelin.Content;
 using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Scoring;
 using Selmelin.Learning.Reading.Services;
 using Selmelin.Learning.Reading.ViewModels.Phases;
+using Selmelin.Tests.AppHost;
 using Selmelin.Tests.Content;
+using Selmelin.WPF.Academy.Services.Network.Gpt;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Services.Database;
@@ -128,5 +131,23 @@ public sealed class ReadingResultTests : IDisposable
 
         await _db.MarkUnitStudiedAsync(101, "READING", false, 1);
         Assert.Equal((2, 0, 0), await _db.GetReadingProgressAsync(101));
+    }
+
+    [Fact]
+    public async Task Step6_translation_graded_by_the_mini_server_refuses_a_wrong_chunk_passes_the_reference_and_learns_only_the_pass()
+    {
+        var content = ServedContent.Service(_dir);
+        var learned = new LearnedDatabaseService(Path.Combine(_dir, "learned.db"));
+        await learned.InitializeAsync();
+        var grader = new ScoringService(content, learned,
+            new MiniServerGptClient(new HttpClient(), Central.Config("MiniServerBaseUrl", Central.StandIn), Central.Api()), Central.Log);
+        var exam = (await content.GetReadingSyntaxSentencesAsync(100110011)).Skip(1).First();
+        var kor = exam.GetKorChunks();
+
+        var graded = await grader.JudgeSentenceAsync(1, exam.UnitId, exam.SentenceId, "-", kor.Length, exam.GetEngChunks(),
+            await content.GetSyntaxKorAnswersAsync(exam.SentenceId), ["아무 말", .. kor[1..]]);
+
+        Assert.Equal([("WRONG", 0), .. kor[1..].Select(_ => ("GPT_1", 100))], graded.Select(g => (g.GradeStep, g.Score)));
+        Assert.Equal(kor[1..], (await learned.GetCachedAnswersAsync(1, exam.UnitId, exam.SentenceId, "-")).Select(e => e.KorInput));
     }
 }
