@@ -1,7 +1,7 @@
 -- Rows of the stand-in's content database (see content-schema.sql).
 INSERT INTO CONTENT_STAMP (content_version, built_at) VALUES ('1.0.0', '2025-01-01');
 
-INSERT INTO CONTENT_WORD_COURSE (course_id, course, course_title) VALUES (1, 3001, 'Word Level 1');
+INSERT INTO CONTENT_WORD_COURSE (course_id, course, course_title, total_units, order_no) VALUES (1, 3001, 'Word Level 1', 2, 1);
 
 INSERT INTO CONTENT_WORD_UNIT (unit_id, course_id, unit_no, unit_title) VALUES (11, 1, 1, 'Unit 1');
 INSERT INTO CONTENT_WORD_UNIT (unit_id, course_id, unit_no, unit_title) VALUES (12, 1, 2, 'Unit 2');
@@ -14,3 +14,12 @@ INSERT INTO CONTENT_WORD_LIST (word_id, unit_id, word, meaning, part_of_speech, 
 
 INSERT INTO CONTENT_WORD_BUILD_PART (word_id, attach_order, part_text, part_gloss, side, surface_after, literal_meaning, polished_meaning)
 VALUES (103, 1, 'un', '아닌', 'L', 'unhappy', '행복하지 않은', '불행한');
+
+INSERT INTO CONTENT_WORD_KOREAN_SYN (word_id, meaning_text) VALUES (102, '하천');
+INSERT INTO CONTENT_WORD_KOREAN_SYN (word_id, meaning_text) VALUES (105, '고요한');
+INSERT INTO CONTENT_WORD_ENGLISH_SYN (word_id, synonym_word) VALUES (103, 'sad');
+INSERT INTO CONTENT_WORD_ENGLISH_SYN (word_id, synonym_word) VALUES (105, 'silent');
+
+INSERT INTO CONTENT_WORD_WRONG_LIST (wrong_id, word, w_num, wrong_meaning, created_dt) VALUES (1, 'apple', 1, '바나나', '2025-01-01');
+INSERT INTO CONTENT_WORD_WRONG_LIST (wrong_id, word, w_num, wrong_meaning, created_dt) VALUES (2, 'apple', 2, '포도', '2025-01-01');
+INSERT INTO CONTENT_WORD_WRONG_LIST (wrong_id, word, w_num, wrong_meaning, created_dt) VALUES (3, 'apple', 3, '배', '2025-01-01');

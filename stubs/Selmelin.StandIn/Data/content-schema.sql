@@ -6,7 +6,9 @@ CREATE TABLE CONTENT_STAMP (
 CREATE TABLE CONTENT_WORD_COURSE (
     course_id    INTEGER PRIMARY KEY,
     course       INTEGER NOT NULL,
-    course_title TEXT NOT NULL
+    course_title TEXT NOT NULL,
+    total_units  INTEGER NOT NULL,
+    order_no     INTEGER NOT NULL
 );
 CREATE TABLE CONTENT_WORD_UNIT (
     unit_id    INTEGER PRIMARY KEY,
@@ -38,4 +40,20 @@ CREATE TABLE CONTENT_WORD_BUILD_PART (
     surface_after    TEXT,
     literal_meaning  TEXT NOT NULL,
     polished_meaning TEXT
+);
+CREATE TABLE CONTENT_WORD_KOREAN_SYN (
+    word_id      INTEGER NOT NULL REFERENCES CONTENT_WORD_LIST(word_id),
+    meaning_text TEXT NOT NULL
+);
+CREATE TABLE CONTENT_WORD_ENGLISH_SYN (
+    word_id      INTEGER NOT NULL REFERENCES CONTENT_WORD_LIST(word_id),
+    synonym_word TEXT NOT NULL
+);
+CREATE TABLE CONTENT_WORD_WRONG_LIST (
+    wrong_id      INTEGER PRIMARY KEY,
+    word          TEXT NOT NULL,
+    w_num         INTEGER NOT NULL,
+    wrong_meaning TEXT NOT NULL,
+    is_active     INTEGER NOT NULL DEFAULT 1,
+    created_dt    TEXT NOT NULL DEFAULT ''
 );

@@ -2,8 +2,12 @@ using System.Text.Json;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Word.Services;
+using Selmelin.Learning.Word.ViewModels.Phases;
 using Selmelin.Tests.AppHost;
+using Selmelin.Tests.Content;
+using static Selmelin.Tests.Reading.ReadingStepsTests;
 using Selmelin.WPF.Academy.Services.Network.Gpt;
 using Selmelin.WPF.Common.Models.Content.Word;
 using Selmelin.WPF.Common.Models.Domain;
@@ -21,13 +25,15 @@ public sealed class WordLessonTests : IDisposable
     private const int Student = 7;
     private readonly string _dir = Directory.CreateTempSubdirectory("selmelin-word-").FullName;
     private readonly DataDatabaseService _db;
+    private readonly ContentDatabaseService _content;
     private readonly WordSessionService _words;
     private readonly SessionService _session = new();
 
     public WordLessonTests()
     {
         _db = new DataDatabaseService(Path.Combine(_dir, "data.db"));
-        _words = new WordSessionService(new ContentDatabaseService(new LogService(_dir)), _db,
+        _content = ServedContent.Service(_dir);
+        _words = new WordSessionService(_content, _db,
             new MiniServerGptClient(new HttpClient(), Central.Config("MiniServerBaseUrl", Central.StandIn), Central.Api()));
         _session.Login("S7", "STUDENT", new StudentInfo { StudentId = Student });
     }
@@ -42,8 +48,8 @@ public sealed class WordLessonTests : IDisposable
     {
         await _db.InitializeAsync();
         using var conn = new SqliteConnection($"Data Source={_db.DbPath}");
-        conn.Execute("INSERT INTO DATA_USER_LOC (student_id, module_name, current_level, current_unit, journey_no) VALUES (@Student, 'WORD', 3, 4, 2)", new { Student });
-        return new WordResultStore(_db, _words, _session) { Level = 3, SessionType = "daily", NewWordCount = 2 };
+        conn.Execute("INSERT INTO DATA_USER_LOC (student_id, module_name, current_level, current_unit, journey_no) VALUES (@Student, 'WORD', 3001, 1, 2)", new { Student });
+        return new WordResultStore(_db, _words, _session) { Level = 3001, SessionType = "daily", NewWordCount = 2 };
     }
 
     private static SessionWordItem Item(int wordId, int? score, WordStatus? status = null)
@@ -57,36 +63,51 @@ public sealed class WordLessonTests : IDisposable
     }
 
     [Fact]
-    public async Task Lesson_row_is_started_stepped_completed_and_sent_as_one_letter()
+    public async Task Lesson_opens_on_the_served_content_its_exam_is_scored_and_the_row_is_sent_as_one_letter()
     {
         var store = await StoreAsync();
         var outbox = new WordResultOutbox(_db);
+        var session = await _words.LoadUnitSessionAsync(Student, 1, []);
+        Assert.Equal(("Word Level 1", "Unit 1"), (await _content.GetWordCourseNameAsync(3001), (await _content.GetWordUnitAsync(3001, 1))!.UnitTitle));
+        Assert.True(session.NewWords.Single(w => w.Content.Word == "unhappy").Content.HasBuild);
+        var progress = (await _content.GetCourseProgressAsync("WORD", 3001, 1))!;
+        Assert.Equal((1, 2, false), (progress.UnitNo, progress.TotalUnits, progress.IsCourseFinished));
+        Assert.Equal(["Unit 1", "Unit 2"], (await _content.GetExtraUnitRowsAsync("WORD")).Select(r => r.Title));
 
-        var id = await store.StartRowAsync(Student, 4, 1);
+        store.NewWordCount = session.NewWords.Count;
+        var id = await store.StartRowAsync(Student, 1, 1);
         await store.MarkStepAsync(id, 1);
         await store.MarkStepAsync(id, 2);
-        Assert.Equal(new IncompleteRow(id, 1, 2), await store.FindIncompleteAsync(Student, 4));
+        Assert.Equal(new IncompleteRow(id, 1, 2), await store.FindIncompleteAsync(Student, 1));
         Assert.Equal((1, 2), await store.ReadInningAsync(id, Student));
 
-        var session = new WordSession { ResultId = id, NewWords = { Item(11, 100), Item(12, 40) } };
-        session.Logs.Add(new WordLogEntry { WordId = 11, Score = 100, IsCorrect = true, IsNewWord = true, ExamStep = 2 });
-        session.Logs.Add(new WordLogEntry { WordId = 12, Score = 40, StudentAnswer = "wx", IsNewWord = true, ExamStep = 2 });
+        session.ResultId = id;
+        var exam = new WordExamViewModel(session, _words, Present.Of<IAudioCache>(), Present.Of<IAudioPlayer>(), Present.Of<ISoundEffectPlayer>(), showTimer: false);
+        var done = false;
+        exam.Completed += () => done = true;
+        while (!done)
+        {
+            var number = exam.CurrentNumber;
+            exam.StudentAnswer = exam.CurrentItem!.Content.Word == "river" ? "rivr" : exam.CurrentItem.Content.Word;
+            exam.SubmitCommand.Execute(null);
+            for (var i = 0; i < 200 && !done && exam.CurrentNumber == number; i++) await Task.Delay(50);
+        }
         session.CommitRoundScore();
         store.Current = session;
         store.Loc = session.UserLoc;
         await store.CompleteAsync(id, 120, new ResultBody { Score = session.ScoreFinal });
 
-        Assert.Null(await store.FindIncompleteAsync(Student, 4));
-        Assert.Equal(1, await store.MaxCompletedInningAsync(Student, 4));
+        Assert.Null(await store.FindIncompleteAsync(Student, 1));
+        Assert.Equal(1, await store.MaxCompletedInningAsync(Student, 1));
 
         var letter = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, Student)));
         Assert.Equal(await store.ResultUidAsync(id), letter.Key);
-        Assert.Equal((true, 70, 1, 2, 2), (letter.Head!.IsCompleted, letter.Head.Score, letter.Head.CorrectCount, letter.Head.SentenceCount, letter.Head.JourneyNo));
+        Assert.Equal((true, 80, 4, 5, 2), (letter.Head!.IsCompleted, letter.Head.Score, letter.Head.CorrectCount, letter.Head.SentenceCount, letter.Head.JourneyNo));
         var body = JsonSerializer.SerializeToElement(letter.Body);
-        Assert.Equal(70, body.GetProperty("score_first").GetInt32());
+        Assert.Equal(80, body.GetProperty("score_first").GetInt32());
         Assert.Equal(120, body.GetProperty("duration_sec").GetInt32());
-        Assert.Equal([1, 0], body.GetProperty("logs").EnumerateArray().Select(l => l.GetProperty("is_correct").GetInt32()));
-        Assert.Equal([11, 12], body.GetProperty("statuses").EnumerateArray().Select(s => s.GetProperty("word_id").GetInt32()));
+        Assert.Equal(102, body.GetProperty("logs").EnumerateArray().Single(l => l.GetProperty("is_correct").GetInt32() == 0).GetProperty("word_id").GetInt32());
+        Assert.Equal([101, 102, 103, 104, 105], body.GetProperty("statuses").EnumerateArray().Select(s => s.GetProperty("word_id").GetInt32()));
 
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, Student)));
