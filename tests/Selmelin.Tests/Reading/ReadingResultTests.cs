@@ -160,7 +160,7 @@ public sealed class ReadingResultTests : IDisposable
         var kor = exam.GetKorChunks();
 
         var graded = await grader.JudgeSentenceAsync(1, exam.UnitId, exam.SentenceId, "-", kor.Length, exam.GetEngChunks(),
-            await content.GetSyntaxKorAnswersAsync(exam.SentenceId), ["아무 말", .. kor[1..]]);
+            [], ["아무 말", .. kor[1..]]);
 
         Assert.Equal([("WRONG", 0), .. kor[1..].Select(_ => ("GPT_1", 100))], graded.Select(g => (g.GradeStep, g.Score)));
         Assert.Equal(kor[1..], (await learned.GetCachedAnswersAsync(1, exam.UnitId, exam.SentenceId, "-")).Select(e => e.KorInput));

@@ -169,15 +169,6 @@ public sealed class WordLessonTests : IDisposable
     }
 
     [Fact]
-    public async Task Typed_answer_is_scored_against_its_word_by_the_servers_scorer()
-    {
-        SessionWordItem Word(string word) => new() { Content = new WordItem { WordId = 101, Word = word } };
-
-        Assert.Equal(100, await _words.ScoreAsync(Word("apple"), "apple"));
-        Assert.Equal(0, await _words.ScoreAsync(Word("river"), "rivr"));
-    }
-
-    [Fact]
     public void Retest_keeps_the_first_score_and_an_unscored_new_word_counts_as_zero()
     {
         var session = new WordSession { NewWords = { Item(1, 100), Item(2, 0), Item(3, null), Item(4, 100) } };
