@@ -23,7 +23,6 @@ public static class MiniRoutes
                 if (s is null) return Results.Unauthorized();
                 var token = Guid.NewGuid().ToString("N");
                 var studentId = J.Int(s, "studentId") ?? 0;
-                store.Tokens[token] = studentId;
                 return Results.Json(new
                 {
                     studentId,

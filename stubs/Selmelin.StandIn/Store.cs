@@ -24,7 +24,6 @@ public sealed class Store
     public List<Letter> Letters { get; } = [];
     public List<Upload> Uploads { get; } = [];
     public List<PointLog> PointLogs { get; } = [];
-    public Dictionary<string, int> Tokens { get; } = [];
     public Dictionary<long, JsonObject> Sessions { get; } = [];
     public List<JsonObject> BookOrders { get; } = [];
     public HashSet<(string Code, int NoticeId)> NoticesRead { get; } = [];
