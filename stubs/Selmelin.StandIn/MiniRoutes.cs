@@ -75,6 +75,7 @@ public static class MiniRoutes
         {
             var root = Path.GetFullPath(mediaDir);
             var file = Path.GetFullPath(Path.Combine(root, path));
+            if (!File.Exists(file) && file.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase)) file = Path.Combine(root, "silent.mp3");
             if (!file.StartsWith(root, StringComparison.Ordinal) || !File.Exists(file)) return Results.NotFound();
             return Results.File(file, ContentTypeOf(file));
         });
