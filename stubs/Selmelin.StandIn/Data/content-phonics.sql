@@ -88,7 +88,10 @@ INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type, v
 INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type) VALUES (202, 2, 2, 46, 'phonicsRotation1');
 INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type) VALUES (203, 2, 3, 46, 'phonicsListen');
 INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type, direction) VALUES (204, 2, 4, 46, 'phonicsCheck2', '소리를 듣고 빨간 글자를 고르세요.');
-INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type, is_book, unit_end) VALUES (205, 2, 5, 48, 'phonicsWords', 1, 1);
+INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type) VALUES (206, 2, 5, 46, 'phonicsCompareU');
+INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type) VALUES (207, 2, 6, 46, 'phonicsRotation3');
+INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type) VALUES (208, 2, 7, 46, 'phonicsAnimation7a');
+INSERT INTO CONTENT_PHONICS_STEP (step_id, unit_id, step_no, page, study_type, is_book, unit_end) VALUES (205, 2, 8, 48, 'phonicsWords', 1, 1);
 
 INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word) VALUES (10201, 102, 1, 'a');
 INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word) VALUES (10202, 102, 2, 't');
@@ -112,6 +115,18 @@ INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, mea
 INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20502, 205, 2, 'bed', 'b', '침대');
 INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20503, 205, 3, 'dad', 'd', '아빠');
 INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20504, 205, 4, 'dog', 'd', '개');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20601, 206, 1, 'cub', 'u', '아기 곰');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20602, 206, 2, 'cube', 'u_e', '정육면체');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20603, 206, 3, 'tub', 'u', '욕조');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20604, 206, 4, 'tube', 'u_e', '관');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20701, 207, 1, 'bat', 'b', '방망이');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20702, 207, 2, 'bed', 'b', '침대');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20703, 207, 3, 'dad', 'd', '아빠');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20704, 207, 4, 'dog', 'd', '개');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20801, 208, 1, 'bat', 'b', '방망이');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20802, 208, 2, 'bed', 'b', '침대');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20803, 208, 3, 'dad', 'd', '아빠');
+INSERT INTO CONTENT_PHONICS_DATA (word_id, step_id, word_no, word, word_red, meaning) VALUES (20804, 208, 4, 'dog', 'd', '개');
 
 INSERT INTO CONTENT_PHONICS_FINALTEST (finaltest_id, course_id, question_no, question_type, question, sound_file) VALUES (1, 1, 1, 'speak', 'cat', 'words/cat_e.mp3');
 INSERT INTO CONTENT_PHONICS_FINALTEST (finaltest_id, course_id, question_no, question_type, question, sound_file) VALUES (2, 1, 2, 'speak', 'bed', 'words/bed_e.mp3');
