@@ -1,4 +1,4 @@
--- Level test (006) in the stand-in's content database: words for levels 1-10 (two batches each), grammar for level 1 (band 1) and reading sentences for levels 1 and 3.
+-- Level test (006) in the stand-in's content database: words for levels 1-10 (two batches each), grammar for levels 1, 3, 5 and 7 (bands 1-4) and reading sentences for levels 1, 3, 5 and 7.
 CREATE TABLE CONTENT_LEVELTEST_WORD (
     word_id         INTEGER PRIMARY KEY,
     level           INTEGER NOT NULL,
@@ -279,7 +279,76 @@ INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no,
 INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (1209, 1, 2, 9, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'My dad ___ a car. (have)', 'has');
 INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (1210, 1, 2, 10, 'ESSAY', '다음 우리말을 영어 문장으로 쓰세요.', '나는 학생이다.', 'I am a student.');
 
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3101, 3, 1, 1, 'SHORT', '괄호 안의 말을 과거형으로 쓰세요.', 'I ___ to the park yesterday. (go)', 'went');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3102, 3, 1, 2, 'SHORT', '괄호 안의 말을 과거형으로 쓰세요.', 'She ___ a letter last night. (write)', 'wrote');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3103, 3, 1, 3, 'SHORT', '괄호 안의 말을 과거형으로 쓰세요.', 'We ___ pizza for lunch. (eat)', 'ate');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3104, 3, 1, 4, 'SHORT', '괄호 안의 말을 과거형으로 쓰세요.', 'He ___ his homework an hour ago. (finish)', 'finished');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3105, 3, 1, 5, 'SHORT', '괄호 안의 말을 과거형으로 쓰세요.', 'They ___ a movie last weekend. (watch)', 'watched');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3106, 3, 1, 6, 'SHORT', '괄호 안의 말을 비교급으로 쓰세요.', 'My bag is ___ than yours. (heavy)', 'heavier');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3107, 3, 1, 7, 'SHORT', '괄호 안의 말을 비교급으로 쓰세요.', 'This box is ___ than that one. (big)', 'bigger');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3108, 3, 1, 8, 'SHORT', '괄호 안의 말을 비교급으로 쓰세요.', 'A plane is ___ than a car. (fast)', 'faster');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3109, 3, 1, 9, 'SHORT', '괄호 안의 말을 비교급으로 쓰세요.', 'Winter is ___ than fall. (cold)', 'colder');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3110, 3, 1, 10, 'SHORT', '괄호 안의 말을 비교급으로 쓰세요.', 'This book is ___ than that one. (interesting)', 'more interesting');
+
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3201, 3, 2, 1, 'SHORT', '빈칸에 알맞은 be동사의 과거형을 쓰세요.', 'I ___ tired yesterday.', 'was');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3202, 3, 2, 2, 'SHORT', '빈칸에 알맞은 be동사의 과거형을 쓰세요.', 'They ___ at home last night.', 'were');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3203, 3, 2, 3, 'SHORT', '빈칸에 알맞은 be동사의 과거형을 쓰세요.', 'She ___ not hungry this morning.', 'was');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3204, 3, 2, 4, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'I will ___ my grandma tomorrow. (visit)', 'visit');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3205, 3, 2, 5, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'He can ___ the piano. (play)', 'play');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3206, 3, 2, 6, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'She is ___ a song now. (sing)', 'singing');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3207, 3, 2, 7, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'We are ___ in the pool. (swim)', 'swimming');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3208, 3, 2, 8, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'Did you ___ the bus? (take)', 'take');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3209, 3, 2, 9, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'He didn''t ___ breakfast. (have)', 'have');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (3210, 3, 2, 10, 'ESSAY', '다음 우리말을 영어 문장으로 쓰세요.', '나는 어제 학교에 갔다.', 'I went to school yesterday.');
+
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5101, 5, 1, 1, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'I have ___ this movie before. (see)', 'seen');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5102, 5, 1, 2, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'She has ___ in Seoul for five years. (live)', 'lived');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5103, 5, 1, 3, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'The window was ___ by Tom. (break)', 'broken');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5104, 5, 1, 4, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'This song was ___ by a famous singer. (write)', 'written');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5105, 5, 1, 5, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'I want ___ a doctor. (be)', 'to be');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5106, 5, 1, 6, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'He enjoys ___ soccer. (play)', 'playing');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5107, 5, 1, 7, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'She finished ___ the dishes. (wash)', 'washing');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5108, 5, 1, 8, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'We decided ___ the museum. (visit)', 'to visit');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5109, 5, 1, 9, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'Have you ever ___ to Jeju? (be)', 'been');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5110, 5, 1, 10, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'English is ___ all over the world. (speak)', 'spoken');
+
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5201, 5, 2, 1, 'SHORT', '빈칸에 who 또는 which를 쓰세요.', 'I have a friend ___ lives in Busan.', 'who');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5202, 5, 2, 2, 'SHORT', '빈칸에 who 또는 which를 쓰세요.', 'This is the book ___ I bought yesterday.', 'which');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5203, 5, 2, 3, 'SHORT', '빈칸에 who 또는 which를 쓰세요.', 'The girl ___ is singing is my sister.', 'who');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5204, 5, 2, 4, 'SHORT', '빈칸에 who 또는 which를 쓰세요.', 'I like the cake ___ my mom made.', 'which');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5205, 5, 2, 5, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'This is the ___ building in the city. (tall)', 'tallest');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5206, 5, 2, 6, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'It is the ___ movie of the year. (good)', 'best');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5207, 5, 2, 7, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'It is important ___ breakfast every day. (eat)', 'to eat');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5208, 5, 2, 8, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'I am interested in ___ pictures. (take)', 'taking');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5209, 5, 2, 9, 'SHORT', '빈칸에 알맞은 be동사를 쓰세요.', 'The letter ___ sent yesterday.', 'was');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (5210, 5, 2, 10, 'ESSAY', '다음 우리말을 영어 문장으로 쓰세요.', '나는 그 영화를 두 번 본 적이 있다.', 'I have seen the movie twice.');
+
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7101, 7, 1, 1, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'If I ___ rich, I would buy a big house. (be)', 'were');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7102, 7, 1, 2, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'If I had studied harder, I would have ___ the test. (pass)', 'passed');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7103, 7, 1, 3, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'When I arrived, the train had already ___. (leave)', 'left');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7104, 7, 1, 4, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'I wish I ___ fly like a bird. (can)', 'could');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7105, 7, 1, 5, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'The boy ___ under the tree is my cousin. (sit)', 'sitting');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7106, 7, 1, 6, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'I had my car ___ yesterday. (wash)', 'washed');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7107, 7, 1, 7, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'She made me ___ the room. (clean)', 'clean');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7108, 7, 1, 8, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'He is used to ___ up early. (get)', 'getting');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7109, 7, 1, 9, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'The man ___ by the dog went to the hospital. (bite)', 'bitten');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7110, 7, 1, 10, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'If it ___ tomorrow, we will stay home. (rain)', 'rains');
+
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7201, 7, 2, 1, 'SHORT', '빈칸에 where, when 또는 why를 쓰세요.', 'This is the house ___ I was born.', 'where');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7202, 7, 2, 2, 'SHORT', '빈칸에 where, when 또는 why를 쓰세요.', 'I remember the day ___ we first met.', 'when');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7203, 7, 2, 3, 'SHORT', '빈칸에 where, when 또는 why를 쓰세요.', 'Tell me the reason ___ you were late.', 'why');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7204, 7, 2, 4, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'It is time you ___ to bed. (go)', 'went');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7205, 7, 2, 5, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'Having ___ my homework, I went out. (finish)', 'finished');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7206, 7, 2, 6, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'She talks as if she ___ everything. (know)', 'knew');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7207, 7, 2, 7, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'I would rather ___ at home. (stay)', 'stay');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7208, 7, 2, 8, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'He is said ___ rich. (be)', 'to be');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7209, 7, 2, 9, 'SHORT', '괄호 안의 말을 알맞은 형태로 쓰세요.', 'This book is worth ___. (read)', 'reading');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR (grammar_id, level, batch_no, question_no, question_type, direction, question_text, primary_answer) VALUES (7210, 7, 2, 10, 'ESSAY', '다음 우리말을 영어 문장으로 쓰세요.', '내가 새라면 너에게 날아갈 텐데.', 'If I were a bird, I would fly to you.');
+
 INSERT INTO CONTENT_LEVELTEST_GRAMMAR_ANSWER (grammar_id, answer) VALUES (1210, 'I''m a student.');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR_ANSWER (grammar_id, answer) VALUES (3210, 'Yesterday I went to school.');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR_ANSWER (grammar_id, answer) VALUES (5210, 'I''ve seen the movie twice.');
+INSERT INTO CONTENT_LEVELTEST_GRAMMAR_ANSWER (grammar_id, answer) VALUES (7210, 'If I were a bird, I''d fly to you.');
 
 INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (101, 1, 1, 'I like apples.', '나는 사과를 좋아한다.');
 INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (102, 1, 2, 'The dog is big.', '그 개는 크다.');
@@ -287,3 +356,9 @@ INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, pr
 INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (301, 3, 1, 'We went to the park yesterday.', '우리는 어제 공원에 갔다.');
 INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (302, 3, 2, 'My brother is taller than me.', '내 남동생은 나보다 키가 크다.');
 INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (303, 3, 3, 'It was raining when I got home.', '내가 집에 왔을 때 비가 오고 있었다.');
+INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (501, 5, 1, 'I have never seen such a beautiful sunset.', '나는 그렇게 아름다운 노을을 본 적이 없다.');
+INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (502, 5, 2, 'The book that you lent me was very interesting.', '네가 나에게 빌려준 책은 매우 재미있었다.');
+INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (503, 5, 3, 'She decided to study abroad next year.', '그녀는 내년에 유학하기로 결정했다.');
+INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (701, 7, 1, 'If I had known the truth, I would have told you.', '내가 진실을 알았더라면 너에게 말했을 것이다.');
+INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (702, 7, 2, 'The city where I grew up has changed a lot.', '내가 자란 도시는 많이 변했다.');
+INSERT INTO CONTENT_LEVELTEST_READING (reading_id, level, priority, sentence, primary_translation) VALUES (703, 7, 3, 'Having finished his work, he went home early.', '일을 끝낸 후 그는 일찍 집에 갔다.');

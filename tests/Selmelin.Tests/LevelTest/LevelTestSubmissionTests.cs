@@ -109,7 +109,7 @@ public sealed class LevelTestSubmissionTests : IDisposable
             (level, batch, arrival) = (word.NextLevel, word.NextBatchNo, word.ArrivalForNext);
         } while (word.Decision != LevelTestDecision.Confirm);
 
-        // Grammar: band 1 answered right moves up to band 2, which holds no items, so its entrance level is confirmed.
+        // Grammar: band 1 answered right moves up to band 2, whose first three items left blank confirm its entrance level.
         var band = LevelTestSessionService.MapGrammarStartBand(word.FinalLevel, grade, "없음");
         var bandLevel = LevelTestSessionService.BandEntrance(band);
         var items = (await service.LoadGrammarBatchAsync(bandLevel, 1)).Concat(await service.LoadGrammarBatchAsync(bandLevel, 2)).ToList();
@@ -118,8 +118,10 @@ public sealed class LevelTestSubmissionTests : IDisposable
             if (await LogAsync("GRAMMAR", bandLevel, item.BatchNo, item.GrammarId, item.PrimaryAnswer, service.GradeGrammarAnswerAsync(item, item.PrimaryAnswer))) right++;
         var floor = LevelTestSessionService.GrammarFloorBand(grade);
         var up = await service.DecideGrammarBandAsync(band, right, items.Count - right, true, LevelTestArrival.Start, floor);
-        var nextBandIsEmpty = (await service.LoadGrammarBatchAsync(LevelTestSessionService.BandEntrance(up.NextBand), 1)).Count == 0;
-        var grammar = await service.DecideGrammarBandAsync(up.NextBand, 0, 0, nextBandIsEmpty, up.ArrivalForNext, floor);
+        var upper = (await service.LoadGrammarBatchAsync(LevelTestSessionService.BandEntrance(up.NextBand), 1)).Take(3).ToList();
+        foreach (var item in upper)
+            await LogAsync("GRAMMAR", item.Level, item.BatchNo, item.GrammarId, "", service.GradeGrammarAnswerAsync(item, ""));
+        var grammar = await service.DecideGrammarBandAsync(up.NextBand, 0, upper.Count, false, up.ArrivalForNext, floor);
 
         // Reading: every planned sentence translated as its reference.
         var center = LevelTestSessionService.ResolveReadingCenterBand(grammar.FinalLevel, word.FinalLevel);
@@ -132,9 +134,9 @@ public sealed class LevelTestSubmissionTests : IDisposable
         await _db.UpdateLevelTestSubmissionReadingFinalLevelAsync(id, LevelTestSessionService.ReadingCenterLevel(center));
         await _db.UpdateLevelTestSubmissionCompletedAtAsync(id, AppClock.Now.ToString("o"));
 
-        Assert.Equal((LevelTestConfirmReason.ReturnedFromUpper, 20, 20, 6), (word.ConfirmReason, items.Count, right, plan.Count));
+        Assert.Equal((LevelTestConfirmReason.ReturnedFromUpper, 20, 20, 9), (word.ConfirmReason, items.Count, right, plan.Count));
         var body = JsonSerializer.SerializeToElement(Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 0))).Body);
         Assert.Equal((1, 3, 3), (body.GetProperty("word_final_level").GetInt32(), body.GetProperty("grammar_final_level").GetInt32(), body.GetProperty("reading_final_level").GetInt32()));
-        Assert.Equal(9 + 5 + 20 + 6, body.GetProperty("logs").GetArrayLength());
+        Assert.Equal(9 + 5 + 20 + 3 + 9, body.GetProperty("logs").GetArrayLength());
     }
 }

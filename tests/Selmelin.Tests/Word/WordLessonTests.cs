@@ -102,12 +102,12 @@ public sealed class WordLessonTests : IDisposable
 
         var letter = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, Student)));
         Assert.Equal(await store.ResultUidAsync(id), letter.Key);
-        Assert.Equal((true, 80, 4, 5, 2), (letter.Head!.IsCompleted, letter.Head.Score, letter.Head.CorrectCount, letter.Head.SentenceCount, letter.Head.JourneyNo));
+        Assert.Equal((true, 90, 9, 10, 2), (letter.Head!.IsCompleted, letter.Head.Score, letter.Head.CorrectCount, letter.Head.SentenceCount, letter.Head.JourneyNo));
         var body = JsonSerializer.SerializeToElement(letter.Body);
-        Assert.Equal(80, body.GetProperty("score_first").GetInt32());
+        Assert.Equal(90, body.GetProperty("score_first").GetInt32());
         Assert.Equal(120, body.GetProperty("duration_sec").GetInt32());
         Assert.Equal(102, body.GetProperty("logs").EnumerateArray().Single(l => l.GetProperty("is_correct").GetInt32() == 0).GetProperty("word_id").GetInt32());
-        Assert.Equal([101, 102, 103, 104, 105], body.GetProperty("statuses").EnumerateArray().Select(s => s.GetProperty("word_id").GetInt32()));
+        Assert.Equal(Enumerable.Range(101, 10), body.GetProperty("statuses").EnumerateArray().Select(s => s.GetProperty("word_id").GetInt32()));
 
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, Student)));
