@@ -34,13 +34,14 @@ public class HistoryTests
                     (5, 'g5', 7, 5, 1, 60, '2025-04-01 09:00:00');
                 INSERT INTO DATA_LIBRARY_RESULT (result_id, student_id, book_id, completed_at) VALUES (9, 7, 7001, '2025-03-10 08:00:00');
                 INSERT INTO DATA_MOCKTEST_RESULT (result_id, student_id, level_no, day_no, test_score, completed_at) VALUES (6, 7, 2, 12, 72, '2025-03-20 08:00:00');
-                INSERT INTO DATA_PHONICS_FINALTEST_RESULT (result_id, student_id, course_id, write_score, completed_at) VALUES (8, 7, 2, 95, '2025-03-15 08:00:00');");
+                INSERT INTO DATA_PHONICS_FINALTEST_RESULT (result_id, student_id, course_id, write_score, completed_at) VALUES (8, 7, 2, 95, '2025-03-15 08:00:00');
+                INSERT INTO DATA_LISTENING_RESULT (result_id, student_id, unit_no, score_final, completed_at) VALUES (10, 7, 2, 88, '2025-03-25 08:00:00');");
         }
         SqliteConnection.ClearAllPools();
 
         var rows = await new DataDatabaseService(path).GetHistoryEntriesAsync(7, new DateTime(2025, 3, 1), new DateTime(2025, 3, 31));
 
-        Assert.Equal(new[] { ("GRAMMAR", 2L, 3, 90, true), ("MOCKTEST", 6L, 12, 72, false), ("PHONICS_TEST", 8L, 2, 95, false),
+        Assert.Equal(new[] { ("GRAMMAR", 2L, 3, 90, true), ("LISTENING", 10L, 2, 88, false), ("MOCKTEST", 6L, 12, 72, false), ("PHONICS_TEST", 8L, 2, 95, false),
                 ("LIBRARY", 9L, 7001, -1, false), ("GRAMMAR", 1L, 3, 85, false) },
             rows.Select(r => (r.ModuleName, r.ResultId, r.UnitNo, r.Score ?? -1, r.IsExtra)));
         Assert.Equal(2, rows[0].Inning);

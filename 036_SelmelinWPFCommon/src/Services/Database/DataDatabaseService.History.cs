@@ -17,6 +17,7 @@ public partial class DataDatabaseService
         ("DATA_READING_RESULT", "READING"),
         ("DATA_WRITING_RESULT", "WRITING"),
         ("DATA_SPEAKING_RESULT", "SPEAKING"),
+        ("DATA_LISTENING_RESULT", "LISTENING"),
         ("DATA_LIBRARY_RESULT", "LIBRARY"),
         ("DATA_MOCKTEST_RESULT", "MOCKTEST"),
     };
