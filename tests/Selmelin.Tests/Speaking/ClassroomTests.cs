@@ -1,5 +1,8 @@
+using System.Reflection;
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
+using Selmelin.Learning.Kit.Audio.Recording;
+using Selmelin.Learning.Kit.Audio.Scoring;
 using Selmelin.Learning.Speaking.Services;
 using Selmelin.Learning.Speaking.ViewModels.Classroom;
 using Selmelin.Tests.AppHost;
@@ -98,6 +101,20 @@ public sealed class ClassroomTests : IDisposable
         await new ResultLoop([outbox], [], Central.Api(), new SessionService(), Central.Log).SyncNowAsync();
         Assert.False(File.Exists(wav));
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, Student)));
+    }
+
+    [Fact]
+    public async Task Failed_review_letter_carries_the_graders_machine_score()
+    {
+        await _db.InitializeAsync();
+        var vm = new ClassroomLessonViewModel(_db, null!, null!, null!, null!, null!, new FileRecordingStore(Path.Combine(_dir, "rec")), null!, () => { });
+        var verdict = new SpeechSentenceVerdict { Machine = Task.FromResult<ShadowVerdict?>(new(55, "FAIL", "v2", "")) };
+
+        await (Task)typeof(ClassroomLessonViewModel).GetMethod("GradeAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(vm, [new ClassroomStatus { StudentId = Student, ExpressionId = 3, LastUpdatedAt = "" }, false, new byte[] { 1 }, verdict])!;
+
+        var body = (Dictionary<string, string>)Assert.Single(await new ClassroomReviewOutbox(_db).TakeAsync(new SyncRound(10, false, Student))).Body!;
+        Assert.Equal(("55", "v2"), (body["machineScore"], body["recognizerVersion"]));
     }
 
     [Fact]

@@ -135,11 +135,13 @@ public sealed class ClassroomLessonViewModel : BaseViewModel
         var audio = !ok && wav.Length > 0
             ? _recordings.Save(RecordingArea, _studentId, $"s{_sessionNo}_e{st.ExpressionId}", wav)
             : null;
+        var m = verdict is { Machine.IsCompletedSuccessfully: true } ? verdict.Machine.Result : null;
         await _dataDb.InsertClassroomLogAsync(new ClassroomLogEntry
         {
             StudentId = _studentId, ExpressionId = st.ExpressionId, SessionNo = _sessionNo, Kind = "REVIEW",
             IsCorrect = ok, AudioPath = audio, AnsweredAt = now,
             GradingSource = verdict?.IsCorrect == true ? "MACHINE" : "SELF",
+            MachineScore = m?.Score, MachineVerdict = m?.Verdict, MachinePhoneme = m?.Phoneme, RecognizerVersion = m?.RecognizerVersion,
         });
     }
 
