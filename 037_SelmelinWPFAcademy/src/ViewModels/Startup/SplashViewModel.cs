@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Selmelin.WPF.Academy.Views.Startup;
 using Selmelin.WPF.Common.Services.Auth;
 using Selmelin.WPF.Common.Services.Navigation;
+using Selmelin.WPF.Common.Services.Network;
 using Selmelin.WPF.Common.Services.Security;
 using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.Common.ViewModels.Base;
@@ -30,6 +31,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
         private readonly UpdateService _updateService;
         private readonly ContentDbRecoveryService _contentDbRecovery;
         private readonly ContentDbNoticeViewModel _contentDbNoticeViewModel;
+        private readonly IApiService _api;
 
         private string _statusMessage = "초기화 중...";
         public string StatusMessage { get => _statusMessage; set => SetProperty(ref _statusMessage, value); }
@@ -42,7 +44,8 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
             IAuthService authService,
             UpdateService updateService,
             ContentDbRecoveryService contentDbRecovery,
-            ContentDbNoticeViewModel contentDbNoticeViewModel)
+            ContentDbNoticeViewModel contentDbNoticeViewModel,
+            IApiService api)
         {
             _navigationService = navigationService;
             _logService = logService;
@@ -52,6 +55,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
             _updateService = updateService;
             _contentDbRecovery = contentDbRecovery;
             _contentDbNoticeViewModel = contentDbNoticeViewModel;
+            _api = api;
         }
 
         public async Task InitializeAsync()
@@ -80,6 +84,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Startup
                 // path.
                 _navigationService.Navigate(activationView);
                 await _activationViewModel.WaitForCompletionAsync();
+                _api.RefreshActivationHeaders();
 
                 _logService.Info("활성화 완료 → 시작 시퀀스 계속");
             }
