@@ -5,6 +5,8 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Grammar.Services;
+using Selmelin.Learning.Kit.Network;
+using Selmelin.Learning.Phonics.Services;
 using Selmelin.Learning.Syntax.Services;
 using Selmelin.Tests.AppHost;
 using Selmelin.Tests.Content;
@@ -132,6 +134,26 @@ public sealed class StartTests : IDisposable
         Assert.True((await auth.LoginAsync("S102")).Success);
 
         Assert.Equal((grammarUnit + 1, seq + 1), (await Unit("GRAMMAR"), await Unit("SYNTAX")));
+    }
+
+    [Fact]
+    public async Task Level_move_in_the_login_reply_takes_the_phonics_place_into_the_level_and_is_acked_once()
+    {
+        await _data.UpsertStudentFromServerAsync(7, "AC", "S7", "Kim", 1, true, "", "",
+            [new UserLocSync { ModuleName = "PHONICS", CurrentLevel = 1, CurrentUnit = 25, Pace = 2, PendingLevelMove = 1 }]);
+        var acks = new Acks();
+        var schedule = new PhonicsScheduleService(ServedContent.Service(_dir), _data, acks);
+
+        var plan = (await schedule.GetTodayPlanAsync(7))!;
+        await schedule.GetTodayPlanAsync(7);
+
+        Assert.Equal((1, 2, 1), (plan.Level, plan.Pace, plan.Units[0].UnitNo));
+        Assert.Equal(["PHONICS"], acks);
+    }
+
+    private sealed class Acks : List<string>, ILevelMoveAck
+    {
+        public Task AckAsync(long studentId, string area) { Add(area); return Task.CompletedTask; }
     }
 
     [Theory]

@@ -38,13 +38,34 @@ public partial class DataDatabaseService
                   updated_at = excluded.updated_at",
             new { studentId, academyCode, studentCode, name, level, orientationCompleted, authToken, tokenExpiresAt, now }, tx);
         foreach (var loc in userLocs ?? new())
+        {
+            var args = new { studentId, loc.ModuleName, loc.CurrentLevel, loc.CurrentUnit, loc.Pace, loc.JourneyNo, loc.PendingLevelMove, updatedAt = loc.UpdatedAt ?? "" };
+            // 문법 레벨 이동: 이 PC 에 있던 레벨에서 새 레벨로
+            if (loc.ModuleName == "GRAMMAR" && loc.PendingLevelMove == 1)
+                await conn.ExecuteAsync(
+                    @"INSERT INTO DATA_GRAMMAR_LEVEL_MOVE (student_id, pending_level_move, level_from, level_to)
+                      VALUES (@studentId, 1, COALESCE((SELECT current_level FROM DATA_USER_LOC
+                                                        WHERE student_id = @studentId AND module_name = 'GRAMMAR'), 0), @CurrentLevel)
+                      ON CONFLICT(student_id) DO UPDATE SET
+                          pending_level_move = 1, level_from = excluded.level_from, level_to = excluded.level_to",
+                    args, tx);
             await conn.ExecuteAsync(
-                @"INSERT INTO DATA_USER_LOC (student_id, module_name, current_level, current_unit, pace, journey_no, updated_at)
-                  VALUES (@studentId, @ModuleName, @CurrentLevel, @CurrentUnit, @Pace, @JourneyNo, @updatedAt)
+                @"INSERT INTO DATA_USER_LOC (student_id, module_name, current_level, current_unit, pace, journey_no, pending_level_move, updated_at)
+                  VALUES (@studentId, @ModuleName, @CurrentLevel, @CurrentUnit, @Pace, @JourneyNo, @PendingLevelMove, @updatedAt)
                   ON CONFLICT(student_id, module_name) DO UPDATE SET
                       current_level = excluded.current_level, current_unit = excluded.current_unit,
+                      pending_level_move = excluded.pending_level_move,
                       pace = excluded.pace, journey_no = excluded.journey_no, updated_at = excluded.updated_at",
-                new { studentId, loc.ModuleName, loc.CurrentLevel, loc.CurrentUnit, loc.Pace, loc.JourneyNo, updatedAt = loc.UpdatedAt ?? "" }, tx);
+                args, tx);
+            // 파닉스 위치는 DATA_PHONICS_LOC 에서 읽는다 — 이 PC 의 학습일 기록(last_studied, last_advance)은 둔다
+            if (loc.ModuleName == "PHONICS")
+                await conn.ExecuteAsync(
+                    @"INSERT INTO DATA_PHONICS_LOC (student_id, level, unit_id, pace, jump_pending)
+                      VALUES (@studentId, @CurrentLevel, @CurrentUnit, @Pace, @PendingLevelMove)
+                      ON CONFLICT(student_id) DO UPDATE SET
+                          level = excluded.level, unit_id = excluded.unit_id, pace = excluded.pace, jump_pending = excluded.jump_pending",
+                    args, tx);
+        }
         await tx.CommitAsync();
     }
 
