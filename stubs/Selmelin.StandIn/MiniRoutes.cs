@@ -108,7 +108,10 @@ public static class MiniRoutes
         {
             lock (store.Gate)
             {
-                if (store.Student(J.Int(body, "studentId") ?? 0) is null) return Results.NotFound();
+                if (store.Student(J.Int(body, "studentId") ?? 0) is not { } student) return Results.NotFound();
+                // The move is done on the device: the next login no longer asks for it.
+                foreach (var place in J.Arr(student, "userLocs").OfType<JsonObject>().Where(p => J.Str(p, "moduleName") == J.Str(body, "area")))
+                    place["pendingLevelMove"] = 0;
                 var ack = body.DeepClone().AsObject();
                 ack["ackedAt"] = DateTime.Now;
                 store.LevelMoveAcks.Add(ack);
