@@ -63,8 +63,9 @@ public static class FileSwapper
             // survives for Rollback.
             if (File.Exists(dst))
             {
-                MoveTo(dst, Path.Combine(prevDir, rel));
                 journal.Replaced.Add(rel);
+                Save(journal, journalPath);
+                MoveTo(dst, Path.Combine(prevDir, rel));
             }
             else
             {
@@ -83,9 +84,9 @@ public static class FileSwapper
             var path = Path.Combine(appDir, rel);
             if (File.Exists(path))
             {
-                MoveTo(path, Path.Combine(prevDir, rel));   // 되살릴 수 있게 보관
                 journal.Deleted.Add(rel);
                 Save(journal, journalPath);
+                MoveTo(path, Path.Combine(prevDir, rel));   // 되살릴 수 있게 보관
             }
         }
 
