@@ -289,6 +289,7 @@ public class GrammarLearningViewModel : BaseViewModel
         // indices to the old one and break the k-to-original mapping used for the logs and the
         // result screen.
         _retestSourceIndices.Clear();
+        _retestVm = null;
 
         if (_examVm != null)
         {
