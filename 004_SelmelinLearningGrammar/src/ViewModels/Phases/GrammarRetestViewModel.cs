@@ -89,6 +89,9 @@ namespace Selmelin.Learning.Grammar.ViewModels.Phases
         // 섞인 순서로 '재시험'에서 사용한 보기들
         private List<int> _currentShuffleOrder = new();
 
+        // True while a submission is being graded.
+        private bool _isSubmitting;
+
         public int CorrectCount => Results.Count(r => r);
         public int WrongCount => Results.Count - CorrectCount;
 
@@ -158,6 +161,10 @@ namespace Selmelin.Learning.Grammar.ViewModels.Phases
 
         private async System.Threading.Tasks.Task OnSubmitAsync()
         {
+            // A submit while another is being graded, or after every item is answered, is ignored.
+            if (_isSubmitting || Results.Count >= _items.Count)
+                return;
+
             // A submit with nothing selected or typed is ignored and records nothing.
             if (IsMultipleChoice && SelectedChoiceNumber == null)
                 return;
@@ -166,7 +173,16 @@ namespace Selmelin.Learning.Grammar.ViewModels.Phases
                 return;
 
             // 일단 비동기 판정 먼저
-            bool isCorrect = await JudgeAsync();
+            bool isCorrect;
+            _isSubmitting = true;
+            try
+            {
+                isCorrect = await JudgeAsync();
+            }
+            finally
+            {
+                _isSubmitting = false;
+            }
 
             Results.Add(isCorrect);
             SelectedNumberHistory.Add(IsMultipleChoice ? SelectedChoiceNumber : null);
