@@ -427,6 +427,9 @@ public class LearningHistoryViewModel : BaseViewModel
         ShowStudent(_host.StudentName);
         ShowMenu(menu);
         await LoadMonthAsync(FirstOf(_today), _today);
+
+        if (menu == MenuList && !_recentLoaded)
+            await LoadRecentAsync();
     }
 
     private async Task SelectMenuAsync(string? key)
