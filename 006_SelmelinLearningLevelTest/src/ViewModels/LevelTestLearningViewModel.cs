@@ -313,12 +313,19 @@ public class LevelTestLearningViewModel : BaseViewModel
         ShowIntro(2, () => ShowReadingCatAsync());
     }
 
-    private void OnReadingCatCompleted(LevelTestReadingViewModel readingVm)
+    private async void OnReadingCatCompleted(LevelTestReadingViewModel readingVm)
     {
         if (Session is null) return;
-        // Fire-and-forget: the completion callback is synchronous, so exceptions from the result
-        // step are not observed here.
-        _ = ShowResultAsync();
+        // The completion callback is synchronous, so the result step is awaited here and a
+        // failure opens the exit confirmation instead of leaving the reading screen up.
+        try
+        {
+            await ShowResultAsync();
+        }
+        catch (Exception)
+        {
+            RequestExit();
+        }
     }
 
     // ── 종료 모달 핸들러 ──────────────────────────────
