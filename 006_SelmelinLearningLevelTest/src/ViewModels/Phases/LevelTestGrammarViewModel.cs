@@ -279,7 +279,9 @@ public class LevelTestGrammarViewModel : BaseViewModel
     private async Task HandleTimeUpAsync()
     {
         IsTimeUpOverlay = true;
+        IsBusy = true;
         await Task.Delay(TimeUpOverlayMs);
+        IsBusy = false;
         IsTimeUpOverlay = false;
         await SubmitInternalAsync(isAutoSubmit: true);
     }
