@@ -263,12 +263,16 @@ namespace Selmelin.Learning.LevelTest.ViewModels.Phases
 		private async Task HandleTimeUpAsync()
 		{
 			IsTimeUpOverlay = true;
+			var timedOutIndex = _currentItemIndex;
 
 			// Input is not locked during this one-second overlay, so the shown answer can still
 			// change and the latest value is what gets auto-submitted.
 			await Task.Delay(TimeUpOverlayMs);
 
 			IsTimeUpOverlay = false;
+
+			// 오버레이 동안 이미 직접 제출/건너뛰기로 넘어갔다면 자동 제출하지 않는다
+			if (_currentItemIndex != timedOutIndex) return;
 
 			await SubmitInternalAsync(isAutoSubmit: true);
 		}
