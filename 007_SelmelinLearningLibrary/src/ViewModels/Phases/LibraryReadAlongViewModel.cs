@@ -163,7 +163,7 @@ public sealed class LibraryReadAlongViewModel : BaseViewModel
     public bool HasWave => StatusKind is "Listen" or "Turn";
     public bool IsPaused => StatusKind == KindPaused;
     public string PauseLabel => IsPaused ? "계속" : "멈춤";
-    private bool CanRun => HasAudio && StatusKind != KindEnd;
+    private bool CanRun => HasAudio && Lines.Count > 0 && StatusKind != KindEnd;
 
     private string _statusTitle = "";
     public string StatusTitle { get => _statusTitle; private set => SetProperty(ref _statusTitle, value); }
