@@ -444,7 +444,11 @@ public sealed class LibraryReadViewModel : BaseViewModel
         if (token == word) return true;
         // Only the endings in Endings count, so "play" matches "plays" and "played" but not
         // "player's".
-        if (token.StartsWith(word, StringComparison.Ordinal) && Endings.Contains(token[word.Length..])) return true;
+        // "d" counts only after an e ("like", "liked") and "ly" only after three letters or more,
+        // so "an" does not match "and", nor "on" "only".
+        if (token.StartsWith(word, StringComparison.Ordinal) && Endings.Contains(token[word.Length..])
+            && (token[word.Length..] != "d" || word.EndsWith('e'))
+            && (token[word.Length..] != "ly" || word.Length > 2)) return true;
         // "make" matches "making"; words of two letters or fewer are kept out of the e and y
         // rules.
         if (word.Length > 2 && word.EndsWith('e') && token == word[..^1] + "ing") return true;
