@@ -258,14 +258,15 @@ public sealed class LibraryTranslateViewModel : BaseViewModel
     {
         // Only one delayed flip exists at a time; starting a new one cancels the previous.
         Cancel();
-        _cts = new();
-        CancellationToken ct = _cts.Token;
+        CancellationTokenSource cts = _cts = new();
+        CancellationToken ct = cts.Token;
         try
         {
             // Pace of 0 skips the wait entirely; PaceScale 0.5 makes it 325 ms.
             if (Pace(FlipDelayMs) > 0) await Task.Delay(Pace(FlipDelayMs), ct);
             // Checked again because a cancel can land just as the delay completes.
             ct.ThrowIfCancellationRequested();
+            if (ReferenceEquals(_cts, cts)) _cts = null;
             SpreadIndex = spread;
         }
         catch (OperationCanceledException) { }
