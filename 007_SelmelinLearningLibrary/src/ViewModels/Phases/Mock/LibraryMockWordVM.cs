@@ -208,7 +208,7 @@ public sealed class LibraryMockWordWriteViewModel : BaseViewModel
 
     /// <summary>index번째 단어를 지금 단어로 표시하고 그 첫 칸을 연다.</summary>
     private void Open(int index)
-    { foreach (var (w, i) in Words.Select((w, i) => (w, i))) w.IsCurrent = i == index; Words[index].Begin(); _changed(); }
+    { foreach (var (w, i) in Words.Select((w, i) => (w, i))) w.IsCurrent = i == index; if (index < Words.Count) Words[index].Begin(); _changed(); }
 
     public static bool Same(string written, string model)
     {
