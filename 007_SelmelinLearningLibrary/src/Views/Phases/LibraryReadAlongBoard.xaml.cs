@@ -148,7 +148,7 @@ public partial class LibraryReadAlongBoard : UserControl
 
     private void RiseUp()
     {
-        if (_vm == null || _vm.IsEnd || LastType != TypeA) return;
+        if (_vm == null || _vm.IsEnd || LastType == TypeB) return;
         // The text starts at least 36 below its rest place, or its own height if taller, then
         // rises to 0.
         double from = Math.Max(RiseFrom, BandText.ActualHeight);
@@ -274,7 +274,7 @@ public sealed class ReadAlongBandMover
         }
 
         // Snapping keeps a row's top edge, not a partial row, at the top of the viewport.
-        offset = SnapToRow(Math.Clamp(offset, 0, maxOffset));
+        offset = Math.Min(SnapToRow(Math.Clamp(offset, 0, maxOffset)), maxOffset);
 
         // The first placement after Reset jumps; later moves animate.
         bool animate = _placed;
