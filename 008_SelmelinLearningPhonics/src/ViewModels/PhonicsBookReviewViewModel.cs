@@ -196,6 +196,8 @@ public class PhonicsBookReviewViewModel : BaseViewModel
             {
                 var steps = await _contentDb.GetPhonicsStepsByUnitAsync(unit.UnitId);
                 var pages = await PhonicsBookPageItem.BuildPagesAsync(course.BookOrder, unit.UnitNo, unit.UnitTitle, steps, id => _contentDb.GetPhonicsDataByStepAsync(id));
+                if (ct.IsCancellationRequested)
+                    return;
                 foreach (var page in pages)
                 {
                     Entries.Add(new PhonicsBookReviewEntry { UnitNo = unit.UnitNo, UnitTitle = unit.UnitTitle, Page = page });
@@ -212,6 +214,8 @@ public class PhonicsBookReviewViewModel : BaseViewModel
                 }
             }
 
+            if (ct.IsCancellationRequested)
+                return;
             _log.Info($"[PhonicsBookReview] {course.Label} — 쪽 {Entries.Count}개 " +
                       $"(빈칸형 {Entries.Count(e => e.Page.IsBlankType)}쪽 · 디자인 1·2 {Entries.Count(e => e.Page.Design > 0)}쪽 / 카드 {allWords.Count}개)");
 
