@@ -320,15 +320,16 @@ public class PhonicsBookViewModel : BaseViewModel
         if (step == null || step.Letters.Count == 0) return;
         StopSound();
         var ct = _cts.Token;
+        var gen = _playGeneration;
         _playingIntro = step;
         step.IsPlaying = true;
         try
         {
             foreach (var letter in step.Letters)
             {
-                // The identity check ends the sequence as soon as another word or group takes over
+                // The generation check ends the sequence as soon as another word or group takes over
                 // through StopSound, even when the token is not cancelled.
-                if (ct.IsCancellationRequested || !ReferenceEquals(_playingIntro, step)) break;
+                if (ct.IsCancellationRequested || gen != _playGeneration) break;
                 var path = PhonicsMediaPaths.LetterSound(letter);
                 await _audioCache.PreloadAsync(path, ct);
                 var bytes = _audioCache.GetCachedBytes(path);
@@ -354,8 +355,11 @@ public class PhonicsBookViewModel : BaseViewModel
         }
         finally
         {
-            step.IsPlaying = false;
-            if (ReferenceEquals(_playingIntro, step)) _playingIntro = null;
+            if (gen == _playGeneration)
+            {
+                step.IsPlaying = false;
+                if (ReferenceEquals(_playingIntro, step)) _playingIntro = null;
+            }
         }
     }
 
@@ -370,6 +374,7 @@ public class PhonicsBookViewModel : BaseViewModel
     }
 
     private PhonicsBookIntroStep? _playingIntro;
+    private int _playGeneration;
 
     /// <summary>현재 재생 중인 소리(단어·낱글자) 정지 + 표시 해제.</summary>
     private void StopSound()
@@ -377,6 +382,7 @@ public class PhonicsBookViewModel : BaseViewModel
         // The player is stopped without checking whether anything is playing, so this also ends
         // sound that is not tracked in _playing or _playingIntro.
         _audioPlayer.Stop();
+        _playGeneration++;
         if (_playing != null) { _playing.IsPlaying = false; _playing = null; }
         if (_playingIntro != null) { _playingIntro.IsPlaying = false; _playingIntro = null; }
     }
