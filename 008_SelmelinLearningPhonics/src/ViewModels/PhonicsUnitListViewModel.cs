@@ -17,6 +17,7 @@ namespace Selmelin.Learning.Phonics.ViewModels
         private readonly Selmelin.WPF.Common.Services.App.SessionService _session;
         private readonly NavigationService _navigation;
         private readonly IServiceProvider _services;
+        private int _loadVersion;
 
         public ObservableCollection<PhonicsCourseTabItem> CourseTabs { get; } = new();
         public ObservableCollection<PhonicsUnitCardItem> Units { get; } = new();
@@ -111,6 +112,7 @@ namespace Selmelin.Learning.Phonics.ViewModels
             // are unique.
             foreach (var t in CourseTabs) t.IsSelected = t.CourseId == tab.CourseId;
             SelectedCourseTitle = tab.Title;
+            var version = ++_loadVersion;
 
             var units = await _contentDb.GetPhonicsUnitsByCourseAsync(tab.CourseId);
 
@@ -141,6 +143,7 @@ namespace Selmelin.Learning.Phonics.ViewModels
 
             // Units are cleared only after all awaits finish, so the old cards stay visible while
             // the new ones load.
+            if (version != _loadVersion) return;
             Units.Clear();
             bool current = false;
             foreach (var u in units)
