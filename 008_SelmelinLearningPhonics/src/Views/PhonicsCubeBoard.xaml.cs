@@ -92,10 +92,12 @@ namespace Selmelin.Learning.Phonics.Views
                 foreach (var m in cube.SolidMaterials)
                     m.Brush = brush;
 
-                // An unrevealed cube keeps its current front text, so restyling never hides a
-                // letter a roll has already shown.
+                // An unrevealed cube takes the spec's front text, as a fresh build does, so the
+                // letters the last word's roll showed do not stay on its front.
                 if (spec.IsRevealed)
                     cube.FrontText.Text = spec.Letter;
+                else
+                    cube.FrontText.Text = spec.FrontText;
             }
 
             return Task.CompletedTask;
