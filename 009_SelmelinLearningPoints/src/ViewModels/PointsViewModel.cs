@@ -39,6 +39,7 @@ public class PointsViewModel : BaseViewModel
     private PointRankRow? _myRank;
     private bool _rankAwarded;
     private int _hallIndex;
+    private int _loadSeq;
 
     public string StudentName { get => _studentName; private set => SetProperty(ref _studentName, value); }
 
@@ -357,9 +358,14 @@ public class PointsViewModel : BaseViewModel
             // The picked row is highlighted before the await, so it moves at once while the logs
             // are still loading.
             PickMonth(picked);
+            int seq = ++_loadSeq;
             IsLoading = true;
-            try { ShowLogs(await _api.GetLogAsync(_studentId, picked)); }
-            finally { IsLoading = false; }
+            try
+            {
+                var logs = await _api.GetLogAsync(_studentId, picked);
+                if (seq == _loadSeq) ShowLogs(logs);
+            }
+            finally { if (seq == _loadSeq) IsLoading = false; }
         });
 
         PrevMonthCommand = new RelayCommand(async () =>
@@ -413,6 +419,7 @@ public class PointsViewModel : BaseViewModel
         // the summary loads.
         Ym = ThisYm();
         SelectedMenu = startMenu;
+        int seq = ++_loadSeq;
         IsLoading = true;
         try
         {
@@ -422,11 +429,12 @@ public class PointsViewModel : BaseViewModel
             ShowSummary(s?.TotalPoints ?? 0, s?.MonthPoints ?? 0, s == null);
             await LoadMenuAsync();
         }
-        finally { IsLoading = false; }
+        finally { if (seq == _loadSeq) IsLoading = false; }
     }
 
     private async Task LoadMenuAsync()
     {
+        int seq = ++_loadSeq;
         IsLoading = true;
         try
         {
@@ -436,17 +444,27 @@ public class PointsViewModel : BaseViewModel
                     // The "all" view always returns to the all-months row, and its logs are loaded
                     // with ym 0 to match.
                     PickMonth(0);   // 전체의 로그는 '전체' 줄에서 시작한다
-                    ShowMonths(await _api.GetMonthsAsync(_studentId));
-                    ShowLogs(await _api.GetLogAsync(_studentId, 0));
+                    var months = await _api.GetMonthsAsync(_studentId);
+                    if (seq != _loadSeq) return;
+                    ShowMonths(months);
+                    var allLogs = await _api.GetLogAsync(_studentId, 0);
+                    if (seq != _loadSeq) return;
+                    ShowLogs(allLogs);
                     break;
                 case MenuMonth:
-                    ShowLogs(await _api.GetLogAsync(_studentId, Ym));
+                    var monthLogs = await _api.GetLogAsync(_studentId, Ym);
+                    if (seq != _loadSeq) return;
+                    ShowLogs(monthLogs);
                     break;
                 case MenuClassRank:
-                    await ShowRankAsync(await _api.GetClassRankAsync(_studentId, Ym));
+                    var classRank = await _api.GetClassRankAsync(_studentId, Ym);
+                    if (seq != _loadSeq) return;
+                    await ShowRankAsync(classRank);
                     break;
                 case MenuAcademyRank:
-                    await ShowRankAsync(await _api.GetAcademyRankAsync(_studentId, Ym));
+                    var academyRank = await _api.GetAcademyRankAsync(_studentId, Ym);
+                    if (seq != _loadSeq) return;
+                    await ShowRankAsync(academyRank);
                     break;
                 case MenuHall:
                     // The hall needs the student's class id to find "our class" winners. If no
@@ -458,14 +476,17 @@ public class PointsViewModel : BaseViewModel
                         _myClassId = meta?.ClassId ?? 0;
                     }
                     List<PointAwardDto> awards = await _api.GetAwardsAsync(24);
+                    if (seq != _loadSeq) return;
                     await ShowHallAsync(awards, _myClassId);
                     break;
                 case MenuPolicy:
-                    ShowPolicy(await _api.GetPolicyAsync());
+                    var policy = await _api.GetPolicyAsync();
+                    if (seq != _loadSeq) return;
+                    ShowPolicy(policy);
                     break;
             }
         }
-        finally { IsLoading = false; }
+        finally { if (seq == _loadSeq) IsLoading = false; }
     }
 
     public void ShowMenu(string key) => SelectedMenu = key;
