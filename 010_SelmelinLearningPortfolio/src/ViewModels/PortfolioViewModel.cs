@@ -765,7 +765,7 @@ namespace Selmelin.Learning.Portfolio.ViewModels
             IReadOnlyList<PortfolioRecordPiece> pieces)
         {
             // 용량이 꽉 찼는데 또 녹음하면 — 쌓지 않고 되돌려 보내요
-            if (PortfolioPolicy.WouldOverflow(_shelfUsed, pieces.Sum(p => PortfolioPolicy.EstimateBytes(p.Seconds))))
+            if (_shelfUsed + pieces.Sum(p => PortfolioPolicy.EstimateBytes(p.Seconds)) > _shelfCap)
             {
                 // The board is shown again before the notice is set, so the notice appears on the
                 // board.
