@@ -281,6 +281,7 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
             _pauseGate = null;
             IsPaused = false;
             IsRunning = false;
+            IsTalking = false;
             HandTarget = null;
             foreach (var btn in ComponentButtons) btn.CloseMenu();
         }
