@@ -199,7 +199,7 @@ public class ReadingStep6_3SyntaxResultViewModel : BaseViewModel
             HasForm     = r.AnswerForm != null,
             FormAnswer  = formAnswer,
             FormMine    = formMine,
-            IsFormCorrect = r.FormCorrect != false,
+            IsFormCorrect = r.AnswerForm == null || r.FormCorrect == true,
             SyntaxCorrect = r.ScoreRatio    >= 1,         // 끊기+성분이 다 맞았는지
             KorCorrect    = r.KorScoreRatio >= 1,         // 한글이 다 맞았는지
             Score       = r.CombinedScoreRatio * 10,
