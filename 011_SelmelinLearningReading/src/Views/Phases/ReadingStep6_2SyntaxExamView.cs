@@ -282,6 +282,10 @@ namespace Selmelin.Learning.Reading.Views.Phases
                     return;
                 }
 
+                Guide.BeginAnimation(ReadingSyntaxGuideBubble.BodyWidthProperty, null);
+                Guide.BeginAnimation(ReadingSyntaxGuideBubble.TailXProperty, null);
+                Guide.BeginAnimation(Canvas.LeftProperty, null);
+                Guide.BeginAnimation(Canvas.TopProperty, null);
                 Guide.Tail = tail;
                 Guide.Width = w;
                 Guide.BodyWidth = w;
