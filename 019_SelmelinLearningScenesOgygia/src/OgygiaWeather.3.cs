@@ -186,7 +186,7 @@ public sealed partial class OgygiaWeather
             double gold = Cl(0.45 - nx * 0.4 + (v - .5) * 0.3 + (rnd() - .5) * 0.35);
             // Leaves higher up (v above 0.45) and on the left side (negative nx) get lighter.
             double L = (Math.Max(0, v - 0.45) * 1.2 + Math.Max(0, -nx) * 0.45) * 0.8;
-            var fill = Brush3(LeafC(shade, gold, L, haze), 1);
+            var fill = Brush3(LeafC(shade, L, gold, haze), 1);
             double bs = ls * (0.6 + 0.7 * rnd());
             RotEllipse(g, fill, px, py, bs, bs * (wide ? 0.7 : 0.8), (rnd() - 0.5) * 1.2);
         }
