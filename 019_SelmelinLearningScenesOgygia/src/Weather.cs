@@ -321,8 +321,8 @@ public sealed partial class OgygiaWeather
             {
                 var w = H * 0.0014 * scale;
                 // WPF dash lengths and offsets are in multiples of the pen thickness, so each is
-                // divided by w. The offset grows with time, which makes the dashes flow down.
-                var flow = new Pen(Fixed(255, 255, 255, 0.9), w) { DashStyle = new DashStyle(new double[] { (H * 0.006) / w, (H * 0.008) / w }, (s * H * 0.07 + i * 7) / w), DashCap = PenLineCap.Round };
+                // divided by w. The offset falls with time, which makes the dashes flow down.
+                var flow = new Pen(Fixed(255, 255, 255, 0.9), w) { DashStyle = new DashStyle(new double[] { (H * 0.006) / w, (H * 0.008) / w }, (i * 7 - s * H * 0.07) / w), DashCap = PenLineCap.Round };
                 flow.Freeze();
                 dc.DrawGeometry(null, flow, g);
             }
