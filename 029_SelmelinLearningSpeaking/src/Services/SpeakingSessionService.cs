@@ -130,9 +130,9 @@ public class SpeakingSessionService
             statusMap.TryGetValue(sid, out var existing);
 
             var beforeMastery = existing?.MasteryPercent ?? 0;
-            // With persist=false, mastery stays unchanged, so before and after grades match and
-            // GradeUpgraded is always false in a preview.
-            var afterMastery = persist ? NextMastery(beforeMastery, r.SelfGrade) : beforeMastery;
+            // With persist=false, mastery is computed the same way, so a preview shows the same
+            // grades and upgrades; only the database writes are skipped.
+            var afterMastery = NextMastery(beforeMastery, r.SelfGrade);
             var beforeGrade = GetGradeIndex(beforeMastery);
             var afterGrade = GetGradeIndex(afterMastery);
 
