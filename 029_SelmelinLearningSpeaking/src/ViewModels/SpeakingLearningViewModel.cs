@@ -232,7 +232,7 @@ namespace Selmelin.Learning.Speaking.ViewModels
                 await RestoreReviewOutcomesAsync(_resultId);
             // The requested jump only applies when the host really resumed an existing result. A
             // fresh result always starts from step 0.
-            if (!ticket.IsResume) _resumeStep = 0;
+            if (!ticket.IsResume) { _resumeStep = 0; jumpToStep = null; }
 
             await SaveStepAsync(jumpToStep ?? 1);
             if (jumpToStep == 2) await ShowStudyAsync();
