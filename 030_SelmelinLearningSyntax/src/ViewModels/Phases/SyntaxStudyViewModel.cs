@@ -210,8 +210,9 @@ namespace Selmelin.Learning.Syntax.ViewModels.Phases
             {
                 // Only the button whose code matches the current chunk accepts clicks, because
                 // OnComponentClickAsync ignores buttons that are not current. A button already
-                // marked completed stays inactive even if its code comes up again.
-                btn.IsCurrent = btn.Code == currentCode && !btn.IsCompleted;
+                // marked completed becomes active again when its code comes up again.
+                btn.IsCurrent = btn.Code == currentCode;
+                if (btn.IsCurrent) btn.IsCompleted = false;
             }
 
             // 이전 청크에서 선택됐지만 아직 채워지지 않은 셀이 남아 있다면 정리.
