@@ -24,6 +24,11 @@ public partial class SyntaxDemoView : UserControl
     {
         // 고속 초기 배치는 보이지 않는 상태로 간다 — Loaded 시점엔 FAST 들리기 전이라 손이 단어 옆에 떠있는
         // 문제가 있었다. 손은 FAST 시작 시 오버레이(한 번에 한 단어)로 보인다.
+        if (_vm == null && DataContext is SyntaxDemoViewModel vm)
+        {
+            _vm = vm;
+            _vm.PropertyChanged += OnVmPropertyChanged;
+        }
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
