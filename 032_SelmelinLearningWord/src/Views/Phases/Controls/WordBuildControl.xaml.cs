@@ -41,6 +41,7 @@ public partial class WordBuildControl : UserControl
     private IWordBuildHost? _host;
     private CancellationTokenSource? _cts;
     private TaskCompletionSource<bool>? _gate;
+    private System.Windows.Threading.DispatcherOperation? _pendingStart;
     private bool _renderHooked;
 
     // 테마 색상 — 재구성 때 리소스에서 읽는다.
@@ -75,6 +76,15 @@ public partial class WordBuildControl : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        Loaded += OnLoaded;
+    }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (_host != null || DataContext is not IWordBuildHost h) return;
+        _host = h;
+        _host.PropertyChanged += OnHostPropertyChanged;
+        Rebuild(_host.CurrentWord);
     }
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -164,7 +174,7 @@ public partial class WordBuildControl : UserControl
         BuildMeaningBox();
 
         // 첫 레이아웃 뒤에 재생한다 — 라벨·박스 폭을 잰 뒤여야 정중앙에 놓인다.
-        Dispatcher.BeginInvoke(new Action(() =>
+        _pendingStart = Dispatcher.BeginInvoke(new Action(() =>
                                {
                                    UpdatePositions();
                                    _ = PlayAsync();
@@ -403,6 +413,8 @@ public partial class WordBuildControl : UserControl
         // The gate is cancelled before the token so a pending manual wait ends at once.
         _gate?.TrySetCanceled();
         _gate = null;
+        _pendingStart?.Abort();
+        _pendingStart = null;
         try { _cts?.Cancel(); }
         catch (ObjectDisposedException) { }
         HookRender(false);
