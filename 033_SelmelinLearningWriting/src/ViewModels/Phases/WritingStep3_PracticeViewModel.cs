@@ -624,7 +624,7 @@ namespace Selmelin.Learning.Writing.ViewModels.Phases
         private async System.Threading.Tasks.Task EnterAutoFillAsync()
         {
             var group = CurrentGroup;
-            var line  = group?.Line1;
+            var line  = group?.Lines.FirstOrDefault(l => l.IsAlive && !l.IsCompleted) ?? group?.Line1;
             if (line == null) return;
 
             string hint;
@@ -702,13 +702,14 @@ namespace Selmelin.Learning.Writing.ViewModels.Phases
                 return;
             }
 
-            // 1행(Line1)만 살아있는 상태로 유지, 나머지는 모두 죽임
+            // 힌트를 만든 살아있는 첫 라인만 유지, 나머지는 모두 죽임
             var group = CurrentGroup;
+            var hintLine = group.Lines.FirstOrDefault(l => l.IsAlive && !l.IsCompleted) ?? group.Line1;
             foreach (var line in group.Lines)
             {
-                // Forcing follows Line1 only, so after a hint the sentence is completed along the
-                // first phrasing whatever others were alive.
-                line.IsAlive = line.LineNo == 1;
+                // Forcing follows the hinted line only, so after a hint the sentence is completed
+                // along the first alive phrasing whatever others were alive.
+                line.IsAlive = line == hintLine;
             }
             string hintToForce = AutoFillHint;
             AutoFillHint = "";
