@@ -10,10 +10,10 @@ using System.Threading.Tasks;
 namespace Selmelin.Learning.Writing.ViewModels.Phases
 {
     /// <summary>
-    /// Step 5 — 시험 결과표 페이지. Front(KOR=텍스트) → 학생 답안(STUDENT_ANSWER) → 정답여부(IS_CORRECT) → 5점 환산 점수(SCORE/5).
+    /// Step 5 — 시험 결과표 페이지. Front(KOR=텍스트) → 학생 답안(STUDENT_ANSWER) → 정답여부(IS_CORRECT) → 5점 환산 점수(SCORE/20).
     ///
     /// 데이터: writing_sentences.KOR_TEXT / ENG_TEXT (라인 1)
-    ///         STUDENT_ANSWER_LOG.IS_CORRECT / SCORE (0~100, /5 환산), STUDENT_ANSWER / GRADING_SOURCE
+    ///         STUDENT_ANSWER_LOG.IS_CORRECT / SCORE (0~100, /20 환산), STUDENT_ANSWER / GRADING_SOURCE
     ///
     /// 네비: 다음 → OnNextRequested
     /// </summary>
@@ -88,7 +88,7 @@ namespace Selmelin.Learning.Writing.ViewModels.Phases
                         // ENG_TEXT의 [ ] 구분은 해석용 — 화면에선 제거
                         EngText       = (s?.EngText ?? "").Replace("[", "").Replace("]", ""),
                         StudentAnswer = string.IsNullOrWhiteSpace(log.StudentAnswer) ? "(미입력)" : log.StudentAnswer,
-                        Score         = log.Score / 5,         // 100점 환산을 5점으로
+                        Score         = (int)Math.Round(log.Score / 20.0, MidpointRounding.AwayFromZero), // 100점 환산을 5점으로
                         GradingSource = log.GradingSource,
                     });
                 }
