@@ -249,7 +249,7 @@ public class WritingStep6_PatternViewModel : BaseViewModel
                 IsRecording = false;
 
                 // RecordAsync's result is used here without a null check, so a null result throws
-                // into the outer catch, which ends the drill and never calls OnNextRequested.
+                // into the outer catch, which ends the drill and hands on the results gathered so far.
                 if (recordResult!.MicPermissionDenied)
                 {
                     // The dialog only appears for the first sentence so a missing microphone is
@@ -318,6 +318,11 @@ public class WritingStep6_PatternViewModel : BaseViewModel
             Selmelin.WPF.Common.Services.System.AppLog.Warn("[Step6_Pattern] RunDrillAsync 예외:", ex);
             Selmelin.WPF.Common.Services.System.AppLog.Warn("[Step6_Pattern] 학습 흐름 예외 — 넘어감", ex);
             IsProcessing = false;
+            _gradingQueue.Writer.TryComplete();
+            List<WritingPatternSpeakingResult> partial;
+            lock (_resultsLock)
+                partial = _results.OrderBy(r => r.Index).ToList();
+            OnNextRequested?.Invoke((IReadOnlyList<WritingPatternSpeakingResult>)partial);
         }
     }
 
