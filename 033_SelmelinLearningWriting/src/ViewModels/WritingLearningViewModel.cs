@@ -563,7 +563,14 @@ public class WritingLearningViewModel : BaseViewModel
         // These patterns are kept for the step 6 result screen, which is built after recording has
         // finished.
         _step6Patterns = patterns;
-        if (patterns.Count == 0) { OnSessionCompleted(); return; }
+        if (patterns.Count == 0)
+        {
+            await _dataDb.UpdateWritingProgressAsync(studentId, _unitIds[0], 0, 0);
+            await _host.CompleteAsync(ResultBody.None, false);
+            _resultId = 0;
+            await ReturnToIntroOrCompleteAsync();
+            return;
+        }
 
         // Pattern scoring is saved against the round, so step 6 needs an open result id.
         if (_resultId <= 0) { OnSessionCompleted(); return; }
