@@ -79,6 +79,8 @@ namespace Selmelin.Learning.Kit.Audio.Playback
                     tcs.TrySetResult(true);
                 };
 
+                _waveOut.Play();
+
                 // The monitor captures this session's token source so a later play cannot be
                 // stopped by this loop's cancellation.
                 var monitorCts = _segmentCts;
@@ -93,7 +95,7 @@ namespace Selmelin.Learning.Kit.Audio.Playback
                             // Polling every 50 ms means a segment can run up to about 50 ms past
                             // endSec.
                             if (_reader.CurrentTime.TotalSeconds >= clampedEnd ||
-                                _waveOut.PlaybackState != PlaybackState.Playing)
+                                _waveOut.PlaybackState == PlaybackState.Stopped)
                             {
                                 break;
                             }
@@ -115,8 +117,6 @@ namespace Selmelin.Learning.Kit.Audio.Playback
                     try { _waveOut?.Stop(); } catch { }
                     tcs.TrySetResult(true);
                 });
-
-                _waveOut.Play();
 
                 await tcs.Task;
             }
