@@ -100,9 +100,9 @@ public class SpeakingSessionService
         var score   = total > 0 ? (int)Math.Round(correct * 100.0 / total) : 0;
 
         // 시험 대상 문장들의 기존 숙련도 배치 조회 (O(1) 쿼리)
-        var sIds = examedSentences.Select(s => s.SentenceId).ToList();
-        // Statuses are looked up by the session's NewSentences IDs, but the loop below walks
-        // examResults. A result whose sentence is not in that list is treated as new.
+        var sIds = examResults.Select(r => r.Sentence.SentenceId).Distinct().ToList();
+        // Statuses are looked up by the sentence IDs of examResults, which the loop below walks.
+        // A result whose sentence has no status yet is treated as new.
         var statuses = await _dataDb.GetSpeakingStatusBatchAsync(studentId, sIds);
 
         var perSentence  = new List<SentenceMutation>();
