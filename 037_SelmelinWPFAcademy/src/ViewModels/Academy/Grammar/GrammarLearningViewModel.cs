@@ -472,7 +472,7 @@ public class GrammarLearningViewModel : BaseViewModel
             int studentId = _session.CurrentStudent.StudentId;
 
             // 2. 완료 조건 확인 (각 문법 유닛이 모두 오늘 결과에 있는지)
-            CheckAndAdvanceAsync(studentId);
+            await CheckAndAdvanceAsync(studentId);
 
             // 3. Shell 화면 상태 새로고침
             var shellVm = _services.GetRequiredService<AcademyShellViewModel>();
