@@ -20,6 +20,7 @@ public class GrammarCumulativeViewModel : BaseViewModel
     private int _currentIndex;
     private int? _selectedChoiceNumber;
     private string _studentAnswer = "";
+    private bool _isSubmitting;
 
     public Action? OnNextRequested { get; set; }
 
@@ -154,8 +155,19 @@ public class GrammarCumulativeViewModel : BaseViewModel
         // question.
         if (IsMultipleChoice && SelectedChoiceNumber == null) return;
         if (IsShortAnswer && string.IsNullOrWhiteSpace(StudentAnswer)) return;
+        // A submit after the last answer was recorded would record it again and hand off twice.
+        if (_isSubmitting || Results.Count >= _items.Count) return;
 
-        bool isCorrect = await JudgeAsync();
+        _isSubmitting = true;
+        bool isCorrect;
+        try
+        {
+            isCorrect = await JudgeAsync();
+        }
+        finally
+        {
+            _isSubmitting = false;
+        }
 
         Results.Add(isCorrect);
         // Null marks the answer kind the question did not use, so all four history lists stay the
