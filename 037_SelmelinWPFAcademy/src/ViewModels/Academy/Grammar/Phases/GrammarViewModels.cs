@@ -41,10 +41,6 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases
             ConfirmCommand = new RelayCommand(() => OnConfirmRequested?.Invoke());
 
             int total        = items.Count;
-            // Integer division drops the remainder, so the per-item weight only divides 100 evenly
-            // for some counts. With 3 items each is worth 33 and a perfect run scores 99; with
-            // more than 100 items each is worth 0.
-            int scorePerItem = total == 0 ? 0 : 100 / total;
 
             // Assumes examVm.Results holds one entry per item in items order; BuildRows indexes it
             // by the same position i.
@@ -53,11 +49,11 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases
                 ? retestVm.Results.Count(r => r)
                 : 0;
 
-            FirstScore = firstCorrect * scorePerItem;
+            FirstScore = total == 0 ? 0 : firstCorrect * 100 / total;
             // A correct retest adds that item's weight back, so FinalScore equals FirstScore plus
             // the items rescued on retest. Retest items were all wrong the first time, so none is
             // counted twice.
-            FinalScore = FirstScore + retestCorrect * scorePerItem;
+            FinalScore = total == 0 ? 0 : (firstCorrect + retestCorrect) * 100 / total;
 
             BuildRows(items, examVm, retestVm, retestSourceIndices);
         }
