@@ -308,6 +308,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.LevelTest.Phases
         /// </summary>
         private async Task HandleTimeUpAsync()
         {
+            IsBusy = true;
             IsTimeUpOverlay = true;
             await Task.Delay(TimeUpOverlayMs);
             IsTimeUpOverlay = false;
