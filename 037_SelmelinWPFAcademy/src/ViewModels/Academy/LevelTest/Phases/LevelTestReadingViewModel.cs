@@ -267,6 +267,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.LevelTest.Phases
         {
             // The timer is stopped before grading so a tick during the await cannot submit the
             // same item again.
+            if (IsTimeUpOverlay) return;
             StopCountdown();
             await SubmitInternalAsync(isAutoSubmit: false);
         }
