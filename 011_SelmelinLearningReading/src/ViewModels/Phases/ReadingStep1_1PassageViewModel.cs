@@ -378,6 +378,13 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
             word.IsGrading = true;
             bool correct;
             try { correct = await GradeWordAsync(word); }
+            catch (Exception)
+            {
+                // A grade that cannot be obtained leaves the word open so it can be submitted again.
+                _grading = false;
+                word.InputEnabled = true;
+                return;
+            }
             finally { word.IsGrading = false; }
 
             if (correct)
