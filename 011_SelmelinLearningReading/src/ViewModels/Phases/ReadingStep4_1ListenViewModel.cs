@@ -31,6 +31,7 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
         private bool _isRecording;
         private bool _micPermissionDenied;
         private bool _canComplete;
+        private bool _resumeFlowOnRestart;
 
         public ObservableCollection<SentenceListenItem> Sentences { get; } = new();
 
@@ -89,9 +90,21 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
             // highlight while audio is still preloading.
             if (Sentences.Count > 0) Sentences[0].IsCurrent = true;
 
-            // Replays only the current sentence's segment with no cancellation token, so
-            // StopCommand does not interrupt a replay started here.
-            RestartCommand = new RelayCommand(async () => await PlayCurrentSegmentAsync());
+            // After the flow has ended early, this resumes it at the current sentence; otherwise it
+            // replays only the current sentence's segment with no cancellation token, so
+            // StopCommand does not interrupt such a replay.
+            RestartCommand = new RelayCommand(async () =>
+            {
+                if (_resumeFlowOnRestart)
+                {
+                    _resumeFlowOnRestart = false;
+                    _flowCts?.Dispose();
+                    _flowCts = new CancellationTokenSource();
+                    await RunFlowAsync(_flowCts.Token);
+                    return;
+                }
+                await PlayCurrentSegmentAsync();
+            });
             StopCommand = new RelayCommand(StopFlow);
             RetryMicCommand = new RelayCommand(RetryMicPermission);
             SkipMicCommand = new RelayCommand(() => OnSkipRequested?.Invoke());
@@ -164,6 +177,7 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
                     if (recordingResult.MicPermissionDenied)
                     {
                         MicPermissionDenied = true;
+                        _resumeFlowOnRestart = true;
                         StatusMessage = "마이크 권한이 필요합니다";
                         return;
                     }
@@ -210,6 +224,8 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
             catch (OperationCanceledException) { /* 정상 취소 */ }
             catch (Exception)
             {
+                _resumeFlowOnRestart = true;
+                StatusMessage = "오류가 발생했습니다. [다시 듣기] 를 눌러주세요";
             }
             finally
             {
