@@ -25,6 +25,7 @@ public class SpeakingStep3_ExamViewModel : BaseViewModel
     private int _currentSentenceIndex;
     private double _timeRemainingRatio;
     private bool _isRecording;
+    private bool _isCleanedUp;
 
     /// <summary>
     /// MaxSeconds also sets the countdown length, so the ratio reaches 0 after exactly this many
@@ -166,6 +167,8 @@ public class SpeakingStep3_ExamViewModel : BaseViewModel
         TimeRemainingRatio = 0.0;
         IsRecording = false;
 
+        if (_isCleanedUp) return;
+
         // 마이크 권한 거부 처리
         if (recording.MicPermissionDenied)
         {
@@ -268,6 +271,8 @@ public class SpeakingStep3_ExamViewModel : BaseViewModel
 
     private async Task AdvanceToNextSentenceAsync()
     {
+        if (_isCleanedUp) return;
+
         if (_currentSentenceIndex >= _sentences.Count - 1)
         {
             // 마지막 문장 완료 → 결과 전달
@@ -282,7 +287,8 @@ public class SpeakingStep3_ExamViewModel : BaseViewModel
     /// <summary>화면 퇴장 시 정리</summary>
     public Task CleanupAsync()
     {
-        // This only resets display state; it does not stop a recording that is still in progress.
+        // A recording already in progress runs to its end, but nothing further is sent, recorded or completed.
+        _isCleanedUp = true;
         IsRecording = false;
         TimeRemainingRatio = 0;
         return Task.CompletedTask;
