@@ -150,8 +150,12 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Syntax.Phases
             UpdateAttemptText();
 
             string currentCode = _chunkCodes[_currentChunkIdx];
+            SyntaxComponentButton? currentBtn = ComponentButtons.FirstOrDefault(b => b.Code == currentCode && !b.IsCompleted)
+                ?? ComponentButtons.FirstOrDefault(b => b.Code == currentCode);
+            if (currentBtn is not null)
+                currentBtn.IsCompleted = false;
             foreach (SyntaxComponentButton btn in ComponentButtons)
-                btn.IsCurrent = btn.Code == currentCode && !btn.IsCompleted;
+                btn.IsCurrent = btn == currentBtn;
 
             foreach (SyntaxWordCell cell in AllCells)
                 if (!cell.IsLocked)
