@@ -181,13 +181,13 @@ public class SyntaxLearningViewModel : BaseViewModel
         if (CurrentStudySentences.Count == 0) { OnSessionCompleted(); return; }
 
         // 진행 상태를 조회해 이어서 시작
-        var (_, step) = await _dataDb.GetSyntaxProgressAsync(studentId);
-        // The saved step resumes a half-finished unit: 2 goes to the exam, 3 goes to review, and
-        // anything else starts at study.
-        switch (step)
+        var (savedUnitId, step) = await _dataDb.GetSyntaxProgressAsync(studentId);
+        // The saved step resumes a half-finished unit of the same id: 2 or 3 goes to the exam,
+        // because exam results are held only in memory, and anything else starts at study.
+        switch (savedUnitId == CurrentUnitId ? step : 0)
         {
-            case 2: await ShowExamAsync(); break;
-            case 3: await ShowReviewAsync(); break;
+            case 2:
+            case 3: await ShowExamAsync(); break;
             default: await ShowStudyAsync(); break;
         }
     }
