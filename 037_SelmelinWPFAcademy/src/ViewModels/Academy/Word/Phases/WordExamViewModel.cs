@@ -208,7 +208,17 @@ public class WordExamViewModel : BaseViewModel
         // scored.
         _timer.Stop();
 
-        var score = await _wordSessionService.ScoreAsync(CurrentItem, StudentAnswer);
+        int score;
+        try
+        {
+            score = await _wordSessionService.ScoreAsync(CurrentItem, StudentAnswer);
+        }
+        catch
+        {
+            _isSubmitting = false;
+            _timer.Start(_showTimer ? 15 : 600);
+            throw;
+        }
         // Every round overwrites the step-2 score, while ScoreFirstRound and the log below are
         // written only in round 1.
         CurrentItem.ScoreStep2 = score;
