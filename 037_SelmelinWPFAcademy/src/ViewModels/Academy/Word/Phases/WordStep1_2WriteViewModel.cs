@@ -218,7 +218,10 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Word.Phases
                 }
             }
             catch (OperationCanceledException) { }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                StatusMessage = $"오류가 발생했습니다: {ex.Message}";
+            }
         }
 
         private async Task SubmitAsync()
