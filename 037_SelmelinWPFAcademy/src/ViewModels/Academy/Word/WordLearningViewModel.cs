@@ -475,7 +475,7 @@ public class WordLearningViewModel : BaseViewModel
         {
             int completedStudentId = Session.UserLoc.StudentId;
             try { await _wordSession.SaveSessionAsync(completedStudentId, Session, Session.UserLoc); }
-            catch (Exception) { }
+            catch (Exception) { return; }
 
             // Advancing runs after the save, so the result row it checks should exist for the unit
             // just finished.
