@@ -294,11 +294,10 @@ public class WritingStep3_PracticeViewModel : BaseViewModel
         // 입력이 맞은 라인들만 IsAlive 유지
         var aliveSet = fixedLine1.Concat(moduleLines).Distinct().ToList();
 
-        foreach (var line in group.Lines)
-            line.IsAlive = aliveSet.Contains(line);
-
         if (fixedLine1.Count > 0)
         {
+            foreach (var line in group.Lines)
+                line.IsAlive = aliveSet.Contains(line);
             // FIXED 매칭이 있으면 FIXED 라인 우선, MODULE 라인은 탈락
             foreach (var line in moduleLines)
             {
@@ -327,6 +326,9 @@ public class WritingStep3_PracticeViewModel : BaseViewModel
                     return;
                 }
             }
+
+            foreach (var line in group.Lines)
+                line.IsAlive = aliveSet.Contains(line);
 
             _currentModule = new ModuleState
             {
@@ -563,13 +565,13 @@ public class WritingStep3_PracticeViewModel : BaseViewModel
     /// <summary>자동완성 모드 진입: 3번 틀리면 다음 단어를 보여주고 학생이 그대로 받아쳐야 함</summary>
     private async Task EnterAutoFillAsync()
     {
-        var line1 = CurrentGroup?.Line1;
+        var line1 = CurrentGroup?.Lines.FirstOrDefault(l => l.IsAlive && !l.IsCompleted) ?? CurrentGroup?.Line1;
         if (line1 == null) return;
 
         string hintText;
         if (_currentModule != null)
         {
-            // 모듈 진행 중: 다음 모듈 단어 (경로의 마지막 단어면 라인1 MODULE 토큰의 구두점 포함)
+            // 모듈 진행 중: 다음 모듈 단어 (경로의 마지막 단어면 살아있는 라인 MODULE 토큰의 구두점 포함)
             int nextNo = _currentModule.CurrentModuleNo + 1;
             var path = _currentModule.AlivePaths.FirstOrDefault(p => !p.IsInline) ?? _currentModule.AlivePaths.FirstOrDefault();
             // When nextNo runs past the path, the hint falls back to the bare module word, which
@@ -627,9 +629,10 @@ public class WritingStep3_PracticeViewModel : BaseViewModel
         }
 
         // 자동완성 성공 → 진행
-        // 모듈이 있으면 모듈 진행으로, 없으면 Line1 진행으로 처리
+        // 모듈이 있으면 모듈 진행으로, 없으면 hint를 낸 라인 진행으로 처리
+        var hintLine = CurrentGroup.Lines.FirstOrDefault(l => l.IsAlive && !l.IsCompleted) ?? CurrentGroup.Line1;
         foreach (var line in CurrentGroup.Lines)
-            line.IsAlive = line.LineNo == 1;  // Line1만 남김
+            line.IsAlive = line == hintLine;  // hint를 낸 라인만 남김
 
         string paste = AutoFillHint;
         AutoFillHint = "";
