@@ -77,8 +77,9 @@ public class WritingStep5_ResultViewModel : BaseViewModel
                 });
             }
         }
-        catch
+        catch (Exception ex)
         {
+            Selmelin.WPF.Common.Services.System.AppLog.Warn("[ERROR] WritingStep5 InitializeAsync 실패", ex);
         }
     }
 
