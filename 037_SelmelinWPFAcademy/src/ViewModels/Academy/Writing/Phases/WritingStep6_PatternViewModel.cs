@@ -203,6 +203,7 @@ public class WritingStep6_PatternViewModel : BaseViewModel
 
     private async Task RunDrillAsync()
     {
+        bool handedOn = false;
         try
         {
             for (int i = 0; i < _patterns.Count; i++)
@@ -316,11 +317,19 @@ public class WritingStep6_PatternViewModel : BaseViewModel
             }
 
             IsProcessing = false;
+            handedOn = true;
             OnNextRequested?.Invoke(snapshot);
         }
         catch (Exception)
         {
             IsProcessing = false;
+            if (!handedOn)
+            {
+                _gradingQueue.Writer.TryComplete();
+                List<WritingPatternSpeakingResult> partial;
+                lock (_resultsLock) { partial = _results.OrderBy(r => r.Index).ToList(); }
+                OnNextRequested?.Invoke(partial);
+            }
         }
     }
 
