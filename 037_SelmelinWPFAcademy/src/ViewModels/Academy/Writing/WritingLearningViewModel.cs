@@ -509,6 +509,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -535,6 +536,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -608,6 +610,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -671,6 +674,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -712,6 +716,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -796,6 +801,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
