@@ -118,6 +118,17 @@ public sealed class SpeakingLessonTests : IDisposable
         Assert.Equal((0, 0), await _db.GetSpeakingMasteryStatsAsync(Student));
     }
 
+    [Fact]
+    public async Task Preview_reports_the_mastery_it_would_reach_and_writes_nothing()
+    {
+        await _db.InitializeAsync();
+
+        var outcome = Assert.Single(await _speaking.ApplyExamStatusAsync(Student, 5, [Result(11, 2)], persist: false));
+
+        Assert.Equal((0, 20, true), (outcome.BeforeMastery, outcome.AfterMastery, outcome.GradeUpgraded));
+        Assert.Empty(await _db.GetSpeakingStatusBatchAsync(Student, [11]));
+    }
+
     [Theory]
     [InlineData(1, 8, 13)]
     [InlineData(2, 3, 67)]
