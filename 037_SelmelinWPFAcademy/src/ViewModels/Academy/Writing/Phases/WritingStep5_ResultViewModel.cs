@@ -72,7 +72,7 @@ public class WritingStep5_ResultViewModel : BaseViewModel
                     KorText = sen?.KorText ?? "",
                     EngText = (sen?.EngText ?? "").Replace("[", "").Replace("]", ""),    // [...] 복수정답 표기 제거
                     StudentAnswer = string.IsNullOrWhiteSpace(log.StudentAnswer) ? "(미입력)" : log.StudentAnswer,
-                    Score = log.Score / 5,
+                    Score = (int)Math.Round(log.Score / 20.0, MidpointRounding.AwayFromZero),
                     GradingSource = log.GradingSource
                 });
             }
