@@ -734,6 +734,8 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             if (patterns.Count == 0)
             {
                 // 패턴이 없는 유닛은 그냥 종료 처리
+                await _dataDb.UpdateWritingProgressAsync(studentId, _unitIds[0], 0, 0);
+                await CheckAndAdvanceAsync(studentId);
                 OnSessionCompleted();
                 return;
             }
