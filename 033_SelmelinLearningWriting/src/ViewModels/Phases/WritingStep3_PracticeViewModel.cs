@@ -285,15 +285,14 @@ namespace Selmelin.Learning.Writing.ViewModels.Phases
                 .Distinct()
                 .ToList();
 
-            // 생존 상태 업데이트 — 후보에 없는 라인은 이 단어로 죽음
-            foreach (var line in group.Lines)
-                line.IsAlive = survivingLineCandidates.Contains(line);
-
             // ② 진입 모드 확정
             // 고정 단어 우선: matchFixed가 있으면 고정 진행
             // 고정 단어가 없고 모듈 시작이면 모듈 모드 진입
             if (matchFixed.Count > 0)
             {
+                // 생존 상태 업데이트 — 후보에 없는 라인은 이 단어로 죽음
+                foreach (var line in group.Lines)
+                    line.IsAlive = survivingLineCandidates.Contains(line);
                 // 고정 단어 진행 — 모듈 경로 진입 후보는 이 단어로 죽음
                 foreach (var entry in moduleEntries)
                     entry.line.IsAlive = false;
@@ -324,6 +323,10 @@ namespace Selmelin.Learning.Writing.ViewModels.Phases
                         return;
                     }
                 }
+
+                // 생존 상태 업데이트 — 오답이 아닌 것이 확정된 뒤에만 후보에 없는 라인을 죽임
+                foreach (var line in group.Lines)
+                    line.IsAlive = survivingLineCandidates.Contains(line);
 
                 // 모듈 모드 진입
                 _currentModule = new ModuleState
