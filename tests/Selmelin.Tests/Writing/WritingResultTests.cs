@@ -147,4 +147,17 @@ public sealed class WritingResultTests : IDisposable
         foreach (var letter in await outbox.TakeAsync(new SyncRound(10, false, 101))) await outbox.RejectedAsync(letter);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, 101)));
     }
+
+    [Fact]
+    public async Task Result_rows_show_each_answer_on_the_five_point_scale()
+    {
+        await _db.InitializeAsync();
+        var id = await new WritingResultStore(_db).StartRowAsync(101, Unit.UnitId, 1);
+        await RunTestAsync(id, "He is tall.", "I like apples");
+
+        var vm = new WritingStep5_ResultViewModel(_db, ServedContent.Service(_dir));
+        await vm.InitializeAsync(id, Unit);
+
+        Assert.Equal([5, 4], vm.Rows.Select(r => r.Score));
+    }
 }
