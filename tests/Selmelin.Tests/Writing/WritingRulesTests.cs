@@ -1,9 +1,11 @@
 using Microsoft.Data.Sqlite;
+using Selmelin.Learning.Kit.Audio.Playback;
 using Selmelin.Learning.Writing.Services;
 using Selmelin.Learning.Writing.ViewModels;
 using Selmelin.Learning.Writing.ViewModels.Phases;
 using Selmelin.WPF.Common.Models.Content.Writing;
 using Selmelin.WPF.Common.Services.Database;
+using static Selmelin.Tests.Reading.ReadingStepsTests;
 
 namespace Selmelin.Tests.Writing;
 
@@ -48,6 +50,44 @@ public sealed class WritingRulesTests
             await vm.SubmitAsync();
             Assert.True(done);
             Assert.Equal((9012, 2, 0), await db.GetWritingProgressAsync(101));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Practice_hint_after_three_misses_follows_the_phrasing_still_alive()
+    {
+        var dir = Directory.CreateTempSubdirectory("selmelin-writing-").FullName;
+        try
+        {
+            var db = new DataDatabaseService(Path.Combine(dir, "data.db"));
+            await db.InitializeAsync();
+            var bundle = new WritingLearningViewModel.WritingStep3DataBundle
+            {
+                SentenceLines =
+                [
+                    new() { SentenceId = 1, QueNo = 1, LineNo = 1, KorText = "나는 사과를 좋아한다.", EngText = "I like apples." },
+                    new() { SentenceId = 2, QueNo = 1, LineNo = 2, KorText = "나는 사과를 좋아한다.", EngText = "I love apples." },
+                ],
+                ModulePathsByWord = [], LineWrongWordsBySentence = [], ModuleWrongWordsByWord = [],
+                CommentMastersByCode = [], CommentMp3UrlsByCode = [],
+            };
+            var vm = new WritingStep3_PracticeViewModel(new WritingUnit { UnitId = 9012, UnitTitle = "Tall" }, 101, db,
+                Present.Of<IAudioPlayer>(), Present.Of<IAudioCache>(), bundle);
+            var done = false;
+            vm.OnNextRequested = () => done = true;
+            await vm.InitializeAsync();
+
+            foreach (var typed in new[] { "I", "love", "x", "x", "x" }) { vm.UserInput = typed; await vm.SubmitAsync(); }
+            Assert.Equal("apples.", vm.AutoFillHint);
+
+            vm.UserInput = "apples.";
+            await vm.SubmitAsync();
+            Assert.Equal(("I love apples.", true), (vm.AccumulatedText, done));
         }
         finally
         {
