@@ -19,6 +19,7 @@ public class GrammarExamViewModel : BaseViewModel
     // 全問題リスト
     private readonly List<GrammarItem> _items;
     private int _currentIndex;
+    private bool _isSubmitting;
 
     public Action? OnNextRequested { get; set; }
 
@@ -152,8 +153,19 @@ public class GrammarExamViewModel : BaseViewModel
         // An empty submission is ignored and leaves the index and history unchanged.
         if (IsMultipleChoice && SelectedChoiceNumber == null) return;
         if (IsShortAnswer && string.IsNullOrWhiteSpace(StudentAnswer)) return;
+        // A submit while another is graded, or after the last answer was recorded, is ignored.
+        if (_isSubmitting || Results.Count >= _items.Count) return;
 
-        bool isCorrect = await JudgeAsync();
+        _isSubmitting = true;
+        bool isCorrect;
+        try
+        {
+            isCorrect = await JudgeAsync();
+        }
+        finally
+        {
+            _isSubmitting = false;
+        }
 
         Results.Add(isCorrect);
         // Null fills the unused answer kind, so all history lists stay the same length as Results.
