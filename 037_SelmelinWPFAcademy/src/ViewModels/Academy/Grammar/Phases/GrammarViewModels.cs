@@ -221,6 +221,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases
         private readonly Random                      _random = new();
         private readonly List<GrammarItem>           _items;
         private int                                  _currentIndex;
+        private bool                                 _isSubmitting;
 
         // 현재 문항의 보기 셔플 순서 — 초회와 동일 원리로 재시험에서도 활용
         private List<int> _currentShuffleOrder = new();
@@ -370,9 +371,21 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases
             // 단답형인데 아직 미입력 - 진행 불가
             if (IsShortAnswer && string.IsNullOrWhiteSpace(StudentAnswer)) return;
 
+            // 채점 중이거나 마지막 문항까지 기록된 뒤의 제출은 무시
+            if (_isSubmitting || Results.Count >= _items.Count) return;
+
             // Grading is awaited before anything is recorded, so all four history lists grow
             // together and stay aligned by retest position.
-            bool isCorrect = await JudgeAsync();
+            bool isCorrect;
+            _isSubmitting = true;
+            try
+            {
+                isCorrect = await JudgeAsync();
+            }
+            finally
+            {
+                _isSubmitting = false;
+            }
 
             Results.Add(isCorrect);
 
