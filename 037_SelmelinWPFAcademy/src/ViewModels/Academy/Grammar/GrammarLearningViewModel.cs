@@ -292,18 +292,15 @@ public class GrammarLearningViewModel : BaseViewModel
 
         var allItems = _examVm.GetAllItems();
         int total    = allItems.Count;
-        // Integer division gives each item an equal share of 100. Ten items give 10 points each.
-        // Three items give 33 each, so a perfect run scores 99, not 100.
-        int per      = total == 0 ? 0 : 100 / total;
 
         int correctCount = _examVm.CorrectCount;
         // Counts only the retest answers that were correct. It is zero when no retest ran.
         int retestCount  = _retestVm?.Results.Count(r => r) ?? 0;
 
-        int scorePattern = correctCount * per;
+        int scorePattern = total == 0 ? 0 : correctCount * 100 / total;
         // Items fixed on retest earn the same weight as first-try answers. With 10 items, 7
         // correct and 2 of 3 retested right, scorePattern is 70 and scoreFinal is 90.
-        int scoreFinal   = scorePattern + retestCount * per;
+        int scoreFinal   = total == 0 ? 0 : (correctCount + retestCount) * 100 / total;
         int totalCorrect = correctCount + retestCount;
 
         var studentId = _session.CurrentStudent.StudentId;
