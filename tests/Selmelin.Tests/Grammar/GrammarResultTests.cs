@@ -1,10 +1,15 @@
+using System.Reflection;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Selmelin.Learning.Contract;
 using Selmelin.Learning.Grammar.Services;
+using Selmelin.Learning.Grammar.ViewModels;
+using Selmelin.Learning.Grammar.ViewModels.Phases;
 using Selmelin.Learning.Kit.Scoring;
 using Selmelin.Tests.Content;
+using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Models.Log;
+using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Database;
 
 namespace Selmelin.Tests.Grammar;
@@ -106,5 +111,66 @@ public sealed class GrammarResultTests : IDisposable
         var again = Assert.Single(await outbox.TakeAsync(new SyncRound(10, false, 101)));
         Assert.Equal(moving, ((Selmelin.WPF.Common.Models.Result.GrammarResultPending)again.Tag!).ResultId);
         Assert.Contains("step=1", again.Note);
+    }
+
+    [Fact]
+    public async Task Run_answered_all_right_after_a_retested_run_reaches_its_result_with_full_marks()
+    {
+        await _db.InitializeAsync();
+        var content = ServedContent.Service(_dir);
+        var session = new SessionService();
+        session.Login("S101", "student", new StudentInfo { StudentId = 101 });
+        var (unitId, _) = await _db.GetUnitRangeToStudyAsync(101, "GRAMMAR");
+        var grader = new Grader();
+        var vm = new GrammarLearningViewModel(null!, session, new GrammarSessionService(content, _db), content, _db, null!, null!, null!,
+            grader, DispatchProxy.Create<ILearningHost, ExamHost>(), new GrammarResultStore(_db)) { Extra = new ExtraUnit(1, "GRAMMAR", 1, unitId, "") };
+        await vm.InitializeAsync();
+        var start = Assert.IsType<GrammarSessionStartViewModel>(vm.CurrentPhaseViewModel).UnitItems.Single();
+
+        foreach (var right in new[] { false, true })
+        {
+            grader.Right = right;
+            start.OnStartRequested!();
+            await WaitUntil(() => vm.CurrentPhaseViewModel is GrammarExamViewModel);
+            while (vm.CurrentPhaseViewModel is GrammarExamViewModel or GrammarRetestViewModel)
+            {
+                var phase = vm.CurrentPhaseViewModel;
+                dynamic step = phase;
+                int answered = step.Results.Count;
+                if (step.IsMultipleChoice) step.SelectedChoiceNumber = right ? 1 : 2;
+                else step.StudentAnswer = "am";
+                step.SubmitCommand.Execute(null);
+                if (!await WaitUntil(() => vm.CurrentPhaseViewModel != phase || step.Results.Count > answered)) break;
+            }
+        }
+
+        var result = Assert.IsType<GrammarResultViewModel>(vm.CurrentPhaseViewModel);
+        Assert.Equal((100, 100), (result.FirstScore, result.FinalScore));
+    }
+
+    private static async Task<bool> WaitUntil(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+        return done();
+    }
+
+    /// <summary>A host that resumes every unit at its exam and keeps no rows.</summary>
+    public class ExamHost : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            nameof(ILearningHost.StartAsync) => Task.FromResult(new LearningTicket { StudentId = 101, Module = "GRAMMAR", UnitNo = 0, LastStepNo = 2 }),
+            nameof(ILearningHost.CompleteAsync) => Task.FromResult(0L),
+            _ => method.ReturnType == typeof(Task) ? Task.CompletedTask : null,
+        };
+    }
+
+    private sealed class Grader : IGrammarAnswerGrader
+    {
+        public bool Right { get; set; }
+
+        public Task<ScoringService.GrammarScoringResult> ScoreGrammarAnswerAsync(int courseId, int unitId, int itemId, string direction,
+            string example, string mainAnswer, IReadOnlyList<string> extraAnswers, string studentAnswer, int? studentId = null, int? academyId = null) =>
+            Task.FromResult(new ScoringService.GrammarScoringResult { IsCorrect = Right });
     }
 }
