@@ -7,6 +7,7 @@ using Selmelin.Learning.Grammar.ViewModels;
 using Selmelin.Learning.Grammar.ViewModels.Phases;
 using Selmelin.Learning.Kit.Scoring;
 using Selmelin.Tests.Content;
+using Selmelin.WPF.Common.Models.Content.Grammar;
 using Selmelin.WPF.Common.Models.Domain;
 using Selmelin.WPF.Common.Models.Log;
 using Selmelin.WPF.Common.Services.App;
@@ -148,6 +149,26 @@ public sealed class GrammarResultTests : IDisposable
         Assert.Equal((100, 100), (result.FirstScore, result.FinalScore));
     }
 
+    [Fact]
+    public async Task Cumulative_answer_submitted_again_while_it_is_graded_is_recorded_once()
+    {
+        var grading = new TaskCompletionSource<ScoringService.GrammarScoringResult>();
+        var items = new List<GrammarReviewItem> { new() { ReviewId = 1, CNum = 4, TagCode = "GR-BE" }, new() { ReviewId = 2, CNum = 4, TagCode = "GR-BE" } };
+        var vm = new GrammarCumulativeViewModel(items, ServedContent.Service(_dir), new Grader { Pending = grading.Task }, 1, 1, 101);
+
+        await Task.Run(() =>
+        {
+            vm.StudentAnswer = "am";
+            vm.SubmitCommand.Execute(null);
+            vm.SubmitCommand.Execute(null);
+            grading.SetResult(new ScoringService.GrammarScoringResult { IsCorrect = true });
+        });
+
+        Assert.True(await WaitUntil(() => vm.Results.Count > 0));
+        Assert.Equal([true], vm.Results);
+        Assert.Equal((2, (1, 1)), (vm.CurrentNumber, vm.TagResults["GR-BE"]));
+    }
+
     private static async Task<bool> WaitUntil(Func<bool> done)
     {
         for (var i = 0; i < 100 && !done(); i++) await Task.Delay(50);
@@ -168,9 +189,10 @@ public sealed class GrammarResultTests : IDisposable
     private sealed class Grader : IGrammarAnswerGrader
     {
         public bool Right { get; set; }
+        public Task<ScoringService.GrammarScoringResult>? Pending { get; init; }
 
         public Task<ScoringService.GrammarScoringResult> ScoreGrammarAnswerAsync(int courseId, int unitId, int itemId, string direction,
             string example, string mainAnswer, IReadOnlyList<string> extraAnswers, string studentAnswer, int? studentId = null, int? academyId = null) =>
-            Task.FromResult(new ScoringService.GrammarScoringResult { IsCorrect = Right });
+            Pending ?? Task.FromResult(new ScoringService.GrammarScoringResult { IsCorrect = Right });
     }
 }
