@@ -140,7 +140,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.LevelTest
             await _dataDb.UpdateLevelTestSubmissionCompletedAtAsync(session.SubmissionId, session.CompletedAt);
 
             // The result screen appears only after the sync call returns. A thrown exception stops
-            // the flow here, and the fire-and-forget caller does not observe it.
+            // the flow here, and the caller then returns to the login screen.
             await _resultSync.SyncWithImmediateRetryAsync();
 
             var vm = _services.GetRequiredService<LevelTestResultViewModel>();
@@ -167,12 +167,19 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.LevelTest
             _ = ShowReadingCatAsync();
         }
 
-        private void OnReadingCatCompleted(LevelTestReadingViewModel readingVm)
+        private async void OnReadingCatCompleted(LevelTestReadingViewModel readingVm)
         {
             if (Session == null)
                 return;
 
-            _ = ShowResultAsync();
+            try
+            {
+                await ShowResultAsync();
+            }
+            catch (Exception)
+            {
+                ReturnToLogin();
+            }
         }
 
         public void ReturnToLogin()
