@@ -80,6 +80,43 @@ public class ReadingStepsTests
     }
 
     [Fact]
+    public async Task Listening_denied_the_mic_goes_on_from_that_sentence_on_restart_and_can_be_finished()
+    {
+        var vm = new ReadingStep4_1ListenViewModel(new ReadingUnit { AudioUrl = "reading/unit-1.mp3" },
+            [new ReadingSentence { SentenceId = 1, QueNo = 1, EngText = "I like cats." }],
+            Present.Of<IAudioCache>(), Present.Of<IAudioPlayer>(), Present.Of<ISoundEffectPlayer>(), DispatchProxy.Create<IAudioRecorder, MicDeniedOnce>(),
+            new WhisperReadingListenScorer());
+
+        await vm.InitializeAsync();
+        await WaitUntil(() => vm.MicPermissionDenied);
+        vm.RestartCommand.Execute(null);
+        await WaitUntil(() => vm.CanComplete);
+
+        Assert.True(vm.Sentences[0].IsScored);
+    }
+
+    [Fact]
+    public async Task Meaning_quiz_answer_whose_grading_fails_can_be_sent_again()
+    {
+        var vm = new ReadingStep1_1PassageViewModel([new ReadingSentence { SentenceId = 1, QueNo = 1, EngText = "I like cats." }],
+            [new ReadingWordItem { WordId = 9, SentenceId = 1, WordIndex = 2, Word = "cats", Meaning = "고양이들" }],
+            null!, null!, null!, new GradingDownOnce());
+        var next = false;
+        vm.OnNextRequested = () => next = true;
+        await vm.InitializeAsync();
+        vm.ProceedCommand.Execute(null);
+        var word = vm.Sentences[0].Words[2];
+        word.InputAnswer = "고양이들";
+
+        vm.SubmitAnswerCommand.Execute(null);
+        await WaitUntil(() => word.InputEnabled);
+        vm.SubmitAnswerCommand.Execute(null);
+        await WaitUntil(() => next);
+
+        Assert.Equal(100, vm.FirstRoundScore);
+    }
+
+    [Fact]
     public async Task Syntax_exam_is_cut_labelled_translated_and_confirmed_through_the_commands_its_view_binds()
     {
         var sentence = new SyntaxSentence
@@ -111,6 +148,28 @@ public class ReadingStepsTests
 
         var result = Assert.Single(vm.Results);
         Assert.Equal((1d, 0.5d), (result.ScoreRatio, result.CombinedScoreRatio));
+    }
+
+    /// <summary>A recorder whose first recording finds the mic denied.</summary>
+    public class MicDeniedOnce : Present
+    {
+        private bool _denied;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.Name == nameof(IAudioRecorder.RecordAsync) && !_denied && (_denied = true)
+                ? Task.FromResult(new RecordingResult { MicPermissionDenied = true })
+                : base.Invoke(method, args);
+    }
+
+    /// <summary>A meaning grader that fails once and then accepts every answer.</summary>
+    private sealed class GradingDownOnce : IWordMeaningScorer
+    {
+        private bool _failed;
+
+        public Task<WordMeaningScoreResult> ScoreMeaningAsync(int wordId, string word, string mainMeaning, string? studentInput, int? studentId, int? academyId) =>
+            !_failed && (_failed = true)
+                ? Task.FromException<WordMeaningScoreResult>(new InvalidOperationException("grading unavailable"))
+                : Task.FromResult(new WordMeaningScoreResult { Score = 100, IsCorrect = true });
     }
 
     /// <summary>
