@@ -43,6 +43,7 @@ public class PhonicsBookReviewViewModel : BaseViewModel
     private PhonicsBookPageItem _currentPage;
     private bool _isLoading;
     private PhonicsBookIntroStep _playingIntro;
+    private int _playGeneration;
     private CancellationTokenSource _cts = new();
 
     public ObservableCollection<PhonicsBookReviewCourse> Courses { get; } = new();
@@ -340,6 +341,7 @@ public class PhonicsBookReviewViewModel : BaseViewModel
             return;
         StopSound();
         var ct = _cts.Token;
+        var gen = _playGeneration;
         _playingIntro = step;
         step.IsPlaying = true;
         try
@@ -347,8 +349,8 @@ public class PhonicsBookReviewViewModel : BaseViewModel
             foreach (var letter in step.Letters)
             {
                 // Stops between letters once another sound has taken over, because StopSound
-                // clears _playingIntro.
-                if (ct.IsCancellationRequested || _playingIntro != step)
+                // moves _playGeneration on, also when the same group is played again.
+                if (ct.IsCancellationRequested || gen != _playGeneration)
                     break;
                 var path = PhonicsMediaPaths.LetterSound(letter);
                 await _audioCache.PreloadAsync(path, ct);
@@ -374,9 +376,12 @@ public class PhonicsBookReviewViewModel : BaseViewModel
         }
         finally
         {
-            step.IsPlaying = false;
-            if (_playingIntro == step)
-                _playingIntro = null;
+            if (gen == _playGeneration)
+            {
+                step.IsPlaying = false;
+                if (_playingIntro == step)
+                    _playingIntro = null;
+            }
         }
     }
 
@@ -385,6 +390,7 @@ public class PhonicsBookReviewViewModel : BaseViewModel
         // Resets both the word marker and the letter-sequence marker, since only one sound plays
         // at a time.
         _audioPlayer.Stop();
+        _playGeneration++;
         if (_playing != null)
         {
             _playing.IsPlaying = false;
