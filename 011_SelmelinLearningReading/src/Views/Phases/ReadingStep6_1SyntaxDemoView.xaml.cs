@@ -33,6 +33,11 @@ public partial class ReadingStep6_1SyntaxDemoView : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_vm is null && DataContext is ReadingStep6_1SyntaxDemoViewModel vm)
+        {
+            _vm = vm;
+            _vm.PropertyChanged += OnVmPropertyChanged;
+        }
     }
 
     /// <summary>
