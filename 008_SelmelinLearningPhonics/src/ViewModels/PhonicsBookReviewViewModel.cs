@@ -43,6 +43,7 @@ public class PhonicsBookReviewViewModel : BaseViewModel
     private PhonicsBookPageItem _currentPage;
     private bool _isLoading;
     private PhonicsBookIntroStep _playingIntro;
+    private int _playGeneration;
     private CancellationTokenSource _cts = new();
 
     public ObservableCollection<PhonicsBookReviewCourse> Courses { get; } = new();
@@ -196,6 +197,8 @@ public class PhonicsBookReviewViewModel : BaseViewModel
             {
                 var steps = await _contentDb.GetPhonicsStepsByUnitAsync(unit.UnitId);
                 var pages = await PhonicsBookPageItem.BuildPagesAsync(course.BookOrder, unit.UnitNo, unit.UnitTitle, steps, id => _contentDb.GetPhonicsDataByStepAsync(id));
+                if (ct.IsCancellationRequested)
+                    return;
                 foreach (var page in pages)
                 {
                     Entries.Add(new PhonicsBookReviewEntry { UnitNo = unit.UnitNo, UnitTitle = unit.UnitTitle, Page = page });
@@ -212,6 +215,8 @@ public class PhonicsBookReviewViewModel : BaseViewModel
                 }
             }
 
+            if (ct.IsCancellationRequested)
+                return;
             _log.Info($"[PhonicsBookReview] {course.Label} — 쪽 {Entries.Count}개 " +
                       $"(빈칸형 {Entries.Count(e => e.Page.IsBlankType)}쪽 · 디자인 1·2 {Entries.Count(e => e.Page.Design > 0)}쪽 / 카드 {allWords.Count}개)");
 
@@ -336,6 +341,7 @@ public class PhonicsBookReviewViewModel : BaseViewModel
             return;
         StopSound();
         var ct = _cts.Token;
+        var gen = _playGeneration;
         _playingIntro = step;
         step.IsPlaying = true;
         try
@@ -343,8 +349,8 @@ public class PhonicsBookReviewViewModel : BaseViewModel
             foreach (var letter in step.Letters)
             {
                 // Stops between letters once another sound has taken over, because StopSound
-                // clears _playingIntro.
-                if (ct.IsCancellationRequested || _playingIntro != step)
+                // moves _playGeneration on, also when the same group is played again.
+                if (ct.IsCancellationRequested || gen != _playGeneration)
                     break;
                 var path = PhonicsMediaPaths.LetterSound(letter);
                 await _audioCache.PreloadAsync(path, ct);
@@ -370,9 +376,12 @@ public class PhonicsBookReviewViewModel : BaseViewModel
         }
         finally
         {
-            step.IsPlaying = false;
-            if (_playingIntro == step)
-                _playingIntro = null;
+            if (gen == _playGeneration)
+            {
+                step.IsPlaying = false;
+                if (_playingIntro == step)
+                    _playingIntro = null;
+            }
         }
     }
 
@@ -381,6 +390,7 @@ public class PhonicsBookReviewViewModel : BaseViewModel
         // Resets both the word marker and the letter-sequence marker, since only one sound plays
         // at a time.
         _audioPlayer.Stop();
+        _playGeneration++;
         if (_playing != null)
         {
             _playing.IsPlaying = false;

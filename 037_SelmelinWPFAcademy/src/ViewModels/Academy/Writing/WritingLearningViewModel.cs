@@ -509,6 +509,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -535,6 +536,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -608,6 +610,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -671,6 +674,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -712,6 +716,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 
@@ -729,6 +734,8 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             if (patterns.Count == 0)
             {
                 // 패턴이 없는 유닛은 그냥 종료 처리
+                await _dataDb.UpdateWritingProgressAsync(studentId, _unitIds[0], 0, 0);
+                await CheckAndAdvanceAsync(studentId);
                 OnSessionCompleted();
                 return;
             }
@@ -796,6 +803,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing
             }
             catch (Exception)
             {
+                OnSessionCompleted();
             }
         }
 

@@ -41,10 +41,6 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases
             ConfirmCommand = new RelayCommand(() => OnConfirmRequested?.Invoke());
 
             int total        = items.Count;
-            // Integer division drops the remainder, so the per-item weight only divides 100 evenly
-            // for some counts. With 3 items each is worth 33 and a perfect run scores 99; with
-            // more than 100 items each is worth 0.
-            int scorePerItem = total == 0 ? 0 : 100 / total;
 
             // Assumes examVm.Results holds one entry per item in items order; BuildRows indexes it
             // by the same position i.
@@ -53,11 +49,11 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases
                 ? retestVm.Results.Count(r => r)
                 : 0;
 
-            FirstScore = firstCorrect * scorePerItem;
+            FirstScore = total == 0 ? 0 : firstCorrect * 100 / total;
             // A correct retest adds that item's weight back, so FinalScore equals FirstScore plus
             // the items rescued on retest. Retest items were all wrong the first time, so none is
             // counted twice.
-            FinalScore = FirstScore + retestCorrect * scorePerItem;
+            FinalScore = total == 0 ? 0 : (firstCorrect + retestCorrect) * 100 / total;
 
             BuildRows(items, examVm, retestVm, retestSourceIndices);
         }
@@ -225,6 +221,7 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases
         private readonly Random                      _random = new();
         private readonly List<GrammarItem>           _items;
         private int                                  _currentIndex;
+        private bool                                 _isSubmitting;
 
         // 현재 문항의 보기 셔플 순서 — 초회와 동일 원리로 재시험에서도 활용
         private List<int> _currentShuffleOrder = new();
@@ -374,9 +371,21 @@ namespace Selmelin.WPF.Academy.ViewModels.Academy.Grammar.Phases
             // 단답형인데 아직 미입력 - 진행 불가
             if (IsShortAnswer && string.IsNullOrWhiteSpace(StudentAnswer)) return;
 
+            // 채점 중이거나 마지막 문항까지 기록된 뒤의 제출은 무시
+            if (_isSubmitting || Results.Count >= _items.Count) return;
+
             // Grading is awaited before anything is recorded, so all four history lists grow
             // together and stay aligned by retest position.
-            bool isCorrect = await JudgeAsync();
+            bool isCorrect;
+            _isSubmitting = true;
+            try
+            {
+                isCorrect = await JudgeAsync();
+            }
+            finally
+            {
+                _isSubmitting = false;
+            }
 
             Results.Add(isCorrect);
 

@@ -72,13 +72,14 @@ public class WritingStep5_ResultViewModel : BaseViewModel
                     KorText = sen?.KorText ?? "",
                     EngText = (sen?.EngText ?? "").Replace("[", "").Replace("]", ""),    // [...] 복수정답 표기 제거
                     StudentAnswer = string.IsNullOrWhiteSpace(log.StudentAnswer) ? "(미입력)" : log.StudentAnswer,
-                    Score = log.Score / 5,
+                    Score = (int)Math.Round(log.Score / 20.0, MidpointRounding.AwayFromZero),
                     GradingSource = log.GradingSource
                 });
             }
         }
-        catch
+        catch (Exception ex)
         {
+            Selmelin.WPF.Common.Services.System.AppLog.Warn("[ERROR] WritingStep5 InitializeAsync 실패", ex);
         }
     }
 
