@@ -9,7 +9,7 @@ public sealed partial class OgygiaWeather
     private void RenderBg(DrawingContext g, double W, double H)
     {
         var frame = new FrameScope { W = W, H = H, Owner = this };
-        Func<double, double> Sxr = frame.ScaleX, Syr = frame.ScaleY;
+        Func<double, double> scaleX = frame.ScaleX, scaleY = frame.ScaleY;
         Action<DrawingContext> Sky = frame.Render;
         double horizon = H * Hz;
         var skyRect = new Rect(0, 0, W, horizon + 3);
@@ -18,13 +18,13 @@ public sealed partial class OgygiaWeather
             (MixColor((160, 158, 226), (138, 116, 198)), 0), (MixColor((200, 176, 232), (196, 150, 214)), 0.30), (MixColor((246, 194, 212), (248, 170, 192)), 0.56),
             (MixColor((255, 208, 184), (255, 184, 156)), 0.78), (MixColor((255, 218, 158), (255, 196, 126)), 0.92), (MixColor((255, 228, 168), (255, 206, 136)), 1),
         }), null, skyRect);
-        double sx = Sxr(SunX), sy = Syr(SunY);
+        double sx = scaleX(SunX), sy = scaleY(SunY);
         g.DrawRectangle(RGrad(sx, sy, H * 1.05, H * 1.05, new ((int, int, int), double, double)[]
         {
             ((255, 242, 205), 0.90, 0), ((255, 215, 170), 0.60, 0.1), ((255, 175, 185), 0.26, 0.28), ((230, 165, 215), 0.08, 0.6), ((230, 165, 215), 0.0, 1),
         }), null, skyRect);
         g.DrawRectangle(Grad(0, horizon - H * 0.10, 0, horizon, new (Color, double)[] { (Rgba((255, 212, 165), 0), 0), (Rgba((255, 216, 165), 0.45), 1) }), null, new Rect(0, horizon - H * 0.10, W, H * 0.10 + 3));
-        double mx = Sxr(0.905), my = Syr(0.085), mr = H * 0.030;
+        double mx = scaleX(0.905), my = scaleY(0.085), mr = H * 0.030;
         g.DrawEllipse(RGrad(mx, my, mr * 3.2, mr * 3.2, new ((int, int, int), double, double)[] { ((255, 250, 255), 0.30, 0), ((255, 250, 255), 0, 1) }), null, new Point(mx, my), mr * 3.2, mr * 3.2);
         // Clipping to the moon's own circle keeps the shading gradient, craters and terminator
         // shadow inside the disc even though they are drawn as squares.
@@ -45,7 +45,7 @@ public sealed partial class OgygiaWeather
         g.Pop();
         var wisps = new[] { (0.22, 0.090, 0.27, 0.024, 5), (0.69, 0.055, 0.16, 0.018, 9), (0.83, 0.175, 0.21, 0.022, 14) };
         foreach (var (cod, rod, wod, hod, seed) in wisps)
-            Wisp(g, Sxr(cod), Syr(rod), wod * W, hod * H, seed, sx);
+            Wisp(g, scaleX(cod), scaleY(rod), wod * W, hod * H, seed, sx);
         var skyC = V(Sky);
         // The sky so far (bands, glow, moon and wisps) is snapshotted so it can serve as its own
         // opacity mask below; later tints then only land where sky pixels already exist.
@@ -54,12 +54,12 @@ public sealed partial class OgygiaWeather
         // Viewport must match skyRect in absolute units, or the mask would stretch over the tint
         // rectangles and misalign with the sky it was taken from.
         g.PushOpacityMask(new ImageBrush(aboveHorizon) { Stretch = Stretch.Fill, ViewportUnits = BrushMappingMode.Absolute, Viewport = skyRect });
-        g.DrawRectangle(Grad(0, Syr(0.4), 0, horizon, new (Color, double)[]
+        g.DrawRectangle(Grad(0, scaleY(0.4), 0, horizon, new (Color, double)[]
         {
             (Rgba((255, 170, 150), 0.34), 0), (Rgba((255, 190, 165), 0.10), 0.40), (Rgba((90, 70, 165), 0.2), 0.62), (Rgba((70, 50, 145), 0.28), 0.85),
             (Rgba((70, 50, 145), 0.06), 0.93), (Rgba((70, 50, 145), 0), 1),
-        }), null, new Rect(Sxr(0.60), 0, W * 0.42, horizon + 3));
-        g.DrawRectangle(HGrad(Sxr(0.66), Sxr(0.86), new ((int, int, int), double, double)[] { ((255, 185, 150), 0.25, 0), ((255, 185, 150), 0, 1) }), null, new Rect(Sxr(0.60), 0, W * 0.30, horizon + 3));
+        }), null, new Rect(scaleX(0.60), 0, W * 0.42, horizon + 3));
+        g.DrawRectangle(HGrad(scaleX(0.66), scaleX(0.86), new ((int, int, int), double, double)[] { ((255, 185, 150), 0.25, 0), ((255, 185, 150), 0, 1) }), null, new Rect(scaleX(0.60), 0, W * 0.30, horizon + 3));
         g.Pop();
         // The sun disc is drawn last, after the Pop, so neither the tint nor the opacity mask dims
         // it.

@@ -320,9 +320,9 @@ public sealed partial class OgygiaWeather
         }
         // 모래 속 바위들
         Boulder(g, W * 0.265, H * 0.970, H * 0.011);
-        Boulder2(g, W * 0.405, H * 0.985, H * 0.012);
+        Rock(g, W * 0.405, H * 0.985, H * 0.012);
         Boulder(g, W * 0.620, H * 0.988, H * 0.008);
-        Boulder2(g, W * 0.940, H * 0.983, H * 0.010);
+        Rock(g, W * 0.940, H * 0.983, H * 0.010);
         foreach (var (u, v, wd) in new[] { (0.285, 0.972, 0.005), (0.635, 0.990, 0.004), (0.300, 0.980, 0.005), (0.700, 0.993, 0.006) })
             g.DrawGeometry(HexBrush("#6f8fb0"), null,
                 HalfEllipse(W * u, H * v, H * wd * 1.4, H * wd * 0.8));

@@ -6,7 +6,7 @@ namespace Selmelin.Learning.Scenes.Ogygia
 {
     public sealed partial class OgygiaWeather
     {
-        private sealed partial class ai
+        private sealed partial class LoafPainter
         {
             internal void DrawLoaf ( double x , double y , double r )
             {

@@ -181,9 +181,9 @@ public sealed partial class OgygiaWeather
         g.Pop();
     }
 
-    private static void Boulder2(DrawingContext g, double x, double y, double r) => new ShoreScope { G = g }.DrawRock(x, y, r);
+    private static void Rock(DrawingContext g, double x, double y, double r) => new ShoreScope { G = g }.DrawRock(x, y, r);
 
-    private sealed partial class ai
+    private sealed partial class LoafPainter
     {
         public DrawingContext g = null!;
     }
