@@ -66,7 +66,7 @@ public sealed class DoldrumsTitleMirror : SceneLayer
         // p is the time since landing; it is negative while the drop is still falling.
         var p  = ut - Fall;
 
-        var pxD = DripX;
+        var dripX = DripX;
 
         // The glint reaches 80 px past each side, so its faded ends fall outside the title.
         dc.DrawRectangle(Glint, null, new Rect(-80, -1.2, w + 160, 2.4));
@@ -76,7 +76,7 @@ public sealed class DoldrumsTitleMirror : SceneLayer
         {
             dc.DrawImage(image, new Rect(0, 0, w, h));
         }
-        else DrawRippled(dc, image, w, h, pxD, p);
+        else DrawRippled(dc, image, w, h, dripX, p);
 
         if (p >= 0 && p < RippleLife)
             foreach (var age in new[] { 0, 0.45 })
@@ -89,8 +89,8 @@ public sealed class DoldrumsTitleMirror : SceneLayer
                 var r = 6 + pp * 46;
                 // Opacity starts at 0.78 and reaches 0 at pp = 2.4, before the 3 s window ends.
                 var a = 0.78 * Math.Max(0, 1 - pp / 2.4);
-                dc.DrawEllipse(null, new Pen(Fixed(70, 112, 154, a * 0.55), 1.5), new Point(pxD, 0.9), r, r * 0.22);
-                dc.DrawEllipse(null, new Pen(Fixed(255, 255, 255, a), 1.5), new Point(pxD, 0), r, r * 0.22);
+                dc.DrawEllipse(null, new Pen(Fixed(70, 112, 154, a * 0.55), 1.5), new Point(dripX, 0.9), r, r * 0.22);
+                dc.DrawEllipse(null, new Pen(Fixed(255, 255, 255, a), 1.5), new Point(dripX, 0), r, r * 0.22);
             }
 
         if (ut < Fall)
@@ -100,8 +100,8 @@ public sealed class DoldrumsTitleMirror : SceneLayer
             // DripTop + 3.2 down to y = 0 at ut = 1.
             if (ut < Swell) { tt = 1.2 + 2 * ut / Swell; cy = DripTop + tt; }
             else { tt = 3.2; cy = DripTop + tt + (ut - Swell) / (Fall - Swell) * (-DripTop - tt); }
-            dc.DrawEllipse(DropFill, DropPen, new Point(pxD, cy - tt * Still), tt, tt * 1.1);
-            dc.DrawEllipse(White, null, new Point(pxD - 0.3 * tt, cy - 0.5 * tt), 0.2 * tt, 0.2 * tt);
+            dc.DrawEllipse(DropFill, DropPen, new Point(dripX, cy - tt * Still), tt, tt * 1.1);
+            dc.DrawEllipse(White, null, new Point(dripX - 0.3 * tt, cy - 0.5 * tt), 0.2 * tt, 0.2 * tt);
         }
     }
 

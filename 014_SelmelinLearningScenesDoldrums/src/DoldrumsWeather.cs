@@ -26,8 +26,8 @@ namespace Selmelin.Learning.Scenes.Doldrums
         private const double PW = 1804.6808910611899;
         private const double PH = 1020.3966538208476;
         private const double Axis = 418.5;
-        private const double BxL = -12;
-        private const double BxW = 512;
+        private const double BoatLeft = -12;
+        private const double BoatWidth = 512;
         private const double ReflH = 234.175;
 
         private readonly Random _r = new();
@@ -385,7 +385,7 @@ namespace Selmelin.Learning.Scenes.Doldrums
             {
                 double ps = _ps;
                 double waveAmp = PH * .14, lk = 3.0155555555555553 / PlateK;
-                double x0 = BxL - 30, x1 = BxL + BxW + 30;
+                double x0 = BoatLeft - 30, x1 = BoatLeft + BoatWidth + 30;
                 var bs = _boatRefl;
                 // Aliased edges keep the many adjacent strips from showing faint seams where their
                 // antialiased borders overlap.
@@ -398,7 +398,7 @@ namespace Selmelin.Learning.Scenes.Doldrums
                 {
                     if (x1 - x0 < .5) return;
                     SceneSprite.DrawWindow(g, bs,
-                        new Rect(BxL + dx, Axis, BxW, ReflH),
+                        new Rect(BoatLeft + dx, Axis, BoatWidth, ReflH),
                         new Rect(x0, Axis + rd, x1 - x0, bn));
                 }
                 // Below the wave band the reflection is copied as one undistorted strip. Only the
@@ -474,19 +474,19 @@ namespace Selmelin.Learning.Scenes.Doldrums
             var strip = new VisualBrush(art)
             {
                 Stretch = Stretch.Fill,
-                Viewbox = new Rect(BxL, 0, BxW, Axis), ViewboxUnits = BrushMappingMode.Absolute,
-                Viewport = new Rect(BxL, 0, BxW, Axis), ViewportUnits = BrushMappingMode.Absolute,
+                Viewbox = new Rect(BoatLeft, 0, BoatWidth, Axis), ViewboxUnits = BrushMappingMode.Absolute,
+                Viewport = new Rect(BoatLeft, 0, BoatWidth, Axis), ViewportUnits = BrushMappingMode.Absolute,
             };
             var vis = new DrawingVisual();
             using (var dc = vis.RenderOpen())
             {
-                // Baking at twice the size gives 1024 × 468.35 pixels for the BxW × ReflH region,
+                // Baking at twice the size gives 1024 × 468.35 pixels for the BoatWidth × ReflH region,
                 // which keeps the strips sharp when they are sampled.
                 dc.PushTransform(new ScaleTransform(2, 2)); // 两倍分辨率烘焙
                 // Flips the hull vertically and squashes it to .55, so the waterline at Axis lands
                 // on row 0 of the bitmap.
-                dc.PushTransform(new MatrixTransform(1, 0, 0, -.55, -BxL, Axis * .55));
-                var rect = new Rect(BxL, 0, BxW, Axis);
+                dc.PushTransform(new MatrixTransform(1, 0, 0, -.55, -BoatLeft, Axis * .55));
+                var rect = new Rect(BoatLeft, 0, BoatWidth, Axis);
                 dc.DrawRectangle(strip, null, rect);
                 // 在船体形状内压一层暗蓝。
                 dc.PushOpacityMask(strip);
