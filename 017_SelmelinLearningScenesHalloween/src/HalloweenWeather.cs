@@ -132,7 +132,7 @@ namespace Selmelin.Learning.Scenes.Halloween
             // and index 1 drives the boat.
             for (int i = 0; i < 2; i++)
             {
-                var f = _flk[i];
+                var f = _flickers[i];
                 f.N -= dt;
                 // When the hold time N runs out, a new target brightness in [0.6, 1.0] is picked
                 // and held for 0.05–0.17 s.
@@ -1260,7 +1260,7 @@ namespace Selmelin.Learning.Scenes.Halloween
         }
 
         private readonly List<Star> _stars = new List<Star>();
-        private readonly Flicker[] _flk = { new Flicker(), new Flicker() };
+        private readonly Flicker[] _flickers = { new Flicker(), new Flicker() };
         private readonly double[] _fl = { 0.8, 0.8 };
         private readonly List<(double x0, double y0, double x1, double y1, double w)> _tree = new();
         private double _boltT = -99;
