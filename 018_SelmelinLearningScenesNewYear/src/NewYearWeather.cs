@@ -789,7 +789,7 @@ public sealed class NewYearWeather
         double ps = _ps;   // 彩灯闪烁时钟
         var pole = new Pen(Solid(18, 14, 30, 0.85), Math.Max(0.7, BoatLen(0.0009)));
         pole.Freeze();
-        var vars = new List<(double X, double Y, int CI, double CPh)>();
+        var bulbs = new List<(double X, double Y, int CI, double Blink)>();
         var hull = new[] { HullL, HullR };
         for (int i = 0; i < 2; i++)
         {
@@ -806,7 +806,7 @@ public sealed class NewYearWeather
                 // This places 13 bulbs along the Bézier at t = 0.06–0.96, keeping them off the
                 // mast tip and the hull point.
                 double t = 0.06 + (double)k / (steps - 1) * 0.9, u = 1 - t;
-                vars.Add((
+                bulbs.Add((
                     u * u * A.X + 2 * u * t * C.X + t * t * B.X,
                     u * u * A.Y + 2 * u * t * C.Y + t * t * B.Y,
                     (k + i * 2) % 5,
@@ -815,14 +815,14 @@ public sealed class NewYearWeather
         }
         double rG = BoatLen(0.0130), szb = Math.Max(1, BoatLen(0.0022));       // 光晕半径 / 灯泡半径
         // 每盏灯的光晕：透明度 0.25–0.75 随相位闪烁
-        foreach (var v in vars)
-            DrawGlow(dc, v.CI, 0.25 + 0.5 * v.CPh, v.X, v.Y, rG, rG);
+        foreach (var v in bulbs)
+            DrawGlow(dc, v.CI, 0.25 + 0.5 * v.Blink, v.X, v.Y, rG, rG);
         // 灯泡本体：比光晕色更亮，透明度 0.55–1
-        foreach (var v in vars)
+        foreach (var v in bulbs)
         {
             var cc = BulbRgb[v.CI];
             dc.DrawEllipse(Solid(Math.Min(255, cc[0] + 40), Math.Min(255, cc[1] + 40), Math.Min(255, cc[2] + 40),
-                0.55 + 0.45 * v.CPh), null, new Point(v.X, v.Y), szb, szb);
+                0.55 + 0.45 * v.Blink), null, new Point(v.X, v.Y), szb, szb);
         }
     }
 
