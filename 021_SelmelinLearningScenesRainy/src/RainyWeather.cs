@@ -509,12 +509,12 @@ public sealed class RainyWeather
                 {
                     // Segments are grouped by width so each width gets one pen per glow layer;
                     // layers go wide and faint to thin and bright.
-                    foreach (var wgrp in _bolt.Select(b => b.Width).Distinct())
+                    foreach (var segWidth in _bolt.Select(b => b.Width).Distinct())
                     {
                         var g = new StreamGeometry();
                         using (var sgc = g.Open())
                         {
-                            foreach (var s in _bolt.Where(b => b.Width == wgrp))
+                            foreach (var s in _bolt.Where(b => b.Width == segWidth))
                             {
                                 sgc.BeginFigure(new Point(s.Ax, s.Ay), false, false);
                                 sgc.LineTo(new Point(s.Bx, s.By), true, true);
@@ -522,7 +522,7 @@ public sealed class RainyWeather
                         }
 
                         g.Freeze();
-                        var pen = new Pen(Brush(c.Item1, c.Item2, c.Item3, bright * a), wgrp * width)
+                        var pen = new Pen(Brush(c.Item1, c.Item2, c.Item3, bright * a), segWidth * width)
                         {
                             StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round
                         };
