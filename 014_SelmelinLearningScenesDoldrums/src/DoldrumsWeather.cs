@@ -45,10 +45,10 @@ namespace Selmelin.Learning.Scenes.Doldrums
         private readonly List<Fish> _fish = new();
         private readonly List<Ring> _rings = new();
         private readonly List<Drop> _drops = new();
-        private Feather? _fe;
+        private Feather? _feather;
         private Drip? _drip;
         private Ripple? _ripple;
-        private double _nextFe = -1, _nextDrip = -1;
+        private double _nextFeather = -1, _nextDrip = -1;
 
         private BitmapSource? _glowSp, _causTile, _bg, _mirror, _coral, _boatRefl;
         private Brush? _underFill, _causMask;
@@ -102,21 +102,21 @@ namespace Selmelin.Learning.Scenes.Doldrums
             }
             // The first feather appears 6 s after the clock starts. Later ones appear 18–38 s
             // after the previous one has left.
-            if (_nextFe < 0) _nextFe = s + 6;
-            if (_fe == null && s >= _nextFe)
+            if (_nextFeather < 0) _nextFeather = s + 6;
+            if (_feather == null && s >= _nextFeather)
             {
                 bool left = R() < .5; int dir = R() < .5 ? 1 : -1;
                 // A feather crosses either the left span .1–.36 or the right span .66–.96. It
                 // starts at the end it moves away from.
                 double lo = left ? .1 : .66, hi = left ? .36 : .96;
-                _fe = new Feather { X = dir > 0 ? lo : hi, Lo = lo, Hi = hi, Dir = dir, V = .0018 + R() * .0008, Ph = R() * 6, Rot = (R() - .5) * .6 };
+                _feather = new Feather { X = dir > 0 ? lo : hi, Lo = lo, Hi = hi, Dir = dir, V = .0018 + R() * .0008, Ph = R() * 6, Rot = (R() - .5) * .6 };
             }
-            if (_fe != null)
+            if (_feather != null)
             {
-                _fe.X += _fe.Dir * _fe.V * dt;
-                _fe.Rot += dt * .012 * _fe.Dir;
+                _feather.X += _feather.Dir * _feather.V * dt;
+                _feather.Rot += dt * .012 * _feather.Dir;
                 // Leaving either end of its span removes the feather and schedules the next one.
-                if (_fe.X > _fe.Hi || _fe.X < _fe.Lo) { _fe = null; _nextFe = s + 18 + R() * 20; }
+                if (_feather.X > _feather.Hi || _feather.X < _feather.Lo) { _feather = null; _nextFeather = s + 18 + R() * 20; }
             }
         }
 
@@ -238,7 +238,7 @@ namespace Selmelin.Learning.Scenes.Doldrums
             SceneSprite.Draw(dc, _glowSp!, SunK * .775 * (.38 + .1 * Math.Sin(s * .4)),
                 new Rect(sunX - rw / 2, horY - rw * .4, rw, rw * .8));
 
-            var fe = _fe;
+            var fe = _feather;
             if (fe != null) // 渐显渐隐的羽毛，不等间隙而是只管自己进出框
             {
                 // Opacity ramps over .03 of the width at each end. For example, X = Lo + .015
