@@ -40,7 +40,7 @@ namespace Selmelin.Learning.Scenes.Halloween
         private double _h;
         private double _boatS;
         private double _pierS;
-        private double _le;
+        private double _flash;
 
         private List<Point>[] _bolt;
         private Flock _flock;
@@ -227,7 +227,7 @@ namespace Selmelin.Learning.Scenes.Halloween
             // tail, so the afterglow fades over about a second. The sum can pass 1, hence the
             // clamp.
             double g = 0.7 * G(0.06, 0.05) + G(0.3, 0.08) + (d > 0.3 ? 0.3 * Math.Exp(-(d - 0.3) * 3.5) : 0.3 * G(0.3, 0.08));
-            _le = Math.Clamp(g, 0, 1);
+            _flash = Math.Clamp(g, 0, 1);
         }
 
         /// <summary>
@@ -291,8 +291,8 @@ namespace Selmelin.Learning.Scenes.Halloween
                     // The vignette and the lightning wash are drawn last, over the front waves and
                     // eyes, so they tint the whole scene.
                     dc.DrawRectangle(_vignette, null, new Rect(0, 0, _w, _h));
-                    if (_le > 0.01)
-                        dc.DrawRectangle(Solid(215, 205, 255, _le * 0.16), null, new Rect(0, 0, _w, _h));
+                    if (_flash > 0.01)
+                        dc.DrawRectangle(Solid(215, 205, 255, _flash * 0.16), null, new Rect(0, 0, _w, _h));
                     break;
             }
         }
@@ -310,7 +310,7 @@ namespace Selmelin.Learning.Scenes.Halloween
                 dc.DrawRectangle(Solid(242, 232, 255, st.A * (0.4 + 0.6 * tw)), null,
                     new Rect(st.X * W - r / 2, st.Y * HZ - r / 2, r, r));
             }
-            double a = _le;
+            double a = _flash;
             // Below 1% flash, none of the lightning overlays are drawn.
             if (a <= 0.01) return;
             dc.DrawRectangle(Solid(150, 130, 215, a * 0.3), null, new Rect(0, 0, W, HZ));
@@ -525,7 +525,7 @@ namespace Selmelin.Learning.Scenes.Halloween
                 // sprite's pixel aspect.
                 double hh = p.h * H, wdp = hh * g.W / g.H;
                 // Opacity is brightened by up to 40% during a lightning flash and capped at 1.
-                double op = Math.Min(1, (0.66 + 0.16 * Math.Sin(s * 0.7 + i * 3)) * (1 + _le * 0.4));
+                double op = Math.Min(1, (0.66 + 0.16 * Math.Sin(s * 0.7 + i * 3)) * (1 + _flash * 0.4));
                 dc.PushTransform(new TranslateTransform(x * W, y * H));
                 dc.PushTransform(new RotateTransform(0.05 * Math.Sin(s * 0.4 + i * 2) * 180 / Math.PI));
 
@@ -613,13 +613,13 @@ namespace Selmelin.Learning.Scenes.Halloween
             double cyc = s % 120, e = cyc / 120, fade = Math.Min(1, Math.Min(e / 0.08, (1 - e) / 0.08));
             // Op is 0 at the cycle boundaries, so nothing is drawn there. Otherwise the base is
             // 55% opacity, raised by a lightning flash.
-            double Op = Math.Max(0, fade) * Math.Min(1, 0.55 + _le * 0.6);
+            double Op = Math.Max(0, fade) * Math.Min(1, 0.55 + _flash * 0.6);
             if (Op <= 0) return;
             // Over one cycle the ship drifts from 15% to 30% of the width, sinks slightly below
             // the horizon, and doubles in size from 2.2% to 4.4% of the height, as if it were
             // approaching.
             double x = (0.15 + 0.15 * e) * W, y = HZ + (0.001 + 0.004 * e) * H + Math.Sin(s * 0.9) * 0.001 * H, ss = (0.022 + 0.022 * e) * H;
-            dc.DrawEllipse(RGrad(x, y - ss * 0.8, ss * 4, ((160, 150, 200), Op * (0.18 + _le * 0.3), 0), ((160, 150, 200), 0, 1)), null, new Point(x, y - ss * 0.8), ss * 4, ss * 4);
+            dc.DrawEllipse(RGrad(x, y - ss * 0.8, ss * 4, ((160, 150, 200), Op * (0.18 + _flash * 0.3), 0), ((160, 150, 200), 0, 1)), null, new Point(x, y - ss * 0.8), ss * 4, ss * 4);
             dc.PushTransform(new TranslateTransform(x, y));
             dc.PushTransform(new RotateTransform(Math.Sin(s * 0.8) * 0.03 * 180 / Math.PI));
             // The ship geometry is in ship-size units, with y negative upward and the waterline at
@@ -758,8 +758,8 @@ namespace Selmelin.Learning.Scenes.Halloween
             // px. The cached pen's own width of 1 is not used.
             dc.DrawGeometry(null, new Pen(crest.Brush, cw), ln);
             // During a flash, a brighter, wider pale line is stroked over the crest.
-            if (_le > 0.02)
-                dc.DrawGeometry(null, new Pen(Solid(215, 205, 255, Math.Min(0.7, _le * 0.5)), Math.Max(1.4, H / 560)), ln);
+            if (_flash > 0.02)
+                dc.DrawGeometry(null, new Pen(Solid(215, 205, 255, Math.Min(0.7, _flash * 0.5)), Math.Max(1.4, H / 560)), ln);
         }
 
         private void DrawMoonPath(DrawingContext dc)
