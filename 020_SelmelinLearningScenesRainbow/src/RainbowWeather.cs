@@ -426,7 +426,7 @@ public sealed class RainbowWeather
         }
 
         // 수평선 안개
-        dc.DrawRectangle(_mistBand, (Pen?)null, new Rect(0, horY - H * 0.025, W, H * 0.055));
+        dc.DrawRectangle(_mistBand, null, new Rect(0, horY - H * 0.025, W, H * 0.055));
 
         // ---- 무지개 발치의 물거품 ----
         double rbCx = W * RbCx, rbR = W * RbR;
@@ -896,7 +896,7 @@ public sealed class RainbowWeather
         // The gradient spans the whole highlight while the rectangle is cut to the rail, so a
         // partly visible highlight keeps its shape.
         if (hlRight > hlLeft)
-            dc.DrawRectangle(HGradStatic(hlx - hlHalf, hlx + hlHalf, ((255, 253, 240), 0.0, 0.0), ((255, 253, 240), 0.75, 0.5), ((255, 253, 240), 0.0, 1.0)), (Pen?)null,
+            dc.DrawRectangle(HGradStatic(hlx - hlHalf, hlx + hlHalf, ((255, 253, 240), 0.0, 0.0), ((255, 253, 240), 0.75, 0.5), ((255, 253, 240), 0.0, 1.0)), null,
                              new Rect(hlLeft, y - 1.6284, hlRight - hlLeft, 3.2568));
 
         foreach (var dp in _pierDrops)
