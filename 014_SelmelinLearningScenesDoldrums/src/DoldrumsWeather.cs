@@ -26,8 +26,8 @@ namespace Selmelin.Learning.Scenes.Doldrums
         private const double PW = 1804.6808910611899;
         private const double PH = 1020.3966538208476;
         private const double Axis = 418.5;
-        private const double BxL = -12;
-        private const double BxW = 512;
+        private const double BoatLeft = -12;
+        private const double BoatWidth = 512;
         private const double ReflH = 234.175;
 
         private readonly Random _r = new();
@@ -45,10 +45,10 @@ namespace Selmelin.Learning.Scenes.Doldrums
         private readonly List<Fish> _fish = new();
         private readonly List<Ring> _rings = new();
         private readonly List<Drop> _drops = new();
-        private Feather? _fe;
+        private Feather? _feather;
         private Drip? _drip;
         private Ripple? _ripple;
-        private double _nextFe = -1, _nextDrip = -1;
+        private double _nextFeather = -1, _nextDrip = -1;
 
         private BitmapSource? _glowSp, _causTile, _bg, _mirror, _coral, _boatRefl;
         private Brush? _underFill, _causMask;
@@ -102,21 +102,21 @@ namespace Selmelin.Learning.Scenes.Doldrums
             }
             // The first feather appears 6 s after the clock starts. Later ones appear 18–38 s
             // after the previous one has left.
-            if (_nextFe < 0) _nextFe = s + 6;
-            if (_fe == null && s >= _nextFe)
+            if (_nextFeather < 0) _nextFeather = s + 6;
+            if (_feather == null && s >= _nextFeather)
             {
                 bool left = R() < .5; int dir = R() < .5 ? 1 : -1;
                 // A feather crosses either the left span .1–.36 or the right span .66–.96. It
                 // starts at the end it moves away from.
                 double lo = left ? .1 : .66, hi = left ? .36 : .96;
-                _fe = new Feather { X = dir > 0 ? lo : hi, Lo = lo, Hi = hi, Dir = dir, V = .0018 + R() * .0008, Ph = R() * 6, Rot = (R() - .5) * .6 };
+                _feather = new Feather { X = dir > 0 ? lo : hi, Lo = lo, Hi = hi, Dir = dir, V = .0018 + R() * .0008, Ph = R() * 6, Rot = (R() - .5) * .6 };
             }
-            if (_fe != null)
+            if (_feather != null)
             {
-                _fe.X += _fe.Dir * _fe.V * dt;
-                _fe.Rot += dt * .012 * _fe.Dir;
+                _feather.X += _feather.Dir * _feather.V * dt;
+                _feather.Rot += dt * .012 * _feather.Dir;
                 // Leaving either end of its span removes the feather and schedules the next one.
-                if (_fe.X > _fe.Hi || _fe.X < _fe.Lo) { _fe = null; _nextFe = s + 18 + R() * 20; }
+                if (_feather.X > _feather.Hi || _feather.X < _feather.Lo) { _feather = null; _nextFeather = s + 18 + R() * 20; }
             }
         }
 
@@ -238,7 +238,7 @@ namespace Selmelin.Learning.Scenes.Doldrums
             SceneSprite.Draw(dc, _glowSp!, SunK * .775 * (.38 + .1 * Math.Sin(s * .4)),
                 new Rect(sunX - rw / 2, horY - rw * .4, rw, rw * .8));
 
-            var fe = _fe;
+            var fe = _feather;
             if (fe != null) // 渐显渐隐的羽毛，不等间隙而是只管自己进出框
             {
                 // Opacity ramps over .03 of the width at each end. For example, X = Lo + .015
@@ -385,7 +385,7 @@ namespace Selmelin.Learning.Scenes.Doldrums
             {
                 double ps = _ps;
                 double waveAmp = PH * .14, lk = 3.0155555555555553 / PlateK;
-                double x0 = BxL - 30, x1 = BxL + BxW + 30;
+                double x0 = BoatLeft - 30, x1 = BoatLeft + BoatWidth + 30;
                 var bs = _boatRefl;
                 // Aliased edges keep the many adjacent strips from showing faint seams where their
                 // antialiased borders overlap.
@@ -398,7 +398,7 @@ namespace Selmelin.Learning.Scenes.Doldrums
                 {
                     if (x1 - x0 < .5) return;
                     SceneSprite.DrawWindow(g, bs,
-                        new Rect(BxL + dx, Axis, BxW, ReflH),
+                        new Rect(BoatLeft + dx, Axis, BoatWidth, ReflH),
                         new Rect(x0, Axis + rd, x1 - x0, bn));
                 }
                 // Below the wave band the reflection is copied as one undistorted strip. Only the
@@ -474,19 +474,19 @@ namespace Selmelin.Learning.Scenes.Doldrums
             var strip = new VisualBrush(art)
             {
                 Stretch = Stretch.Fill,
-                Viewbox = new Rect(BxL, 0, BxW, Axis), ViewboxUnits = BrushMappingMode.Absolute,
-                Viewport = new Rect(BxL, 0, BxW, Axis), ViewportUnits = BrushMappingMode.Absolute,
+                Viewbox = new Rect(BoatLeft, 0, BoatWidth, Axis), ViewboxUnits = BrushMappingMode.Absolute,
+                Viewport = new Rect(BoatLeft, 0, BoatWidth, Axis), ViewportUnits = BrushMappingMode.Absolute,
             };
             var vis = new DrawingVisual();
             using (var dc = vis.RenderOpen())
             {
-                // Baking at twice the size gives 1024 × 468.35 pixels for the BxW × ReflH region,
+                // Baking at twice the size gives 1024 × 468.35 pixels for the BoatWidth × ReflH region,
                 // which keeps the strips sharp when they are sampled.
                 dc.PushTransform(new ScaleTransform(2, 2)); // 两倍分辨率烘焙
                 // Flips the hull vertically and squashes it to .55, so the waterline at Axis lands
                 // on row 0 of the bitmap.
-                dc.PushTransform(new MatrixTransform(1, 0, 0, -.55, -BxL, Axis * .55));
-                var rect = new Rect(BxL, 0, BxW, Axis);
+                dc.PushTransform(new MatrixTransform(1, 0, 0, -.55, -BoatLeft, Axis * .55));
+                var rect = new Rect(BoatLeft, 0, BoatWidth, Axis);
                 dc.DrawRectangle(strip, null, rect);
                 // 在船体形状内压一层暗蓝。
                 dc.PushOpacityMask(strip);
