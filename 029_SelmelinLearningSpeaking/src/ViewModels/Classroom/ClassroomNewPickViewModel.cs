@@ -229,13 +229,13 @@ public class ClassroomNewPickViewModel : BaseViewModel
         // (beep, timer) is skipped.
         var token = _phaseToken;
 
-        var ved = await _loadAudioAsync(CurrentPractice?.AudioUrl);
+        var audio = await _loadAudioAsync(CurrentPractice?.AudioUrl);
         if (token != _phaseToken) return;
         // An empty audio buffer skips playback and goes straight to the beep and the repeat
         // window.
-        if (ved.Length > 0)
+        if (audio.Length > 0)
         {
-            try { await _player.PlayAsync(ved); }
+            try { await _player.PlayAsync(audio); }
             catch (Exception ex) { Selmelin.WPF.Common.Services.System.AppLog.Warn("[ClassroomNewPickViewModel] BeginRepeatRound 실패 — 넘어감", ex); }
             if (token != _phaseToken) return;
         }
