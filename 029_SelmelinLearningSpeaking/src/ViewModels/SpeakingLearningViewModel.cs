@@ -237,7 +237,7 @@ namespace Selmelin.Learning.Speaking.ViewModels
             await SaveStepAsync(jumpToStep ?? 1);
             if (jumpToStep == 2) await ShowStudyAsync();
             else if (jumpToStep == 3) await ShowNewExamAsync();
-            else if (jumpToStep == 4) await ShowFixReentryAsync(unitNo);   // 이전 끝 — 교정 4단만 다시(R4-3)
+            else if (jumpToStep == 4) await ShowFixReentryAsync(unitNo);   // 이전 끝 — 교정 4단만 다시
             else await ShowReviewExamAsync();
         }
 
@@ -410,7 +410,7 @@ namespace Selmelin.Learning.Speaking.ViewModels
             }
             catch (Exception ex) { AppLog.Warn("[Speaking] FinalizeSessionAsync 예외:", ex); }
 
-            // 녹음분만 — 이 판에서 실제 발음한 것(복습분+새읽기분)만(누적X, 기획서#2 ④), 합비 기록
+            // 녹음분만 — 이 판에서 실제 발음한 것(복습분+새읽기분)만(누적X), 합비 기록
             if (resultId > 0 && _session.CurrentStudent != null)
             {
                 try
@@ -443,7 +443,7 @@ namespace Selmelin.Learning.Speaking.ViewModels
                 return;
             }
 
-            // 교정 단계 진입 — 3단계(3단계) 끝 기록 (4단계 = 교정 LOG, 절차서 3.2)
+            // 교정 단계 진입 — 3단계(3단계) 끝 기록 (4단계 = 교정 LOG)
             if (!_isRestudy && Extra == null) await SaveStepAsync(4);
             await ShowFixAsync(wrongSentences, combined, score, resultId);
         }
@@ -520,8 +520,8 @@ namespace Selmelin.Learning.Speaking.ViewModels
             catch (Exception ex) { AppLog.Warn("[Speaking] 교정 이어하기 실패", ex); OnSessionCompleted(); }
         }
 
-        /// <summary>복습 결과 되살리기(R4-3). 3단 중간 이탈 — 1·2단의 틀린/SelfGrade가 휘발돼
-        /// 4단 진입 시 빈 리스트라 교정이 안 붙던 것(어순 유닛 진단서 #2). LOG에서 채운다.</summary>
+        /// <summary>복습 결과 되살리기. 3단 중간 이탈 — 1·2단의 틀린/SelfGrade가 휘발돼
+        /// 4단 진입 시 빈 리스트라 교정이 안 붙던 것. LOG에서 채운다.</summary>
         private async Task RestoreReviewOutcomesAsync(long resultId)
         {
             try

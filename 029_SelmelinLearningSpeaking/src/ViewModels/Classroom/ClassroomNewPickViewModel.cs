@@ -137,11 +137,11 @@ public class ClassroomNewPickViewModel : BaseViewModel
         set => SetProperty(ref _isPracticeView, value);
     }
 
-    // ---- P2-4 — 뽑힌 표현을 한 줄씩 연습한다. ------------- §19-L6(05-25) ----
+    // ---- 뽑힌 표현을 한 줄씩 연습한다. ----
     // 선택 화면에서 뽑은 N개를 넘기면 그것을 순서대로 연습한다. 각 표현은 제시(듣기)→
     // 2.5초 따라말기 5회 → 혼자표현으로 넘긴다 → 다음. 전부 떼면 목록으로 돌아가 다시 뽑는다.
     private const double RepeatSeconds = 2.5;
-    private const int RepeatRounds = 5;   // §19-L6 따라말기 5회
+    private const int RepeatRounds = 5;   // 따라말기 5회
     private readonly int _pickCount;
     private readonly IAudioPlayer _player;
     private readonly ISoundEffectPlayer _sfx;
@@ -313,7 +313,7 @@ public class ClassroomNewPickViewModel : BaseViewModel
     {
         // Incrementing the token makes any awaiting BeginRepeatRound return at its next token
         // check instead of beeping and starting the timer.
-        _phaseToken++;   // 진행 중인 회차 갱신을 무효화 — P1-4.
+        _phaseToken++;   // 진행 중인 회차 갱신을 무효화.
         _timer.Stop();
         try { _player.Stop(); }
         catch (Exception ex) { Selmelin.WPF.Common.Services.System.AppLog.Warn("[ClassroomNewPickViewModel] StopLearning 실패 — 넘어감", ex); }

@@ -100,7 +100,7 @@ public class ClassroomReviewViewModel : BaseViewModel
     public System.Windows.Media.Brush CircleBottomBrush => IsExamStyle ? B("#F8F3EA") : B("#F2F0E4");
     public System.Windows.Media.Brush ThemeBgBrush => IsExamStyle ? B("#FEFAF3") : B("#FFFBF4");
 
-    // ---- 진행 표시(공부기록 스펙 §3.4.3) ----
+    // ---- 진행 표시 ----
     public int TotalCount => _items.Count;
     /// <summary>현재 문제 번호(1..N).</summary>
     public string ProgressNoText => (_currentIndex + 1).ToString();
