@@ -153,8 +153,8 @@ namespace Selmelin.Learning.Speaking.ViewModels
             // so step back one, but never below unit 1 (pointer 1 stays 1, pointer 5 gives 4).
             _unitNos.Clear();
             _unitNos.Add(todayUnit);
-            var (found, orec) = await _records.GetUnitAsync(studentId, "SPEAKING", null, todayUnit);
-            int? lastDone = found ? orec.LastInning : (int?)null;
+            var (found, record) = await _records.GetUnitAsync(studentId, "SPEAKING", null, todayUnit);
+            int? lastDone = found ? record.LastInning : (int?)null;
             int masteryInning = await _dataDb.GetSpeakingUnitInningAsync(studentId, todayUnit);
             _inning = InningRule.Next(InningRule.Done(lastDone, masteryInning));
             if (SpeakingModule.DevJumpToResult && await DevShowSavedResultAsync(studentId, todayUnit)) return;
@@ -586,8 +586,8 @@ namespace Selmelin.Learning.Speaking.ViewModels
                     case 3: await ShowNewExamAsync(); break;
                     case 4:
                         var sid = _session.CurrentStudent?.StudentId ?? 0;
-                        var nid = sid > 0 ? await _dataDb.GetSpeakingResultIdAsync(sid, Session.CurrentUnit) : null;
-                        if (nid == null)
+                        var resultId = sid > 0 ? await _dataDb.GetSpeakingResultIdAsync(sid, Session.CurrentUnit) : null;
+                        if (resultId == null)
                         {
                             // With no stored result, correction runs on up to three new sentences
                             // with score 0 and result id 0. That means nothing is logged and no
