@@ -79,7 +79,7 @@ public class SyntaxLearningViewModel : BaseViewModel, ILearningScreen
     /// <summary>시험에 실제로 낸 문장.</summary>
     private List<SyntaxSentence> _soloSentences = [];
     public List<SyntaxReviewSentence> CurrentReviewSentences { get; private set; } = [];
-    public List<(string code, string korHej)> CurrentPalette { get; private set; } = [];
+    public List<(string code, string label)> CurrentPalette { get; private set; } = [];
 
     private long _resultId;
     private IReadOnlyList<SyntaxSessionService.SyntaxSentenceResult>? _examResults;
