@@ -238,7 +238,7 @@ public class SyntaxReviewViewModel : BaseViewModel
         var sentence = _sentences[_currentSentenceIdx];
 
         // ① SyntaxSentence 만들어서 JudgeSentence
-        var palaceSentence = new SyntaxSentence
+        var syntaxSentence = new SyntaxSentence
         {
             SentenceId = sentence.SentenceId,
             UnitId = sentence.UnitId,
@@ -251,7 +251,7 @@ public class SyntaxReviewViewModel : BaseViewModel
             IsActive = sentence.IsActive,
             CreatedDt = sentence.CreatedDt
         };
-        var result = SyntaxSessionService.JudgeSentence(palaceSentence, _currentStudentChunks);
+        var result = SyntaxSessionService.JudgeSentence(syntaxSentence, _currentStudentChunks);
 
         // ② 한글 청크 채점
         var studentKorLines = KoreanInput.Split('/');
