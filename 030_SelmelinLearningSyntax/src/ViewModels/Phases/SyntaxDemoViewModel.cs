@@ -361,9 +361,9 @@ public class SyntaxDemoViewModel : BaseViewModel
             // 하위항목 묶음 — 부모에 열린 하위 버튼+선택된 하위항목까지
             for (int i = 0; i < markedChunks; i++)
             {
-                var gg = Mark(i);
-                gg.KorText = plan.Chunks[i].Kor;
-                gg.IsLabeled = true;
+                var g = Mark(i);
+                g.KorText = plan.Chunks[i].Kor;
+                g.IsLabeled = true;
             }
             var pc = plan.Chunks[markedChunks];
             PreGroup(markedChunks).KorText = pc.Kor;
@@ -392,11 +392,11 @@ public class SyntaxDemoViewModel : BaseViewModel
         {
             var last = plan.Chunks[markedChunks - 1];
             // 역할 설명이 있을 때만 결론 문구를 말한다
-            bool concludables = SyntaxGuideLines.ExplainOf(_guide, last, plan, 1) is not null;
-            SayText = concludables
+            bool canConclude = SyntaxGuideLines.ExplainOf(_guide, last, plan, 1) is not null;
+            SayText = canConclude
                 ? $"{SyntaxGuideLines.ConcludeLead(_guide, last, plan)} {SyntaxGuideLines.ConcludeHead(_guide, last, plan, 1)} {SyntaxGuideLines.ConcludeTail(_guide, last, plan)}"
                 : SyntaxGuideLines.Tell(_guide, last, plan);
-            if (concludables) LabelWithButton(markedChunks - 1);
+            if (canConclude) LabelWithButton(markedChunks - 1);
             if (markedChunks < plan.Chunks.Length)
                 PreGroup(markedChunks);
         }
@@ -687,9 +687,9 @@ public class SyntaxDemoViewModel : BaseViewModel
                 }
                 // This finds the first chunk of this role whose words are not all locked yet, so
                 // an already-decided chunk with the same role is skipped.
-                int bc0 = Array.FindIndex(_plan!.Chunks, c =>
+                int blinkChunk = Array.FindIndex(_plan!.Chunks, c =>
                     c.Role == step.Role && !AllCells.Where(x => c.WordIndices.Contains(x.WordIndex)).All(x => x.IsLocked));
-                if (bc0 >= 0) PreGroup(bc0);
+                if (blinkChunk >= 0) PreGroup(blinkChunk);
                 break;
 
             case SyntaxDemoScript.StepKind.ClickWords:
