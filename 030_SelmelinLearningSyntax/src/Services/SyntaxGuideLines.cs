@@ -713,13 +713,13 @@ public static class SyntaxGuideLines
     public static string Pattern(SyntaxGuide g, SyntaxDemoScript.Plan p)
     {
         _ = g.Band;
-        string ada = PatternSubject(p);   // '이 문장은'/'이 명령문은'/'이 권유문은'/'이 There be 구문은'.
+        string subject = PatternSubject(p);   // '이 문장은'/'이 명령문은'/'이 권유문은'/'이 There be 구문은'.
         string details = string.Join(", ",
             p.Chunks.Where(c => c.Role != "M")
                     .Select(c => PatternName(g, p, c)));
         // Modifiers are left out of the element list. For example, "주어, 동사, 목적어" plus '로' gives
         // "…목적어로 이루어진 3형식 문장이야".
-        return $"정리하면, {ada} {WithRo(details)} 이루어진 {SyntaxDemoScript.PatternOf(p)}형식 문장이야.";
+        return $"정리하면, {subject} {WithRo(details)} 이루어진 {SyntaxDemoScript.PatternOf(p)}형식 문장이야.";
     }
 
     /// <summary>수식어가 있으면 덧붙여 설명한다.</summary>
