@@ -306,7 +306,7 @@ namespace Selmelin.Learning.Syntax.Services
             for (int j = 0; j < expectedChunkCount; j++)
             {
                 // Parts past the end of the student's array are graded as missing input.
-                string studentPart = j < studentParts.Length ? studentParts[j] : (null as string)!;
+                string studentPart = j < studentParts.Length ? studentParts[j] : null!;
                 string normStudent = ChunkNormalizer.Normalize(studentPart);
                 // An input that normalizes to empty is never correct, even if an accepted answer
                 // is also empty.
