@@ -297,7 +297,7 @@ public class SyntaxResultViewModel : BaseViewModel
         // A sentence counts as correct only at a full ratio of 1; any partial credit marks it
         // wrong.
         bool sentenceCorrect = r.ScoreRatio >= 1d, korCorrect = r.KorScoreRatio >= 1d;
-        var line = new SyntaxResultLine
+        return new SyntaxResultLine
         {
             Number = number, EngText = input.EngText,
             AnswerCells = answerCells, MineCells = mineCells,
@@ -307,7 +307,6 @@ public class SyntaxResultViewModel : BaseViewModel
             Score = r.CombinedScoreRatio * 10d,
             Notes = notes, KorCells = korCells
         };
-        return line;
     }
 
     /// <summary>
