@@ -601,7 +601,7 @@ namespace Selmelin.Learning.Word.ViewModels
             // Clearing the phase disposes it first, so no audio is still playing after the
             // dashboard opens.
             CurrentPhaseViewModel = null;   // 현재 단계 음성 해제(대시보드에 잔향 금지)
-            await ((IStudentHost)_host).GoDashboardAsync();
+            await _host.GoDashboardAsync();
         }
 
         /// <summary>
@@ -632,7 +632,7 @@ namespace Selmelin.Learning.Word.ViewModels
                 try
                 {
                     if (thenPoints) { await _host.GoPointsAsync(reqId); }
-                    else { await ((IStudentHost)_host).GoDashboardAsync(); }
+                    else { await _host.GoDashboardAsync(); }
                 }
                 catch (Exception ex) { AppLog.Warn("[Word] 대시보드 복귀 실패", ex); }
             }
