@@ -133,7 +133,7 @@ public class WritingStep6_PatternViewModel : BaseViewModel
         {
             // With no patterns the step hands back the empty result list at once and starts
             // neither recording nor grading.
-            OnNextRequested?.Invoke((IReadOnlyList<WritingPatternSpeakingResult>)_results);
+            OnNextRequested?.Invoke(_results);
             return;
         }
 
@@ -311,7 +311,7 @@ public class WritingStep6_PatternViewModel : BaseViewModel
                 snapshot         = _results.OrderBy(r => r.Index).ToList();
             }
             IsProcessing = false;
-            OnNextRequested?.Invoke((IReadOnlyList<WritingPatternSpeakingResult>)snapshot);
+            OnNextRequested?.Invoke(snapshot);
         }
         catch (Exception ex)
         {
@@ -322,7 +322,7 @@ public class WritingStep6_PatternViewModel : BaseViewModel
             List<WritingPatternSpeakingResult> partial;
             lock (_resultsLock)
                 partial = _results.OrderBy(r => r.Index).ToList();
-            OnNextRequested?.Invoke((IReadOnlyList<WritingPatternSpeakingResult>)partial);
+            OnNextRequested?.Invoke(partial);
         }
     }
 
