@@ -58,7 +58,7 @@ public class WarnSummaryReporter
             {
                 try
                 {
-                    await _api.PostAsync("api/client-error/warn-summary", (object)body);
+                    await _api.PostAsync("api/client-error/warn-summary", body);
                     // Set only after a successful post, so a failed send is retried on the next
                     // call with the same data.
                     _lastSent = fingerprint;   // 보냈으면 이 묶음은 끝 — 다시 보내지 않는다
