@@ -27,12 +27,11 @@ public partial class DataDatabaseService
     public async Task<(long resultId, int inning, int lastStepNo)?> GetIncompletePhonicsResultAsync(int studentId, long unitId)
     {
         await using var conn = await OpenAsync();
-        var row = await conn.QueryFirstOrDefaultAsync<(long, int, int)?>(
+        return await conn.QueryFirstOrDefaultAsync<(long, int, int)?>(
             @"SELECT result_id, inning, last_step_no FROM DATA_PHONICS_RESULT
                WHERE student_id = @studentId AND unit_id = @unitId AND is_completed = 0
                ORDER BY result_id DESC LIMIT 1",
             new { studentId, unitId });
-        return row;
     }
 
     /// <summary>유닛별 마친 회차 중 가장 큰 값.</summary>
