@@ -92,8 +92,7 @@ namespace Selmelin.Learning.Kit.Audio.Scoring
                     studentText += " " + segment.Text;
                 }
 
-                studentText = studentText.Trim();
-                return studentText;
+                return studentText.Trim();
             }
             catch (Exception)
             {
