@@ -6,7 +6,7 @@ using Selmelin.WPF.Common.Services.Database;
 namespace Selmelin.Learning.VocaPhonics.Services
 {
     /// <summary>
-    /// VOCAPHONICS(파닉스 단어 학습) 결과보따리. 교과별(OUTBOX-CATALOG §2.4).
+    /// VOCAPHONICS(파닉스 단어 학습) 결과보따리. 교과별.
     ///
     /// 파닉스 퀴즈와 같은 자리(DATA_WORD_PHONICS_RESULT)에 쓴다.
     ///
