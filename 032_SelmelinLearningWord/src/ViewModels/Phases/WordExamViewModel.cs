@@ -186,7 +186,7 @@ namespace Selmelin.Learning.Word.ViewModels.Phases
         // 채점 피드백 표시
         private void ShowFeedback(int score)
         {
-            // C-17: 점수 100 = ○, 60~99 = △, 0~59 = ✗ (명세대로 60점 이상이 △)
+            // 점수 100 = ○, 60~99 = △, 0~59 = ✗ (명세대로 60점 이상이 △)
             (FeedbackMark, FeedbackBackground, FeedbackForeground) = score switch
             {
                 >= 100 => ("○", "#80A5D6A7", "#2E7D32"),
@@ -194,7 +194,7 @@ namespace Selmelin.Learning.Word.ViewModels.Phases
                 _ => ("✗", "#80EF9A9A", "#C62828")
             };
 
-            // C-32: 어원 시험 채점 결과 확정에서 두문자어 강세 강조
+            // 어원 시험 채점 결과 확정에서 두문자어 강세 강조
             _soundEffectPlayer.Play(score >= 100 ? SoundEffect.Correct : SoundEffect.Wrong);
 
             // The filled etymology row is shown only for a full score, so a partial or wrong
