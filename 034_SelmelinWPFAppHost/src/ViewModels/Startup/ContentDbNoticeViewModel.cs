@@ -4,7 +4,7 @@ using Selmelin.WPF.Common.ViewModels.Base;
 namespace Selmelin.WPF.AppHost.ViewModels.Startup;
 
 /// <summary>
-/// content DB 를 끝내 열지 못했을 때 보여 주는 안내 화면의 VM (설계 문서 §2-5 규범).
+/// content DB 를 끝내 열지 못했을 때 보여 주는 안내 화면의 VM.
 /// 활성화 화면과 같은 패턴 — "다시 시도" 가 올 때까지 기다린다.
 /// </summary>
 public class ContentDbNoticeViewModel : BaseViewModel

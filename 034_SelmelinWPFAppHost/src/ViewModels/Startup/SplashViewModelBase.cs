@@ -72,7 +72,7 @@ public abstract class SplashViewModelBase : BaseViewModel
     protected virtual Task<AppUpdateCheck> CheckAppAsync(UpdateService update)
         => update.CheckAppUpdateAsync(App.AppType, null);
 
-    /// <summary>설계 문서 §2.1 ~ §2.7 — 상태 분기가 아니라 순서대로 진행한다.</summary>
+    /// <summary>상태 분기가 아니라 순서대로 진행한다.</summary>
     public async Task InitializeAsync()
     {
         Log.LogAppStart();
@@ -182,7 +182,7 @@ public abstract class SplashViewModelBase : BaseViewModel
         else
         for (;;)
         {
-            // 설계 문서 §2-5 — 안내 VM 을 받은 앱: content DB 를 열지 못하면 넘어가지 않는다.
+            // 안내 VM 을 받은 앱: content DB 를 열지 못하면 넘어가지 않는다.
             // 안내 화면(다시 시도) → 누르면 콘텐츠 확인부터 다시.
             if (await _contentDbRecovery.EnsureContentDbOpensAsync(App.AppType).ConfigureAwait(true))
             {
