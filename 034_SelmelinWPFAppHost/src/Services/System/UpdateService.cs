@@ -229,19 +229,19 @@ public class UpdateService(
     {
         try
         {
-            var choisiVersion = Files.LedgerVersion;
+            var ledgerVersion = Files.LedgerVersion;
             // An empty ledger version means there is nothing to compare against. The "repair-"
             // prefix keeps the repair throttle apart from the update throttle, since both share
             // one mark file.
-            if (choisiVersion.Length == 0 || RecentlyAttempted($"repair-{choisiVersion}")) return false;
+            if (ledgerVersion.Length == 0 || RecentlyAttempted($"repair-{ledgerVersion}")) return false;
             var missing = await Files.PrepareRepairAsync(status);
             if (missing is null) return false;   // 다 제자리
 
             _log.Error($"[Update] 자기 점검 — 장부와 다른 파일 {missing.Count} → 다시 받아 갈아 끼움", null);
-            MarkAttempt($"repair-{choisiVersion}");
+            MarkAttempt($"repair-{ledgerVersion}");
             // The from- and to-version are the same, so only the differing files are replaced and
             // nothing is deleted.
-            return Files.LaunchUpdater(choisiVersion, choisiVersion, missing.Select(f => f.Path).ToList(),
+            return Files.LaunchUpdater(ledgerVersion, ledgerVersion, missing.Select(f => f.Path).ToList(),
                 new List<string>(), Environment.ProcessPath ?? "", 60);
         }
         catch (Exception ex)
