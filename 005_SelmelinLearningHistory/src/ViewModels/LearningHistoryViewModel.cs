@@ -123,7 +123,7 @@ public class LearningHistoryViewModel : BaseViewModel
     private string _openAnswerCaption = "";
 
     /// <summary>영역별 성적 도화지의 높이.</summary>
-    public double AreaPlotHeight => 380;
+    public double AreaPlotHeight => HistoryAreaRow.PlotHeight;
 
     public GridLength PassMarkStar => new(80, GridUnitType.Star);
 
@@ -706,10 +706,10 @@ public class LearningHistoryViewModel : BaseViewModel
                     AreaBrush = AreaColors.Brush(g.Key),
                     Count = g.Count(),
                     Average = scores.Count > 0 ? (int?)Math.Round(scores.Average()) : null,
-                    Best = scores.Count > 0 ? (int?)scores.Max() : null,
+                    Best = scores.Count > 0 ? scores.Max() : null,
                     LastText = last.Day.ToString("M월 d일 (ddd)", Ko),
-                    SplitFill = AreaColors.Resource($"StudentPtSplit{Math.Min(level, 5) + 1}"),
-                    SplitWidth = Math.Max(8d, 1000d * g.Count() / total),
+                    SplitFill = AreaColors.Resource($"StudentPtSplit{Math.Min(level, HistoryAreaRow.Shades - 1) + 1}"),
+                    SplitWidth = Math.Max(HistoryAreaRow.MinSplit, HistoryAreaRow.SplitTrack * g.Count() / total),
                     SlotWidth = layout.Item1,
                     BarWidth = layout.Item2,
                     ScoreSize = layout.Item3,
