@@ -133,7 +133,7 @@ namespace Selmelin.Learning.LevelTest.Services
             };
 
             // ▸ 시작 레벨 클램프 (1~10)
-            return Math.Clamp(adjusted, 1, MaxLevel);
+            return Math.Clamp(adjusted, MinLevel, MaxLevel);
         }
 
         /// <summary>
@@ -141,8 +141,7 @@ namespace Selmelin.Learning.LevelTest.Services
         /// </summary>
         public async Task<List<LevelTestWordItem>> LoadWordBatchAsync(int level, int batchNo)
         {
-            List<LevelTestWordItem> batch = await _contentDb.GetLevelTestWordsByLevelAndBatchAsync(level, batchNo);
-            return batch;
+            return await _contentDb.GetLevelTestWordsByLevelAndBatchAsync(level, batchNo);
         }
 
         /// <summary>
@@ -218,14 +217,14 @@ namespace Selmelin.Learning.LevelTest.Services
             {
                 // ── 첫 묶음 ──
                 // 천장에서 통과하면 더 올라갈 곳이 없으므로 시험이 끝난다.
-                if (currentLevel == 10 && canPass)
+                if (currentLevel == MaxLevel && canPass)
                 {
-                    return Confirm(10, LevelTestConfirmReason.MaxLevelCeiling);
+                    return Confirm(MaxLevel, LevelTestConfirmReason.MaxLevelCeiling);
                 }
                 // 바닥에서 밀리면 더 내려갈 곳이 없으므로 1로 확정한다.
-                if (currentLevel == 1 && canFail)
+                if (currentLevel == MinLevel && canFail)
                 {
-                    return Confirm(1, LevelTestConfirmReason.MinLevelFloor);
+                    return Confirm(MinLevel, LevelTestConfirmReason.MinLevelFloor);
                 }
                 // 아래에서 올라온 길인데 밀리면 올라오기 전 레벨로 확정한다.
                 if (arrival == LevelTestArrival.FromLower && canFail)
@@ -262,9 +261,9 @@ namespace Selmelin.Learning.LevelTest.Services
                 return Confirm(currentLevel, LevelTestConfirmReason.SecondBatchPass);
             }
             // 바닥에서는 확정 기준을 넘지 못해도 1로 확정한다 — 그 이하는 없다.
-            if (currentLevel == 1)
+            if (currentLevel == MinLevel)
             {
-                return Confirm(1, LevelTestConfirmReason.MinLevelSecondBatch);
+                return Confirm(MinLevel, LevelTestConfirmReason.MinLevelSecondBatch);
             }
             // A second-batch miss after climbing confirms the level below, the same as a
             // first-batch fail after climbing.
@@ -364,7 +363,7 @@ namespace Selmelin.Learning.LevelTest.Services
         {
             // Levels pair into bands as (level+1)/2: levels 1-2 become band 1 and 9-10 become band
             // 5. Band 5 is above GrammarTopBand and is clamped by callers.
-            int wordBand = (Math.Clamp(wordFinalLevel, 1, MaxLevel) + 1) / 2;
+            int wordBand = (Math.Clamp(wordFinalLevel, MinLevel, MaxLevel) + 1) / 2;
 
             if (IsMiddleSchool(grade))
             {
@@ -468,8 +467,7 @@ namespace Selmelin.Learning.LevelTest.Services
         /// </summary>
         public async Task<List<LevelTestGrammarItem>> LoadGrammarBatchAsync(int level, int batchNo)
         {
-            List<LevelTestGrammarItem> batch = await _contentDb.GetLevelTestGrammarByLevelAndBatchAsync(level, batchNo);
-            return batch;
+            return await _contentDb.GetLevelTestGrammarByLevelAndBatchAsync(level, batchNo);
         }
 
         /// <summary>
@@ -626,11 +624,11 @@ namespace Selmelin.Learning.LevelTest.Services
         {
             // The grammar band is capped at 4, so a level-9 top-band result maps to 4 here; the
             // word band can still reach 5.
-            int grammarFinalBand = Math.Clamp((Math.Clamp(grammarFinalLevel, 1, 10) + 1) / 2, 1, GrammarTopBand);
-            int wordBand = (Math.Clamp(wordFinalLevel, 1, 10) + 1) / 2;
+            int grammarFinalBand = Math.Clamp((Math.Clamp(grammarFinalLevel, MinLevel, MaxLevel) + 1) / 2, 1, GrammarTopBand);
+            int wordBand = (Math.Clamp(wordFinalLevel, MinLevel, MaxLevel) + 1) / 2;
             // Example: word level 10 (band 5) with grammar level 5 (band 3) gives a gap of 2, so
             // the center becomes band 4.
-            return Math.Clamp(wordBand - grammarFinalBand >= 2 ? grammarFinalBand + 1 : grammarFinalBand,
+            return Math.Clamp(wordBand - grammarFinalBand >= ReadingWordFarGap ? grammarFinalBand + 1 : grammarFinalBand,
                 GrammarFloorBandElementary, GrammarTopBand);
         }
 
@@ -642,23 +640,23 @@ namespace Selmelin.Learning.LevelTest.Services
         {
             int belowBand = centerBand - 1;
             int aboveBand = centerBand + 1;
-            bool hasBelow = belowBand >= 1;
-            bool hasAbove = aboveBand <= 4;
+            bool hasBelow = belowBand >= ReadingFloorBand;
+            bool hasAbove = aboveBand <= ReadingTopBand;
             // At band 1 or band 4 one side is missing, so the center takes 7 and the total stays 3
             // + 7 = 10.
-            int centerCount = (hasBelow && hasAbove) ? 4 : 7;
+            int centerCount = (hasBelow && hasAbove) ? ReadingCenterCount : ReadingFullSetCount;
 
             List<LevelTestReadingPlanItem> plan = new();
             if (hasBelow)
             {
                 // The plan stays in order below, center, above. Tiers may return fewer items than
                 // asked, so the plan can hold fewer than 10.
-                plan.AddRange(await LoadReadingTierAsync(belowBand, 3, LevelTestReadingTier.Below));
+                plan.AddRange(await LoadReadingTierAsync(belowBand, ReadingSideCount, LevelTestReadingTier.Below));
             }
             plan.AddRange(await LoadReadingTierAsync(centerBand, centerCount, LevelTestReadingTier.Center));
             if (hasAbove)
             {
-                plan.AddRange(await LoadReadingTierAsync(aboveBand, 3, LevelTestReadingTier.Above));
+                plan.AddRange(await LoadReadingTierAsync(aboveBand, ReadingSideCount, LevelTestReadingTier.Above));
             }
 
             return plan;
