@@ -1203,7 +1203,7 @@ namespace Selmelin.Learning.Library.ViewModels
                 playSentence = (s, ct) => s.AudioStart is { } from && s.AudioEnd is { } to ? _player.PlaySegmentAsync(bytes, from, to, ct) : Task.CompletedTask;
                 playAll = ct => _player.PlayAsync(bytes, ct);
             }
-            SetMockPhase(new LibraryMockReadViewModel(p, day.LevelNo, day.DayNo, testSec <= 0 ? (int?)null : testSec,
+            SetMockPhase(new LibraryMockReadViewModel(p, day.LevelNo, day.DayNo, testSec <= 0 ? null : testSec,
                 playSentence,
                 playAll,
                 StopPlayer,

@@ -155,7 +155,7 @@ public partial class GrammarExplView : UserControl
             if (chip is { IsUsed: false })
             {
                 var data = new System.Windows.DataObject(typeof(string), chip.Word);
-                DragDrop.DoDragDrop((System.Windows.DependencyObject)_dragSourceChip,
+                DragDrop.DoDragDrop(_dragSourceChip,
                                     data, System.Windows.DragDropEffects.Move);
             }
             // Cleared after the drag so a further move does not start a second drag.

@@ -85,7 +85,7 @@ public partial class LibraryReadAlongBoard : UserControl
             case nameof(LibraryReadAlongViewModel.CurrentIndex):
                 // RiseUp은 Loaded 우선순위로 바인딩 갱신 뒤에 돈다.
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
-                    (Action)RiseUp);
+                    RiseUp);
                 // Refresh is queued rather than run here, so it reads the view model after the
                 // current change finishes.
                 Dispatcher.BeginInvoke(Refresh);
