@@ -56,12 +56,12 @@ public sealed class LibraryMockShelfViewModel : BaseViewModel
 
         // 맨 앞에서부터. 끝낸 방의 다음이 그 레벨의 다음 방.
         NextDay = _days.FirstOrDefault(d => !(_records.TryGetValue(d.DayNo, out var r) && r.IsCompleted))?.DayNo ?? 0;
-        const int booksPerTan = 12;
+        const int booksPerTab = 12;
         // Always at least four tabs even with few or no days; 30 days gives ceil(30/12)=3, raised
         // to 4, and 50 days gives 5.
-        int unitCount = Math.Max(4, (int)Math.Ceiling(_days.Count / (double)booksPerTan));
+        int unitCount = Math.Max(4, (int)Math.Ceiling(_days.Count / (double)booksPerTab));
         // 다음 방이 서 있는 탭을 처음에 연다 — 다 끝냈으면 첫 탭에 선다.
-        _tab = NextDay > 0 ? Math.Min(unitCount - 1, _days.ToList().FindIndex(d => d.DayNo == NextDay) / booksPerTan) : 0;
+        _tab = NextDay > 0 ? Math.Min(unitCount - 1, _days.ToList().FindIndex(d => d.DayNo == NextDay) / booksPerTab) : 0;
         // The real books unlock text counts 12, 24, 36, 48 sessions; every real book stays locked
         // and opens nothing.
         RealBooks = Enumerable.Range(1, 4).Select(n => new MockRealBook(n, level, $"제 {n * 12} 회를 마치면 열려요")).ToList();
@@ -163,11 +163,11 @@ public sealed class LibraryMockShelfViewModel : BaseViewModel
             return;
         }
 
-        int tank = 12;
+        int booksPerTab = 12;
         var byNo = _days.ToDictionary(d => d.DayNo);
         // Tab 0 covers sessions 1 to 12, tab 2 covers 25 to 36.
-        int start = _tab * tank + 1;   // 1부터 센다.
-        Booklets = Enumerable.Range(start, tank).Select(no =>
+        int start = _tab * booksPerTab + 1;   // 1부터 센다.
+        Booklets = Enumerable.Range(start, booksPerTab).Select(no =>
         {
             // A number with no day data still fills its slot as a locked placeholder, so each tab
             // always shows twelve booklets.
@@ -179,8 +179,8 @@ public sealed class LibraryMockShelfViewModel : BaseViewModel
             // if the view runs the command.
             return new MockBooklet(day, _level, record, locked, new RelayCommand(() => { if (!locked) _openDay(no); }));
         }).ToList();
-        ShelfName = $"Unit {start}~{_tab * tank + tank}";
-        ShelfCount = $"{DoneCountIn(_tab)} / {tank} 끝냄";
+        ShelfName = $"Unit {start}~{_tab * booksPerTab + booksPerTab}";
+        ShelfCount = $"{DoneCountIn(_tab)} / {booksPerTab} 끝냄";
     }
 }
 
