@@ -233,7 +233,7 @@ public partial class LibraryTranslateSheet
             .Select(i => words[i] + (i < words.Length - 1 ? SpaceWidth : 0));
         // The row needs whichever wrap is taller: chunk by chunk, or word by word across the full
         // width.
-        var lines = Math.Max(Lines(columns, width - 2 * slashWidth), Lines(halves, width));
+        var lines = Math.Max(Lines(columns, width - SpareSlashes * slashWidth), Lines(halves, width));
         var current = RowTopBottom + lines * LineHeight;
         // A learned height only ever raises the prediction, never lowers it.
         return _grown.TryGetValue(line.Index, out var grown) ? Math.Max(current, grown) : current;

@@ -311,7 +311,7 @@ namespace Selmelin.Learning.Reading.Views.Phases
         /// </summary>
         private static (double X, double TailX) Fit(double target, double w, double left, double right)
         {
-            var pad = 34.0;
+            var pad = ReadingSyntaxGuideBubble.TailEdge;
             var x = Math.Max(left, target - (w - pad));
             x = Math.Min(x, target - pad);
             // The right clamp comes after the left one, so a bubble wider than the strip is pushed
