@@ -204,9 +204,9 @@ public class LevelTestGrammarViewModel : BaseViewModel
             if (_bandItems.Count == 0)
             {
                 // 이 밴드에 문항이 없으면 판정만 수행한다.
-                var decA = await _sessionService.DecideGrammarBandAsync(
+                var decision = await _sessionService.DecideGrammarBandAsync(
                     _currentBand, _bandCorrectCount, _bandWrongCount, isSetExhausted: true, _arrival, _floorBand);
-                await ProcessBandDecisionAsync(decA);
+                await ProcessBandDecisionAsync(decision);
                 return;
             }
 
