@@ -475,7 +475,7 @@ namespace Selmelin.Learning.Portfolio.ViewModels
         {
             var rows = await _dataDb.GetLocalPortfolioResultsOfAsync(_host.StudentId);
             return rows
-                .Select(r => (r, (string?)_recordings.Find(r.StudentId, r.UnitId, r.ResultUid)))
+                .Select(r => (r, _recordings.Find(r.StudentId, r.UnitId, r.ResultUid)))
                 .ToList();
         }
 

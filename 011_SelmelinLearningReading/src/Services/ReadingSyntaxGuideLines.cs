@@ -162,7 +162,7 @@ public static class ReadingSyntaxGuideLines
             "THING" when kor.EndsWith("로") => "무엇으로",
             "THING" => "어떻게",
             "STATE" => "어떻게",
-            _ => (string?)null
+            _ => null
         };
         return ask is null ? null
             : new Explain("목적어인 " + Clean(o.Kor) + " " + ask + " " + clause

@@ -391,7 +391,7 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
                                 // This counts as a hand move, so any hide already scheduled by
                                 // HideHandLater is dropped.
                                 _handSeq++;
-                                HandTravelMs = HandTarget == (object)cell ? 0 : _timing.HandMoveMs;
+                                HandTravelMs = HandTarget == cell ? 0 : _timing.HandMoveMs;
                                 HandTarget = cell;
                             }
                             else if (step.HandTo)
@@ -400,7 +400,7 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
                                 if (handBtn != null)
                                 {
                                     _handSeq++;
-                                    HandTravelMs = HandTarget == (object)handBtn ? 0 : _timing.HandMoveMs;
+                                    HandTravelMs = HandTarget == handBtn ? 0 : _timing.HandMoveMs;
                                     HandTarget = handBtn;
                                 }
                             }
@@ -444,7 +444,7 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
                         {   // 글자로 가는 이동을 이 기다림 안에 담는다
                             // Travel is 0 when the hand already rests on the first cell, so the
                             // whole wait is spent standing still.
-                            travel = FirstCellOf(next) is { } c && HandTarget != (object)c ? _timing.TravelWithin(step.Ms) : 0;
+                            travel = FirstCellOf(next) is { } c && HandTarget != c ? _timing.TravelWithin(step.Ms) : 0;
                             _travelFromGap = travel;
                         }
                         else if (next?.Kind == ReadingSyntaxScript.StepKind.ClickButton)
