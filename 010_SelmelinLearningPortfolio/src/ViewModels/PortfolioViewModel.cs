@@ -81,7 +81,7 @@ namespace Selmelin.Learning.Portfolio.ViewModels
         /// 524288000 bytes is 500 × 1024 × 1024. ShowShelf uses the same default when the server
         /// sends no cap.
         /// </summary>
-        private long _shelfCap = 524288000L;
+        private long _shelfCap = PortfolioPolicy.ShelfCapBytes;
         private bool _isConfirmingDelete;
         private bool _isBusy;
         private bool _isPlaying;
@@ -1414,7 +1414,7 @@ namespace Selmelin.Learning.Portfolio.ViewModels
             // Negative usage is shown as 0. A cap of 0 or less falls back to the default, so
             // ShelfText and IsShelfFull never divide by or compare with a non-positive cap.
             _shelfUsed = Math.Max(0, usedBytes);
-            _shelfCap = capBytes > 0 ? capBytes : 524288000L;
+            _shelfCap = capBytes > 0 ? capBytes : PortfolioPolicy.ShelfCapBytes;
             OnPropertyChanged(nameof(ShelfText));
             OnPropertyChanged(nameof(IsShelfFull));
         }
