@@ -199,7 +199,7 @@ namespace Selmelin.Learning.Reading.Views.Phases
                     dock = "bench";
                     tail = ReadingSyntaxGuideTail.Down;
                     // Bubble sits above the role bar: 16 tail plus 54 body height.
-                    top = At(RoleBar).Y - 16 - 54;
+                    top = At(RoleBar).Y - ReadingSyntaxGuideBubble.TailHeight - ReadingSyntaxGuideBubble.BodyHeight;
                     x = SideMargin;
                     tailX = BenchTailX;
                     x = AvoidOpenMenu(x, top, w);
@@ -347,7 +347,7 @@ namespace Selmelin.Learning.Reading.Views.Phases
                 var menuBottom = at.Y + menu.ActualHeight;
                 var menuLeft = at.X;
                 var menuRight = at.X + menu.ActualWidth;
-                var bubbleTop = top + 54 + 16;
+                var bubbleTop = top + ReadingSyntaxGuideBubble.BodyHeight + ReadingSyntaxGuideBubble.TailHeight;
                 // Vertical overlap uses the bubble bottom (top + 54 body + 16 tail) against the
                 // menu's top and bottom edges.
                 var separated = x + w <= menuLeft - 8 || x >= menuRight + 8 || bubbleTop <= menuTop || top >= menuBottom;
