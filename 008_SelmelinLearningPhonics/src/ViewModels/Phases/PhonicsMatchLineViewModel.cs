@@ -313,7 +313,7 @@ public class PhonicsMatchLineViewModel : BaseViewModel
             SelectPicture(picture);
             // 210 and 830 are the fixed X anchors of the picture and letter columns in the line
             // element's coordinates. Y is the row centre.
-            StartDrag(210, PhonicsMatchLineBoard.RowCenterY(picture.Row));
+            StartDrag(PhonicsMatchLineBoard.PictureAnchorX, PhonicsMatchLineBoard.RowCenterY(picture.Row));
             return true;
         }
 
@@ -326,7 +326,7 @@ public class PhonicsMatchLineViewModel : BaseViewModel
             // 그림을 이미 골라 두었으면 클릭만으로 짝짓는다.
             if (_pickedPicture is not null) { Connect(_pickedPicture, letter); return false; }
             SelectLetter(letter);
-            StartDrag(830, PhonicsMatchLineBoard.RowCenterY(letter.Row));
+            StartDrag(PhonicsMatchLineBoard.LetterAnchorX, PhonicsMatchLineBoard.RowCenterY(letter.Row));
             return true;
         }
 
