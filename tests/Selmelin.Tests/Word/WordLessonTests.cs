@@ -16,6 +16,7 @@ using Selmelin.WPF.Common.Models.Result;
 using Selmelin.WPF.Common.Models.Session;
 using Selmelin.WPF.Common.Services.App;
 using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.Network;
 using Selmelin.WPF.Common.Services.System;
 
 namespace Selmelin.Tests.Word;
@@ -111,6 +112,25 @@ public sealed class WordLessonTests : IDisposable
 
         await outbox.AcceptedAsync(letter, default);
         Assert.Empty(await outbox.TakeAsync(new SyncRound(10, false, Student)));
+    }
+
+    [Fact]
+    public async Task Built_word_with_no_sound_takes_its_three_spellings_after_the_build()
+    {
+        var word = new SessionWordItem { Content = new WordItem { WordId = 1, Word = "unhappy", EtymologySplit = "un.happy", BuildBody = "unhappy", BuildParts = { new WordBuildPart { PartText = "un" } } } };
+        var vm = new WordStep1_2WriteViewModel([word], Present.Of<IAudioCache>(), Present.Of<IAudioPlayer>(), Present.Of<ISoundEffectPlayer>(), Present.Of<ICdnService>());
+        var done = false;
+        vm.Completed += () => done = true;
+        await vm.InitializeAsync();
+        vm.OnBuildPlaybackCompleted();
+        for (var i = 0; i < 100 && !vm.CanInput; i++) await Task.Delay(50);
+        for (var i = 0; i < 3; i++)
+        {
+            vm.UserInput = "Unhappy";
+            vm.SubmitCommand.Execute(null);
+        }
+        for (var i = 0; i < 100 && !done; i++) await Task.Delay(50);
+        Assert.True(done);
     }
 
     [Fact]

@@ -276,20 +276,20 @@ namespace Selmelin.Learning.Word.ViewModels.Phases
 
         /// <summary>
         /// CanInput is false for the whole of loading and playback and is restored in finally, even
-        /// on cancellation. An empty audio URL returns before this point and leaves CanInput as it
-        /// was.
+        /// on cancellation. An empty audio URL plays nothing and also restores CanInput, so a word
+        /// held by its build step takes input.
         /// </summary>
         private async Task PlayCurrentWordAudioAsync(CancellationToken ct = default)
         {
             var audioUrl = CurrentWord?.Content.AudioUrl;
-            if (string.IsNullOrEmpty(audioUrl))
-            {
-                var step = "단어 1-2단계";
-                AppLog.Warn(LogPolicy.NoAudio(step, $"word_id={CurrentWord?.Content.WordId} 음원 주소 빈칸"));
-                return;
-            }
             try
             {
+                if (string.IsNullOrEmpty(audioUrl))
+                {
+                    var step = "단어 1-2단계";
+                    AppLog.Warn(LogPolicy.NoAudio(step, $"word_id={CurrentWord?.Content.WordId} 음원 주소 빈칸"));
+                    return;
+                }
                 CanInput = false;
                 await _audioCache.PreloadAsync(audioUrl, ct);
                 var bytes = _audioCache.GetCachedBytes(audioUrl);
