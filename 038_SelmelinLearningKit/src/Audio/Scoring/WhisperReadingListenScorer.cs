@@ -168,16 +168,14 @@ namespace Selmelin.Learning.Kit.Audio.Scoring
                     correctCount++;
             }
 
-            // Example: 3 of 4 correct gives 75, which is under 80 and becomes 90; 4 of 5 gives 80
-            // and stays 80, so 80 scores lower than 75.
+            // Example: 3 of 4 correct gives 75, which is under 80 and becomes 80; 2 of 4 gives 50
+            // and becomes 65.
             int raw = (int)Math.Round((double)correctCount / answerWords.Length * 100);
 
-            // 유연 채점: 80 미만이면 +15 보정 후 100 상한
+            // 유연 채점: 80 미만이면 +15 보정, 보정은 80 상한 (더 맞힌 답이 낮게 나오지 않게)
             if (raw < 80)
-                raw += 15;
+                raw = Math.Min(raw + 15, 80);
 
-            // The bonus can push 85+15 past 100 only if raw was under 80, so the cap matters for
-            // 86–99 inputs only via raw 80+; it keeps the result within 0–100.
             return Math.Min(raw, 100);
         }
 
