@@ -8,6 +8,7 @@ using Selmelin.WPF.Academy.Services.Network;
 using Selmelin.WPF.Common.Models.Content.Writing;
 using Selmelin.WPF.Common.Models.Result;
 using Selmelin.WPF.Common.Services.Database;
+using Selmelin.WPF.Common.Services.System;
 using Selmelin.WPF.Common.ViewModels.Base;
 
 namespace Selmelin.WPF.Academy.ViewModels.Academy.Writing.Phases;
@@ -405,8 +406,9 @@ public class WritingStep6_PatternViewModel : BaseViewModel
             if (!scores.ScoreSpeak.HasValue || scoreFirst > scores.ScoreSpeak.Value)
                 await _dataDb.UpdateWritingSpeakScoreAsync(_studentId, _unit.UnitId, scoreFirst, _patterns.Count, correctCount);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            AppLog.Warn("[Step6_Pattern] SaveResultsAsync 실패", ex);
         }
     }
 }
