@@ -80,7 +80,7 @@ namespace Selmelin.Learning.Reading.ViewModels.Phases
 
         /// <summary>
         /// Rebuilds the dots from TotalRounds and CurrentRound; e.g. 3 rounds at round 2 gives
-        /// Done, Current, Pending. With one round or fewer no dots are shown.
+        /// Done, Now, Pending. With one round or fewer no dots are shown.
         /// </summary>
         public void BuildRepDots()
         {
